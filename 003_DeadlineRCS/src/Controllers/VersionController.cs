@@ -1,0 +1,24 @@
+using Deadline.Configuration;
+using Deadline.RemoteConnectionServer.SerializationModel.Version;
+using Microsoft.AspNetCore.Mvc;
+
+namespace DeadlineRCS.Controllers
+{
+    /// <summary>
+    /// Version is a GET with no body, so it skips request validation.
+    /// </summary>
+    [Route("/rcs/v1")]
+    public class VersionController : DeadlineRCS.Controllers.Base.BaseController
+    {
+        [Route("version"), HttpGet]
+        public VersionResponse GetVersion()
+        {
+            return new VersionResponse()
+            {
+                SecretsManagementEnabled = Deadline.Controllers.DataController.SecretsManagementEnabled,
+                RCSVersionString = $"Deadline RCS {DeadlineConfig.ShortVersionText} [{DeadlineConfig.VersionText}]",
+                RCSVersion = DeadlineConfig.GetInstalledVersionIntArray()
+            };
+        }
+    }
+}

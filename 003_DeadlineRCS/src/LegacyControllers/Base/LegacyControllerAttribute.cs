@@ -1,0 +1,9 @@
+using System;
+
+namespace DeadlineRCS.LegacyControllers.Base
+{
+    public class LegacyControllerAttribute : Attribute
+    {
+        public LegacyControllerAttribute() { }
+    }
+}

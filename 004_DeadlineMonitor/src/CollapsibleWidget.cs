@@ -1,0 +1,44 @@
+using System;
+using DeadlineMonitor.ConsoleUI.Core;
+using DeadlineMonitor.ConsoleUI.CoreWidgets;
+using DeadlineMonitor.ConsoleUI.Canvas;
+using DeadlineMonitor.ConsoleUI.Layout;
+
+/// <summary>
+/// Stacks a table above a second widget that starts hidden and is toggled by the F key.
+/// </summary>
+class CollapsibleWidget : Widget
+{
+    private Widget m_window;
+    private Widget m_root;
+
+    public CollapsibleWidget(Widget table, Widget window, ToolkitContext ctx, Size size, Point origin)
+        : base(ctx, size, origin, false)
+    {
+        m_root = new ColumnLayout(ctx, size, origin);
+        m_window = window;
+        m_window.Visible = false;
+        m_root.AddChild(table);
+        m_root.AddChild(window);
+        AddChild(m_root);
+    }
+
+    public override int GetRecommendedHeight(int width)
+    {
+        return m_root.GetRecommendedHeight(width);
+    }
+
+    protected override bool OnKeypress(ConsoleKeyInfo key)
+    {
+        if (key.Key == ConsoleKey.F)
+        {
+            // Visibility changes the column's height, so layout must be reset before the redraw or
+            // the old layout is painted.
+            m_window.Visible = !m_window.Visible;
+            m_context.Manager.QueueResetLayout();
+            m_context.Manager.QueueRedraw();
+            return true;
+        }
+        return false;
+    }
+}
