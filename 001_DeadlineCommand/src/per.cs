@@ -104,6 +104,22 @@ namespace DeadlineCommand {
 		
 	}
 	
-	public class DeadlineCommandAppStartup	{
+	public class DeadlineCommandAppStartup : DeadlineCommandApp	{
+        [STAThread]
+        private static int Main(string[] args) {
+            try {
+                var runtime = DeadlinePythonRuntime.ExtractPythonVersion(ref args);
+                DeadlinePythonRuntime.Initialize(DeadlinePythonRuntime.ResolvePythonVersion(DeadlineApplication.DeadlineCommand, runtime));
+                return DeadlineCommandApp.Run(args);
+            }
+            catch (Exception e) {
+                Trace2.WriteException(e);
+                return FranticX.Applications.Application2.ErrorCode;
+            }
+            finally {
+                DeadlineApplicationManager.GetBaseInstance()?.Disconnect();
+                Deadline.IO.NetworkCallLogger.TrackCallMetrics = false;
+            }
+        }
 	}
 }

@@ -1,0 +1,11 @@
+using System;
+
+namespace Deadline.Configuration
+{
+    public class DeadlineConfigException : Exception
+    {
+        public DeadlineConfigException( string message ) : base( message )
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace FranticX
+{
+    /// <summary>
+    /// String helpers.
+    /// </summary>
+    public static class String2
+    {
+        /// <summary>
+        /// Joins the given parts into one string.
+        /// </summary>
+        public static string BuildString( params string[] parts )
+        {
+            return string.Concat( parts );
+        }
+    }
+}
