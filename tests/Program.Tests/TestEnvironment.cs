@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+
+using Deadline.Applications;
+using Deadline.Configuration;
+using Deadline.Controllers;
 
 using Xunit;
 
@@ -14,6 +19,7 @@ namespace Program.Tests
     public abstract class TestEnvironment : IDisposable
     {
         private readonly string m_previousDirectory = Environment.CurrentDirectory;
+        private readonly List<DataController> m_connections = new List<DataController>();
 
         protected TestEnvironment()
         {
@@ -25,9 +31,35 @@ namespace Program.Tests
 
         protected string Root { get; }
 
+        protected string RepositoryFolder => Path.Combine( Root, "repository" );
+
+        /// <summary>
+        /// Makes an empty repository and points the client settings at it.
+        /// </summary>
+        protected void UseRepository()
+        {
+            Directory.CreateDirectory( RepositoryFolder );
+            DeadlineConfig.SetConfigValue( DeadlineConfig.NetworkRootKey, RepositoryFolder );
+        }
+
+        /// <summary>
+        /// A connection of the test's own to the repository, to read back what the programs stored.
+        /// </summary>
+        protected DataController OpenRepository()
+        {
+            DataController dataController = new DataController( new RepositoryConnectionSettings( ConnectionType.MappedDrive, RepositoryFolder ) );
+            m_connections.Add( dataController );
+            return dataController;
+        }
+
+        protected string WorkPath( string name )
+        {
+            return Path.Combine( Root, "work", name );
+        }
+
         protected string WorkFile( string name, params string[] lines )
         {
-            string path = Path.Combine( Root, "work", name );
+            string path = WorkPath( name );
             File.WriteAllLines( path, lines );
             return path;
         }
@@ -75,6 +107,8 @@ namespace Program.Tests
         public virtual void Dispose()
         {
             Environment.CurrentDirectory = m_previousDirectory;
+            DeadlineApplicationManager.GetBaseInstance()?.Disconnect();
+            m_connections.ForEach( c => c.Dispose() );
             try
             {
                 Directory.Delete( Root, true );

@@ -1,3 +1,6 @@
+using Deadline.Configuration;
+using Deadline.Controllers;
+
 namespace Deadline.Applications
 {
     /// <summary>
@@ -20,6 +23,27 @@ namespace Deadline.Applications
         public static DeadlineApplicationManager GetBaseInstance()
         {
             return m_baseInstance;
+        }
+
+        /// <summary>
+        /// The connection to the repository; null until Connect.
+        /// </summary>
+        public DataController DataController { get; private set; }
+
+        /// <summary>
+        /// Connects to the repository that the client settings name.
+        /// </summary>
+        public void Connect()
+        {
+            RepositoryConnectionSettings settings = DeadlineConfig.GetDefaultConnectionSettings();
+            Disconnect();
+            DataController = new DataController( settings );
+        }
+
+        public override void Disconnect()
+        {
+            DataController?.Dispose();
+            DataController = null;
         }
     }
 }

@@ -1,0 +1,82 @@
+// Stand-in for the MongoDB database server, which can't be had here: the repository's documents are
+// kept in one LiteDB file, opened in shared mode so that several programs use it at once. Each
+// document is stored as its JSON text under its id; callers filter in their own code.
+using System;
+using System.Collections.Generic;
+
+using LiteDB;
+
+namespace MongoServer
+{
+    /// <summary>
+    /// One database: a file of named collections.
+    /// </summary>
+    public class MongoDatabase : IDisposable
+    {
+        private readonly LiteDatabase m_database;
+
+        public MongoDatabase( string fileName )
+        {
+            m_database = new LiteDatabase( new ConnectionString { Filename = fileName, Connection = ConnectionType.Shared } );
+        }
+
+        public MongoCollection GetCollection( string name )
+        {
+            return new MongoCollection( m_database.GetCollection( name ) );
+        }
+
+        public void Dispose()
+        {
+            m_database.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A collection of JSON documents by id.
+    /// </summary>
+    public class MongoCollection
+    {
+        private const string TextField = "json";
+
+        private readonly ILiteCollection<BsonDocument> m_collection;
+
+        internal MongoCollection( ILiteCollection<BsonDocument> collection )
+        {
+            m_collection = collection;
+        }
+
+        /// <summary>
+        /// Inserts the document, or replaces the one with the same id.
+        /// </summary>
+        public void Save( string id, string json )
+        {
+            m_collection.Upsert( new BsonDocument { ["_id"] = id, [TextField] = json } );
+        }
+
+        /// <summary>
+        /// The document's text, or null when there is none with that id.
+        /// </summary>
+        public string Find( string id )
+        {
+            return m_collection.FindById( id )?[TextField].AsString;
+        }
+
+        /// <summary>
+        /// Every document's text, by id.
+        /// </summary>
+        public Dictionary<string, string> FindAll()
+        {
+            Dictionary<string, string> documents = new Dictionary<string, string>();
+            foreach( BsonDocument document in m_collection.FindAll() )
+            {
+                documents[document["_id"].AsString] = document[TextField].AsString;
+            }
+            return documents;
+        }
+
+        public bool Delete( string id )
+        {
+            return m_collection.Delete( id );
+        }
+    }
+}
