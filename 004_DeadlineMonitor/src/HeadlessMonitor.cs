@@ -30,6 +30,8 @@ namespace DeadlineMonitor {
 			);
 
 			ToolkitContext context = toolkit.Context;
+			// A shutdown request (termination signal, -shutdown) quits the UI like Q.
+			monitorManager.ShutdownRequested += toolkit.QueueQuit;
 
 			using (SlaveTableModel slaveTableModel = new SlaveTableModel(context, monitorManager.DataController.SlaveStorage))
 			{
@@ -100,7 +102,7 @@ namespace DeadlineMonitor {
 			));
 
 			mainJobScreen.AddChild(new Label(
-				"Use [R] to for a screen redraw",
+				"Use [R] for a screen redraw",
 				context,
 				new Point(0, 4)
 			));

@@ -1,4 +1,3 @@
-using Deadline.StorageDB.Serialization;
 using DeadlineMonitor.ConsoleUI.Canvas;
 using DeadlineMonitor.ConsoleUI.Core;
 using DeadlineMonitor.ConsoleUI.CoreWidgets;

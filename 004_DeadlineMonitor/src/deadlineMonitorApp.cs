@@ -21,13 +21,10 @@ using FranticX.Xml;
 using Deadline.Applications;
 using Deadline.Configuration;
 using Deadline.Applications.Consoles;
-using Deadline.Events;
 using Deadline.IO;
 using Deadline.Monitor;
 using Deadline.RemoteCommands;
-using Deadline.Reports;
 using Deadline.Scripting;
-using Deadline.Scripting.Consoles;
 using Deadline.Slaves;
 
 namespace DeadlineMonitor

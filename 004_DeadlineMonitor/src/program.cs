@@ -6,7 +6,6 @@ using FranticX.IO;
 using FranticX.Utils;
 using Deadline;
 using Deadline.Applications;
-using Deadline.Applications.Benchmarking;
 using Deadline.Configuration;
 using DeadlineMonitor;
 

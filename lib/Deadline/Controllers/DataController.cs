@@ -32,6 +32,11 @@ namespace Deadline.Controllers
 
         public RepositoryStorage RepositoryStorage { get; }
 
+        /// <summary>
+        /// The job queue's controller: the job storage, which raises the job updates.
+        /// </summary>
+        public JobStorage JobController => JobStorage;
+
         public JobStorage JobStorage { get; }
 
         public void Dispose()

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
+using Deadline.Controllers.Interfaces;
 using Deadline.Jobs;
 using Deadline.StorageDB.MongoDB;
 using MongoServer;
@@ -10,15 +11,50 @@ namespace Deadline.Controllers
     /// <summary>
     /// The jobs and their tasks.
     /// </summary>
-    public class JobStorage
+    public class JobStorage : IJobQueueController
     {
         private readonly MongoGenericStorage<Job> m_jobs;
         private readonly MongoGenericStorage<Task> m_tasks;
 
         public JobStorage( MongoDatabase database )
         {
+            m_jobUpdates = new CollectionAutoUpdater<Job>( database, "Jobs" );
+            m_taskUpdates = new CollectionAutoUpdater<Task>( database, "Tasks" );
             m_jobs = new MongoGenericStorage<Job>( database, "Jobs" );
             m_tasks = new MongoGenericStorage<Task>( database, "Tasks" );
+        }
+
+        private readonly CollectionAutoUpdater<Job> m_jobUpdates;
+        private readonly CollectionAutoUpdater<Task> m_taskUpdates;
+
+        public event AutoUpdateEventHandler<Job> AutoUpdateEvent
+        {
+            add { m_jobUpdates.Updated += value; }
+            remove { m_jobUpdates.Updated -= value; }
+        }
+
+        public event AutoUpdateEventHandler<Task> TaskAutoUpdateEvent
+        {
+            add { m_taskUpdates.Updated += value; }
+            remove { m_taskUpdates.Updated -= value; }
+        }
+
+        /// <summary>
+        /// Starts following the jobs and tasks (see CollectionAutoUpdater.Start).
+        /// </summary>
+        public void StartAutoUpdating( bool useUpdateTimeout = true )
+        {
+            m_jobUpdates.Start( useUpdateTimeout );
+            m_taskUpdates.Start( useUpdateTimeout );
+        }
+
+        /// <summary>
+        /// Brings the followers of the jobs and tasks up to date now.
+        /// </summary>
+        public void FlushCache()
+        {
+            m_jobUpdates.Flush();
+            m_taskUpdates.Flush();
         }
 
         /// <summary>

@@ -69,6 +69,7 @@ namespace DeadlineMonitor.ConsoleUI.Core
                 Thread.Sleep(m_refreshTime);
             }
             Console.Clear();
+            Console.CursorVisible = true;
             Console.WriteLine("\nExiting headless Deadline Monitor");
         }
 
@@ -132,7 +133,8 @@ namespace DeadlineMonitor.ConsoleUI.Core
         private void DispatchQueuedEvents()
         {
             CheckResize();
-            if (Console.KeyAvailable)
+            // With stdin redirected there is no keyboard, and KeyAvailable would throw.
+            if (!Console.IsInputRedirected && Console.KeyAvailable)
             {
                 ConsoleKeyInfo key = Console.ReadKey(true);
                 QueueKeypress(key);

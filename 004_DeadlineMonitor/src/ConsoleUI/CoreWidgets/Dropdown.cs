@@ -102,14 +102,15 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
         {
             // Opened at Offset, presumably the absolute position, so it covers this widget's spot
             // on the root.
-            DropdownPopup w = new DropdownPopup(m_options, m_onDropdownClose, m_context, Offset);
+            DropdownPopup w = new DropdownPopup(m_options, m_selected, m_onDropdownClose, m_context, Offset);
             m_context.RootWidget.AddChild(w);
             return w;
         }
 
         private void OnDropdownClose()
         {
-            // Read before disposing; on Escape this is the last confirmed index, starting at 0.
+            // Read before disposing; on Escape this is the last confirmed index, starting at the
+            // current choice.
             int new_selection = m_window.ChosenIndex;
             m_context.RootWidget.RemoveChild(m_window);
             m_window.Dispose();
@@ -130,9 +131,10 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             /// <summary>
             /// Width is the longest option and height one row per option.
             /// </summary>
-            public DropdownPopup(List<string> options, Action onClose, ToolkitContext ctx, Point origin)
+            public DropdownPopup(List<string> options, int selected, Action onClose, ToolkitContext ctx, Point origin)
                 : base(ctx, new Size(0, 0), origin, false)
             {
+                m_selected = m_confirmed = selected;
                 if (options == null) { throw new ArgumentNullException("options", "options must not be null"); }
                 if (onClose == null) { throw new ArgumentNullException("onClose", "onClose must not be null"); }
                 m_options = options;

@@ -228,8 +228,9 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
                 headerOffset += headerText.Length;
             }
 
-            // Pads the rest of the header line. Width 20 with 12 header characters gives 9 spaces.
-            var filler = new String(' ', WidgetSize.Width - headerOffset + 1);
+            // Pads the rest of the header line. Width 20 with 12 header characters gives 8 spaces;
+            // a narrower group gets none.
+            var filler = new String(' ', Math.Max(0, WidgetSize.Width - headerOffset));
             canvas.CursorPosition = new Point(Origin.X + headerOffset, Origin.Y);
             canvas.Write(filler, true);
         }

@@ -336,7 +336,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
 
         private void _ScrollPage(int pageOffset)
         {
-            this._scrollRow += pageOffset;
+            this._scrollRow += pageOffset * (this.WidgetSize.Height - this._minHeight);
             this._UpdateView();
         }
 
@@ -370,7 +370,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             if (this._isInteractable && this._hasCurSelection)
             {
                 // we call this at the end since the rows might have shifted above the _curSelection value
-                this._curSelection = Math.Min(this._curSelection, this.m_model.GetNumRows() - 1);
+                this._curSelection = Math.Min(this._curSelection, this._LastRowVis() - 1);
                 // The selection is kept at or below the first visible row after scrolling.
                 this._curSelection = Math.Max(this._curSelection, this._scrollRow);
             }

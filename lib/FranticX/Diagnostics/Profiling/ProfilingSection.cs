@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+
 namespace FranticX.Diagnostics.Profiling
 {
     /// <summary>
@@ -14,5 +17,22 @@ namespace FranticX.Diagnostics.Profiling
         public string Category { get; }
 
         public string Name { get; }
+
+        private readonly Stopwatch m_stopwatch = new Stopwatch();
+
+        /// <summary>
+        /// The time between Begin and End (until End, the time so far).
+        /// </summary>
+        public TimeSpan TimeSpan => m_stopwatch.Elapsed;
+
+        public void Begin()
+        {
+            m_stopwatch.Restart();
+        }
+
+        public void End()
+        {
+            m_stopwatch.Stop();
+        }
     }
 }
