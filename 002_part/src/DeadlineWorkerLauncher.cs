@@ -3,7 +3,7 @@ using Deadline.IO;
 
 class DeadlineWorkerLauncher
 {
-    public static readonly string WorkerFileName = "deadlineworker.exe";
+    public static readonly string WorkerFileName = OperatingSystem.IsWindows() ? "deadlineworker.exe" : "deadlineworker";
     public static readonly int FailureExitCode = -1;
 
     public int RunWorker(string[] args)

@@ -38,7 +38,7 @@ namespace DeadlineSlave
         /// Environment.Exit, so the returned int is only reached if the process somehow survives
         /// that call.
         /// </summary>
-        internal static int Start(CommandLineParser cl)
+        internal static int Startup(CommandLineParser cl)
         {
             DeadlineScriptManager manager = null;
             bool flag = true;
@@ -47,7 +47,7 @@ namespace DeadlineSlave
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
             try
             {
-                RepositoryConnect.RepositoryStorageBase.DefaultConnectionLimit = 1;
+                Deadline.StorageDB.RepositoryConnect.RepositoryStorageBase.DefaultConnectionLimit = 1;
                 ConsoleUtils.AttachConsoleWindowIfNeeded(cl);
                 if (ConsoleUtils.ParserInformationRequested(cl))
                 {
@@ -704,6 +704,7 @@ namespace DeadlineSlave
         private static void SendShutdownToImplicitWorker()
         {
             string[] slaveConfigNames = DeadlineConfig.GetSlaveConfigNames();
+            bool found = false;
             for (int i = 0; i < slaveConfigNames.Length; i++)
             {
                 string str = slaveConfigNames[i];
@@ -713,6 +714,7 @@ namespace DeadlineSlave
                     Console.WriteLine("Checking port " + slaveListeningPort.ToString() + " for Worker " + str);
                     if (SocketUtils.IsSocketInUse(slaveListeningPort))
                     {
+                        found = true;
                         Console.WriteLine("Shutting down existing Worker '" + str + "'");
                         MessageCollection messages;
                         ExceptionCollection exceptions;
@@ -733,6 +735,10 @@ namespace DeadlineSlave
                         }
                     }
                 }
+            }
+            if (!found)
+            {
+                Console.WriteLine("No Worker to shutdown");
             }
         }
     }

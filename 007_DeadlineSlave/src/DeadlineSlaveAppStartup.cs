@@ -2,12 +2,8 @@ using System;
 
 using Deadline;
 using Deadline.Configuration;
-using Deadline.Threads;
-using Deadline.Monitoring;
 using Deadline.Applications;
 using FranticX.Applications;
-using FranticX.Messages;
-using FranticX.Coding;
 using FranticX.Diagnostics;
 using FranticX.Applications.Consoles;
 

@@ -1,5 +1,11 @@
+using System;
+using System.IO;
+
 using Deadline.Configuration;
 using Deadline.Controllers;
+using Deadline.IO;
+using FranticX.Diagnostics;
+using FranticX.Diagnostics.Tracing;
 
 namespace Deadline.Applications
 {
@@ -35,9 +41,70 @@ namespace Deadline.Applications
         /// </summary>
         public void Connect()
         {
-            RepositoryConnectionSettings settings = DeadlineConfig.GetDefaultConnectionSettings();
+            Connect( DeadlineConfig.GetDefaultConnectionSettings(), true );
+        }
+
+        /// <summary>
+        /// Connects to the given repository; throws DatabaseConnectionException when it cannot be reached.
+        /// </summary>
+        public void Connect( RepositoryConnectionSettings settings, bool unused )
+        {
             Disconnect();
             DataController = new DataController( settings );
+        }
+
+        /// <summary>
+        /// Applies the repository's auto-configuration to this client's settings; none is served here
+        /// (see AutoConfiguration), so they stay as they are.
+        /// </summary>
+        public void AutoConfigureLocalSettings( bool unused1, bool unused2 )
+        {
+        }
+
+        /// <summary>
+        /// Sends the trace to the log file too.
+        /// </summary>
+        public void SetTraceLogWriter( TraceLogWriter writer )
+        {
+            Trace2.LogWriter = writer;
+        }
+
+        /// <summary>
+        /// Deletes the client's log files older than the given age.
+        /// </summary>
+        public void PurgeLogs( TimeSpan olderThan )
+        {
+            PurgeFolder( DeadlineClientPath.DeadlineClientLogs, olderThan );
+        }
+
+        /// <summary>
+        /// Deletes the files in the client's temp folder older than the given age.
+        /// </summary>
+        public void PurgeTempFolder( TimeSpan olderThan )
+        {
+            PurgeFolder( DeadlineClientPath.DeadlineClientTemp, olderThan );
+        }
+
+        private static void PurgeFolder( string folder, TimeSpan olderThan )
+        {
+            if( !Directory.Exists( folder ) )
+            {
+                return;
+            }
+            foreach( string file in Directory.GetFiles( folder, "*", SearchOption.AllDirectories ) )
+            {
+                if( File.GetLastWriteTime( file ) < DateTime.Now - olderThan )
+                {
+                    try
+                    {
+                        File.Delete( file );
+                    }
+                    catch( IOException e )
+                    {
+                        Trace2.WriteLine( "Could not delete " + file + ": " + e.Message );
+                    }
+                }
+            }
         }
 
         public override void Disconnect()

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
+using Deadline.Applications;
+using Deadline.Controllers;
 using Deadline.IO;
+using FranticX;
 
 namespace Deadline.Configuration
 {
@@ -16,9 +21,11 @@ namespace Deadline.Configuration
     public static class DeadlineConfig
     {
         private static string m_currentDirectory;
+        private static FileStream m_startupLock;
 
         public const string ApplicationName = "Deadline";
         public const string CommandBGAppName = "deadlinecommandbg";
+        public const string MonitorAppName = "deadlinemonitor";
 
         /// <summary>
         /// The settings file key that holds the repository folder.
@@ -56,6 +63,160 @@ namespace Deadline.Configuration
             }
             Directory.CreateDirectory( DeadlineClientPath.DeadlineClientLogs );
             Directory.CreateDirectory( DeadlineClientPath.DeadlineClientTemp );
+        }
+
+        public static string GetAboutText( DataController dataController = null )
+        {
+            string text = ApplicationName + " " + VersionText;
+            return dataController == null ? text : text + Environment.NewLine + "Repository: " + dataController.RepositoryStorage.Root;
+        }
+
+        /// <summary>
+        /// Whether the client settings ask every program to run without its user interface.
+        /// </summary>
+        public static bool GetNoGuiMode()
+        {
+            return GetBoolValue( "NoGuiMode" );
+        }
+
+        /// <summary>
+        /// Takes the machine-wide startup lock, so that programs start one at a time; waits up to 30 seconds.
+        /// </summary>
+        public static void LockApplicationStartupPort()
+        {
+            Directory.CreateDirectory( DeadlineClientPath.DeadlineClientHome );
+            string lockFile = Path.Combine( DeadlineClientPath.DeadlineClientHome, "startup.lock" );
+            for( DateTime until = DateTime.Now.AddSeconds( 30 ); m_startupLock == null; Thread.Sleep( 100 ) )
+            {
+                try
+                {
+                    m_startupLock = new FileStream( lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None );
+                }
+                catch( IOException ) when( DateTime.Now < until )
+                {
+                }
+                catch( IOException e )
+                {
+                    throw new DeadlineStartupException( "Could not take the startup lock " + lockFile + ": " + e.Message );
+                }
+            }
+        }
+
+        public static void LockSlaveStartupPort()
+        {
+            LockApplicationStartupPort();
+        }
+
+        public static void UnlockApplicationStartupPort()
+        {
+            m_startupLock?.Dispose();
+            m_startupLock = null;
+        }
+
+        /// <summary>
+        /// Whether several named worker instances may run on this machine (the -name setting).
+        /// </summary>
+        public static bool GetMultipleSlaveInstancesEnabled()
+        {
+            return GetBoolValue( "MultipleSlavesEnabled" );
+        }
+
+        public static bool IsSlaveConfigNameValid( string configName )
+        {
+            return Regex.IsMatch( configName, "^[A-Za-z0-9_-]+$" );
+        }
+
+        public static string CleanSlaveConfigName( string configName )
+        {
+            return configName.Trim();
+        }
+
+        /// <summary>
+        /// A named instance's worker name: the machine's name and the instance's.
+        /// </summary>
+        public static string GetSlaveNameFromConfigName( string configName )
+        {
+            return string.IsNullOrEmpty( configName ) ? Environment2.CleanMachineName : Environment2.CleanMachineName + "-" + configName;
+        }
+
+        /// <summary>
+        /// The worker instances that have left records: "" for the machine's own worker, then the named ones.
+        /// </summary>
+        public static string[] GetSlaveConfigNames()
+        {
+            return ReadConfig().Keys.Where( k => k.StartsWith( SlaveListeningPortKey, StringComparison.OrdinalIgnoreCase ) )
+                .Select( k => k.Substring( SlaveListeningPortKey.Length ).TrimStart( '_' ) ).ToArray();
+        }
+
+        public static int GetSlaveListeningPort( string configName )
+        {
+            return GetIntValue( SlaveKey( SlaveListeningPortKey, configName ) );
+        }
+
+        public static void SetSlaveListeningPort( string configName, int port )
+        {
+            SetConfigValue( SlaveKey( SlaveListeningPortKey, configName ), port.ToString() );
+        }
+
+        public static int GetSlaveProcessID( string configName )
+        {
+            return GetIntValue( SlaveKey( SlaveProcessIDKey, configName ) );
+        }
+
+        public static void SetSlaveProcessID( string configName, int processId )
+        {
+            SetConfigValue( SlaveKey( SlaveProcessIDKey, configName ), processId.ToString() );
+        }
+
+        /// <summary>
+        /// Clears a worker instance's records (listening port, process id), unless another live process holds them.
+        /// </summary>
+        public static void ClearSlaveConfigFile( string configName )
+        {
+            int processId = GetSlaveProcessID( configName );
+            if( processId == Environment.ProcessId || !ActiveApplicationChecks.IsProcessAlive( processId ) )
+            {
+                SetConfigValue( SlaveKey( SlaveListeningPortKey, configName ), null );
+                SetConfigValue( SlaveKey( SlaveProcessIDKey, configName ), null );
+            }
+        }
+
+        public static int GetMonitorListeningPort()
+        {
+            return GetIntValue( "MonitorListeningPort" );
+        }
+
+        public static void SetMonitorListeningPort( int port )
+        {
+            SetConfigValue( "MonitorListeningPort", port.ToString() );
+        }
+
+        public static int GetMonitorProcessID()
+        {
+            return GetIntValue( "MonitorProcessID" );
+        }
+
+        public static void SetMonitorProcessID( int processId )
+        {
+            SetConfigValue( "MonitorProcessID", processId.ToString() );
+        }
+
+        private const string SlaveListeningPortKey = "SlaveListeningPort";
+        private const string SlaveProcessIDKey = "SlaveProcessID";
+
+        private static string SlaveKey( string key, string configName )
+        {
+            return string.IsNullOrEmpty( configName ) ? key : key + "_" + configName;
+        }
+
+        private static int GetIntValue( string key )
+        {
+            return int.TryParse( GetConfigValue( key ), out int value ) ? value : 0;
+        }
+
+        private static bool GetBoolValue( string key )
+        {
+            return bool.TryParse( GetConfigValue( key ), out bool value ) && value;
         }
 
         /// <summary>
@@ -124,7 +285,10 @@ namespace Deadline.Configuration
                     {
                         lines.Add( pair.Key + "=" + pair.Value );
                     }
-                    File.WriteAllLines( ConfigFileName, lines );
+                    // Replaced whole, so that a program reading it at the same time never sees it half written.
+                    string newFile = ConfigFileName + "." + Environment.ProcessId + ".new";
+                    File.WriteAllLines( newFile, lines );
+                    File.Move( newFile, ConfigFileName, true );
                 }
                 finally
                 {

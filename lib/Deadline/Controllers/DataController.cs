@@ -2,7 +2,13 @@ using System;
 using System.IO;
 
 using Deadline.Configuration;
+using Deadline.Configuration.Plugins;
+using Deadline.Jobs;
+using Deadline.Reports;
+using Deadline.Slaves;
 using FranticX.Database;
+using FranticX.Diagnostics;
+using FranticX.Utils;
 using MongoServer;
 
 namespace Deadline.Controllers
@@ -26,6 +32,8 @@ namespace Deadline.Controllers
             RepositoryStorage = new RepositoryStorage( root );
             DeadlineMongoDB = new MongoDatabase( Path.Combine( root, DatabaseFileName ) );
             JobStorage = new JobStorage( DeadlineMongoDB );
+            SlaveStorage = new SlaveStorage( DeadlineMongoDB );
+            SettingsStorage = new SettingsStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -33,6 +41,31 @@ namespace Deadline.Controllers
         public RepositoryStorage RepositoryStorage { get; }
 
         public JobStorage JobStorage { get; }
+
+        public SlaveStorage SlaveStorage { get; }
+
+        public SettingsStorage SettingsStorage { get; }
+
+        /// <summary>
+        /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.
+        /// </summary>
+        public void ReportError( Exception exception, Slave slave, DeadlinePlugin plugin, Job job, Task task, TimeSpan elapsed )
+        {
+            Trace2.WriteLine( "Error report: " + ExceptionUtils.ToString( exception, true, true ) );
+            if( job != null )
+            {
+                JobStorage.AddReport( new Report
+                {
+                    Type = ReportType.ErrorReport,
+                    JobID = job.ID,
+                    TaskID = task?.TaskID ?? -1,
+                    SlaveName = slave?.SlaveName ?? "",
+                    PluginName = plugin?.PluginName ?? job.PluginName,
+                    RenderTime = elapsed,
+                    Text = ExceptionUtils.ToString( exception, true, true ),
+                } );
+            }
+        }
 
         public void Dispose()
         {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Deadline.Jobs;
+using Deadline.Reports;
 using Deadline.StorageDB.MongoDB;
 using MongoServer;
 
@@ -14,11 +15,13 @@ namespace Deadline.Controllers
     {
         private readonly MongoGenericStorage<Job> m_jobs;
         private readonly MongoGenericStorage<Task> m_tasks;
+        private readonly MongoGenericStorage<Report> m_reports;
 
         public JobStorage( MongoDatabase database )
         {
             m_jobs = new MongoGenericStorage<Job>( database, "Jobs" );
             m_tasks = new MongoGenericStorage<Task>( database, "Tasks" );
+            m_reports = new MongoGenericStorage<Report>( database, "Reports" );
         }
 
         /// <summary>
@@ -39,6 +42,39 @@ namespace Deadline.Controllers
         public Job GetJob( string id, bool invalidateCache = true )
         {
             return m_jobs.Get( id );
+        }
+
+        public void SaveJob( Job job )
+        {
+            m_jobs.Save( job.ID, job );
+        }
+
+        public void SaveTask( Task task )
+        {
+            m_tasks.Save( task.ID, task );
+        }
+
+        /// <summary>
+        /// Stores a log or error report; an error report counts in its job's error reports.
+        /// </summary>
+        public void AddReport( Report report )
+        {
+            report.ID = report.JobID + "_" + report.TaskID + "_" + report.DateTime.Ticks;
+            m_reports.Save( report.ID, report );
+            Job job = report.Type == ReportType.ErrorReport ? GetJob( report.JobID ) : null;
+            if( job != null )
+            {
+                job.ErrorReports++;
+                SaveJob( job );
+            }
+        }
+
+        /// <summary>
+        /// The job's reports, oldest first.
+        /// </summary>
+        public Report[] GetJobReports( string jobId )
+        {
+            return m_reports.GetAll().Where( r => r.JobID == jobId ).OrderBy( r => r.DateTime ).ToArray();
         }
 
         public Job[] GetJobs()

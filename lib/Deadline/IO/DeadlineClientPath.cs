@@ -34,5 +34,39 @@ namespace Deadline.IO
         {
             get { return Path.Combine( DeadlineClientHome, "temp" ); }
         }
+
+        /// <summary>
+        /// The Python scripts that the programs' user interfaces run.
+        /// </summary>
+        public static string DeadlinePythonBin
+        {
+            get { return Path.Combine( DeadlineClientBin, "python" ); }
+        }
+
+        /// <summary>
+        /// The folder where a worker keeps the data of the jobs it renders.
+        /// </summary>
+        public static string GetDeadlineClientSlaveJobsDataBase( string slaveName, bool create )
+        {
+            return GetSlaveFolder( slaveName, "jobsData", create );
+        }
+
+        /// <summary>
+        /// The folder where a worker keeps the plugins it renders with.
+        /// </summary>
+        public static string GetDeadlineClientSlavePluginsBase( string slaveName, bool create )
+        {
+            return GetSlaveFolder( slaveName, "plugins", create );
+        }
+
+        private static string GetSlaveFolder( string slaveName, string folderName, bool create )
+        {
+            string folder = Path.Combine( DeadlineClientHome, "slave", slaveName, folderName );
+            if( create )
+            {
+                Directory.CreateDirectory( folder );
+            }
+            return folder;
+        }
     }
 }

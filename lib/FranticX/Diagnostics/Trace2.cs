@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 
 using FranticX.Diagnostics.Tracing;
 using FranticX.Utils;
@@ -7,7 +6,8 @@ using FranticX.Utils;
 namespace FranticX.Diagnostics
 {
     /// <summary>
-    /// The process-wide trace: each line goes to the console (when the routing says so) and to the log writer.
+    /// The process-wide trace: each line goes to the console (when the routing says so), to the log writer and
+    /// to whoever listens.
     /// </summary>
     public static class Trace2
     {
@@ -18,7 +18,12 @@ namespace FranticX.Diagnostics
         /// <summary>
         /// The log that every line is also written to; null when the program keeps no log.
         /// </summary>
-        public static TextWriter LogWriter { get; set; }
+        public static TraceLogWriter LogWriter { get; set; }
+
+        /// <summary>
+        /// Raised for every line written.
+        /// </summary>
+        public static event Action<string> LineWritten;
 
         public static void WriteLine( string message )
         {
@@ -29,12 +34,21 @@ namespace FranticX.Diagnostics
                     Console.WriteLine( message );
                 }
                 LogWriter?.WriteLine( message );
+                LineWritten?.Invoke( message );
             }
         }
 
         public static void WriteException( Exception e )
         {
             WriteLine( ExceptionUtils.ToString( e, true, true ) );
+        }
+
+        public static void Flush()
+        {
+            lock( m_lock )
+            {
+                LogWriter?.Flush();
+            }
         }
     }
 }

@@ -1,0 +1,54 @@
+using System.Linq;
+
+using Deadline.Slaves;
+using Deadline.StorageDB.MongoDB;
+using MongoServer;
+
+namespace Deadline.Controllers
+{
+    /// <summary>
+    /// The workers' reports of themselves and their settings.
+    /// </summary>
+    public class SlaveStorage
+    {
+        private readonly MongoGenericStorage<SlaveInfo> m_infos;
+        private readonly MongoGenericStorage<SlaveSettings> m_settings;
+
+        public SlaveStorage( MongoDatabase database )
+        {
+            m_infos = new MongoGenericStorage<SlaveInfo>( database, "SlaveInfo" );
+            m_settings = new MongoGenericStorage<SlaveSettings>( database, "SlaveSettings" );
+        }
+
+        public void SaveSlaveInfo( SlaveInfo info )
+        {
+            m_infos.Save( info.Name, info );
+        }
+
+        /// <summary>
+        /// The worker's info, or null when it never reported.
+        /// </summary>
+        public SlaveInfo GetSlaveInfo( string name, bool invalidateCache = true )
+        {
+            return m_infos.Get( name );
+        }
+
+        public SlaveInfo[] GetSlaveInfos()
+        {
+            return m_infos.GetAll().ToArray();
+        }
+
+        /// <summary>
+        /// The worker's settings; the defaults when none are stored.
+        /// </summary>
+        public SlaveSettings GetSlaveSettings( string name, bool invalidateCache = true )
+        {
+            return m_settings.Get( name ) ?? new SlaveSettings { Name = name };
+        }
+
+        public void SaveSlaveSettings( SlaveSettings settings )
+        {
+            m_settings.Save( settings.Name, settings );
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Linq;
+
+namespace FranticX
+{
+    public static class Environment2
+    {
+        /// <summary>
+        /// The machine's name without its domain, keeping letters, digits, '-' and '_'.
+        /// </summary>
+        public static string CleanMachineName
+        {
+            get
+            {
+                string name = Environment.MachineName.Split( '.' )[0];
+                return new string( name.Where( c => char.IsLetterOrDigit( c ) || c == '-' || c == '_' ).ToArray() );
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace FranticX.Threading
+{
+    /// <summary>
+    /// The state of a program's work thread.
+    /// </summary>
+    public enum WorkerThreadMode
+    {
+        NeedsInitializing,
+        Started,
+        NeedToExit,
+        WorkerShutdown
+    }
+}
