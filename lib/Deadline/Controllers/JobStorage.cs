@@ -3,6 +3,7 @@ using System.Linq;
 
 using Deadline.Controllers.Interfaces;
 using Deadline.Jobs;
+using Deadline.Reports;
 using Deadline.StorageDB.MongoDB;
 using MongoServer;
 
@@ -15,6 +16,7 @@ namespace Deadline.Controllers
     {
         private readonly MongoGenericStorage<Job> m_jobs;
         private readonly MongoGenericStorage<Task> m_tasks;
+        private readonly MongoGenericStorage<Report> m_reports;
 
         public JobStorage( MongoDatabase database )
         {
@@ -22,6 +24,7 @@ namespace Deadline.Controllers
             m_taskUpdates = new CollectionAutoUpdater<Task>( database, "Tasks" );
             m_jobs = new MongoGenericStorage<Job>( database, "Jobs" );
             m_tasks = new MongoGenericStorage<Task>( database, "Tasks" );
+            m_reports = new MongoGenericStorage<Report>( database, "Reports" );
         }
 
         private readonly CollectionAutoUpdater<Job> m_jobUpdates;
@@ -75,6 +78,39 @@ namespace Deadline.Controllers
         public Job GetJob( string id, bool invalidateCache = true )
         {
             return m_jobs.Get( id );
+        }
+
+        public void SaveJob( Job job )
+        {
+            m_jobs.Save( job.ID, job );
+        }
+
+        public void SaveTask( Task task )
+        {
+            m_tasks.Save( task.ID, task );
+        }
+
+        /// <summary>
+        /// Stores a log or error report; an error report counts in its job's error reports.
+        /// </summary>
+        public void AddReport( Report report )
+        {
+            report.ID = report.JobID + "_" + report.TaskID + "_" + report.DateTime.Ticks;
+            m_reports.Save( report.ID, report );
+            Job job = report.Type == ReportType.ErrorReport ? GetJob( report.JobID ) : null;
+            if( job != null )
+            {
+                job.ErrorReports++;
+                SaveJob( job );
+            }
+        }
+
+        /// <summary>
+        /// The job's reports, oldest first.
+        /// </summary>
+        public Report[] GetJobReports( string jobId )
+        {
+            return m_reports.GetAll().Where( r => r.JobID == jobId ).OrderBy( r => r.DateTime ).ToArray();
         }
 
         public Job[] GetJobs()
