@@ -34,6 +34,11 @@ namespace Deadline.Controllers
             JobStorage = new JobStorage( DeadlineMongoDB );
             SlaveStorage = new SlaveStorage( DeadlineMongoDB );
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
+            PulseStorage = new PulseStorage();
+            BalancerStorage = new BalancerStorage();
+            LimitGroupStorage = new LimitGroupStorage();
+            CloudStorage = new CloudStorage();
+            DashStorage = new DashStorage();
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -50,6 +55,16 @@ namespace Deadline.Controllers
         public SlaveStorage SlaveStorage { get; }
 
         public SettingsStorage SettingsStorage { get; }
+
+        public PulseStorage PulseStorage { get; }
+
+        public BalancerStorage BalancerStorage { get; }
+
+        public LimitGroupStorage LimitGroupStorage { get; }
+
+        public CloudStorage CloudStorage { get; }
+
+        public DashStorage DashStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.

@@ -35,5 +35,12 @@ namespace Deadline.Controllers
         {
             return DateTime.Now;
         }
+
+        /// <summary>
+        /// The settings are read straight from the database, so there is nothing to keep up to date.
+        /// </summary>
+        public void StartAutoUpdating()
+        {
+        }
     }
 }

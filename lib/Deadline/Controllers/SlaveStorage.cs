@@ -16,8 +16,34 @@ namespace Deadline.Controllers
 
         public SlaveStorage( MongoDatabase database )
         {
+            m_infoUpdates = new CollectionAutoUpdater<SlaveInfo>( database, "SlaveInfo" );
             m_infos = new MongoGenericStorage<SlaveInfo>( database, "SlaveInfo" );
             m_settings = new MongoGenericStorage<SlaveSettings>( database, "SlaveSettings" );
+        }
+
+        private readonly CollectionAutoUpdater<SlaveInfo> m_infoUpdates;
+
+        /// <summary>
+        /// What changes in the workers' infos, once auto-updating has started; a new subscriber first gets every
+        /// current one.
+        /// </summary>
+        public event AutoUpdateEventHandler<SlaveInfo> AutoUpdateEvent
+        {
+            add { m_infoUpdates.Updated += value; }
+            remove { m_infoUpdates.Updated -= value; }
+        }
+
+        /// <summary>
+        /// Starts following the workers' infos (see CollectionAutoUpdater.Start).
+        /// </summary>
+        public void StartAutoUpdating( bool useUpdateTimeout = true )
+        {
+            m_infoUpdates.Start( useUpdateTimeout );
+        }
+
+        public void FlushCache()
+        {
+            m_infoUpdates.Flush();
         }
 
         public void SaveSlaveInfo( SlaveInfo info )

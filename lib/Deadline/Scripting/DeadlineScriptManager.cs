@@ -93,6 +93,21 @@ namespace Deadline.Scripting
             }
         }
 
+        /// <summary>
+        /// Lets go of the imported modules; the Python runtime itself stays up until the process ends.
+        /// </summary>
+        public void Shutdown()
+        {
+            using( Py.GIL() )
+            {
+                foreach( PyObject module in m_modules.Values )
+                {
+                    module.Dispose();
+                }
+            }
+            m_modules.Clear();
+        }
+
         private static PyObject ToPython( object value )
         {
             if( value is IDictionary dictionary )
