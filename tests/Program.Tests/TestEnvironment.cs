@@ -34,11 +34,22 @@ namespace Program.Tests
         protected string RepositoryFolder => Path.Combine( Root, "repository" );
 
         /// <summary>
-        /// Makes an empty repository and points the client settings at it.
+        /// Makes a repository with the shipped plugins (repository/plugins) and points the client settings at it.
         /// </summary>
         protected void UseRepository()
         {
-            Directory.CreateDirectory( RepositoryFolder );
+            string source = AppContext.BaseDirectory;
+            while( !File.Exists( Path.Combine( source, "Program.sln" ) ) )
+            {
+                source = Path.GetDirectoryName( source.TrimEnd( Path.DirectorySeparatorChar ) );
+            }
+            source = Path.Combine( source, "repository", "plugins" );
+            foreach( string file in Directory.GetFiles( source, "*", SearchOption.AllDirectories ) )
+            {
+                string copy = Path.Combine( RepositoryFolder, "plugins", Path.GetRelativePath( source, file ) );
+                Directory.CreateDirectory( Path.GetDirectoryName( copy ) );
+                File.Copy( file, copy );
+            }
             DeadlineConfig.SetConfigValue( DeadlineConfig.NetworkRootKey, RepositoryFolder );
         }
 
