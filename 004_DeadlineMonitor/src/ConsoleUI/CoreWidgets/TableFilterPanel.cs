@@ -27,7 +27,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
         private readonly Dropdown m_columnChoice;
         private readonly TextInput m_value;
         private Dropdown m_operationChoice;
-        private Widget m_root;
+        private readonly Widget m_root;
 
         public TableFilterPanel(ToolkitContext ctx, Size size, Point origin, ITableModel model)
             : base(ctx, size, origin, false)
