@@ -17,6 +17,8 @@ namespace Deadline.Controllers
         private readonly MongoGenericStorage<Job> m_jobs;
         private readonly MongoGenericStorage<Task> m_tasks;
         private readonly MongoGenericStorage<Report> m_reports;
+        private readonly CollectionAutoUpdater<Job> m_jobUpdates;
+        private readonly CollectionAutoUpdater<Task> m_taskUpdates;
 
         public JobStorage( MongoDatabase database )
         {
@@ -26,9 +28,6 @@ namespace Deadline.Controllers
             m_tasks = new MongoGenericStorage<Task>( database, "Tasks" );
             m_reports = new MongoGenericStorage<Report>( database, "Reports" );
         }
-
-        private readonly CollectionAutoUpdater<Job> m_jobUpdates;
-        private readonly CollectionAutoUpdater<Task> m_taskUpdates;
 
         public event AutoUpdateEventHandler<Job> AutoUpdateEvent
         {

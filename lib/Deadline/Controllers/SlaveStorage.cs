@@ -13,6 +13,7 @@ namespace Deadline.Controllers
     {
         private readonly MongoGenericStorage<SlaveInfo> m_infos;
         private readonly MongoGenericStorage<SlaveSettings> m_settings;
+        private readonly CollectionAutoUpdater<SlaveInfo> m_infoUpdates;
 
         public SlaveStorage( MongoDatabase database )
         {
@@ -20,8 +21,6 @@ namespace Deadline.Controllers
             m_infos = new MongoGenericStorage<SlaveInfo>( database, "SlaveInfo" );
             m_settings = new MongoGenericStorage<SlaveSettings>( database, "SlaveSettings" );
         }
-
-        private readonly CollectionAutoUpdater<SlaveInfo> m_infoUpdates;
 
         /// <summary>
         /// What changes in the workers' infos, once auto-updating has started; a new subscriber first gets every
