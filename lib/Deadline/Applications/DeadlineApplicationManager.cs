@@ -32,6 +32,14 @@ namespace Deadline.Applications
         }
 
         /// <summary>
+        /// The base instance's connection to the repository (null before it connects), in every form the callers use.
+        /// </summary>
+        public static DataController GetDataController( bool unused = true, RepositoryConnectionSettings settings = null )
+        {
+            return m_baseInstance?.DataController;
+        }
+
+        /// <summary>
         /// The connection to the repository; null until Connect.
         /// </summary>
         public DataController DataController { get; private set; }
