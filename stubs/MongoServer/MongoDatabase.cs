@@ -22,7 +22,7 @@ namespace MongoServer
 
         public MongoCollection GetCollection( string name )
         {
-            return new MongoCollection( m_database.GetCollection( name ) );
+            return new MongoCollection( m_database, m_database.GetCollection( name ) );
         }
 
         public void Dispose()
@@ -38,10 +38,12 @@ namespace MongoServer
     {
         private const string TextField = "json";
 
+        private readonly LiteDatabase m_database;
         private readonly ILiteCollection<BsonDocument> m_collection;
 
-        internal MongoCollection( ILiteCollection<BsonDocument> collection )
+        internal MongoCollection( LiteDatabase database, ILiteCollection<BsonDocument> collection )
         {
+            m_database = database;
             m_collection = collection;
         }
 
@@ -72,6 +74,33 @@ namespace MongoServer
                 documents[document["_id"].AsString] = document[TextField].AsString;
             }
             return documents;
+        }
+
+        /// <summary>
+        /// Find-and-modify: pick chooses one document's id among all of them (null for none), and what modify makes of
+        /// its text replaces it, in one step. The transaction holds the file's lock throughout, so no other program or
+        /// thread reads or writes in between. The new text, or null when none was chosen.
+        /// </summary>
+        public string FindAndModify( Func<Dictionary<string, string>, string> pick, Func<string, string> modify )
+        {
+            m_database.BeginTrans();
+            try
+            {
+                Dictionary<string, string> documents = FindAll();
+                string id = pick( documents );
+                string json = id == null ? null : modify( documents[id] );
+                if( json != null )
+                {
+                    Save( id, json );
+                }
+                m_database.Commit();
+                return json;
+            }
+            catch
+            {
+                m_database.Rollback();
+                throw;
+            }
         }
 
         public bool Delete( string id )

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class WorkerTests : TestEnvironment
+    public partial class WorkerTests : TestEnvironment
     {
         private readonly SlaveManager m_manager = SlaveManager.GetInstance();
 

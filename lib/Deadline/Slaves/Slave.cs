@@ -189,24 +189,16 @@ namespace Deadline.Slaves
         }
 
         /// <summary>
-        /// Takes the first queued task of the highest-priority active job that this Worker may render (pool and
-        /// group "none", or listed in its settings; earlier submissions first) and renders it. False when no task
+        /// Takes the next task that this Worker may render (JobStorage.TakeNextTask) and renders it. False when no task
         /// waits.
         /// </summary>
         public bool RenderNextTask()
         {
-            SlaveSettings settings = DataController.SlaveStorage.GetSlaveSettings( SlaveName );
-            Job[] jobs = DataController.JobStorage.GetJobs()
-                .Where( j => j.Status == JobStatus.Active && IsListed( j.JobPool, settings.Pools ) && IsListed( j.JobGroup, settings.Groups ) )
-                .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).ToArray();
-            foreach( Job job in jobs )
+            Task task = DataController.JobStorage.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( SlaveName ), out Job job );
+            if( task != null )
             {
-                Task task = DataController.JobStorage.GetJobTasks( job.ID ).FirstOrDefault( t => t.Status == TaskStatus.Queued );
-                if( task != null )
-                {
-                    RenderTask( job, task );
-                    return true;
-                }
+                RenderTask( job, task );
+                return true;
             }
 
             if( Status != SlaveStatus.Idle || DateTime.Now - m_info.LastUpdate > PollInterval )
@@ -217,12 +209,6 @@ namespace Deadline.Slaves
             return false;
         }
 
-        private static bool IsListed( string name, string[] names )
-        {
-            return string.IsNullOrEmpty( name ) || string.Equals( name, "none", StringComparison.OrdinalIgnoreCase )
-                || names.Contains( name, StringComparer.OrdinalIgnoreCase );
-        }
-
         /// <summary>
         /// Renders the task with the job's plugin, stores its output as the task's report (an error report when
         /// it failed) and brings the task and the job up to date.
@@ -230,10 +216,6 @@ namespace Deadline.Slaves
         private void RenderTask( Job job, Task task )
         {
             JobStorage jobs = DataController.JobStorage;
-            task.Status = TaskStatus.Rendering;
-            task.SlaveName = SlaveName;
-            task.StartDateTime = DateTime.Now;
-            jobs.SaveTask( task );
             if( job.StartedDateTime == DateTime.MinValue )
             {
                 job.StartedDateTime = task.StartDateTime;

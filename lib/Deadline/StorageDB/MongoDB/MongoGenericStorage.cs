@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using MongoServer;
 using Newtonsoft.Json;
@@ -42,6 +44,27 @@ namespace Deadline.StorageDB.MongoDB
                 documents.Add( JsonConvert.DeserializeObject<T>( json ) );
             }
             return documents;
+        }
+
+        /// <summary>
+        /// Takes the first document that match accepts, in the order of orderBy, and saves it as modify leaves it, in
+        /// one step that no other program comes between (MongoCollection.FindAndModify). The modified document, or null.
+        /// </summary>
+        public T FindAndModify<TKey>( Func<T, bool> match, Func<T, TKey> orderBy, Action<T> modify )
+        {
+            T found = null;
+            m_collection.FindAndModify( documents =>
+            {
+                var first = documents.Select( d => (d.Key, Document: JsonConvert.DeserializeObject<T>( d.Value )) )
+                    .Where( d => match( d.Document ) ).OrderBy( d => orderBy( d.Document ) ).FirstOrDefault();
+                found = first.Document;
+                return first.Key;
+            }, json =>
+            {
+                modify( found );
+                return JsonConvert.SerializeObject( found );
+            } );
+            return found;
         }
 
         public bool Delete( string id )
