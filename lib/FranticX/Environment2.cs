@@ -16,5 +16,13 @@ namespace FranticX
                 return new string( name.Where( c => char.IsLetterOrDigit( c ) || c == '-' || c == '_' ).ToArray() );
             }
         }
+
+        /// <summary>
+        /// Whether someone can answer a prompt: the process runs for a user, not as a service.
+        /// </summary>
+        public static bool IsAcceptingInput()
+        {
+            return Environment.UserInteractive;
+        }
     }
 }

@@ -6,7 +6,7 @@ using FranticX.Net;
 
 namespace Deadline.Applications
 {
-    public static class ActiveApplicationChecks
+    public static partial class ActiveApplicationChecks
     {
         /// <summary>
         /// Whether the worker instance already runs: its recorded port is listened on and its recorded process

@@ -12,7 +12,7 @@ namespace Deadline.Applications
     /// <summary>
     /// The process-wide base application instance.
     /// </summary>
-    public class DeadlineApplicationManager : DeadlineApplication
+    public partial class DeadlineApplicationManager : DeadlineApplication
     {
         private static DeadlineApplicationManager m_baseInstance;
 

@@ -39,6 +39,7 @@ namespace Deadline.Controllers
             LimitGroupStorage = new LimitGroupStorage();
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
+            LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -65,6 +66,8 @@ namespace Deadline.Controllers
         public CloudStorage CloudStorage { get; }
 
         public DashStorage DashStorage { get; }
+
+        public LicenseForwarderStorage LicenseForwarderStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.

@@ -18,7 +18,7 @@ namespace Deadline.Slaves
     /// The Worker: it takes the queued tasks of the jobs it may render, renders them with the job's plugin, and
     /// answers the commands sent to its listener (Shutdown, SetLastTaskAction).
     /// </summary>
-    public class Slave
+    public partial class Slave
     {
         private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds( 2 );
 
@@ -115,6 +115,7 @@ namespace Deadline.Slaves
         {
             RequestShutdown();
             m_renderThread?.Join();
+            StopSandbox();
             UpdateMode();
         }
 
@@ -253,8 +254,8 @@ namespace Deadline.Slaves
             string output;
             try
             {
-                CurrentPlugin = PluginManager.GetInstance().GetPlugin( DataController.RepositoryStorage.Root, job.PluginName );
-                exitCode = CurrentPlugin.RenderTask( job, task, out output );
+                CurrentPlugin = new DeadlinePlugin( job.PluginName );
+                exitCode = RenderTaskInSandbox( job, task, out output );
             }
             catch( Exception e )
             {

@@ -5,7 +5,7 @@ using FranticX.Applications.Consoles;
 
 namespace Deadline.Applications.Consoles
 {
-    public static class ConsoleUtils
+    public static partial class ConsoleUtils
     {
         /// <summary>
         /// A console program has its console on every system here, so there is nothing to attach.

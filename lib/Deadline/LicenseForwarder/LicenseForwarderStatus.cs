@@ -1,0 +1,9 @@
+namespace Deadline.LicenseForwarder
+{
+    public enum LicenseForwarderStatus
+    {
+        Unknown,
+        Running,
+        Shutdown
+    }
+}

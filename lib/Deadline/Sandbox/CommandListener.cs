@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using System.Threading;
+
+using Deadline.Applications;
+using Deadline.Configuration.Plugins;
+using Deadline.Controllers;
+using Deadline.Jobs;
+using Deadline.RemoteCommands;
+using FranticX.Diagnostics;
+using FranticX.Utils;
+
+namespace Deadline.Sandbox
+{
+    /// <summary>
+    /// The sandbox's listener for its owner's commands, one line each on this machine's port (RemoteCommandListener):
+    /// "RenderTask &lt;job id&gt; &lt;task id&gt;" runs the job's plugin for the task and answers its exit code, then
+    /// its output; "Shutdown" ends the sandbox. The constructor returns once the sandbox is shut down.
+    /// </summary>
+    public class CommandListener
+    {
+        private readonly ManualResetEventSlim m_shutdown = new ManualResetEventSlim( false );
+
+        public CommandListener( int port, bool isService )
+        {
+            using( RemoteCommandListener listener = new RemoteCommandListener( port, HandleCommand ) )
+            {
+                Trace2.WriteLine( "Sandbox listening for commands on port " + listener.Port );
+                m_shutdown.Wait();
+            }
+        }
+
+        private string HandleCommand( RemoteCommandType command, string data )
+        {
+            switch( command )
+            {
+                case RemoteCommandType.RenderTask:
+                    return RenderTask( data );
+                case RemoteCommandType.Shutdown:
+                    m_shutdown.Set();
+                    return "Sandbox shutting down";
+                default:
+                    return "Unknown command: " + command + " " + data;
+            }
+        }
+
+        /// <summary>
+        /// Renders the task with its job's plugin from the repository; an error is answered as exit code -1 and
+        /// the error's text.
+        /// </summary>
+        private static string RenderTask( string data )
+        {
+            int exitCode;
+            string output;
+            try
+            {
+                DataController dataController = DeadlineApplicationManager.GetBaseInstance()?.DataController
+                    ?? throw new InvalidOperationException( "The sandbox is standalone: it has no repository to read the job from." );
+                string[] ids = data.Split( ' ' );
+                Job job = dataController.JobStorage.GetJob( ids[0] ) ?? throw new ArgumentException( "No job \"" + ids[0] + "\"." );
+                Task task = dataController.JobStorage.GetJobTasks( job.ID ).Single( t => t.TaskID.ToString() == ids[1] );
+                exitCode = PluginManager.GetInstance().GetPlugin( dataController.RepositoryStorage.Root, job.PluginName ).RenderTask( job, task, out output );
+            }
+            catch( Exception e )
+            {
+                exitCode = -1;
+                output = ExceptionUtils.ToString( e );
+            }
+            return exitCode + Environment.NewLine + output;
+        }
+    }
+}
