@@ -192,6 +192,7 @@ namespace DeadlineRCS
                     _shutdownCompleted = true;
                 }
 
+                ShutdownHttp( httpServerHost );
                 return Exit(rcsManager, Application2.SuccessCode);
             }
             catch ( PortReservedException e)
@@ -203,6 +204,7 @@ namespace DeadlineRCS
             catch ( Exception e )
             {
                 Trace2.WriteLine( "Main: Exception caught in main loop, exiting: " + ExceptionUtils.ToString( e ) );
+                ShutdownHttp( httpServerHost );
                 return Exit(rcsManager, Application2.ErrorCode );
             }
             finally
@@ -266,6 +268,8 @@ namespace DeadlineRCS
             Trace2.WriteLine( serverDesc );
             Trace2.WriteLine( string.Format( "Connected to \"{0}\"", rcsManager.DataController.RepositoryStorage.Root ) );
 
+            // Verbose logging writes each API call to this log (see DeadlineLoggerMiddleware).
+            HttpServerContext.EnableRequestDataLogging |= networkSettingsVerbose;
             if (logCalls)
             {
                 HttpServerContext.EnableRequestDataLogging = true;
@@ -301,7 +305,7 @@ namespace DeadlineRCS
                     exitLoop = InputReader.WaitOnInput(null, true, 10000);
                 }
 
-                if (exitLoop || connected)
+                if (exitLoop || connected || _shutdownRequested)
                 {
                     break;
                 }

@@ -16,5 +16,11 @@ namespace FranticX
                 return new string( name.Where( c => char.IsLetterOrDigit( c ) || c == '-' || c == '_' ).ToArray() );
             }
         }
+
+        public static string MachineName => Environment.MachineName;
+
+        public static string FullyQualifiedDomainName => System.Net.Dns.GetHostEntry( "" ).HostName;
+
+        public static string UserName => Environment.UserName;
     }
 }

@@ -15,5 +15,13 @@ namespace FranticX
             }
             return new string( characters );
         }
+
+        /// <summary>
+        /// A random number from 0 up to, not including, the maximum.
+        /// </summary>
+        public static int NextInt32( int maxExclusive )
+        {
+            return Random.Shared.Next( maxExclusive );
+        }
     }
 }

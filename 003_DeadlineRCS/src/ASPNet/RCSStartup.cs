@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Deadline.ASPNet.CommonMiddleware;
-using DeadlineRCS.Controllers.RestController.Basic.ErrorController;
 using DeadlineRCS.Formatters;
 using DeadlineRCS.Middleware;
 using FranticX.Diagnostics;

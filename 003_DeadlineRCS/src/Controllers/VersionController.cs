@@ -15,7 +15,7 @@ namespace DeadlineRCS.Controllers
         {
             return new VersionResponse()
             {
-                SecretsManagementEnabled = Deadline.Controllers.DataController.SecretsManagementEnabled,
+                SecretsManagementEnabled = DataController.SecretsManagementEnabled,
                 RCSVersionString = $"Deadline RCS {DeadlineConfig.ShortVersionText} [{DeadlineConfig.VersionText}]",
                 RCSVersion = DeadlineConfig.GetInstalledVersionIntArray()
             };

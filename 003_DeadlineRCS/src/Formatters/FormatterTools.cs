@@ -11,6 +11,6 @@ namespace DeadlineRCS.Formatters
         /// A legacy controller is one whose type carries LegacyControllerAttribute; this expects an
         /// MVC controller endpoint.
         /// </summary>
-        public static bool IsLegacyController(HttpContext context) => context.GetEndpoint().Metadata.GetMetadata<ControllerActionDescriptor>().ControllerTypeInfo.AsType().HasAttribute<LegacyControllerAttribute>();
+        public static bool IsLegacyController(this HttpContext context) => context.GetEndpoint().Metadata.GetMetadata<ControllerActionDescriptor>().ControllerTypeInfo.AsType().HasAttribute<LegacyControllerAttribute>();
     }
 }

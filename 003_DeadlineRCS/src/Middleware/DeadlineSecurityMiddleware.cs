@@ -62,7 +62,7 @@ namespace DeadlineRCS.Middleware
 
         public async Task Invoke(HttpContext httpContext)
         {
-            if (!NetworkFilters.Test(httpContext.Connection.RemoteIpAddress.ToString()))
+            if (!(HttpServerContext.LocalLoopbackOnly ? NetworkFilters : GetCachedNetworkFilters(CachedDataController.SettingsStorage, NetFilterCacheSeconds)).Test(httpContext.Connection.RemoteIpAddress.ToString()))
             {
                 httpContext.Response.StatusCode = 403;
             }
@@ -134,7 +134,7 @@ namespace DeadlineRCS.Middleware
             {
                 string adminName = "";
                 string adminPassword = "";
-                MiddlewareSecretsHelper.ParseAuthHeader(admSessionToken, ref adminName, ref adminPassword);
+                MiddlewareSecretsHelper.ParseAuthHeader(admSessionToken, out adminName, out adminPassword);
                 var requesterIdentity = CachedDataController.IdentityController.ValidateIdentity(adminName, adminPassword, "Admin");
                 // If already present remove it and add again
                 if (httpContext.Items.ContainsKey("requesterIdentity"))

@@ -42,7 +42,7 @@ namespace Deadline.Applications
         /// <summary>
         /// The connection to the repository; null until Connect.
         /// </summary>
-        public DataController DataController { get; private set; }
+        public DataController DataController { get; protected set; }
 
         /// <summary>
         /// Connects to the repository that the client settings name.

@@ -16,7 +16,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The connection to one repository: its folder and the storages of its database.
     /// </summary>
-    public class DataController : IDisposable
+    public partial class DataController : IDisposable
     {
         public const string DatabaseFileName = "deadline.db";
 
@@ -39,6 +39,7 @@ namespace Deadline.Controllers
             LimitGroupStorage = new LimitGroupStorage();
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
+            ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }

@@ -9,7 +9,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The repository's settings documents.
     /// </summary>
-    public class SettingsStorage
+    public partial class SettingsStorage
     {
         private const string NetworkSettingsID = "network";
 

@@ -8,6 +8,7 @@ namespace Deadline.RemoteCommands
         Unknown,
         Shutdown,
         ShutDownLauncher,
-        SetLastTaskAction
+        SetLastTaskAction,
+        RCS_ShutdownRequest
     }
 }

@@ -38,6 +38,14 @@ namespace FranticX.Diagnostics
             }
         }
 
+        /// <summary>
+        /// Writes the message, a warning or an error marked as such.
+        /// </summary>
+        public static void LogMessage( string message, TraceLogLevel level )
+        {
+            WriteLine( level == TraceLogLevel.Info ? message : level.ToString().ToUpperInvariant() + ": " + message );
+        }
+
         public static void WriteException( Exception e )
         {
             WriteLine( ExceptionUtils.ToString( e, true, true ) );

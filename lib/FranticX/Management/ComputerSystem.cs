@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace FranticX.Management
 {
-    public static class ComputerSystem
+    public static partial class ComputerSystem
     {
         private static readonly List<PosixSignalRegistration> m_registrations = new List<PosixSignalRegistration>();
 

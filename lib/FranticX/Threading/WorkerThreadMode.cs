@@ -8,6 +8,9 @@ namespace FranticX.Threading
         NeedsInitializing,
         Started,
         NeedToExit,
-        WorkerShutdown
+        WorkerShutdown,
+        Paused,
+        ShuttingDown,
+        Stopping
     }
 }

@@ -23,6 +23,20 @@ namespace FranticX.Units
     public static class UnitFormatters
     {
         /// <summary>
+        /// Bytes as "512 B", "1.5 KB", "12.3 GB".
+        /// </summary>
+        public static UnitFormatter BytesFormatter { get; } = new UnitFormatter( bytes =>
+        {
+            string[] units = { "B", "KB", "MB", "GB", "TB" };
+            int unit = 0;
+            for( ; Math.Abs( bytes ) >= 1024 && unit < units.Length - 1; unit++ )
+            {
+                bytes /= 1024;
+            }
+            return bytes.ToString( "0.#" ) + " " + units[unit];
+        } );
+
+        /// <summary>
         /// Seconds as "0.52 s", "2 m 5 s", "1 h 2 m 5 s".
         /// </summary>
         public static UnitFormatter TimeFormatter { get; } = new UnitFormatter( seconds =>

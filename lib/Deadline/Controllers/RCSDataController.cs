@@ -1,0 +1,14 @@
+using Deadline.Configuration;
+
+namespace Deadline.Controllers
+{
+    /// <summary>
+    /// The remote connection server's connection to the repository.
+    /// </summary>
+    public class RCSDataController : DataController
+    {
+        public RCSDataController( RepositoryConnectionSettings settings ) : base( settings )
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+// The programs import these namespaces before anything here fills them; a namespace exists (for a using)
+// once it holds a type, so each holds a marker until the issue that fills it deletes its line.
+namespace Deadline.LegacySerializationModels.Api { internal static class NamespaceMarker { } }
+namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class NamespaceMarker { } }
+namespace Deadline.StorageDB { internal static class NamespaceMarker { } }
+namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
+namespace Deadline.Scheduling { internal static class NamespaceMarker { } }

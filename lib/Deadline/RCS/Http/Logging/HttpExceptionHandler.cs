@@ -1,0 +1,41 @@
+using System;
+using System.Threading.Tasks;
+
+using Deadline.RemoteConnectionServer.Http;
+using Deadline.RemoteConnectionServer.SerializationModel.Common;
+using FranticX.Diagnostics;
+using Microsoft.AspNetCore.Http;
+
+namespace Deadline.RCS.Http.Logging
+{
+    /// <summary>
+    /// Ends a request with an error reply: its status code and an ErrorResponse body.
+    /// </summary>
+    public static class HttpExceptionHandler
+    {
+        public static Task HandleRequestValidationExceptionResponseAsync( RequestValidationException e, HttpContext context ) => HandleErrorResponseExceptionResponseAsync( e, context );
+
+        public static Task HandleAuthorizationExceptionResponseAsync( AuthorizationException e, HttpContext context ) => HandleErrorResponseExceptionResponseAsync( e, context );
+
+        public static Task HandleErrorResponseExceptionResponseAsync( ErrorResponseException e, HttpContext context ) => WriteAsync( context, e.StatusCode, e.Response );
+
+        /// <summary>
+        /// An unexpected error: 500, logged.
+        /// </summary>
+        public static Task HandleExceptionResponseAsync( Exception e, HttpContext context )
+        {
+            Trace2.WriteException( e );
+            return WriteAsync( context, 500, new ErrorResponse( e.Message, "exception" ) );
+        }
+
+        private static Task WriteAsync( HttpContext context, int statusCode, ErrorResponse response )
+        {
+            if( context.Response.HasStarted )
+            {
+                return Task.CompletedTask;
+            }
+            context.Response.StatusCode = statusCode;
+            return NewtonsoftSerializer.SerializeToResponseAsync( response, context );
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FranticX.Diagnostics
+{
+    public enum TraceLogLevel
+    {
+        Info,
+        Warning,
+        Error
+    }
+}
