@@ -24,5 +24,10 @@ namespace FranticX
         {
             return Environment.UserInteractive;
         }
+        public static string MachineName => Environment.MachineName;
+
+        public static string FullyQualifiedDomainName => System.Net.Dns.GetHostEntry( "" ).HostName;
+
+        public static string UserName => Environment.UserName;
     }
 }

@@ -9,6 +9,7 @@ namespace Deadline.RemoteCommands
         Shutdown,
         ShutDownLauncher,
         SetLastTaskAction,
-        RenderTask
+        RenderTask,
+        RCS_ShutdownRequest
     }
 }
