@@ -120,17 +120,17 @@ namespace Program.Tests
             slave.Initialize();
             int port = DeadlineConfig.GetSlaveListeningPort( "" );
 
-            RemoteCommandUtils.SendLocalCommandToApplication( port, RemoteCommandType.SetLastTaskAction, "stopslave", out MessageCollection messages, out ExceptionCollection errors );
-            Assert.Empty( errors );
-            Assert.Equal( SlaveOnLastTaskComplete.StopSlave, slave.SlaveOnLastTaskComplete );
-            Assert.Contains( "StopSlave after its current task", messages.Single() );
-
-            RemoteCommandUtils.SendLocalCommandToApplication( port, RemoteCommandType.SetLastTaskAction, "Nonsense", out messages, out errors );
+            RemoteCommandUtils.SendLocalCommandToApplication( port, RemoteCommandType.SetLastTaskAction, "Nonsense", out MessageCollection messages, out ExceptionCollection errors );
             Assert.StartsWith( "Unknown command", messages.Single() );
             Assert.False( slave.ShutdownRequested );
 
             RemoteCommandUtils.SendLocalCommandToApplication( port, RemoteCommandType.Shutdown, out messages, out errors );
             Assert.True( slave.ShutdownRequested );
+
+            RemoteCommandUtils.SendLocalCommandToApplication( port, RemoteCommandType.SetLastTaskAction, "stopslave", out messages, out errors );
+            Assert.Empty( errors );
+            Assert.Equal( SlaveOnLastTaskComplete.StopSlave, slave.SlaveOnLastTaskComplete );
+            Assert.Contains( "StopSlave after its current task", messages.Single() );
             slave.Shutdown();
             slave.UpdateMode();
             Assert.Equal( FranticX.Threading.WorkerThreadMode.WorkerShutdown, slave.Mode );

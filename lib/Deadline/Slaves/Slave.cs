@@ -18,7 +18,7 @@ namespace Deadline.Slaves
     /// The Worker: it takes the queued tasks of the jobs it may render, renders them with the job's plugin, and
     /// answers the commands sent to its listener (Shutdown, SetLastTaskAction).
     /// </summary>
-    public class Slave
+    public partial class Slave
     {
         private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds( 2 );
 
@@ -42,8 +42,6 @@ namespace Deadline.Slaves
         public WorkerThreadMode Mode { get; private set; } = WorkerThreadMode.NeedsInitializing;
 
         public DataController DataController => m_manager.DataController;
-
-        public SlaveOnLastTaskComplete SlaveOnLastTaskComplete { get; set; } = SlaveOnLastTaskComplete.Continue;
 
         public string SlaveLastMessage
         {
@@ -153,7 +151,8 @@ namespace Deadline.Slaves
                     RequestShutdown();
                     return "Worker '" + SlaveName + "' is shutting down";
                 case RemoteCommandType.SetLastTaskAction when Enum.TryParse( data, true, out SlaveOnLastTaskComplete action ):
-                    SlaveOnLastTaskComplete = action;
+                    m_lastTaskAction = action;
+                    m_wake.Set();
                     Trace2.WriteLine( "Worker '" + SlaveName + "' will " + action + " after its current task" );
                     return "Worker '" + SlaveName + "' will " + action + " after its current task";
                 default:
@@ -165,6 +164,13 @@ namespace Deadline.Slaves
         {
             while( !ShutdownRequested )
             {
+                if( SlaveOnLastTaskComplete != SlaveOnLastTaskComplete.Continue )
+                {
+                    Trace2.WriteLine( "Worker '" + SlaveName + "' stops after its task (" + SlaveOnLastTaskComplete + ")" );
+                    RequestShutdown();
+                    break;
+                }
+
                 bool rendered = false;
                 try
                 {
@@ -175,12 +181,7 @@ namespace Deadline.Slaves
                     Trace2.WriteLine( "The Worker could not take or finish a task: " + ExceptionUtils.ToString( e ) );
                 }
 
-                if( rendered && SlaveOnLastTaskComplete != SlaveOnLastTaskComplete.Continue )
-                {
-                    Trace2.WriteLine( "Worker '" + SlaveName + "' stops after its task (" + SlaveOnLastTaskComplete + ")" );
-                    RequestShutdown();
-                }
-                else if( !rendered )
+                if( !rendered )
                 {
                     m_wake.Wait( PollInterval );
                     m_wake.Reset();

@@ -35,12 +35,14 @@ namespace Deadline.Slaves
         }
 
         /// <summary>
-        /// Stops the Worker: no new task is taken, and the current one is finished first.
+        /// Stops the Worker: no new task is taken, and the current one is finished first. Then the Worker's last task
+        /// action is carried out.
         /// </summary>
         public void ShutdownSlave()
         {
             ShutdownRequested = true;
             Slave?.Shutdown();
+            Slave?.CarryOutLastTaskAction();
             ShutdownComplete = true;
         }
 
