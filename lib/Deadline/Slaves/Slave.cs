@@ -113,6 +113,7 @@ namespace Deadline.Slaves
         {
             RequestShutdown();
             m_renderThread?.Join();
+            StopSandbox();
             UpdateMode();
         }
 
@@ -236,8 +237,8 @@ namespace Deadline.Slaves
             string output;
             try
             {
-                CurrentPlugin = PluginManager.GetInstance().GetPlugin( DataController.RepositoryStorage.Root, job.PluginName );
-                exitCode = CurrentPlugin.RenderTask( job, task, out output );
+                CurrentPlugin = new DeadlinePlugin( job.PluginName );
+                exitCode = RenderTaskInSandbox( job, task, out output );
             }
             catch( Exception e )
             {
