@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using Deadline.Jobs;
@@ -16,16 +17,15 @@ namespace Deadline.Controllers
         /// </summary>
         public Task TakeNextTask( SlaveSettings settings, out Job job )
         {
-            Job[] jobs = GetJobs()
+            Dictionary<string, int> rank = GetJobs()
                 .Where( j => j.Status == JobStatus.Active && IsListed( j.JobPool, settings.Pools ) && IsListed( j.JobGroup, settings.Groups ) )
-                .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).ToArray();
-            Task task = m_tasks.FindAndModify( t => t.Status == TaskStatus.Queued && jobs.Any( j => j.ID == t.JobID ),
-                t => (Array.FindIndex( jobs, j => j.ID == t.JobID ), t.TaskID), t =>
-                {
-                    t.Status = TaskStatus.Rendering;
-                    t.SlaveName = settings.Name;
-                    t.StartDateTime = DateTime.Now;
-                } );
+                .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).Select( ( j, i ) => (j.ID, i) ).ToDictionary( r => r.ID, r => r.i );
+            Task task = m_tasks.FindAndModify( t => t.Status == TaskStatus.Queued && rank.ContainsKey( t.JobID ), t => (rank[t.JobID], t.TaskID), t =>
+            {
+                t.Status = TaskStatus.Rendering;
+                t.SlaveName = settings.Name;
+                t.StartDateTime = DateTime.Now;
+            } );
             job = task == null ? null : GetJob( task.JobID );
             return task;
         }
