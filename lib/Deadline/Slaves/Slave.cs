@@ -43,8 +43,6 @@ namespace Deadline.Slaves
 
         public DataController DataController => m_manager.DataController;
 
-        public SlaveOnLastTaskComplete SlaveOnLastTaskComplete { get; set; } = SlaveOnLastTaskComplete.Continue;
-
         public string SlaveLastMessage
         {
             get => m_info.LastMessage;
@@ -154,7 +152,8 @@ namespace Deadline.Slaves
                     RequestShutdown();
                     return "Worker '" + SlaveName + "' is shutting down";
                 case RemoteCommandType.SetLastTaskAction when Enum.TryParse( data, true, out SlaveOnLastTaskComplete action ):
-                    SlaveOnLastTaskComplete = action;
+                    m_lastTaskAction = action;
+                    m_wake.Set();
                     Trace2.WriteLine( "Worker '" + SlaveName + "' will " + action + " after its current task" );
                     return "Worker '" + SlaveName + "' will " + action + " after its current task";
                 default:
@@ -166,6 +165,13 @@ namespace Deadline.Slaves
         {
             while( !ShutdownRequested )
             {
+                if( SlaveOnLastTaskComplete != SlaveOnLastTaskComplete.Continue )
+                {
+                    Trace2.WriteLine( "Worker '" + SlaveName + "' stops after its task (" + SlaveOnLastTaskComplete + ")" );
+                    RequestShutdown();
+                    break;
+                }
+
                 bool rendered = false;
                 try
                 {
@@ -176,12 +182,7 @@ namespace Deadline.Slaves
                     Trace2.WriteLine( "The Worker could not take or finish a task: " + ExceptionUtils.ToString( e ) );
                 }
 
-                if( rendered && SlaveOnLastTaskComplete != SlaveOnLastTaskComplete.Continue )
-                {
-                    Trace2.WriteLine( "Worker '" + SlaveName + "' stops after its task (" + SlaveOnLastTaskComplete + ")" );
-                    RequestShutdown();
-                }
-                else if( !rendered )
+                if( !rendered )
                 {
                     m_wake.Wait( PollInterval );
                     m_wake.Reset();
