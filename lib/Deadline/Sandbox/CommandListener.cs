@@ -8,6 +8,7 @@ using Deadline.Controllers;
 using Deadline.Jobs;
 using Deadline.RemoteCommands;
 using FranticX.Diagnostics;
+using FranticX.Management;
 using FranticX.Utils;
 
 namespace Deadline.Sandbox
@@ -15,7 +16,7 @@ namespace Deadline.Sandbox
     /// <summary>
     /// The sandbox's listener for its owner's commands, one line each on this machine's port (RemoteCommandListener):
     /// "RenderTask &lt;job id&gt; &lt;task id&gt;" runs the job's plugin for the task and answers its exit code, then
-    /// its output; "Shutdown" ends the sandbox. The constructor returns once the sandbox is shut down.
+    /// its output; "Shutdown", or a termination signal, ends the sandbox. The constructor returns once it has ended.
     /// </summary>
     public class CommandListener
     {
@@ -23,6 +24,7 @@ namespace Deadline.Sandbox
 
         public CommandListener( int port, bool isService )
         {
+            ComputerSystem.SetupTerminationHandlers( ( sender, args ) => m_shutdown.Set() );
             using( RemoteCommandListener listener = new RemoteCommandListener( port, HandleCommand ) )
             {
                 Trace2.WriteLine( "Sandbox listening for commands on port " + listener.Port );
