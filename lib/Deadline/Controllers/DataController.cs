@@ -4,6 +4,7 @@ using System.IO;
 using Deadline.Configuration;
 using Deadline.Configuration.Plugins;
 using Deadline.Jobs;
+using Deadline.Plugins;
 using Deadline.Reports;
 using Deadline.Slaves;
 using FranticX.Database;
@@ -31,7 +32,7 @@ namespace Deadline.Controllers
 
             RepositoryStorage = new RepositoryStorage( root );
             DeadlineMongoDB = new MongoDatabase( Path.Combine( root, DatabaseFileName ) );
-            JobStorage = new JobStorage( DeadlineMongoDB );
+            JobStorage = new JobStorage( DeadlineMongoDB, RepositoryStorage );
             SlaveStorage = new SlaveStorage( DeadlineMongoDB );
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
             PulseStorage = new PulseStorage();
@@ -39,6 +40,8 @@ namespace Deadline.Controllers
             LimitGroupStorage = new LimitGroupStorage();
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
+            ScriptsStorage = new ScriptsStorage( DeadlineMongoDB, RepositoryStorage );
+            PluginStorage = new PluginStorage( DeadlineMongoDB, RepositoryStorage );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -65,6 +68,10 @@ namespace Deadline.Controllers
         public CloudStorage CloudStorage { get; }
 
         public DashStorage DashStorage { get; }
+
+        public ScriptsStorage ScriptsStorage { get; }
+
+        public PluginStorage PluginStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -12,7 +13,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The jobs and their tasks.
     /// </summary>
-    public class JobStorage : IJobQueueController
+    public partial class JobStorage : IJobQueueController
     {
         private readonly MongoGenericStorage<Job> m_jobs;
         private readonly MongoGenericStorage<Task> m_tasks;
@@ -20,8 +21,10 @@ namespace Deadline.Controllers
         private readonly CollectionAutoUpdater<Job> m_jobUpdates;
         private readonly CollectionAutoUpdater<Task> m_taskUpdates;
 
-        public JobStorage( MongoDatabase database )
+        public JobStorage( MongoDatabase database, RepositoryStorage repository )
         {
+            m_database = database;
+            m_repository = repository;
             m_jobUpdates = new CollectionAutoUpdater<Job>( database, "Jobs" );
             m_taskUpdates = new CollectionAutoUpdater<Task>( database, "Tasks" );
             m_jobs = new MongoGenericStorage<Job>( database, "Jobs" );
@@ -68,7 +71,7 @@ namespace Deadline.Controllers
             {
                 m_tasks.Save( task.ID, task );
             }
-            m_jobs.Save( job.ID, job );
+            SaveJob( job );
         }
 
         /// <summary>
@@ -81,6 +84,7 @@ namespace Deadline.Controllers
 
         public void SaveJob( Job job )
         {
+            job.LastWriteTime = DateTime.Now;
             m_jobs.Save( job.ID, job );
         }
 

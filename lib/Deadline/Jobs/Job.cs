@@ -40,6 +40,21 @@ namespace Deadline.Jobs
 
         public Dictionary<string, string> PluginInfo { get; set; } = new Dictionary<string, string>();
         public string[] AuxiliarySubmissionFileNames { get; set; } = new string[0];
+        public string[] OutputDirectories { get; set; } = new string[0];
+        public string[] OutputFileNames { get; set; } = new string[0];
+        public string[] BadSlaves { get; set; } = new string[0];
+
+        /// <summary>
+        /// Saved by a client that has not finished submitting it yet.
+        /// </summary>
+        public bool Unsubmitted { get; set; }
+
+        /// <summary>
+        /// Once deleted, it may be purged for good.
+        /// </summary>
+        public bool MarkedForPurge { get; set; }
+
+        public DateTime LastWriteTime { get; set; }
 
         [JsonIgnore]
         public string SubmitDateTimeString => DateTimeToString( SubmitDateTime );

@@ -18,6 +18,8 @@ namespace Deadline.Jobs
         public int Errors { get; set; }
         public DateTime StartDateTime { get; set; } = DateTime.MinValue;
         public DateTime CompletedDateTime { get; set; } = DateTime.MinValue;
+        public double Progress { get; set; }
+        public string RenderInfo { get; set; } = "";
 
         [JsonIgnore]
         public string ID => JobID + "_" + TaskID;

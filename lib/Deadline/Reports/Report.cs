@@ -5,7 +5,8 @@ namespace Deadline.Reports
     public enum ReportType
     {
         LogReport,
-        ErrorReport
+        ErrorReport,
+        RequeueReport
     }
 
     /// <summary>

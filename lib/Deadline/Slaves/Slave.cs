@@ -277,7 +277,7 @@ namespace Deadline.Slaves
             task.Status = succeeded ? TaskStatus.Completed : TaskStatus.Failed;
             task.Errors += succeeded ? 0 : 1;
             jobs.SaveTask( task );
-            UpdateJobProgress( job.ID );
+            jobs.UpdateJobProgress( job.ID );
 
             Trace2.WriteLine( "Task " + task.TaskID + " of job \"" + job.Name + "\" " + ( succeeded ? "completed" : "failed with exit code " + exitCode ) );
             m_info.CompletedTasks += succeeded ? 1 : 0;
@@ -288,24 +288,6 @@ namespace Deadline.Slaves
             Status = SlaveStatus.Idle;
             SlaveLastMessage = "Finished task " + task.TaskID + " of job \"" + job.Name + "\"";
             ReportSlaveInfo( false, false );
-        }
-
-        /// <summary>
-        /// Counts the job's completed tasks; once none is queued or rendering, the job is completed, or failed when
-        /// one of its tasks failed.
-        /// </summary>
-        private void UpdateJobProgress( string jobId )
-        {
-            JobStorage jobs = DataController.JobStorage;
-            Job job = jobs.GetJob( jobId );
-            Task[] tasks = jobs.GetJobTasks( jobId );
-            job.CompletedChunks = tasks.Count( t => t.Status == TaskStatus.Completed );
-            if( tasks.All( t => t.Status == TaskStatus.Completed || t.Status == TaskStatus.Failed ) )
-            {
-                job.Status = tasks.Any( t => t.Status == TaskStatus.Failed ) ? JobStatus.Failed : JobStatus.Completed;
-                job.CompletedDateTime = DateTime.Now;
-            }
-            jobs.SaveJob( job );
         }
     }
 }
