@@ -3,7 +3,6 @@ using Deadline.ProxyServer.API.ServiceModels;
 using Deadline.ProxyServer.API.ServiceModels.BalancerModels;
 using Deadline.Reports;
 using DeadlineRCS.LegacyControllers.Base;
-using DeadlineRCS.LegacyControllers.DataController;
 using Microsoft.AspNetCore.Mvc;
 
 namespace DeadlineRCS.LegacyControllers.DataBase

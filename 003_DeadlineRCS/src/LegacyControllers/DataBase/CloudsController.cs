@@ -1,7 +1,6 @@
 using Deadline.Cloud;
 using Deadline.ProxyServer.API.ServiceModels;
 using DeadlineRCS.LegacyControllers.Base;
-using DeadlineRCS.LegacyControllers.DataController;
 using Microsoft.AspNetCore.Mvc;
 
 namespace DeadlineRCS.LegacyControllers.DataBase

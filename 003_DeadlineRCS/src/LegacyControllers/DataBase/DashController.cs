@@ -4,7 +4,6 @@ using Deadline;
 using Microsoft.AspNetCore.Mvc;
 using DeadlineRCS.LegacyControllers.Base;
 using Deadline.ProxyServer.DeadlineModels;
-using DeadlineRCS.LegacyControllers.DataController;
 using Deadline.ProxyServer.API.ServiceModels.DashModels;
 
 namespace DeadlineRCS.LegacyControllers.DataBase

@@ -88,13 +88,13 @@ namespace DeadlineRCS.LegacyControllers.DataBase
 
         [Route("load/file")]
         [HttpGet]
-        public async Task<FileResult> GetFileAsync(string file)
+        public async Task<ActionResult> GetFileAsync(string file)
         {
             if (!IsRequestedSubPathValid(file))
             {
                 await HttpExceptionHandler.HandleRequestValidationExceptionResponseAsync(
                     new RequestValidationException("Cannot access requested file"), HttpContext);
-                return null;
+                return new EmptyResult();
             }
             var transferChunks = GetHeaderValueAs("TransferChunks");
             if (!string.IsNullOrEmpty(transferChunks) && transferChunks.Equals("true"))
@@ -159,7 +159,7 @@ namespace DeadlineRCS.LegacyControllers.DataBase
 
         private async Task<byte[]> GetFileAsByteArrayAsync()
         {
-            using (var memory = new MemoryStream((int)Request.ContentLength))
+            using (var memory = new MemoryStream((int)(Request.ContentLength ?? 0)))
             {
                 await Request.Body.CopyToAsync(memory);
                 return memory.ToArray();

@@ -3,7 +3,6 @@ using Deadline.Scripting;
 using FranticX.IO;
 using FranticX.IO.Compression;
 using DeadlineRCS.LegacyControllers.Base;
-using DeadlineRCS.LegacyControllers.DataController;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.IO;
@@ -38,7 +37,7 @@ namespace DeadlineRCS.LegacyControllers.FileSystem
             // shared temp directory.
             string tempZipUniqueName = Guid.NewGuid().ToString();
             string outputArchivePath = Path2.Combine(tempZipDir, Path.ChangeExtension(tempZipUniqueName, ".zip"));
-            PluginStorage.GetPreLoadScripts(pluginFolder, tempDir, false);
+            DataController.PluginStorage.GetPreLoadScripts(pluginFolder, tempDir, false);
             // Only the top-level files of the temp folder go into the archive, and the folder is
             // deleted right after since the zip holds everything needed.
             Zip.CompressFiles(Directory2.GetFiles(tempDir), outputArchivePath, CompressionLevel.Max, true);
