@@ -42,6 +42,7 @@ namespace Deadline.Controllers
             DashStorage = new DashStorage();
             ScriptsStorage = new ScriptsStorage( DeadlineMongoDB, RepositoryStorage );
             PluginStorage = new PluginStorage( DeadlineMongoDB, RepositoryStorage );
+            LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -72,6 +73,8 @@ namespace Deadline.Controllers
         public ScriptsStorage ScriptsStorage { get; }
 
         public PluginStorage PluginStorage { get; }
+
+        public LicenseForwarderStorage LicenseForwarderStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.

@@ -65,7 +65,12 @@ namespace Deadline.ProxyServer.API.Commands.DB
         public Internal_JobChooserStub GetJobChooserStub( string jobID )
         {
             Job job = Jobs.GetJob( jobID ?? "" );
-            return job == null ? null : new Internal_JobChooserStub( job, Jobs.GetJobTasks( job.ID ).Count( t => t.Status == TaskStatus.Queued ) );
+            return job == null ? null : new Internal_JobChooserStub( job, QueuedTaskCount( job.ID ) );
+        }
+
+        private int QueuedTaskCount( string jobID )
+        {
+            return GetTaskStatusCount( jobID, TaskStatus.Queued, true );
         }
 
         public Job[] SaveJobs( Job[] jobs )
@@ -179,6 +184,25 @@ namespace Deadline.ProxyServer.API.Commands.DB
         public Task GetTask( string jobId, string taskId, bool invalidateCache )
         {
             return int.TryParse( taskId, out int id ) ? Jobs.GetTask( jobId ?? "", id ) : null;
+        }
+
+        /// <summary>
+        /// The worker's job queue, in the order it takes the jobs.
+        /// </summary>
+        public DataBatch<Internal_JobQueueEntry> GetJobQueueEntries( JobQueueEntryModel data, string transactionID )
+        {
+            return Batch( Jobs.GetJobQueue( DataController.SlaveStorage.GetSlaveSettings( data?.SlaveName ?? "" ) )
+                .Select( j => new Internal_JobQueueEntry( j, QueuedTaskCount( j.ID ) ) ), transactionID );
+        }
+
+        /// <summary>
+        /// Takes the worker's next task, as the worker itself does (JobStorage.TakeNextTask).
+        /// </summary>
+        public TaskDequeueModel DequeueNextTask( TaskDequeueModel data )
+        {
+            string slaveName = data?.SlaveName ?? "";
+            Task task = Jobs.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( slaveName ), out Job job );
+            return new TaskDequeueModel { SlaveName = slaveName, Job = job, Task = task };
         }
 
         public DataBatch<Task> GetTasks( string jobID, string fields, bool invalidateCache, string transactionID )
