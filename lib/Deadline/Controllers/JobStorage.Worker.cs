@@ -10,16 +10,14 @@ namespace Deadline.Controllers
     public partial class JobStorage
     {
         /// <summary>
-        /// Takes the next task for the named worker: the first queued task of the highest-priority active job (earlier
-        /// submissions first) whose pool and group are "none" or listed in the worker's settings. The task is marked
+        /// Takes the next task for the named worker: the first queued task of the first job in its queue (GetJobQueue:
+        /// highest priority, then earlier submissions first). The task is marked
         /// Rendering on that worker in the same find-and-modify step, so no other worker takes it. Null (and no job)
         /// when none waits.
         /// </summary>
         public Task TakeNextTask( SlaveSettings settings, out Job job )
         {
-            Dictionary<string, int> rank = GetJobs()
-                .Where( j => j.Status == JobStatus.Active && IsListed( j.JobPool, settings.Pools ) && IsListed( j.JobGroup, settings.Groups ) )
-                .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).Select( ( j, i ) => (j.ID, i) ).ToDictionary( r => r.ID, r => r.i );
+            Dictionary<string, int> rank = GetJobQueue( settings ).Select( ( j, i ) => (j.ID, i) ).ToDictionary( r => r.ID, r => r.i );
             Task task = m_tasks.FindAndModify( t => t.Status == TaskStatus.Queued && rank.ContainsKey( t.JobID ), t => (rank[t.JobID], t.TaskID), t =>
             {
                 t.Status = TaskStatus.Rendering;
@@ -28,6 +26,18 @@ namespace Deadline.Controllers
             } );
             job = task == null ? null : GetJob( task.JobID );
             return task;
+        }
+
+        /// <summary>
+        /// The active jobs that the worker may render (pool and group "none" or listed in its settings, and the
+        /// worker not on the job's bad-worker list), in the order it takes them.
+        /// </summary>
+        public Job[] GetJobQueue( SlaveSettings settings )
+        {
+            return GetJobs()
+                .Where( j => j.Status == JobStatus.Active && IsListed( j.JobPool, settings.Pools ) && IsListed( j.JobGroup, settings.Groups )
+                    && !j.BadSlaves.Contains( settings.Name, StringComparer.OrdinalIgnoreCase ) )
+                .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).ToArray();
         }
 
         private static bool IsListed( string name, string[] names )
