@@ -36,9 +36,13 @@ namespace Deadline.Controllers
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
             PulseStorage = new PulseStorage();
             BalancerStorage = new BalancerStorage();
-            LimitGroupStorage = new LimitGroupStorage();
+            LimitGroupStorage = new LimitGroupStorage( DeadlineMongoDB );
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
+            UserStorage = new UserStorage( DeadlineMongoDB );
+            StatisticsStorage = new StatisticsStorage( DeadlineMongoDB );
+            EnvironmentStorage = new EnvironmentStorage( DeadlineMongoDB );
+            RemoteCommandStorage = new RemoteCommandStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -65,6 +69,14 @@ namespace Deadline.Controllers
         public CloudStorage CloudStorage { get; }
 
         public DashStorage DashStorage { get; }
+
+        public UserStorage UserStorage { get; }
+
+        public StatisticsStorage StatisticsStorage { get; }
+
+        public EnvironmentStorage EnvironmentStorage { get; }
+
+        public RemoteCommandStorage RemoteCommandStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.

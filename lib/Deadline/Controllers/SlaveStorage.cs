@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 
 using Deadline.Slaves;
@@ -9,7 +10,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The workers' reports of themselves and their settings.
     /// </summary>
-    public class SlaveStorage
+    public partial class SlaveStorage
     {
         private readonly MongoGenericStorage<SlaveInfo> m_infos;
         private readonly MongoGenericStorage<SlaveSettings> m_settings;
@@ -20,6 +21,7 @@ namespace Deadline.Controllers
             m_infoUpdates = new CollectionAutoUpdater<SlaveInfo>( database, "SlaveInfo" );
             m_infos = new MongoGenericStorage<SlaveInfo>( database, "SlaveInfo" );
             m_settings = new MongoGenericStorage<SlaveSettings>( database, "SlaveSettings" );
+            InitializeRecords( database );
         }
 
         /// <summary>
@@ -73,6 +75,7 @@ namespace Deadline.Controllers
 
         public void SaveSlaveSettings( SlaveSettings settings )
         {
+            settings.LastWriteTime = DateTime.Now;
             m_settings.Save( settings.Name, settings );
         }
     }

@@ -28,5 +28,6 @@ namespace Deadline.Slaves
         public string Name { get; set; } = "";
         public string[] Pools { get; set; } = new string[0];
         public string[] Groups { get; set; } = new string[0];
+        public DateTime LastWriteTime { get; set; }
     }
 }

@@ -1,8 +1,6 @@
 using System;
-using Deadline.GlobalSettings;
 using Deadline.ProxyServer.API.ServiceModels;
 using Deadline.ProxyServer.API.ServiceModels.SlaveModels;
-using Deadline.ProxyServer.Base;
 using Deadline.Reports;
 using Deadline.Slaves;
 using Deadline.Statistics;

@@ -1,7 +1,5 @@
-using Deadline.GlobalSettings;
 using Deadline.ProxyServer.API.ServiceModels;
 using Deadline.ProxyServer.API.ServiceModels.CommonModels;
-using Deadline.ProxyServer.Base;
 using Deadline.Statistics;
 using DeadlineRCS.LegacyControllers.Base;
 using Microsoft.AspNetCore.Mvc;

@@ -1,8 +1,6 @@
 using System;
-using Deadline.GlobalSettings;
 using Deadline.Permissions;
 using Deadline.ProxyServer.API.ServiceModels;
-using Deadline.ProxyServer.Base;
 using Deadline.Users;
 using DeadlineRCS.LegacyControllers.Base;
 using Microsoft.AspNetCore.Mvc;

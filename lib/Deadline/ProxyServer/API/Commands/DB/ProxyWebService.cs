@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 using Deadline.Applications;
@@ -22,6 +23,18 @@ namespace Deadline.ProxyServer.API.Commands.DB
         private static DataBatch<T> Batch<T>( IEnumerable<T> items, string transactionID )
         {
             return new DataBatch<T>( items, transactionID );
+        }
+
+        /// <summary>
+        /// Does the action for each of the items (none when null); true.
+        /// </summary>
+        private static bool ForEach<T>( IEnumerable<T> items, Action<T> action )
+        {
+            foreach( T item in items ?? new T[0] )
+            {
+                action( item );
+            }
+            return true;
         }
     }
 }

@@ -1,0 +1,36 @@
+using System;
+
+namespace Deadline.LimitGroups
+{
+    public enum LimitGroupType
+    {
+        General,
+        JobSpecific
+    }
+
+    /// <summary>
+    /// A limit on how many stubs its holders (workers) may have out at once. InUse counts the limit taken by the
+    /// stubs out, Overage what was taken past the limit.
+    /// </summary>
+    public class LimitGroup
+    {
+        public string Name { get; set; } = "";
+        public LimitGroupType Type { get; set; }
+        public int Limit { get; set; }
+        public int InUse { get; set; }
+        public int Overage { get; set; }
+        public DateTime LastWriteTime { get; set; }
+    }
+
+    /// <summary>
+    /// The part of a limit group's limit that one holder has taken.
+    /// </summary>
+    public class LimitGroupStub
+    {
+        public string LimitGroupName { get; set; } = "";
+        public string HolderName { get; set; } = "";
+        public int LimitUse { get; set; } = 1;
+        public bool InOverage { get; set; }
+        public DateTime CheckoutTime { get; set; }
+    }
+}

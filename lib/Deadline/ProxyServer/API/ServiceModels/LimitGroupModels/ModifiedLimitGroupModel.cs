@@ -1,0 +1,8 @@
+using Deadline.LimitGroups;
+
+namespace Deadline.ProxyServer.API.ServiceModels.LimitGroupModels
+{
+    public class ModifiedLimitGroupModel : ModifiedDocumentsModel<LimitGroup>
+    {
+    }
+}
