@@ -43,6 +43,7 @@ namespace Deadline.Controllers
             StatisticsStorage = new StatisticsStorage( DeadlineMongoDB );
             EnvironmentStorage = new EnvironmentStorage( DeadlineMongoDB );
             RemoteCommandStorage = new RemoteCommandStorage( DeadlineMongoDB );
+            LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -77,6 +78,8 @@ namespace Deadline.Controllers
         public EnvironmentStorage EnvironmentStorage { get; }
 
         public RemoteCommandStorage RemoteCommandStorage { get; }
+
+        public LicenseForwarderStorage LicenseForwarderStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.
