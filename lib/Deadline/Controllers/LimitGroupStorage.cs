@@ -8,21 +8,17 @@ using MongoServer;
 namespace Deadline.Controllers
 {
     /// <summary>
-    /// The limit groups that cap how many workers render a job at once, and the stubs that their holders took.
-    /// A group's use changes with its stubs under one lock of the process.
+    /// The limit groups that cap how many workers render a job at once, with the stubs that their holders took.
+    /// A group's use and stubs change in one find-and-modify step, so that no other program comes between.
     /// </summary>
     public class LimitGroupStorage
     {
-        private static readonly object s_lock = new object();
-
         private readonly MongoGenericStorage<LimitGroup> m_groups;
-        private readonly MongoGenericStorage<LimitGroupStub> m_stubs;
         private readonly DeletionRecords m_deletions;
 
         public LimitGroupStorage( MongoDatabase database )
         {
             m_groups = new MongoGenericStorage<LimitGroup>( database, "LimitGroups" );
-            m_stubs = new MongoGenericStorage<LimitGroupStub>( database, "LimitGroupStubs" );
             m_deletions = new DeletionRecords( database, "DeletedLimitGroups" );
         }
 
@@ -57,11 +53,8 @@ namespace Deadline.Controllers
 
         public void SaveLimitGroup( LimitGroup group )
         {
-            lock( s_lock )
-            {
-                group.LastWriteTime = DateTime.Now;
-                m_groups.Save( group.Name, group );
-            }
+            group.LastWriteTime = DateTime.Now;
+            m_groups.Save( group.Name, group );
         }
 
         /// <summary>
@@ -76,20 +69,10 @@ namespace Deadline.Controllers
             } );
         }
 
-        /// <summary>
-        /// Deletes the group with its stubs.
-        /// </summary>
         public void DeleteLimitGroup( string name )
         {
-            lock( s_lock )
-            {
-                m_groups.Delete( name );
-                foreach( LimitGroupStub stub in FindStubs( name ) )
-                {
-                    m_stubs.Delete( StubID( name, stub.HolderName ) );
-                }
-                m_deletions.Add( name );
-            }
+            m_groups.Delete( name );
+            m_deletions.Add( name );
         }
 
         /// <summary>
@@ -97,31 +80,28 @@ namespace Deadline.Controllers
         /// </summary>
         public LimitGroupStub[] FindStubs( string name )
         {
-            return m_stubs.GetAll().Where( s => s.LimitGroupName == name ).ToArray();
+            return GetLimitGroup( name )?.Stubs.ToArray() ?? new LimitGroupStub[0];
         }
 
         /// <summary>
-        /// Takes a stub of limitUse of the group for the holder, when that much of its limit is left; returns the
-        /// holder's stub (the one it already has, if any), or null when the group is full or does not exist. A stub
-        /// takes at least 1.
+        /// Takes a stub of limitUse (at least 1) of the group for the holder, when that much of its limit is left.
+        /// Returns the holder's stub (the one it already had, if any), or null when the group is full or does not exist.
         /// </summary>
         public LimitGroupStub CheckoutStub( string name, string holderName, int limitUse )
         {
-            lock( s_lock )
+            limitUse = Math.Max( 1, limitUse );
+            LimitGroupStub stub = null;
+            Change( name, g =>
             {
-                limitUse = Math.Max( 1, limitUse );
-                LimitGroupStub stub = m_stubs.Get( StubID( name, holderName ) );
-                LimitGroup group = m_groups.Get( name );
-                if( stub != null || group == null || group.InUse + limitUse > group.Limit )
+                stub = g.Stubs.Find( s => s.HolderName == holderName );
+                if( stub == null && g.InUse + limitUse <= g.Limit )
                 {
-                    return group == null ? null : stub;
+                    stub = new LimitGroupStub { LimitGroupName = name, HolderName = holderName, LimitUse = limitUse, CheckoutTime = DateTime.Now };
+                    g.Stubs.Add( stub );
+                    g.InUse += limitUse;
                 }
-                stub = new LimitGroupStub { LimitGroupName = name, HolderName = holderName, LimitUse = limitUse, CheckoutTime = DateTime.Now };
-                m_stubs.Save( StubID( name, holderName ), stub );
-                group.InUse += limitUse;
-                SaveLimitGroup( group );
-                return stub;
-            }
+            } );
+            return stub;
         }
 
         /// <summary>
@@ -129,15 +109,17 @@ namespace Deadline.Controllers
         /// </summary>
         public bool ReturnStub( string name, string holderName )
         {
-            lock( s_lock )
+            bool returned = false;
+            Change( name, g =>
             {
-                LimitGroupStub stub = m_stubs.Get( StubID( name, holderName ) );
-                if( stub != null )
+                LimitGroupStub stub = g.Stubs.Find( s => s.HolderName == holderName );
+                returned = stub != null;
+                if( returned )
                 {
-                    ForceReturnStub( name, holderName, stub.LimitUse, stub.InOverage );
+                    Return( g, holderName, stub.LimitUse, stub.InOverage );
                 }
-                return stub != null;
-            }
+            } );
+            return returned;
         }
 
         /// <summary>
@@ -146,11 +128,7 @@ namespace Deadline.Controllers
         /// </summary>
         public bool ForceReturnStub( string name, string holderName, int decreaseLimitUse, bool inOverage )
         {
-            lock( s_lock )
-            {
-                m_stubs.Delete( StubID( name, holderName ) );
-                return RepairLimitGroupUsage( name, inOverage ? 0 : -decreaseLimitUse, inOverage ? -decreaseLimitUse : 0 );
-            }
+            return Change( name, g => Return( g, holderName, decreaseLimitUse, inOverage ) );
         }
 
         /// <summary>
@@ -170,33 +148,30 @@ namespace Deadline.Controllers
         /// </summary>
         public bool ResetLimitGroupUsageCount( string name )
         {
-            lock( s_lock )
+            return Change( name, g =>
             {
-                foreach( LimitGroupStub stub in FindStubs( name ) )
-                {
-                    m_stubs.Delete( StubID( name, stub.HolderName ) );
-                }
-                return Change( name, g => g.InUse = g.Overage = 0 );
-            }
+                g.Stubs.Clear();
+                g.InUse = g.Overage = 0;
+            } );
         }
 
+        private static void Return( LimitGroup group, string holderName, int limitUse, bool inOverage )
+        {
+            group.Stubs.RemoveAll( s => s.HolderName == holderName );
+            group.InUse = Math.Max( 0, group.InUse - ( inOverage ? 0 : limitUse ) );
+            group.Overage = Math.Max( 0, group.Overage - ( inOverage ? limitUse : 0 ) );
+        }
+
+        /// <summary>
+        /// Changes the stored group in one step; false when there is no such group.
+        /// </summary>
         private bool Change( string name, Action<LimitGroup> change )
         {
-            lock( s_lock )
+            return m_groups.FindAndModify( g => g.Name == name, g => g.Name, g =>
             {
-                LimitGroup group = m_groups.Get( name );
-                if( group != null )
-                {
-                    change( group );
-                    SaveLimitGroup( group );
-                }
-                return group != null;
-            }
-        }
-
-        private static string StubID( string name, string holderName )
-        {
-            return name + "\n" + holderName;
+                change( g );
+                g.LastWriteTime = DateTime.Now;
+            } ) != null;
         }
     }
 }

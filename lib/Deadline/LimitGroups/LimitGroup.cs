@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Deadline.LimitGroups
 {
@@ -9,8 +10,8 @@ namespace Deadline.LimitGroups
     }
 
     /// <summary>
-    /// A limit on how many stubs its holders (workers) may have out at once. InUse counts the limit taken by the
-    /// stubs out, Overage what was taken past the limit.
+    /// A limit on how much its holders (workers) may take of it at once, with the stubs that they took. InUse counts
+    /// the limit taken by the stubs out, Overage what was taken past the limit.
     /// </summary>
     public class LimitGroup
     {
@@ -20,6 +21,7 @@ namespace Deadline.LimitGroups
         public int InUse { get; set; }
         public int Overage { get; set; }
         public DateTime LastWriteTime { get; set; }
+        public List<LimitGroupStub> Stubs { get; set; } = new List<LimitGroupStub>();
     }
 
     /// <summary>
