@@ -37,11 +37,15 @@ namespace Deadline.Controllers
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
             PulseStorage = new PulseStorage();
             BalancerStorage = new BalancerStorage();
-            LimitGroupStorage = new LimitGroupStorage();
+            LimitGroupStorage = new LimitGroupStorage( DeadlineMongoDB );
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
             ScriptsStorage = new ScriptsStorage( DeadlineMongoDB, RepositoryStorage );
             PluginStorage = new PluginStorage( DeadlineMongoDB, RepositoryStorage );
+            UserStorage = new UserStorage( DeadlineMongoDB );
+            StatisticsStorage = new StatisticsStorage( DeadlineMongoDB );
+            EnvironmentStorage = new EnvironmentStorage( DeadlineMongoDB );
+            RemoteCommandStorage = new RemoteCommandStorage( DeadlineMongoDB );
             LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
             ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
         }
@@ -74,6 +78,13 @@ namespace Deadline.Controllers
         public ScriptsStorage ScriptsStorage { get; }
 
         public PluginStorage PluginStorage { get; }
+        public UserStorage UserStorage { get; }
+
+        public StatisticsStorage StatisticsStorage { get; }
+
+        public EnvironmentStorage EnvironmentStorage { get; }
+
+        public RemoteCommandStorage RemoteCommandStorage { get; }
 
         public LicenseForwarderStorage LicenseForwarderStorage { get; }
 

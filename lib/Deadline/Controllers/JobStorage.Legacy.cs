@@ -23,7 +23,7 @@ namespace Deadline.Controllers
 
         private MongoGenericStorage<Job> DeletedJobs => new MongoGenericStorage<Job>( m_database, "DeletedJobs" );
 
-        private MongoGenericStorage<HistoryEntry[]> History => new MongoGenericStorage<HistoryEntry[]>( m_database, "JobHistory" );
+        private HistoryStorage History => new HistoryStorage( m_database, "JobHistory" );
 
         private MongoGenericStorage<JobEventQueueEntry> EventQueue => new MongoGenericStorage<JobEventQueueEntry>( m_database, "JobEventQueue" );
 
@@ -268,14 +268,15 @@ namespace Deadline.Controllers
 
         /// <summary>
         /// Adds the entries to the job's history (or replaces it with them), keeping the newest maxEntries when that
-        /// is not negative.
+        /// is positive.
         /// </summary>
         public void AddJobHistoryEntries( string jobId, HistoryEntry[] entries, int maxEntries, bool replace )
         {
-            MongoGenericStorage<HistoryEntry[]> history = History;
-            List<HistoryEntry> all = new List<HistoryEntry>( replace ? new HistoryEntry[0] : history.Get( jobId ) ?? new HistoryEntry[0] );
-            all.AddRange( entries ?? new HistoryEntry[0] );
-            history.Save( jobId, all.Skip( maxEntries < 0 ? 0 : Math.Max( 0, all.Count - maxEntries ) ).ToArray() );
+            if( replace )
+            {
+                History.Delete( jobId );
+            }
+            History.Add( jobId, entries, maxEntries );
         }
 
         public void AddJobEventQueueEntries( IEnumerable<JobEventQueueEntry> entries )
