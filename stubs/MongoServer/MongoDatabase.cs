@@ -18,11 +18,19 @@ namespace MongoServer
         public MongoDatabase( string fileName )
         {
             m_database = new LiteDatabase( new ConnectionString { Filename = fileName, Connection = ConnectionType.Shared } );
+            ConnectionString = "Filename=" + fileName + ";Connection=shared";
         }
+
+        public string ConnectionString { get; }
 
         public MongoCollection GetCollection( string name )
         {
             return new MongoCollection( m_database.GetCollection( name ) );
+        }
+
+        public IEnumerable<string> GetCollectionNames()
+        {
+            return m_database.GetCollectionNames();
         }
 
         public void Dispose()

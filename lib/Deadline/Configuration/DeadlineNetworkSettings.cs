@@ -3,7 +3,7 @@ namespace Deadline.Configuration
     /// <summary>
     /// The repository's network settings.
     /// </summary>
-    public class DeadlineNetworkSettings
+    public partial class DeadlineNetworkSettings
     {
         /// <summary>
         /// Days that a worker's logs are kept.

@@ -1,15 +1,43 @@
+using Deadline.Balancer;
+using MongoServer;
+
 namespace Deadline.Controllers
 {
     /// <summary>
-    /// The Balancers' settings.
+    /// The Balancer' infos, settings and histories.
     /// </summary>
-    public class BalancerStorage
+    public class BalancerStorage : InfoSettingsStorage<BalancerInfo, BalancerSettings, BalancerInfoSettings>
     {
+        public BalancerStorage( MongoDatabase database ) : base( database, "Balancer" )
+        {
+        }
+
         /// <summary>
-        /// No program here stores these documents yet, so there is nothing to follow.
+        /// Nothing here follows the Balancer' documents, so there is nothing to poll.
         /// </summary>
         public void StartAutoUpdating( bool useUpdateTimeout = true )
         {
+        }
+
+        /// <summary>
+        /// The primary Balancer's settings, or null when none is the primary.
+        /// </summary>
+        public BalancerSettings GetPrimaryBalancerSettings( bool invalidateCache = true )
+        {
+            return GetPrimarySettings();
+        }
+
+        /// <summary>
+        /// The Balancer's settings, or null when none are stored.
+        /// </summary>
+        public BalancerSettings GetBalancerSettings( string name, bool invalidateCache = true )
+        {
+            return Settings.Get( name );
+        }
+
+        public void SaveBalancerSettings( params BalancerSettings[] settings )
+        {
+            SaveSettings( settings );
         }
     }
 }

@@ -34,11 +34,11 @@ namespace Deadline.Controllers
             JobStorage = new JobStorage( DeadlineMongoDB );
             SlaveStorage = new SlaveStorage( DeadlineMongoDB );
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
-            PulseStorage = new PulseStorage();
-            BalancerStorage = new BalancerStorage();
+            PulseStorage = new PulseStorage( DeadlineMongoDB );
+            BalancerStorage = new BalancerStorage( DeadlineMongoDB );
             LimitGroupStorage = new LimitGroupStorage();
-            CloudStorage = new CloudStorage();
-            DashStorage = new DashStorage();
+            CloudStorage = new CloudStorage( DeadlineMongoDB );
+            DashStorage = new DashStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }

@@ -12,7 +12,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The jobs and their tasks.
     /// </summary>
-    public class JobStorage : IJobQueueController
+    public partial class JobStorage : IJobQueueController
     {
         private readonly MongoGenericStorage<Job> m_jobs;
         private readonly MongoGenericStorage<Task> m_tasks;

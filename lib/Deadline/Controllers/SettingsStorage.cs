@@ -9,7 +9,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The repository's settings documents.
     /// </summary>
-    public class SettingsStorage
+    public partial class SettingsStorage
     {
         private const string NetworkSettingsID = "network";
 
@@ -18,6 +18,7 @@ namespace Deadline.Controllers
         public SettingsStorage( MongoDatabase database )
         {
             m_networkSettings = new MongoGenericStorage<DeadlineNetworkSettings>( database, "NetworkSettings" );
+            m_database = database;
         }
 
         /// <summary>

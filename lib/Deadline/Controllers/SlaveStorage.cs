@@ -9,7 +9,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The workers' reports of themselves and their settings.
     /// </summary>
-    public class SlaveStorage
+    public partial class SlaveStorage
     {
         private readonly MongoGenericStorage<SlaveInfo> m_infos;
         private readonly MongoGenericStorage<SlaveSettings> m_settings;

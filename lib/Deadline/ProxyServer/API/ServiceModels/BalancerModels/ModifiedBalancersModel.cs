@@ -1,0 +1,8 @@
+using Deadline.Balancer;
+
+namespace Deadline.ProxyServer.API.ServiceModels.BalancerModels
+{
+    public class ModifiedBalancersModel : ModifiedModel<BalancerInfoSettings>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Deadline.ProxyServer.API.ServiceModels.SettingModels
+{
+    public class RepositoryVersionModel
+    {
+        public string Version { get; set; } = "";
+    }
+}
