@@ -18,7 +18,7 @@ namespace Deadline.Slaves
     /// The Worker: it takes the queued tasks of the jobs it may render, renders them with the job's plugin, and
     /// answers the commands sent to its listener (Shutdown, SetLastTaskAction).
     /// </summary>
-    public class Slave
+    public partial class Slave
     {
         private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds( 2 );
 
@@ -115,6 +115,7 @@ namespace Deadline.Slaves
         {
             RequestShutdown();
             m_renderThread?.Join();
+            StopSandbox();
             UpdateMode();
         }
 
@@ -189,24 +190,16 @@ namespace Deadline.Slaves
         }
 
         /// <summary>
-        /// Takes the first queued task of the highest-priority active job that this Worker may render (pool and
-        /// group "none", or listed in its settings; earlier submissions first) and renders it. False when no task
+        /// Takes the next task that this Worker may render (JobStorage.TakeNextTask) and renders it. False when no task
         /// waits.
         /// </summary>
         public bool RenderNextTask()
         {
-            SlaveSettings settings = DataController.SlaveStorage.GetSlaveSettings( SlaveName );
-            Job[] jobs = DataController.JobStorage.GetJobs()
-                .Where( j => j.Status == JobStatus.Active && IsListed( j.JobPool, settings.Pools ) && IsListed( j.JobGroup, settings.Groups ) )
-                .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).ToArray();
-            foreach( Job job in jobs )
+            Task task = DataController.JobStorage.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( SlaveName ), out Job job );
+            if( task != null )
             {
-                Task task = DataController.JobStorage.GetJobTasks( job.ID ).FirstOrDefault( t => t.Status == TaskStatus.Queued );
-                if( task != null )
-                {
-                    RenderTask( job, task );
-                    return true;
-                }
+                RenderTask( job, task );
+                return true;
             }
 
             if( Status != SlaveStatus.Idle || DateTime.Now - m_info.LastUpdate > PollInterval )
@@ -217,12 +210,6 @@ namespace Deadline.Slaves
             return false;
         }
 
-        private static bool IsListed( string name, string[] names )
-        {
-            return string.IsNullOrEmpty( name ) || string.Equals( name, "none", StringComparison.OrdinalIgnoreCase )
-                || names.Contains( name, StringComparer.OrdinalIgnoreCase );
-        }
-
         /// <summary>
         /// Renders the task with the job's plugin, stores its output as the task's report (an error report when
         /// it failed) and brings the task and the job up to date.
@@ -230,10 +217,6 @@ namespace Deadline.Slaves
         private void RenderTask( Job job, Task task )
         {
             JobStorage jobs = DataController.JobStorage;
-            task.Status = TaskStatus.Rendering;
-            task.SlaveName = SlaveName;
-            task.StartDateTime = DateTime.Now;
-            jobs.SaveTask( task );
             if( job.StartedDateTime == DateTime.MinValue )
             {
                 job.StartedDateTime = task.StartDateTime;
@@ -253,8 +236,8 @@ namespace Deadline.Slaves
             string output;
             try
             {
-                CurrentPlugin = PluginManager.GetInstance().GetPlugin( DataController.RepositoryStorage.Root, job.PluginName );
-                exitCode = CurrentPlugin.RenderTask( job, task, out output );
+                CurrentPlugin = new DeadlinePlugin( job.PluginName );
+                exitCode = RenderTaskInSandbox( job, task, out output );
             }
             catch( Exception e )
             {
