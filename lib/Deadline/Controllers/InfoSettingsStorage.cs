@@ -15,6 +15,11 @@ namespace Deadline.Controllers
     public interface IPrimarySettings : IStoredDocument
     {
         bool Primary { get; set; }
+
+        /// <summary>
+        /// The part of the farm that has one primary (a region); the whole farm unless the settings say otherwise.
+        /// </summary>
+        string PrimaryScope => "";
     }
 
     /// <summary>
@@ -76,46 +81,43 @@ namespace Deadline.Controllers
         }
 
         /// <summary>
-        /// The primary's settings, or null when none is the primary.
+        /// The settings of the primary of the scope, or null when none is the primary.
         /// </summary>
-        public TSettings GetPrimarySettings()
+        public TSettings GetPrimarySettings( string scope = "" )
         {
-            return Settings.GetAll().FirstOrDefault( s => s.Primary );
+            return Settings.GetAll().FirstOrDefault( s => s.Primary && s.PrimaryScope == ( scope ?? "" ) );
         }
 
         /// <summary>
-        /// Saves the settings. When one of them is the primary (the last one, if several say so), the one that was
-        /// the primary before no longer is.
+        /// Saves the settings. When one of them is the primary of its scope (the last one, if several say so), the
+        /// one that was the primary there before no longer is.
         /// </summary>
         public void SaveSettings( params TSettings[] settings )
         {
             lock( s_lock )
             {
-                TSettings primary = settings.LastOrDefault( s => s.Primary );
+                TSettings[] primaries = settings.Where( s => s.Primary ).GroupBy( s => s.PrimaryScope ).Select( g => g.Last() ).ToArray();
                 foreach( TSettings s in settings )
                 {
-                    s.Primary = s == primary;
+                    s.Primary = primaries.Contains( s );
                 }
                 Settings.Save( settings );
-                if( primary != null )
-                {
-                    TSettings[] others = Settings.GetAll().Where( s => s.Primary && s.ID != primary.ID ).ToArray();
-                    Array.ForEach( others, s => s.Primary = false );
-                    Settings.Save( others );
-                }
+                TSettings[] others = Settings.GetAll().Where( s => s.Primary && primaries.Any( p => p.ID != s.ID && p.PrimaryScope == s.PrimaryScope ) ).ToArray();
+                Array.ForEach( others, s => s.Primary = false );
+                Settings.Save( others );
             }
         }
 
         /// <summary>
-        /// Makes newPrimary the primary if oldPrimary still is (no name when none is); false when it isn't, or
-        /// newPrimary has no settings.
+        /// Makes newPrimary the primary of its scope if oldPrimary still is (no name when none is); false when it isn't,
+        /// or newPrimary has no settings.
         /// </summary>
         public bool UpdatePrimary( string oldPrimary, string newPrimary )
         {
             lock( s_lock )
             {
                 TSettings settings = Settings.Get( newPrimary );
-                if( settings == null || ( GetPrimarySettings()?.ID ?? "" ) != ( oldPrimary ?? "" ) )
+                if( settings == null || ( GetPrimarySettings( settings.PrimaryScope )?.ID ?? "" ) != ( oldPrimary ?? "" ) )
                 {
                     return false;
                 }

@@ -1,41 +1,17 @@
 using System.Linq;
 
 using Deadline.LicenseForwarder;
-using Deadline.StorageDB.MongoDB;
 using MongoServer;
 
 namespace Deadline.Controllers
 {
     /// <summary>
-    /// The licence forwarders' reports of themselves and their settings.
+    /// The licence forwarders' reports of themselves, their settings and histories.
     /// </summary>
-    public class LicenseForwarderStorage
+    public class LicenseForwarderStorage : InfoSettingsStorage<LicenseForwarderInfo, LicenseForwarderSettings, LicenseForwarderInfoSettings>
     {
-        private readonly MongoGenericStorage<LicenseForwarderInfo> m_infos;
-        private readonly MongoGenericStorage<LicenseForwarderSettings> m_settings;
-
-        public LicenseForwarderStorage( MongoDatabase database )
+        public LicenseForwarderStorage( MongoDatabase database ) : base( database, "LicenseForwarder" )
         {
-            m_infos = new MongoGenericStorage<LicenseForwarderInfo>( database, "LicenseForwarderInfo" );
-            m_settings = new MongoGenericStorage<LicenseForwarderSettings>( database, "LicenseForwarderSettings" );
-        }
-
-        /// <summary>
-        /// The forwarder's info, or null when it never reported.
-        /// </summary>
-        public LicenseForwarderInfo GetLicenseForwarderInfo( string name )
-        {
-            return m_infos.Get( name );
-        }
-
-        public LicenseForwarderInfo[] GetLicenseForwarderInfos()
-        {
-            return m_infos.GetAll().ToArray();
-        }
-
-        public void SaveLicenseForwarderInfo( LicenseForwarderInfo info )
-        {
-            m_infos.Save( info.Name, info );
         }
 
         /// <summary>
@@ -43,20 +19,20 @@ namespace Deadline.Controllers
         /// </summary>
         public LicenseForwarderSettings GetLicenseForwarderSettings( string name )
         {
-            return m_settings.Get( name ) ?? new LicenseForwarderSettings { Name = name };
+            return Settings.Get( name ) ?? new LicenseForwarderSettings { Name = name };
         }
 
-        public void SaveLicenseForwarderSettings( LicenseForwarderSettings settings )
+        public void SaveLicenseForwarderInfo( LicenseForwarderInfo info )
         {
-            m_settings.Save( settings.Name, settings );
+            Infos.Save( new[] { info } );
         }
 
         /// <summary>
-        /// Deletes the forwarder's info and settings; false when it had neither.
+        /// The running forwarders of the region.
         /// </summary>
-        public bool DeleteLicenseForwarder( string name )
+        public LicenseForwarderInfo[] GetActiveLicenseForwarders( string region )
         {
-            return m_infos.Delete( name ) | m_settings.Delete( name );
+            return Infos.GetAll().Where( i => i.Status == LicenseForwarderStatus.Running && i.Region == ( region ?? "" ) ).ToArray();
         }
     }
 }

@@ -37,6 +37,8 @@ namespace Deadline.Controllers
 
         public HistoryStorage HistoryStorage => new HistoryStorage( m_database );
 
+        private MongoGenericStorage<LockEntry> Locks => new MongoGenericStorage<LockEntry>( m_database, "HousekeepingLocks" );
+
         public void SaveNetworkSettings( DeadlineNetworkSettings settings )
         {
             m_networkSettings.Save( NetworkSettingsID, settings );
@@ -94,7 +96,7 @@ namespace Deadline.Controllers
 
         public LockEntries GetLockEntries()
         {
-            return Documents.Get<LockEntries>() ?? new LockEntries();
+            return new LockEntries { Entries = Locks.GetAll().ToDictionary( e => e.Name ) };
         }
 
         /// <summary>
@@ -123,8 +125,12 @@ namespace Deadline.Controllers
         {
             return UpdateLock( lockName, entry =>
             {
+                if( entry.MachineName != machineName )
+                {
+                    return false;
+                }
                 entry.LastHeartBeat = GetRepositoryDateTime();
-                return entry.MachineName == machineName;
+                return true;
             } );
         }
 
@@ -207,22 +213,18 @@ namespace Deadline.Controllers
             return Documents.Get<UsageBasedLicensing>() ?? new UsageBasedLicensing();
         }
 
+        /// <summary>
+        /// Updates the lock's entry in one step that no other program or thread comes between; what update returns.
+        /// </summary>
         private bool UpdateLock( string lockName, Func<LockEntry, bool> update )
         {
-            lock( s_lock )
+            if( Locks.Get( lockName ) == null )
             {
-                LockEntries locks = GetLockEntries();
-                if( !locks.Entries.TryGetValue( lockName, out LockEntry entry ) )
-                {
-                    locks.Entries[lockName] = entry = new LockEntry();
-                }
-                if( !update( entry ) )
-                {
-                    return false;
-                }
-                Documents.Save( locks );
-                return true;
+                Locks.Save( lockName, new LockEntry { Name = lockName } );
             }
+            bool updated = false;
+            Locks.FindAndModify( e => e.Name == lockName, e => 0, e => updated = update( e ) );
+            return updated;
         }
 
         /// <summary>

@@ -4,11 +4,13 @@ using System.Collections.Generic;
 namespace Deadline.Scheduling
 {
     /// <summary>
-    /// Who holds a repository-wide housekeeping lock, his last heartbeat, and when a holder last finished with
+    /// A repository-wide housekeeping lock: who holds it, the holder's last heartbeat, and when a holder last finished with
     /// its last check.
     /// </summary>
     public class LockEntry
     {
+        public string Name { get; set; } = "";
+
         public string MachineName { get; set; } = "";
 
         public DateTime LastHeartBeat { get; set; }
