@@ -33,12 +33,12 @@ namespace Deadline.Controllers
     }
 
     /// <summary>
-    /// The infos, settings and histories of the programs of one kind that run on several machines, by name; at
-    /// most one of them is the primary.
+    /// The infos, settings and histories of the programs of one kind that run on several machines, by name; where
+    /// their settings can name a primary, at most one of each scope is.
     /// </summary>
     public abstract class InfoSettingsStorage<TInfo, TSettings, TInfoSettings>
         where TInfo : class, IStoredDocument
-        where TSettings : class, IPrimarySettings
+        where TSettings : class, IStoredDocument
         where TInfoSettings : InfoSettings<TInfo, TSettings>, new()
     {
         private static readonly object s_lock = new object();
@@ -85,7 +85,7 @@ namespace Deadline.Controllers
         /// </summary>
         public TSettings GetPrimarySettings( string scope = "" )
         {
-            return Settings.GetAll().FirstOrDefault( s => s.Primary && s.PrimaryScope == ( scope ?? "" ) );
+            return Settings.GetAll().FirstOrDefault( s => s is IPrimarySettings p && p.Primary && p.PrimaryScope == ( scope ?? "" ) );
         }
 
         /// <summary>
@@ -96,14 +96,14 @@ namespace Deadline.Controllers
         {
             lock( s_lock )
             {
-                TSettings[] primaries = settings.Where( s => s.Primary ).GroupBy( s => s.PrimaryScope ).Select( g => g.Last() ).ToArray();
-                foreach( TSettings s in settings )
+                IPrimarySettings[] primaries = settings.OfType<IPrimarySettings>().Where( s => s.Primary ).GroupBy( s => s.PrimaryScope ).Select( g => g.Last() ).ToArray();
+                foreach( IPrimarySettings s in settings.OfType<IPrimarySettings>() )
                 {
                     s.Primary = primaries.Contains( s );
                 }
                 Settings.Save( settings );
-                TSettings[] others = Settings.GetAll().Where( s => s.Primary && primaries.Any( p => p.ID != s.ID && p.PrimaryScope == s.PrimaryScope ) ).ToArray();
-                Array.ForEach( others, s => s.Primary = false );
+                TSettings[] others = Settings.GetAll().Where( s => s is IPrimarySettings o && o.Primary && primaries.Any( p => p.ID != o.ID && p.PrimaryScope == o.PrimaryScope ) ).ToArray();
+                Array.ForEach( others, s => ( (IPrimarySettings)s ).Primary = false );
                 Settings.Save( others );
             }
         }
@@ -117,11 +117,11 @@ namespace Deadline.Controllers
             lock( s_lock )
             {
                 TSettings settings = Settings.Get( newPrimary );
-                if( settings == null || ( GetPrimarySettings( settings.PrimaryScope )?.ID ?? "" ) != ( oldPrimary ?? "" ) )
+                if( !( settings is IPrimarySettings primary ) || ( GetPrimarySettings( primary.PrimaryScope )?.ID ?? "" ) != ( oldPrimary ?? "" ) )
                 {
                     return false;
                 }
-                settings.Primary = true;
+                primary.Primary = true;
                 SaveSettings( settings );
                 return true;
             }
