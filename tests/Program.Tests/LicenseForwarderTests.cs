@@ -76,7 +76,7 @@ namespace Program.Tests
             WriteCertificates();
             int serverPort = FreePort(), forwarderPort = FreePort();
             DeadlineConfig.SetConfigValue( DeadlineConfig.LicenseServerKey, "http://localhost:" + serverPort + "/" );
-            OpenRepository().LicenseForwarderStorage.SaveLicenseForwarderSettings( new LicenseForwarderSettings { Name = Environment2.CleanMachineName, Port = forwarderPort } );
+            OpenRepository().LicenseForwarderStorage.SaveSettings( new LicenseForwarderSettings { Name = Environment2.CleanMachineName, Port = forwarderPort } );
 
             using( Process prompted = Start( "deadlinelicenseforwarder", "-sslpath", "missing.pem" ) )
             {
@@ -98,7 +98,7 @@ namespace Program.Tests
                 HttpResponseMessage answer = client.PostAsync( "http://localhost:" + forwarderPort + "/license/checkout", new StringContent( "feature=render" ) ).Result;
                 Assert.Equal( HttpStatusCode.Forbidden, answer.StatusCode );
                 Assert.StartsWith( "Licence refused", answer.Content.ReadAsStringAsync().Result );
-                Assert.Equal( LicenseForwarderStatus.Running, OpenRepository().LicenseForwarderStorage.GetLicenseForwarderInfo( Environment2.CleanMachineName ).Status );
+                Assert.Equal( LicenseForwarderStatus.Running, OpenRepository().LicenseForwarderStorage.Infos.Get( Environment2.CleanMachineName ).Status );
                 Assert.Contains( "Another License Forwarder instance is already running", RunProgram( "deadlinelicenseforwarder" ).Output );
 
                 server.Kill();
@@ -112,7 +112,7 @@ namespace Program.Tests
             {
                 Array.ForEach( new[] { server, forwarder }, p => p.Kill() );
             }
-            LicenseForwarderInfo info = OpenRepository().LicenseForwarderStorage.GetLicenseForwarderInfo( Environment2.CleanMachineName );
+            LicenseForwarderInfo info = OpenRepository().LicenseForwarderStorage.Infos.Get( Environment2.CleanMachineName );
             Assert.Equal( (LicenseForwarderStatus.Shutdown, forwarderPort), (info.Status, info.Port) );
         }
     }

@@ -8,28 +8,18 @@ namespace Deadline.Reports
     /// </summary>
     public class HistoryEntry
     {
-        public DateTime DateTime { get; set; } = DateTime.Now;
-        public string Text { get; set; } = "";
+        public DateTime Time { get; set; } = DateTime.Now;
+
+        public string Entry { get; set; } = "";
     }
 
     /// <summary>
-    /// The history of one worker, job, pulse or other record, oldest entry first.
+    /// The entries of one history (of a Pulse, a Balancer, the repository, ...), oldest first.
     /// </summary>
     public class HistoryCollection
     {
         public string ID { get; set; } = "";
-        public List<HistoryEntry> Entries { get; set; } = new List<HistoryEntry>();
 
-        /// <summary>
-        /// Appends the entries and keeps the newest maxEntries of them (all of them when maxEntries is not positive).
-        /// </summary>
-        public void AddEntries( IEnumerable<HistoryEntry> entries, int maxEntries )
-        {
-            Entries.AddRange( entries ?? new HistoryEntry[0] );
-            if( maxEntries > 0 && Entries.Count > maxEntries )
-            {
-                Entries.RemoveRange( 0, Entries.Count - maxEntries );
-            }
-        }
+        public List<HistoryEntry> Entries { get; set; } = new List<HistoryEntry>();
     }
 }

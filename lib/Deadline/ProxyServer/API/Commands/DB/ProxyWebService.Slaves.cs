@@ -180,13 +180,13 @@ namespace Deadline.ProxyServer.API.Commands.DB
 
         public bool AddSlaveHistoryEntries( HistoryEntry[] entries, string slaveID, int maxEntries )
         {
-            SlaveStorage.History.Add( slaveID, entries, maxEntries );
+            SlaveStorage.History.AddHistoryEntries( slaveID, entries, maxEntries );
             return true;
         }
 
         public HistoryCollection GetSlaveHistory( string slaveID )
         {
-            return SlaveStorage.History.Get( slaveID );
+            return SlaveStorage.History.GetHistory( slaveID );
         }
 
         private static IEnumerable<string> SlaveNames( string[] names )
