@@ -137,7 +137,7 @@ namespace DeadlineMonitor
                         if (port > 0 && SocketUtils.IsSocketInUse(port))
                         {
                             Trace2.WriteLine("Stopping Monitor");
-                            RemoteCommandUtils.SendLocalCommandToApplication(port, RemoteCommandType.ShutDownLauncher, out MessageCollection messages, out ExceptionCollection exception);
+                            RemoteCommandUtils.SendLocalCommandToApplication(port, RemoteCommandType.ShutdownLauncher, out MessageCollection messages, out ExceptionCollection exception);
 
                             try
                             {

@@ -10,10 +10,8 @@ using Deadline.Applications.Consoles;
 using Deadline.Configuration;
 using Deadline.Launcher;
 using Deadline.IO;
-using Deadline.Net;
 using Deadline.RemoteCommands;
 using Deadline.Scripting;
-using Deadline.Stats;
 using Deadline.StorageDB.RepositoryConnect;
 using FranticX.Applications;
 using FranticX.Applications.Consoles;
@@ -21,9 +19,6 @@ using FranticX.Collections;
 using FranticX.Diagnostics;
 using FranticX.Management;
 using FranticX.Net;
-using FranticX.Processes;
-using FranticX.Reflection;
-using FranticX.Security;
 using FranticX.Threading;
 using FranticX.Utils;
 
@@ -209,7 +204,7 @@ namespace DeadlineLauncher
                 launcherObject.StartLauncher(exeName, parser, startLauncher);
 
                 //Check if we need to start the UI/dispatch loop.
-                if( String.Compare( Path.GetFileName( exeName ), "deadlinelaunchernew.exe", true ) != 0 &&
+                if( String.Compare( Path.GetFileNameWithoutExtension( exeName ), "deadlinelaunchernew", true ) != 0 &&
                     startLauncher && launcherObject.IsRunning )
                 {
                     //First register this launcher with our single instance list.
@@ -336,6 +331,7 @@ namespace DeadlineLauncher
                 parser.AddFlag("-help", "Specify this flag to show the command line usage");
                 parser.AddFlag("-version", "Specify this flag to show the current version information");
                 parser.AddFlag("-nogui", "Specify this flag to run in headless mode with no user interface");
+                parser.AddFlag("-daemon", "Specify this flag to run in headless mode, whatever the client settings say");
                 parser.AddFlag("-shutdown", "Specify this flag to shutdown the running launcher on this machine");
                 parser.AddFlag("-shutdownall", "Specify this flag to shutdown the Workers, pulse, or balancer before shutting down the launcher on this machine");
                 parser.AddFlag("-noslave", "Specify this flag to prevent the Worker from being started if the Launcher is configured to launch the Worker at startup");

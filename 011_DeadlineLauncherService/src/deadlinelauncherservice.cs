@@ -42,10 +42,10 @@ namespace DeadlineLauncherService
         }
 
         m_cancelSource = new System.Threading.CancellationTokenSource();
-        // The lambda reads m_cancelSource when the thread runs, not when it is created; OnStop
-        // sets the field to null under the lock, so the token must be taken before a stop can race
-        // it.
-        m_startLauncherThread = new System.Threading.Thread(() => { StartLauncher(args, m_cancelSource.Token); });
+        // The token is taken here, before the thread runs: OnStop sets the field to null under the
+        // lock.
+        var cancelToken = m_cancelSource.Token;
+        m_startLauncherThread = new System.Threading.Thread(() => { StartLauncher(args, cancelToken); });
         m_startLauncherThread.Start();
       }
     }
@@ -114,7 +114,7 @@ namespace DeadlineLauncherService
       using (var proc = new System.Diagnostics.Process())
       {
         var startInfo = new System.Diagnostics.ProcessStartInfo("deadlinelauncher");
-        startInfo.Arguments = "--shutdownall";
+        startInfo.Arguments = "-shutdownall";
         startInfo.RedirectStandardInput = false;
         startInfo.RedirectStandardOutput = false;
         startInfo.UseShellExecute = false;

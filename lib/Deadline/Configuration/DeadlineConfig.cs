@@ -18,7 +18,7 @@ namespace Deadline.Configuration
     /// The client's configuration: the settings file deadline.ini in the client folder, a "Key=Value" line
     /// each, and the version.
     /// </summary>
-    public static class DeadlineConfig
+    public static partial class DeadlineConfig
     {
         private static string m_currentDirectory;
         private static FileStream m_startupLock;

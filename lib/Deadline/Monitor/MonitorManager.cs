@@ -58,11 +58,11 @@ namespace Deadline.Monitor
         }
 
         /// <summary>
-        /// "-shutdown" sends ShutDownLauncher to the Monitor port; it shuts this Monitor down.
+        /// "-shutdown" sends ShutdownLauncher to the Monitor port; it shuts this Monitor down.
         /// </summary>
         private string HandleCommand( RemoteCommandType command, string data )
         {
-            if( command != RemoteCommandType.ShutDownLauncher )
+            if( command != RemoteCommandType.ShutdownLauncher )
             {
                 return "Unknown command: " + command + " " + data;
             }

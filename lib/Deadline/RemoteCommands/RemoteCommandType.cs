@@ -7,7 +7,24 @@ namespace Deadline.RemoteCommands
     {
         Unknown,
         Shutdown,
-        ShutDownLauncher,
-        SetLastTaskAction
+        ShutdownLauncher,
+        SetLastTaskAction,
+        ShutdownSlave,
+        ShutdownPulse,
+        ShutdownBalancer,
+        ShutdownMonitor,
+        ShutdownRemoteConnectionServer,
+        ShutdownLicenseForwarder,
+        ShutdownWebService,
+        ShutdownLocalPulse,
+        BalancerStop
+    }
+
+    /// <summary>
+    /// How long a sender waits for the answer, in milliseconds.
+    /// </summary>
+    public enum RemoteCommandTimeout
+    {
+        LongOperation = 120000
     }
 }

@@ -18,13 +18,18 @@ namespace Deadline.RemoteCommands
             return SendLocalCommandToApplication( port, command, null, out messages, out exceptions );
         }
 
-        public static bool SendLocalCommandToApplication( int port, RemoteCommandType command, string data, out MessageCollection messages, out ExceptionCollection exceptions )
+        public static bool SendLocalCommandToApplication( int port, RemoteCommandType command, RemoteCommandTimeout timeout, out MessageCollection messages, out ExceptionCollection exceptions )
+        {
+            return SendLocalCommandToApplication( port, command, null, out messages, out exceptions, (int)timeout );
+        }
+
+        public static bool SendLocalCommandToApplication( int port, RemoteCommandType command, string data, out MessageCollection messages, out ExceptionCollection exceptions, int timeout = 0 )
         {
             messages = new MessageCollection();
             exceptions = new ExceptionCollection();
             try
             {
-                using( TcpClient client = new TcpClient() )
+                using( TcpClient client = new TcpClient() { ReceiveTimeout = timeout } )
                 {
                     client.Connect( IPAddress.Loopback, port );
                     using( NetworkStream stream = client.GetStream() )
