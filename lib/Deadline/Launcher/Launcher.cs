@@ -9,6 +9,7 @@ using Deadline.IO;
 using Deadline.RemoteCommands;
 using FranticX.Applications.Consoles;
 using FranticX.Diagnostics;
+using FranticX.Interop;
 using FranticX.Net;
 
 namespace Deadline.Launcher
@@ -144,13 +145,16 @@ namespace Deadline.Launcher
             {
                 case RemoteCommandType.ShutdownSlave:
                     return string.Join( Environment.NewLine, DeadlineConfig.GetSlaveConfigNames().Select( name =>
-                        StopProgram( "Worker '" + DeadlineConfig.GetSlaveNameFromConfigName( name ) + "'", DeadlineConfig.GetSlaveListeningPort( name ), RemoteCommandType.Shutdown, DeadlineConfig.GetSlaveProcessID( name ) ) ) );
+                        StopProgram( "Worker '" + DeadlineConfig.GetSlaveNameFromConfigName( name ) + "'", DeadlineConfig.GetSlaveListeningPort( name ), DeadlineConfig.GetSlaveProcessID( name ), RemoteCommandType.Shutdown ) ) );
                 case RemoteCommandType.ShutdownPulse:
-                    return StopProgram( "Pulse", DeadlineConfig.GetPulseLocalListeningPort(), RemoteCommandType.ShutdownLocalPulse, DeadlineConfig.GetPulseProcessID() );
+                    return StopProgram( "Pulse", DeadlineConfig.GetPulseLocalListeningPort(), DeadlineConfig.GetPulseProcessID(), RemoteCommandType.ShutdownLocalPulse );
                 case RemoteCommandType.ShutdownBalancer:
-                    return StopProgram( "Balancer", DeadlineConfig.GetBalancerListeningPort(), RemoteCommandType.BalancerStop, DeadlineConfig.GetBalancerProcessID() );
+                    return StopProgram( "Balancer", DeadlineConfig.GetBalancerListeningPort(), DeadlineConfig.GetBalancerProcessID(), RemoteCommandType.BalancerStop );
                 case RemoteCommandType.ShutdownMonitor:
-                    return StopProgram( "Monitor", DeadlineConfig.GetMonitorListeningPort(), RemoteCommandType.ShutdownLauncher, DeadlineConfig.GetMonitorProcessID() );
+                    return StopProgram( "Monitor", DeadlineConfig.GetMonitorListeningPort(), DeadlineConfig.GetMonitorProcessID(), RemoteCommandType.ShutdownLauncher );
+                case RemoteCommandType.ShutdownLicenseForwarder:
+                    // It takes no commands: a termination signal ends it, as it ends one started in a terminal.
+                    return StopProgram( "License Forwarder", DeadlineConfig.GetLicenseForwarderListeningPort(), DeadlineConfig.GetLicenseForwarderProcessID(), RemoteCommandType.Unknown );
                 case RemoteCommandType.ShutdownLauncher:
                     Trace2.WriteLine( "The Launcher was asked to shut down" );
                     ExitLauncher();
@@ -161,22 +165,30 @@ namespace Deadline.Launcher
         }
 
         /// <summary>
-        /// Stops a program as its own "-shutdown" does: sends the command to the port that it listens on, then
-        /// waits up to 30 seconds for its process, and kills it if it is still there.
+        /// Stops a program as its own "-shutdown" does: sends the command to the port that it listens on (or, for
+        /// Unknown, the termination signal to its process), then waits up to 30 seconds for its process, and kills it
+        /// if it is still there.
         /// </summary>
-        private static string StopProgram( string name, int port, RemoteCommandType command, int processId )
+        private static string StopProgram( string name, int port, int processId, RemoteCommandType command )
         {
             if( !SocketUtils.IsSocketInUse( port ) )
             {
                 return "No " + name + " to shutdown";
             }
             Trace2.WriteLine( "Shutting down " + name );
-            RemoteCommandUtils.SendLocalCommandToApplication( port, command, out _, out _ );
+            if( command != RemoteCommandType.Unknown )
+            {
+                RemoteCommandUtils.SendLocalCommandToApplication( port, command, out _, out _ );
+            }
             try
             {
                 // Only a recorded process: an id of 0 would name this process's whole group.
                 if( processId > 0 )
                 {
+                    if( command == RemoteCommandType.Unknown )
+                    {
+                        libc.Terminate( processId );
+                    }
                     using( Process process = Process.GetProcessById( processId ) )
                     {
                         if( !process.WaitForExit( 30000 ) )

@@ -17,7 +17,8 @@ namespace Deadline.RemoteCommands
         ShutdownLicenseForwarder,
         ShutdownWebService,
         ShutdownLocalPulse,
-        BalancerStop
+        BalancerStop,
+        RenderTask
     }
 
     /// <summary>
