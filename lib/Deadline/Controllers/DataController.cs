@@ -16,7 +16,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The connection to one repository: its folder and the storages of its database.
     /// </summary>
-    public class DataController : IDisposable
+    public partial class DataController : IDisposable
     {
         public const string DatabaseFileName = "deadline.db";
 
@@ -40,6 +40,7 @@ namespace Deadline.Controllers
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
             LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
+            ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
