@@ -93,7 +93,7 @@ namespace Deadline.Submission
         {
             Job job = new Job
             {
-                ID = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString( "x8" ) + Random.Shared.NextInt64().ToString( "x16" ),
+                ID = NewJobID(),
                 UserName = Environment.UserName,
                 JobSubmitMachine = Environment.MachineName,
                 SubmitDateTime = DateTime.Now,
@@ -132,10 +132,15 @@ namespace Deadline.Submission
             return job;
         }
 
+        internal static string NewJobID()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString( "x8" ) + Random.Shared.NextInt64().ToString( "x16" );
+        }
+
         /// <summary>
         /// Splits the job's frames into tasks of ChunkSize frames each.
         /// </summary>
-        private static List<Task> CreateTasks( Job job )
+        internal static List<Task> CreateTasks( Job job )
         {
             int[] frames;
             try
