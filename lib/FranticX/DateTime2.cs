@@ -2,11 +2,14 @@ using System;
 
 namespace FranticX
 {
+    /// <summary>
+    /// Date and time helpers.
+    /// </summary>
     public static class DateTime2
     {
         /// <summary>
-        /// "Never": earlier than any time a timer is set to.
+        /// The earliest date: a time that has always passed.
         /// </summary>
-        public static DateTime MinValue => DateTime.MinValue;
+        public static readonly DateTime MinValue = DateTime.MinValue;
     }
 }

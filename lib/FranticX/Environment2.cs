@@ -22,5 +22,13 @@ namespace FranticX
         public static string FullyQualifiedDomainName => System.Net.Dns.GetHostEntry( "" ).HostName;
 
         public static string UserName => Environment.UserName;
+
+        /// <summary>
+        /// Whether someone can answer a prompt: the process runs for a user, not as a service.
+        /// </summary>
+        public static bool IsAcceptingInput()
+        {
+            return Environment.UserInteractive;
+        }
     }
 }

@@ -40,6 +40,7 @@ namespace Deadline.Controllers
             CloudStorage = new CloudStorage();
             DashStorage = new DashStorage();
             ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
+            LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -66,6 +67,8 @@ namespace Deadline.Controllers
         public CloudStorage CloudStorage { get; }
 
         public DashStorage DashStorage { get; }
+
+        public LicenseForwarderStorage LicenseForwarderStorage { get; }
 
         /// <summary>
         /// Stores an error that a worker met as an error report of the job (when there is one), and traces it.

@@ -9,6 +9,7 @@ namespace Deadline.RemoteCommands
         Shutdown,
         ShutDownLauncher,
         SetLastTaskAction,
-        RCS_ShutdownRequest
+        RCS_ShutdownRequest,
+        RenderTask
     }
 }
