@@ -70,8 +70,10 @@ namespace DeadlineRCS.Formatters
                     return await ReadRequestBodyDefaultAsync(context);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // The model error makes ApiController reject the request (400) before the action runs.
+                context.ModelState.TryAddModelError(context.ModelName, e.Message);
                 return await InputFormatterResult.FailureAsync();
             }
         }

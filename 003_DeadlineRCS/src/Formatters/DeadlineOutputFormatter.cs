@@ -24,6 +24,9 @@ namespace DeadlineRCS.Formatters
             this.SupportedMediaTypes.Clear();
             this.SupportedMediaTypes.Add(
                 MediaTypeHeaderValue.Parse("application/json"));
+            // The 400 that ApiController gives for a request that fails binding is problem+json.
+            this.SupportedMediaTypes.Add(
+                MediaTypeHeaderValue.Parse("application/problem+json"));
         }
 
 
