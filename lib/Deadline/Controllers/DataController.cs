@@ -35,17 +35,17 @@ namespace Deadline.Controllers
             JobStorage = new JobStorage( DeadlineMongoDB, RepositoryStorage );
             SlaveStorage = new SlaveStorage( DeadlineMongoDB );
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
-            PulseStorage = new PulseStorage();
-            BalancerStorage = new BalancerStorage();
             LimitGroupStorage = new LimitGroupStorage( DeadlineMongoDB );
-            CloudStorage = new CloudStorage();
-            DashStorage = new DashStorage();
             ScriptsStorage = new ScriptsStorage( DeadlineMongoDB, RepositoryStorage );
             PluginStorage = new PluginStorage( DeadlineMongoDB, RepositoryStorage );
             UserStorage = new UserStorage( DeadlineMongoDB );
             StatisticsStorage = new StatisticsStorage( DeadlineMongoDB );
             EnvironmentStorage = new EnvironmentStorage( DeadlineMongoDB );
             RemoteCommandStorage = new RemoteCommandStorage( DeadlineMongoDB );
+            PulseStorage = new PulseStorage( DeadlineMongoDB );
+            BalancerStorage = new BalancerStorage( DeadlineMongoDB );
+            CloudStorage = new CloudStorage( DeadlineMongoDB );
+            DashStorage = new DashStorage( DeadlineMongoDB );
             LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
             ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
         }

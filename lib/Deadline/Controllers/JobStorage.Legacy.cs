@@ -276,7 +276,7 @@ namespace Deadline.Controllers
             {
                 History.Delete( jobId );
             }
-            History.Add( jobId, entries, maxEntries );
+            History.AddHistoryEntries( jobId, entries, maxEntries );
         }
 
         public void AddJobEventQueueEntries( IEnumerable<JobEventQueueEntry> entries )

@@ -18,6 +18,7 @@ namespace Deadline.Controllers
         public SettingsStorage( MongoDatabase database )
         {
             m_networkSettings = new MongoGenericStorage<DeadlineNetworkSettings>( database, "NetworkSettings" );
+            m_database = database;
         }
 
         /// <summary>

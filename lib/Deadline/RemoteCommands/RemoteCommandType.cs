@@ -7,9 +7,26 @@ namespace Deadline.RemoteCommands
     {
         Unknown,
         Shutdown,
-        ShutDownLauncher,
+        ShutdownLauncher,
         SetLastTaskAction,
+        ShutdownSlave,
+        ShutdownPulse,
+        ShutdownBalancer,
+        ShutdownMonitor,
+        ShutdownRemoteConnectionServer,
+        ShutdownLicenseForwarder,
+        ShutdownWebService,
+        ShutdownLocalPulse,
+        BalancerStop,
         RenderTask,
         RCS_ShutdownRequest
+    }
+
+    /// <summary>
+    /// How long a sender waits for the answer, in milliseconds.
+    /// </summary>
+    public enum RemoteCommandTimeout
+    {
+        LongOperation = 120000
     }
 }
