@@ -180,7 +180,7 @@ namespace Deadline.ProxyServer.API.Commands.DB
 
         public bool AddSlaveHistoryEntries( HistoryEntry[] entries, string slaveID, int maxEntries )
         {
-            SlaveStorage.History.AddHistoryEntries( slaveID, entries, maxEntries );
+            SlaveStorage.History.AddHistoryEntries( slaveID, entries ?? new HistoryEntry[0], maxEntries );
             return true;
         }
 
