@@ -2,6 +2,9 @@
 // once it holds a type, so each holds a marker until the issue that fills it deletes its line.
 namespace Deadline.LegacySerializationModels.Api { internal static class NamespaceMarker { } }
 namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class NamespaceMarker { } }
-namespace Deadline.StorageDB { internal static class NamespaceMarker { } }
 namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
 namespace Deadline.Scheduling { internal static class NamespaceMarker { } }
+namespace Deadline.Utilities { internal static class NamespaceMarker { } }
+namespace Deadline.DbSerializationModels { internal static class NamespaceMarker { } }
+namespace Deadline.DataControl.ModelObjectExtensions { internal static class NamespaceMarker { } }
+namespace Deadline.LegacySerializationModels.Configuration { internal static class NamespaceMarker { } }

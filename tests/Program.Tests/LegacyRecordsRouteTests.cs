@@ -42,6 +42,12 @@ namespace Program.Tests
             }
         }
 
+        public string Home => Path.Combine( m_root, "home" );
+
+        public string Repository => Path.Combine( m_root, "repository" );
+
+        public HttpClient Client => m_client;
+
         public (HttpStatusCode Status, string Body) Get( string path )
         {
             return Send( new HttpRequestMessage( HttpMethod.Get, path ) );
@@ -52,7 +58,7 @@ namespace Program.Tests
             return Send( new HttpRequestMessage( HttpMethod.Post, path ) { Content = new StringContent( json, Encoding.UTF8, "application/json" ) } );
         }
 
-        private (HttpStatusCode, string) Send( HttpRequestMessage request )
+        public (HttpStatusCode Status, string Body) Send( HttpRequestMessage request )
         {
             try
             {
