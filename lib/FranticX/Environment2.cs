@@ -17,12 +17,6 @@ namespace FranticX
             }
         }
 
-        public static string MachineName => Environment.MachineName;
-
-        public static string FullyQualifiedDomainName => System.Net.Dns.GetHostEntry( "" ).HostName;
-
-        public static string UserName => Environment.UserName;
-
         /// <summary>
         /// Whether someone can answer a prompt: the process runs for a user, not as a service.
         /// </summary>
@@ -30,5 +24,10 @@ namespace FranticX
         {
             return Environment.UserInteractive;
         }
+        public static string MachineName => Environment.MachineName;
+
+        public static string FullyQualifiedDomainName => System.Net.Dns.GetHostEntry( "" ).HostName;
+
+        public static string UserName => Environment.UserName;
     }
 }

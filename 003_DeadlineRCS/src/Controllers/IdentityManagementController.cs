@@ -125,6 +125,7 @@ namespace DeadlineRCS.Controllers
             Response.ContentLength = 0;
         }
 
+        [NonAction]
         public IdentityDescribeResponse DescribeIdentities(IdentityDescribeRequest request)
         {
             // Every public operation checks for the Admin role first, so nothing is read or
@@ -181,6 +182,7 @@ namespace DeadlineRCS.Controllers
             return identityDescribeResponse;
         }
 
+        [NonAction]
         public EmptyContentResponse UpdateIdentities(UpdateIdentityBatchRequest request)
         {
             ValidateRequesterIsAdmin();
@@ -188,6 +190,7 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
+        [NonAction]
         public EmptyContentResponse DeleteIdentities(RemoveIdentityBatchRequest request)
         {
             ValidateRequesterIsAdmin();
@@ -200,6 +203,7 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
+        [NonAction]
         public GetRcsDirectRegistrationSettingsResponse GetRcsDirectRegistrationSettings()
         {
             ValidateRequesterIsAdmin();
@@ -217,6 +221,7 @@ namespace DeadlineRCS.Controllers
             };
         }
 
+        [NonAction]
         public EmptyContentResponse SetRcsDirectRegistrationSettings(SetRcsDirectRegistrationSettingsBatchRequest request)
         {
             ValidateRequesterIsAdmin();
@@ -250,6 +255,7 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
+        [NonAction]
         public GetLoadBalancerRegistrationSettingsResponse GetLoadBalancerRegistrationSettings()
         {
             ValidateRequesterIsAdmin();
@@ -269,6 +275,7 @@ namespace DeadlineRCS.Controllers
 
       
 
+        [NonAction]
         public EmptyContentResponse SetLoadBalancerRegistrationSettings(SetLoadBalancerRegistrationSettingsBatchRequest request)
         {
             ValidateRequesterIsAdmin();

@@ -4,6 +4,7 @@ using System.IO;
 using Deadline.Configuration;
 using Deadline.Configuration.Plugins;
 using Deadline.Jobs;
+using Deadline.Plugins;
 using Deadline.Reports;
 using Deadline.Slaves;
 using FranticX.Database;
@@ -31,16 +32,22 @@ namespace Deadline.Controllers
 
             RepositoryStorage = new RepositoryStorage( root );
             DeadlineMongoDB = new MongoDatabase( Path.Combine( root, DatabaseFileName ) );
-            JobStorage = new JobStorage( DeadlineMongoDB );
+            JobStorage = new JobStorage( DeadlineMongoDB, RepositoryStorage );
             SlaveStorage = new SlaveStorage( DeadlineMongoDB );
             SettingsStorage = new SettingsStorage( DeadlineMongoDB );
-            PulseStorage = new PulseStorage();
-            BalancerStorage = new BalancerStorage();
-            LimitGroupStorage = new LimitGroupStorage();
-            CloudStorage = new CloudStorage();
-            DashStorage = new DashStorage();
-            ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
+            LimitGroupStorage = new LimitGroupStorage( DeadlineMongoDB );
+            ScriptsStorage = new ScriptsStorage( DeadlineMongoDB, RepositoryStorage );
+            PluginStorage = new PluginStorage( DeadlineMongoDB, RepositoryStorage );
+            UserStorage = new UserStorage( DeadlineMongoDB );
+            StatisticsStorage = new StatisticsStorage( DeadlineMongoDB );
+            EnvironmentStorage = new EnvironmentStorage( DeadlineMongoDB );
+            RemoteCommandStorage = new RemoteCommandStorage( DeadlineMongoDB );
+            PulseStorage = new PulseStorage( DeadlineMongoDB );
+            BalancerStorage = new BalancerStorage( DeadlineMongoDB );
+            CloudStorage = new CloudStorage( DeadlineMongoDB );
+            DashStorage = new DashStorage( DeadlineMongoDB );
             LicenseForwarderStorage = new LicenseForwarderStorage( DeadlineMongoDB );
+            ProxyServerStorage = new ProxyServerStorage( DeadlineMongoDB );
         }
 
         public MongoDatabase DeadlineMongoDB { get; }
@@ -67,6 +74,17 @@ namespace Deadline.Controllers
         public CloudStorage CloudStorage { get; }
 
         public DashStorage DashStorage { get; }
+
+        public ScriptsStorage ScriptsStorage { get; }
+
+        public PluginStorage PluginStorage { get; }
+        public UserStorage UserStorage { get; }
+
+        public StatisticsStorage StatisticsStorage { get; }
+
+        public EnvironmentStorage EnvironmentStorage { get; }
+
+        public RemoteCommandStorage RemoteCommandStorage { get; }
 
         public LicenseForwarderStorage LicenseForwarderStorage { get; }
 

@@ -43,8 +43,6 @@ namespace Deadline.Slaves
 
         public DataController DataController => m_manager.DataController;
 
-        public SlaveOnLastTaskComplete SlaveOnLastTaskComplete { get; set; } = SlaveOnLastTaskComplete.Continue;
-
         public string SlaveLastMessage
         {
             get => m_info.LastMessage;
@@ -154,7 +152,8 @@ namespace Deadline.Slaves
                     RequestShutdown();
                     return "Worker '" + SlaveName + "' is shutting down";
                 case RemoteCommandType.SetLastTaskAction when Enum.TryParse( data, true, out SlaveOnLastTaskComplete action ):
-                    SlaveOnLastTaskComplete = action;
+                    m_lastTaskAction = action;
+                    m_wake.Set();
                     Trace2.WriteLine( "Worker '" + SlaveName + "' will " + action + " after its current task" );
                     return "Worker '" + SlaveName + "' will " + action + " after its current task";
                 default:
@@ -166,6 +165,13 @@ namespace Deadline.Slaves
         {
             while( !ShutdownRequested )
             {
+                if( SlaveOnLastTaskComplete != SlaveOnLastTaskComplete.Continue )
+                {
+                    Trace2.WriteLine( "Worker '" + SlaveName + "' stops after its task (" + SlaveOnLastTaskComplete + ")" );
+                    RequestShutdown();
+                    break;
+                }
+
                 bool rendered = false;
                 try
                 {
@@ -176,12 +182,7 @@ namespace Deadline.Slaves
                     Trace2.WriteLine( "The Worker could not take or finish a task: " + ExceptionUtils.ToString( e ) );
                 }
 
-                if( rendered && SlaveOnLastTaskComplete != SlaveOnLastTaskComplete.Continue )
-                {
-                    Trace2.WriteLine( "Worker '" + SlaveName + "' stops after its task (" + SlaveOnLastTaskComplete + ")" );
-                    RequestShutdown();
-                }
-                else if( !rendered )
+                if( !rendered )
                 {
                     m_wake.Wait( PollInterval );
                     m_wake.Reset();
@@ -260,7 +261,7 @@ namespace Deadline.Slaves
             task.Status = succeeded ? TaskStatus.Completed : TaskStatus.Failed;
             task.Errors += succeeded ? 0 : 1;
             jobs.SaveTask( task );
-            UpdateJobProgress( job.ID );
+            jobs.UpdateJobProgress( job.ID );
 
             Trace2.WriteLine( "Task " + task.TaskID + " of job \"" + job.Name + "\" " + ( succeeded ? "completed" : "failed with exit code " + exitCode ) );
             m_info.CompletedTasks += succeeded ? 1 : 0;
@@ -271,24 +272,6 @@ namespace Deadline.Slaves
             Status = SlaveStatus.Idle;
             SlaveLastMessage = "Finished task " + task.TaskID + " of job \"" + job.Name + "\"";
             ReportSlaveInfo( false, false );
-        }
-
-        /// <summary>
-        /// Counts the job's completed tasks; once none is queued or rendering, the job is completed, or failed when
-        /// one of its tasks failed.
-        /// </summary>
-        private void UpdateJobProgress( string jobId )
-        {
-            JobStorage jobs = DataController.JobStorage;
-            Job job = jobs.GetJob( jobId );
-            Task[] tasks = jobs.GetJobTasks( jobId );
-            job.CompletedChunks = tasks.Count( t => t.Status == TaskStatus.Completed );
-            if( tasks.All( t => t.Status == TaskStatus.Completed || t.Status == TaskStatus.Failed ) )
-            {
-                job.Status = tasks.Any( t => t.Status == TaskStatus.Failed ) ? JobStatus.Failed : JobStatus.Completed;
-                job.CompletedDateTime = DateTime.Now;
-            }
-            jobs.SaveJob( job );
         }
     }
 }
