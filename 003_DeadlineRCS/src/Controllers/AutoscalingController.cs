@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Deadline.Configuration;
 using Deadline.Controllers;
 using Deadline.Models;

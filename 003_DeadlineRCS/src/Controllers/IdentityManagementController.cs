@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Deadline.Models;
 using Deadline.Models.Enums;
 using Deadline.Models.Mappers;
