@@ -168,9 +168,8 @@ namespace DeadlineRCS.Formatters
 
             bodyContent = await reader.ReadToEndAsync();
 
-            // Despite its name, a true flag disposes the reader, which also closes the request
-            // body stream. The default path leaves the reader undisposed.
-            if (leaveStreamOpen)
+            // Disposing the reader also closes the request body stream.
+            if (!leaveStreamOpen)
             {
                 reader.Dispose();
             }
