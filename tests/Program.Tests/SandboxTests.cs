@@ -28,6 +28,9 @@ namespace Program.Tests
             Assert.Contains( "Invalid socket 'abc'", invalid.Output );
             Assert.NotEqual( 0, invalid.Code );
             Assert.Equal( 0, RunProgram( "deadlinesandbox" ).Code );
+            var noServer = RunProgram( "deadlinesandbox", "-socket", "1", "-proxy", "127.0.0.1:" + LicenseForwarderTests.FreePort() );
+            Assert.Contains( "Could not connect to the Remote Connection Server", noServer.Output );
+            Assert.NotEqual( 0, noServer.Code );
 
             UseRepository();
             WorkFile( "plugin.info", "Executable=/bin/sh", "Arguments=-c \"echo frames <STARTFRAME> to <ENDFRAME>; exit 4\"" );

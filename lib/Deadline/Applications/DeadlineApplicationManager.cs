@@ -55,7 +55,7 @@ namespace Deadline.Applications
         /// <summary>
         /// Connects to the given repository; throws DatabaseConnectionException when it cannot be reached.
         /// </summary>
-        public void Connect( RepositoryConnectionSettings settings, bool unused )
+        public virtual void Connect( RepositoryConnectionSettings settings, bool unused )
         {
             Disconnect();
             DataController = new DataController( settings );

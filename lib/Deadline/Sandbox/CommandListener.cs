@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 
 using Deadline.Applications;
 using Deadline.Configuration.Plugins;
 using Deadline.Controllers;
+using Deadline.IO;
 using Deadline.Jobs;
 using Deadline.RemoteCommands;
 using FranticX.Diagnostics;
@@ -47,8 +49,8 @@ namespace Deadline.Sandbox
         }
 
         /// <summary>
-        /// Renders the task with its job's plugin from the repository; an error is answered as exit code -1 and
-        /// the error's text.
+        /// Renders the task with its job's plugin from the repository, or through the Remote Connection Server (the
+        /// plugin is then copied to the client's temp folder); an error is answered as exit code -1 and its text.
         /// </summary>
         private static string RenderTask( string data )
         {
@@ -56,12 +58,27 @@ namespace Deadline.Sandbox
             string output;
             try
             {
-                DataController dataController = DeadlineApplicationManager.GetBaseInstance()?.DataController
-                    ?? throw new InvalidOperationException( "The sandbox is standalone: it has no repository to read the job from." );
+                SandboxManager manager = (SandboxManager)DeadlineApplicationManager.GetBaseInstance();
                 string[] ids = data.Split( ' ' );
-                Job job = dataController.JobStorage.GetJob( ids[0] ) ?? throw new ArgumentException( "No job \"" + ids[0] + "\"." );
-                Task task = dataController.JobStorage.GetJobTasks( job.ID ).Single( t => t.TaskID.ToString() == ids[1] );
-                exitCode = PluginManager.GetInstance().GetPlugin( dataController.RepositoryStorage.Root, job.PluginName ).RenderTask( job, task, out output );
+                Job job;
+                Task task;
+                string root;
+                if( manager.RemoteConnection != null )
+                {
+                    job = manager.RemoteConnection.Get<Job>( "db/jobs/" + ids[0] ) ?? throw new ArgumentException( "No job \"" + ids[0] + "\"." );
+                    task = manager.RemoteConnection.Get<Task>( "db/jobs/" + job.ID + "/task/" + ids[1] ) ?? throw new ArgumentException( "No task " + ids[1] + "." );
+                    root = Path.Combine( DeadlineClientPath.DeadlineClientTemp, "repository" );
+                    manager.RemoteConnection.CopyFile( "plugins/" + job.PluginName + "/" + job.PluginName + ".py", root );
+                }
+                else
+                {
+                    DataController dataController = manager.DataController
+                        ?? throw new InvalidOperationException( "The sandbox is standalone: it has no repository to read the job from." );
+                    job = dataController.JobStorage.GetJob( ids[0] ) ?? throw new ArgumentException( "No job \"" + ids[0] + "\"." );
+                    task = dataController.JobStorage.GetJobTasks( job.ID ).Single( t => t.TaskID.ToString() == ids[1] );
+                    root = dataController.RepositoryStorage.Root;
+                }
+                exitCode = PluginManager.GetInstance().GetPlugin( root, job.PluginName ).RenderTask( job, task, out output );
             }
             catch( Exception e )
             {
