@@ -1,5 +1,4 @@
 using Deadline.ProxyServer;
-using Deadline.StorageDB.MongoDB;
 using MongoServer;
 
 namespace Deadline.Controllers
@@ -7,15 +6,10 @@ namespace Deadline.Controllers
     /// <summary>
     /// The remote connection servers' settings and status records, by machine name.
     /// </summary>
-    public class ProxyServerStorage
+    public class ProxyServerStorage : InfoSettingsStorage<ProxyServerInfo, ProxyServerSettings, ProxyServerInfoSettings>
     {
-        private readonly MongoGenericStorage<ProxyServerSettings> m_settings;
-        private readonly MongoGenericStorage<ProxyServerInfo> m_infos;
-
-        public ProxyServerStorage( MongoDatabase database )
+        public ProxyServerStorage( MongoDatabase database ) : base( database, "ProxyServer" )
         {
-            m_settings = new MongoGenericStorage<ProxyServerSettings>( database, "ProxyServerSettings" );
-            m_infos = new MongoGenericStorage<ProxyServerInfo>( database, "ProxyServerInfo" );
         }
 
         /// <summary>
@@ -23,12 +17,12 @@ namespace Deadline.Controllers
         /// </summary>
         public ProxyServerSettings GetProxyServerSettings( string name, bool invalidateCache = true )
         {
-            return m_settings.Get( name ) ?? new ProxyServerSettings { ProxyServerName = name };
+            return Settings.Get( name ) ?? new ProxyServerSettings { ProxyServerName = name };
         }
 
         public void SaveProxyServerSettings( ProxyServerSettings settings )
         {
-            m_settings.Save( settings.ProxyServerName, settings );
+            SaveSettings( settings );
         }
 
         /// <summary>
@@ -36,12 +30,12 @@ namespace Deadline.Controllers
         /// </summary>
         public ProxyServerInfo GetProxyServerInfo( string name, bool invalidateCache = true )
         {
-            return m_infos.Get( name ) ?? new ProxyServerInfo { ProxyServerName = name };
+            return Infos.Get( name ) ?? new ProxyServerInfo { ProxyServerName = name };
         }
 
         public void SaveProxyServerInfo( ProxyServerInfo info )
         {
-            m_infos.Save( info.ProxyServerName, info );
+            Infos.Save( new[] { info } );
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 
+using Deadline.Controllers;
+using Deadline.StorageDB.MongoDB;
+
 namespace Deadline.ProxyServer
 {
     public enum ProxyServerStatus
@@ -13,7 +16,7 @@ namespace Deadline.ProxyServer
     /// <summary>
     /// What a running remote connection server reports of itself and its machine.
     /// </summary>
-    public class ProxyServerInfo
+    public class ProxyServerInfo : IStoredDocument
     {
         public string ProxyServerName { get; set; } = "";
         public string HostName { get; set; } = "";
@@ -43,5 +46,12 @@ namespace Deadline.ProxyServer
         public long DiskWrites { get; set; }
         public long DiskSpace { get; set; }
         public string DiskSpaceString { get; set; } = "";
+        public DateTime LastWriteTime { get; set; }
+
+        string IStoredDocument.ID => ProxyServerName;
+    }
+
+    public class ProxyServerInfoSettings : InfoSettings<ProxyServerInfo, ProxyServerSettings>
+    {
     }
 }

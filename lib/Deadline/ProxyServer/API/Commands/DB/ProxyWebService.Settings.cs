@@ -192,6 +192,22 @@ namespace Deadline.ProxyServer.API.Commands.DB
             return true;
         }
 
+        public DeadlineNetworkFilters GetNetworkFilters()
+        {
+            return RepositorySettings.GetNetworkFilters();
+        }
+
+        /// <summary>
+        /// The filters are part of the network settings.
+        /// </summary>
+        public bool SaveNetworkFilters( DeadlineNetworkFilters filters )
+        {
+            DeadlineNetworkSettings settings = RepositorySettings.GetRecentNetworkSettings();
+            settings.NetworkFilters = filters;
+            RepositorySettings.SaveNetworkSettings( settings );
+            return true;
+        }
+
         public RepositoryVersionModel GetVersions()
         {
             return new RepositoryVersionModel { Version = typeof( DeadlineConfig ).Assembly.GetName().Version.ToString() };

@@ -1,0 +1,6 @@
+namespace Deadline.ProxyServer.API.ServiceModels
+{
+    public class ModifiedProxyServersModel : ModifiedModel<ProxyServerInfoSettings>
+    {
+    }
+}
