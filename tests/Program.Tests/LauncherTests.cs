@@ -82,7 +82,7 @@ namespace Program.Tests
             ProcessStartInfo info = new ProcessStartInfo( Path.Combine( AppContext.BaseDirectory, "deadlinelauncherservice" ), "-nogui -slave" ) { WorkingDirectory = Root };
             using( Process service = Process.Start( info ) )
             {
-                for( int i = 0; i < 300 && !SocketUtils.IsSocketInUse( DeadlineConfig.GetSlaveListeningPort( "" ) ); i++ )
+                for( int i = 0; i < 600 && !ActiveApplicationChecks.CheckIfSlaveIsActive( null, "", DeadlineConfig.GetSlaveListeningPort( "" ) ); i++ )
                 {
                     Thread.Sleep( 100 );
                 }

@@ -34,6 +34,8 @@ namespace Deadline.Configuration
 
         public static void SetRemoteConnectionServerProcessID( int processId ) => SetConfigValue( "RemoteConnectionServerProcessID", processId.ToString() );
 
+        public static int GetRemoteConnectionServerProcessID() => GetIntValue( "RemoteConnectionServerProcessID" );
+
         public static int[] GetInstalledVersionIntArray()
         {
             Version version = typeof( DeadlineConfig ).Assembly.GetName().Version;

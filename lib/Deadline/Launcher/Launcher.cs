@@ -152,6 +152,8 @@ namespace Deadline.Launcher
                     return StopProgram( "Balancer", DeadlineConfig.GetBalancerListeningPort(), DeadlineConfig.GetBalancerProcessID(), RemoteCommandType.BalancerStop );
                 case RemoteCommandType.ShutdownMonitor:
                     return StopProgram( "Monitor", DeadlineConfig.GetMonitorListeningPort(), DeadlineConfig.GetMonitorProcessID(), RemoteCommandType.ShutdownLauncher );
+                case RemoteCommandType.ShutdownRemoteConnectionServer:
+                    return StopProgram( "Remote Connection Server", DeadlineConfig.GetRemoteConnectionServerListeningPort(), DeadlineConfig.GetRemoteConnectionServerProcessID(), RemoteCommandType.RCS_ShutdownRequest );
                 case RemoteCommandType.ShutdownLicenseForwarder:
                     // It takes no commands: a termination signal ends it, as it ends one started in a terminal.
                     return StopProgram( "License Forwarder", DeadlineConfig.GetLicenseForwarderListeningPort(), DeadlineConfig.GetLicenseForwarderProcessID(), RemoteCommandType.Unknown );
