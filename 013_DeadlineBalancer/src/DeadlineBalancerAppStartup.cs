@@ -39,11 +39,11 @@ namespace DeadlineBalancer
                 parser.AddFlag("-shutdown", "Specify this flag to shutdown all running balancers on this machine");
                 // Short alias of -shutdown; Run checks both names.
                 parser.AddFlag("-s", "Specify this flag to shutdown all running balancers on this machine");
-                parser.AddSetting("-py-ver", "2", "Specify the Python version for this Balancer instance to use");
+                parser.AddSetting("-py-ver", "3", "Specify the Python version for this Balancer instance to use");
                 parser.ParseArguments(args);
 
                 // The Python runtime has to be initialized before Run, since the script manager
-                // there depends on it; -py-ver defaults to "2".
+                // there depends on it; -py-ver defaults to "3", the only Python here.
                 DeadlinePythonRuntime.Initialize(DeadlinePythonRuntime.ResolvePythonVersion(DeadlineApplication.Balancer, parser.GetSetting("-py-ver")));
 
                 return DeadlineBalancerApp.Run(parser);

@@ -5,3 +5,4 @@ namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class 
 namespace Deadline.StorageDB { internal static class NamespaceMarker { } }
 namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
 namespace Deadline.Scheduling { internal static class NamespaceMarker { } }
+namespace Deadline.Threading { internal static class NamespaceMarker { } }

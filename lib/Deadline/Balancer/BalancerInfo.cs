@@ -8,7 +8,7 @@ namespace Deadline.Balancer
     /// <summary>
     /// What a Balancer reports of itself to the repository.
     /// </summary>
-    public class BalancerInfo : IStoredDocument
+    public partial class BalancerInfo : IStoredDocument
     {
         public string Name { get; set; } = "";
 

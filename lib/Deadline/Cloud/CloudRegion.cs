@@ -7,7 +7,7 @@ namespace Deadline.Cloud
     /// <summary>
     /// A region of a cloud provider that the Balancers start instances in, by its cloud ID.
     /// </summary>
-    public class CloudRegion : IStoredDocument
+    public partial class CloudRegion : IStoredDocument
     {
         public string ID { get; set; } = "";
 
@@ -47,7 +47,7 @@ namespace Deadline.Cloud
     /// <summary>
     /// A group of the farm whose jobs the instances of a cloud region render.
     /// </summary>
-    public class GroupMapping
+    public partial class GroupMapping
     {
         public string CloudID { get; set; } = "";
 

@@ -6,6 +6,9 @@ namespace Deadline.Configuration
     /// </summary>
     public static partial class DeadlineConfig
     {
+        public const string PulseAppName = "deadlinepulse";
+        public const string BalancerAppName = "deadlinebalancer";
+
         public static int GetPulseLocalListeningPort()
         {
             return GetIntValue( "PulseLocalListeningPort" );

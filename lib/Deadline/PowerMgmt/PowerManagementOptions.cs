@@ -5,7 +5,7 @@ namespace Deadline.PowerMgmt
     /// <summary>
     /// The farm's power management options, as the clients that edit them save them.
     /// </summary>
-    public class PowerManagementOptions : OpaqueDocument
+    public partial class PowerManagementOptions : OpaqueDocument
     {
     }
 }

@@ -8,7 +8,7 @@ namespace Deadline.Pulses
     /// <summary>
     /// What a Pulse reports of itself to the repository.
     /// </summary>
-    public class PulseInfo : IStoredDocument
+    public partial class PulseInfo : IStoredDocument
     {
         public string Name { get; set; } = "";
 

@@ -29,6 +29,7 @@ namespace Deadline.Slaves
         private readonly ManualResetEventSlim m_wake = new ManualResetEventSlim( false );
         private RemoteCommandListener m_listener;
         private Thread m_renderThread;
+        private Timer m_heartbeat;
 
         public Slave( SlaveManager manager, string slaveName, string configName )
         {
@@ -81,6 +82,8 @@ namespace Deadline.Slaves
             ReportSlaveInfo( true, false );
             m_renderThread = new Thread( RenderLoop ) { Name = "SlaveRenderThread", IsBackground = true };
             m_renderThread.Start();
+            // While a task renders, the info is still brought up to date, so that the Pulse does not take the Worker for stalled.
+            m_heartbeat = new Timer( _ => { if( Status == SlaveStatus.Rendering ) ReportSlaveInfo( false, false ); }, null, PollInterval, PollInterval );
             UpdateMode();
         }
 

@@ -5,7 +5,8 @@ namespace Deadline.Slaves
         Unknown,
         Idle,
         Rendering,
-        Stopped
+        Stopped,
+        Stalled
     }
 
     /// <summary>

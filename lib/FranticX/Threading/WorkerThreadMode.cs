@@ -11,6 +11,10 @@ namespace FranticX.Threading
         WorkerShutdown,
         Paused,
         ShuttingDown,
-        Stopping
+        Stopping,
+        Error,
+        Offline,
+        MODE_INIT,
+        MODE_RELOADCONFIGURATION
     }
 }

@@ -8,7 +8,7 @@ namespace Deadline.Configuration.Plugins
     /// <summary>
     /// The render plugins that this process has loaded from the repository's plugins folder.
     /// </summary>
-    public class PluginManager
+    public partial class PluginManager
     {
         private static PluginManager m_instance;
 
@@ -21,7 +21,7 @@ namespace Deadline.Configuration.Plugins
 
         /// <summary>
         /// The plugin of that name in the repository, loaded (again, after DeallocateVersion) from its folder
-        /// plugins/&lt;name&gt;/&lt;name&gt;.py.
+        /// plugins/&lt;name&gt;/&lt;name&gt;.py (cloud/ for the Balancer).
         /// </summary>
         public DeadlinePlugin GetPlugin( string repositoryRoot, string pluginName )
         {
@@ -29,7 +29,7 @@ namespace Deadline.Configuration.Plugins
             {
                 if( !m_plugins.TryGetValue( pluginName, out DeadlinePlugin plugin ) )
                 {
-                    string folder = Path.Combine( repositoryRoot, "plugins", pluginName );
+                    string folder = Path.Combine( repositoryRoot, s_versionType == VersionType.BALANCER ? "cloud" : "plugins", pluginName );
                     if( !File.Exists( Path.Combine( folder, pluginName + ".py" ) ) )
                     {
                         throw new FileNotFoundException( "The repository has no plugin \"" + pluginName + "\" (looked for " + Path.Combine( folder, pluginName + ".py" ) + ")." );
