@@ -3,3 +3,4 @@
 namespace Deadline.LegacySerializationModels.Api { internal static class NamespaceMarker { } }
 namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class NamespaceMarker { } }
 namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
+namespace Deadline.Threading { internal static class NamespaceMarker { } }
