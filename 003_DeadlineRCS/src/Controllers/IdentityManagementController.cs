@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Deadline.Models;
 using Deadline.Models.Enums;
 using Deadline.Models.Mappers;
@@ -125,6 +129,7 @@ namespace DeadlineRCS.Controllers
             Response.ContentLength = 0;
         }
 
+        [NonAction]
         public IdentityDescribeResponse DescribeIdentities(IdentityDescribeRequest request)
         {
             // Every public operation checks for the Admin role first, so nothing is read or
@@ -181,6 +186,7 @@ namespace DeadlineRCS.Controllers
             return identityDescribeResponse;
         }
 
+        [NonAction]
         public EmptyContentResponse UpdateIdentities(UpdateIdentityBatchRequest request)
         {
             ValidateRequesterIsAdmin();
@@ -188,6 +194,7 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
+        [NonAction]
         public EmptyContentResponse DeleteIdentities(RemoveIdentityBatchRequest request)
         {
             ValidateRequesterIsAdmin();
@@ -200,6 +207,7 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
+        [NonAction]
         public GetRcsDirectRegistrationSettingsResponse GetRcsDirectRegistrationSettings()
         {
             ValidateRequesterIsAdmin();
@@ -217,6 +225,7 @@ namespace DeadlineRCS.Controllers
             };
         }
 
+        [NonAction]
         public EmptyContentResponse SetRcsDirectRegistrationSettings(SetRcsDirectRegistrationSettingsBatchRequest request)
         {
             ValidateRequesterIsAdmin();
@@ -250,6 +259,7 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
+        [NonAction]
         public GetLoadBalancerRegistrationSettingsResponse GetLoadBalancerRegistrationSettings()
         {
             ValidateRequesterIsAdmin();
@@ -269,6 +279,7 @@ namespace DeadlineRCS.Controllers
 
       
 
+        [NonAction]
         public EmptyContentResponse SetLoadBalancerRegistrationSettings(SetLoadBalancerRegistrationSettingsBatchRequest request)
         {
             ValidateRequesterIsAdmin();

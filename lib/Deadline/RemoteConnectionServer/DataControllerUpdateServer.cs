@@ -4,6 +4,8 @@ using System.Linq;
 
 using Deadline.Controllers;
 using Deadline.Jobs;
+using Deadline.ProxyServer.API.ServiceModels.BalancerModels;
+using Deadline.ProxyServer.API.ServiceModels.PulseModels;
 using Deadline.RemoteConnectionServer.SerializationModel.Update;
 using Deadline.Slaves;
 using Newtonsoft.Json;
@@ -11,8 +13,9 @@ using Newtonsoft.Json;
 namespace Deadline.RemoteConnectionServer
 {
     /// <summary>
-    /// Serves /rcs/v1/update: each client session follows the storages and gets, per call, what changed
-    /// since its last one (everything on its first).
+    /// Serves /rcs/v1/update: each client session follows the storages (jobs and workers through their
+    /// auto-updates, the others by what was saved or deleted since its last call) and gets, per call, what
+    /// changed since its last one (everything on its first).
     /// </summary>
     public class DataControllerUpdateServer
     {
@@ -42,6 +45,14 @@ namespace Deadline.RemoteConnectionServer
                 session.SettingsSent = settings;
                 (response.Jobs, response.DeletedJobs) = session.Jobs.Take();
                 (response.Slaves, response.DeletedSlaves) = session.Slaves.Take();
+                session.Pulses = m_dataController.PulseStorage.GetModified( session.Pulses );
+                (response.Pulses, response.DeletedPulses) = (session.Pulses.Modified.ToArray(), session.Pulses.Deleted.ToArray());
+                session.Balancers = m_dataController.BalancerStorage.GetModified( session.Balancers );
+                (response.Balancers, response.DeletedBalancers) = (session.Balancers.Modified.ToArray(), session.Balancers.Deleted.ToArray());
+                DateTime now = DateTime.Now;
+                response.LimitGroups = m_dataController.LimitGroupStorage.GetLimitGroups().Where( g => g.LastWriteTime > session.LimitGroupsSince ).ToArray();
+                response.DeletedLimitGroups = m_dataController.LimitGroupStorage.GetLimitGroupsDeletedSince( session.LimitGroupsSince );
+                session.LimitGroupsSince = now;
                 return response;
             }
         }
@@ -62,6 +73,15 @@ namespace Deadline.RemoteConnectionServer
             public ChangeSet<SlaveInfo> Slaves { get; } = new ChangeSet<SlaveInfo>( s => s.Name );
 
             public string SettingsSent { get; set; }
+
+            /// <summary>
+            /// What the pulses' and balancers' storages last sent (null before the first call).
+            /// </summary>
+            public ModifiedPulseModel Pulses { get; set; }
+
+            public ModifiedBalancersModel Balancers { get; set; }
+
+            public DateTime LimitGroupsSince { get; set; } = DateTime.MinValue;
 
             public void Dispose()
             {
