@@ -272,11 +272,12 @@ namespace Deadline.Controllers
         /// </summary>
         public void AddJobHistoryEntries( string jobId, HistoryEntry[] entries, int maxEntries, bool replace )
         {
+            HistoryStorage history = History;
             if( replace )
             {
-                History.Delete( jobId );
+                history.Delete( jobId );
             }
-            History.AddHistoryEntries( jobId, entries, maxEntries );
+            history.AddHistoryEntries( jobId, entries ?? new HistoryEntry[0], maxEntries );
         }
 
         public void AddJobEventQueueEntries( IEnumerable<JobEventQueueEntry> entries )
@@ -320,38 +321,6 @@ namespace Deadline.Controllers
                 SaveJob( job );
             }
             return job != null;
-        }
-
-        /// <summary>
-        /// Gives the jobs in one of the pools (or groups) the replacement instead ("none" when there is none).
-        /// </summary>
-        public void PurgePoolsOrGroups( string[] names, string replacement, bool groups )
-        {
-            names ??= new string[0];
-            replacement = string.IsNullOrEmpty( replacement ) ? "none" : replacement;
-            foreach( Job job in GetJobs() )
-            {
-                bool changed = false;
-                if( groups && names.Contains( job.JobGroup, StringComparer.OrdinalIgnoreCase ) )
-                {
-                    job.JobGroup = replacement;
-                    changed = true;
-                }
-                if( !groups && names.Contains( job.JobPool, StringComparer.OrdinalIgnoreCase ) )
-                {
-                    job.JobPool = replacement;
-                    changed = true;
-                }
-                if( !groups && names.Contains( job.JobSecondaryPool, StringComparer.OrdinalIgnoreCase ) )
-                {
-                    job.JobSecondaryPool = "";
-                    changed = true;
-                }
-                if( changed )
-                {
-                    SaveJob( job );
-                }
-            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -169,16 +170,29 @@ namespace Deadline.ProxyServer.API.Commands.DB
             return Jobs.SetBadSlaves( jobID, slaveNames, false );
         }
 
+        /// <summary>
+        /// Moves the jobs in one of the groups to the replacement ("none" when there is none).
+        /// </summary>
         public bool PurgeGroupsFromJobs( string[] groups, string replacementGroup )
         {
-            Jobs.PurgePoolsOrGroups( groups, replacementGroup, true );
+            Jobs.RenamePoolsAndGroups( new Dictionary<string, string>(), Replacements( groups, replacementGroup ) );
             return true;
         }
 
+        /// <summary>
+        /// Moves the jobs in one of the pools (as pool or secondary pool) to the replacement ("none" when there is
+        /// none).
+        /// </summary>
         public bool PurgePoolsFromJobs( string[] pools, string replacementPool )
         {
-            Jobs.PurgePoolsOrGroups( pools, replacementPool, false );
+            Jobs.RenamePoolsAndGroups( Replacements( pools, replacementPool ), new Dictionary<string, string>() );
             return true;
+        }
+
+        private static Dictionary<string, string> Replacements( string[] names, string replacement )
+        {
+            return ( names ?? new string[0] ).Distinct( StringComparer.OrdinalIgnoreCase )
+                .ToDictionary( n => n, n => string.IsNullOrEmpty( replacement ) ? "none" : replacement, StringComparer.OrdinalIgnoreCase );
         }
 
         public Task GetTask( string jobId, string taskId, bool invalidateCache )
