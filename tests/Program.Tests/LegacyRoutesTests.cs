@@ -93,13 +93,19 @@ namespace Program.Tests
 
             Post( "/db/jobs/badslaves/set?jobID=" + second, new[] { "w3" } );
             Assert.Equal( JTokenType.Null, JObject.Parse( Post( "/db/jobs/tasks/dequeue/next", new { SlaveName = "w3" } ) )["Task"].Type );
+            JObject unsubmitted = JObject.Parse( Get( "/db/jobs/" + second ) );
+            unsubmitted["Unsubmitted"] = true;
+            Assert.Equal( "true", Post( "/db/jobs/properties/update", unsubmitted ) );
+            Assert.Equal( JTokenType.Null, JObject.Parse( Post( "/db/jobs/tasks/dequeue/next", new { SlaveName = "w2" } ) )["Task"].Type );
+            Assert.Equal( "true", Post( "/db/jobs/mark/submitted", new { ID = second } ) );
             JObject taken = JObject.Parse( Post( "/db/jobs/tasks/dequeue/next", new { SlaveName = "w2" } ) );
             Assert.Equal( (second, 0, 2, "w2"), ((string)taken["Task"]["JobID"], (int)taken["Task"]["TaskID"], (int)taken["Task"]["Status"], (string)taken["Task"]["SlaveName"]) );
 
             Assert.Equal( "true", Post( "/db/jobs/reports/add", new { Report = new { JobID = second, TaskID = 0, Text = "rendered frame 5" } } ) );
             JToken report = JObject.Parse( Post( "/db/jobs/report/collections", new[] { second } ) )["Items"][0]["Reports"].Single();
             Assert.Equal( "\"rendered frame 5\"", Post( "/fs/job/report/log", new { ID = (string)report["ID"] } ) );
-            Assert.Equal( "\"rendered frame 5\"", Post( "/fs/slave/report/log", new { ID = (string)report["ID"] } ) );
+            Assert.Equal( "true", Post( "/db/slaves/reports/save", new { SlaveID = "w2", Report = new { ID = "r1", Text = "worker started" } } ) );
+            Assert.Equal( "\"worker started\"", Post( "/fs/slave/report/log", new { ID = "r1", SlaveName = "w2" } ) );
         }
 
         [Fact]

@@ -29,14 +29,14 @@ namespace Deadline.Controllers
         }
 
         /// <summary>
-        /// The active jobs that the worker may render (pool and group "none" or listed in its settings, and the
-        /// worker not on the job's bad-worker list), in the order it takes them.
+        /// The active, submitted jobs that the worker may render (pool and group "none" or listed in its settings, and
+        /// the worker not on the job's bad-worker list), in the order it takes them.
         /// </summary>
         public Job[] GetJobQueue( SlaveSettings settings )
         {
             return GetJobs()
                 .Where( j => j.Status == JobStatus.Active && IsListed( j.JobPool, settings.Pools ) && IsListed( j.JobGroup, settings.Groups )
-                    && !j.BadSlaves.Contains( settings.Name, StringComparer.OrdinalIgnoreCase ) )
+                    && !j.BadSlaves.Contains( settings.Name, StringComparer.OrdinalIgnoreCase ) && !j.Unsubmitted )
                 .OrderByDescending( j => j.Priority ).ThenBy( j => j.SubmitDateTime ).ToArray();
         }
 

@@ -450,9 +450,12 @@ namespace Deadline.ProxyServer.API.Commands.DB
             return report == null ? null : Jobs.GetReportLog( report );
         }
 
+        /// <summary>
+        /// The stored text of the worker's report; the text it carries when it is not stored.
+        /// </summary>
         public string GetSlaveReportLog( Report report )
         {
-            return GetJobReportLog( report );
+            return report == null ? null : DataController.SlaveStorage.GetSlaveReports( report.SlaveName ?? "" ).Reports.FirstOrDefault( r => r.ID == report.ID )?.Text ?? report.Text;
         }
 
         /// <summary>
