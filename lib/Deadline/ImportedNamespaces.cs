@@ -4,4 +4,4 @@ namespace Deadline.LegacySerializationModels.Api { internal static class Namespa
 namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class NamespaceMarker { } }
 namespace Deadline.StorageDB { internal static class NamespaceMarker { } }
 namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
-namespace Deadline.Scheduling { internal static class NamespaceMarker { } }
+namespace Deadline.RemoteConnectionServer.Processes { internal static class NamespaceMarker { } }

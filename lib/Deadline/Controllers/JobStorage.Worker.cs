@@ -13,11 +13,11 @@ namespace Deadline.Controllers
         /// Takes the next task for the named worker: the first queued task of the first job in its queue (GetJobQueue:
         /// highest priority, then earlier submissions first). The task is marked
         /// Rendering on that worker in the same find-and-modify step, so no other worker takes it. Null (and no job)
-        /// when none waits.
+        /// when none waits. Only the jobs that allowed accepts count, when it is given.
         /// </summary>
-        public Task TakeNextTask( SlaveSettings settings, out Job job )
+        public Task TakeNextTask( SlaveSettings settings, out Job job, Func<Job, bool> allowed = null )
         {
-            Dictionary<string, int> rank = GetJobQueue( settings ).Select( ( j, i ) => (j.ID, i) ).ToDictionary( r => r.ID, r => r.i );
+            Dictionary<string, int> rank = GetJobQueue( settings ).Where( allowed ?? ( j => true ) ).Select( ( j, i ) => (j.ID, i) ).ToDictionary( r => r.ID, r => r.i );
             Task task = m_tasks.FindAndModify( t => t.Status == TaskStatus.Queued && rank.ContainsKey( t.JobID ), t => (rank[t.JobID], t.TaskID), t =>
             {
                 t.Status = TaskStatus.Rendering;

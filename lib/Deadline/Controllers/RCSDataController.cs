@@ -5,7 +5,7 @@ namespace Deadline.Controllers
     /// <summary>
     /// The remote connection server's connection to the repository.
     /// </summary>
-    public class RCSDataController : DataController
+    public partial class RCSDataController : DataController
     {
         public RCSDataController( RepositoryConnectionSettings settings ) : base( settings )
         {

@@ -12,6 +12,10 @@ namespace Deadline.Jobs
     public class Job
     {
         public string ID { get; set; } = "";
+
+        [JsonIgnore]
+        public string JobId => ID;
+
         public string Name { get; set; } = "Untitled";
         public string UserName { get; set; } = "";
         public string JobComment { get; set; } = "";

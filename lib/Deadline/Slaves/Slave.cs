@@ -34,7 +34,7 @@ namespace Deadline.Slaves
         {
             m_manager = manager;
             m_configName = configName;
-            m_info = new SlaveInfo { Name = slaveName, MachineName = Environment.MachineName };
+            m_info = new SlaveInfo { Name = slaveName, MachineName = Environment.MachineName, CPUs = Environment.ProcessorCount };
         }
 
         public string SlaveName => m_info.Name;

@@ -5,7 +5,7 @@ namespace Deadline.Slaves
     /// <summary>
     /// What a worker reports of itself to the repository.
     /// </summary>
-    public class SlaveInfo
+    public partial class SlaveInfo
     {
         public string Name { get; set; } = "";
         public string MachineName { get; set; } = "";
@@ -23,7 +23,7 @@ namespace Deadline.Slaves
     /// <summary>
     /// A worker's settings: the pools and groups whose jobs it renders besides those of pool and group "none".
     /// </summary>
-    public class SlaveSettings
+    public partial class SlaveSettings
     {
         public string Name { get; set; } = "";
         public string[] Pools { get; set; } = new string[0];

@@ -20,7 +20,7 @@ namespace Deadline.Submission
         /// <summary>
         /// The job info keys that set the Job member of that name (or "Job" and that name).
         /// </summary>
-        private static readonly string[] JobInfoKeys =
+        internal static readonly string[] JobInfoKeys =
         {
             "Name", "UserName", "Comment", "Department", "Pool", "SecondaryPool", "Group", "Priority",
             "ChunkSize", "ConcurrentTasks", "MachineLimit", "BatchName"
@@ -89,7 +89,7 @@ namespace Deadline.Submission
             return Application2.SuccessCode;
         }
 
-        private static Job CreateJob( Dictionary<string, string> jobInfo, Dictionary<string, string> pluginInfo, string[] auxiliaryFiles )
+        internal static Job CreateJob( Dictionary<string, string> jobInfo, Dictionary<string, string> pluginInfo, string[] auxiliaryFiles )
         {
             Job job = new Job
             {
@@ -135,7 +135,7 @@ namespace Deadline.Submission
         /// <summary>
         /// Splits the job's frames into tasks of ChunkSize frames each.
         /// </summary>
-        private static List<Task> CreateTasks( Job job )
+        internal static List<Task> CreateTasks( Job job )
         {
             int[] frames;
             try

@@ -28,6 +28,11 @@ namespace Deadline.RCS.Http.Logging
             return WriteAsync( context, 500, new ErrorResponse( e.Message, "exception" ) );
         }
 
+        /// <summary>
+        /// The server could not take a lock or choose a task in time: 503.
+        /// </summary>
+        public static Task HandleServerTimeoutExceptionResponseAsync( Exception e, HttpContext context ) => WriteAsync( context, 503, new ErrorResponse( e.Message, "timeout" ) );
+
         private static Task WriteAsync( HttpContext context, int statusCode, ErrorResponse response )
         {
             if( context.Response.HasStarted )

@@ -117,30 +117,32 @@ namespace Deadline.ProxyServer.API.Commands.DB
 
         /// <summary>
         /// Writes an uploaded file into the folder, or a part of it at the start that Content-Range ("bytes
-        /// start-end/total") gives. A whole file is refused when its size differs from the Content-Length or its
-        /// MD5 (hex or base64) from the one given.
+        /// start-end/total") gives (a part at 0 starts the file anew). The data is refused when its size differs from
+        /// the Content-Length or its MD5 (hex or base64) from the one given, and a part when it would leave a gap.
         /// </summary>
         public async System.Threading.Tasks.Task<BatchStatus> PostFileAsync( string subDirectory, string transactionID, string fileName, string md5Hash, string contentLength, string contentRange, byte[] data )
         {
             string path = RepositoryPath( Path.Combine( subDirectory ?? "", fileName ?? "" ) );
             data ??= new byte[0];
             Match range = Regex.Match( contentRange ?? "", @"bytes\s+(\d+)-" );
-            if( !range.Success )
+            long start = range.Success ? long.Parse( range.Groups[1].Value ) : 0;
+            byte[] hash = MD5.HashData( data );
+            if( long.TryParse( contentLength, out long length ) && length != data.Length )
             {
-                byte[] hash = MD5.HashData( data );
-                if( long.TryParse( contentLength, out long length ) && length != data.Length )
-                {
-                    return new BatchStatus { ErrorDescription = "The file \"" + fileName + "\" arrived with " + data.Length + " of its " + length + " bytes." };
-                }
-                if( !string.IsNullOrEmpty( md5Hash ) && !md5Hash.Equals( Convert.ToHexString( hash ), StringComparison.OrdinalIgnoreCase ) && md5Hash != Convert.ToBase64String( hash ) )
-                {
-                    return new BatchStatus { ErrorDescription = "The file \"" + fileName + "\" does not match its MD5 hash." };
-                }
+                return new BatchStatus { ErrorDescription = "The file \"" + fileName + "\" arrived with " + data.Length + " of its " + length + " bytes." };
+            }
+            if( !string.IsNullOrEmpty( md5Hash ) && !md5Hash.Equals( Convert.ToHexString( hash ), StringComparison.OrdinalIgnoreCase ) && md5Hash != Convert.ToBase64String( hash ) )
+            {
+                return new BatchStatus { ErrorDescription = "The file \"" + fileName + "\" does not match its MD5 hash." };
+            }
+            if( start > ( File.Exists( path ) ? new FileInfo( path ).Length : 0 ) )
+            {
+                return new BatchStatus { ErrorDescription = "The part of \"" + fileName + "\" at byte " + start + " leaves a gap after the bytes stored." };
             }
             Directory.CreateDirectory( Path.GetDirectoryName( path ) );
-            using( FileStream stream = new FileStream( path, range.Success ? FileMode.OpenOrCreate : FileMode.Create ) )
+            using( FileStream stream = new FileStream( path, start > 0 ? FileMode.Open : FileMode.Create ) )
             {
-                stream.Position = range.Success ? long.Parse( range.Groups[1].Value ) : 0;
+                stream.Position = start;
                 await stream.WriteAsync( data );
             }
             return new BatchStatus();

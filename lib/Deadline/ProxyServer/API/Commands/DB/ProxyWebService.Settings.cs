@@ -18,8 +18,8 @@ namespace Deadline.ProxyServer.API.Commands.DB
     /// </summary>
     public partial class ProxyWebService
     {
-        private const string PoolsID = "Pools";
-        private const string GroupsID = "Groups";
+        internal const string PoolsID = "Pools";
+        internal const string GroupsID = "Groups";
         private const string EventOrderID = "EventOrder";
 
         private static SettingsStorage RepositorySettings => DataController.SettingsStorage;

@@ -1,0 +1,7 @@
+namespace Deadline.Controllers
+{
+    public partial class RCSDataController
+    {
+        public Submission.JobSubmissionController JobSubmissionController => new Submission.JobSubmissionController( this );
+    }
+}
