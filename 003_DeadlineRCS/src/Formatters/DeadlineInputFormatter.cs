@@ -70,8 +70,10 @@ namespace DeadlineRCS.Formatters
                     return await ReadRequestBodyDefaultAsync(context);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // The model error makes ApiController reject the request (400) before the action runs.
+                context.ModelState.TryAddModelError(context.ModelName, e.Message);
                 return await InputFormatterResult.FailureAsync();
             }
         }
@@ -166,9 +168,8 @@ namespace DeadlineRCS.Formatters
 
             bodyContent = await reader.ReadToEndAsync();
 
-            // Despite its name, a true flag disposes the reader, which also closes the request
-            // body stream. The default path leaves the reader undisposed.
-            if (leaveStreamOpen)
+            // Disposing the reader also closes the request body stream.
+            if (!leaveStreamOpen)
             {
                 reader.Dispose();
             }

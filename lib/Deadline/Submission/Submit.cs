@@ -93,7 +93,7 @@ namespace Deadline.Submission
         {
             Job job = new Job
             {
-                ID = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString( "x8" ) + Random.Shared.NextInt64().ToString( "x16" ),
+                ID = NewJobID(),
                 UserName = Environment.UserName,
                 JobSubmitMachine = Environment.MachineName,
                 SubmitDateTime = DateTime.Now,
@@ -130,6 +130,11 @@ namespace Deadline.Submission
                 }
             }
             return job;
+        }
+
+        internal static string NewJobID()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString( "x8" ) + Random.Shared.NextInt64().ToString( "x16" );
         }
 
         /// <summary>

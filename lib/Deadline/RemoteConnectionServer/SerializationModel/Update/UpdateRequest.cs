@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 
+using Deadline.Balancer;
 using Deadline.Configuration;
 using Deadline.Jobs;
+using Deadline.LimitGroups;
+using Deadline.Pulses;
 using Deadline.RemoteConnectionServer.SerializationModel.Common;
 using Deadline.Slaves;
 
@@ -35,6 +38,18 @@ namespace Deadline.RemoteConnectionServer.SerializationModel.Update
         public SlaveInfo[] Slaves { get; set; }
 
         public string[] DeletedSlaves { get; set; }
+
+        public PulseInfoSettings[] Pulses { get; set; }
+
+        public string[] DeletedPulses { get; set; }
+
+        public BalancerInfoSettings[] Balancers { get; set; }
+
+        public string[] DeletedBalancers { get; set; }
+
+        public LimitGroup[] LimitGroups { get; set; }
+
+        public string[] DeletedLimitGroups { get; set; }
 
         public DeadlineNetworkSettings NetworkSettings { get; set; }
     }
