@@ -23,7 +23,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class RcsTests : TestEnvironment
+    public partial class RcsTests : TestEnvironment
     {
         private readonly HttpClient m_client = new HttpClient();
         private Process m_rcs;
