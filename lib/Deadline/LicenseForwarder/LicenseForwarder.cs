@@ -17,8 +17,8 @@ namespace Deadline.LicenseForwarder
 {
     /// <summary>
     /// Forwards the farm's licence requests to the licence server (the client setting LicenseServer): it listens on
-    /// its port (from its settings in the repository, else DefaultPort) and sends each request on with its SSL
-    /// certificate; the licence server's answer goes back to the requester.
+    /// its port (its settings in the repository give it and its region, else DefaultPort) and sends each request on
+    /// with its SSL certificate; the licence server's answer goes back to the requester.
     /// </summary>
     public class LicenseForwarder
     {
@@ -111,8 +111,9 @@ namespace Deadline.LicenseForwarder
         /// </summary>
         public void StartLicenseForwarder( CommandLineParser parser )
         {
-            int port = DataController.LicenseForwarderStorage.GetLicenseForwarderSettings( m_info.Name ).Port;
-            m_info.Port = port > 0 ? port : DefaultPort;
+            LicenseForwarderSettings settings = DataController.LicenseForwarderStorage.GetLicenseForwarderSettings( m_info.Name );
+            m_info.Port = settings.Port > 0 ? settings.Port : DefaultPort;
+            m_info.Region = settings.Region;
 
             HttpClientHandler handler = new HttpClientHandler();
             string sslPath = DeadlineConfig.GetSSLPathForLicenseForwarder();
