@@ -138,6 +138,7 @@ namespace Program.Tests
             UseRepository();
             SubmitJob( "First", "1" );
             SubmitJob( "Second", "1" );
+            OpenRepository().LimitGroupStorage.SaveLimitGroup( new Deadline.LimitGroups.LimitGroup { Name = "licence", Limit = 2 } );
             StartRcs();
 
             JObject first = Post( "/rcs/v1/update", "{}" );
@@ -146,6 +147,8 @@ namespace Program.Tests
 
             Assert.Equal( new[] { "First", "Second" }, first["Jobs"].Select( j => (string)j["Name"] ).OrderBy( n => n ) );
             Assert.NotNull( first["NetworkSettings"] as JObject );
+            Assert.Equal( "licence", (string)first["LimitGroups"].Single()["Name"] );
+            Assert.Empty( next["LimitGroups"] );
             Assert.Equal( third, (string)next["Jobs"].Single()["ID"] );
             Assert.Null( next["NetworkSettings"] as JObject );
             Assert.Equal( HttpStatusCode.BadRequest, Send( HttpMethod.Post, "/rcs/v1/update" ).Status );
