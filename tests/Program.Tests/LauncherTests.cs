@@ -87,10 +87,11 @@ namespace Program.Tests
                     Thread.Sleep( 100 );
                 }
                 int launcher = DeadlineConfig.GetLauncherProcessID(), worker = DeadlineConfig.GetSlaveProcessID( "" );
-                Assert.True( ActiveApplicationChecks.IsProcessAlive( worker ) );
+                bool started = ActiveApplicationChecks.IsProcessAlive( worker );
 
                 Process.Start( "kill", "-TERM " + service.Id ).WaitForExit();
                 Assert.True( service.WaitForExit( 60000 ) );
+                Assert.True( started );
                 Assert.False( ActiveApplicationChecks.IsProcessAlive( worker ) );
                 Assert.False( ActiveApplicationChecks.IsProcessAlive( launcher ) );
             }
