@@ -86,6 +86,16 @@ namespace Program.Tests
             return m_rcs.StandardOutput.ReadToEnd();
         }
 
+        public override void Dispose()
+        {
+            if( m_rcs != null && !m_rcs.HasExited )
+            {
+                m_rcs.Kill();
+                m_rcs.WaitForExit();
+            }
+            base.Dispose();
+        }
+
         private string SubmitJob( string name, string frames )
         {
             WorkFile( "job.txt", "Plugin=CommandLine", "Frames=" + frames, "Name=" + name );
@@ -138,6 +148,7 @@ namespace Program.Tests
             UseRepository();
             SubmitJob( "First", "1" );
             SubmitJob( "Second", "1" );
+            OpenRepository().LimitGroupStorage.SaveLimitGroup( new Deadline.LimitGroups.LimitGroup { Name = "licence", Limit = 2 } );
             StartRcs();
 
             JObject first = Post( "/rcs/v1/update", "{}" );
@@ -146,6 +157,8 @@ namespace Program.Tests
 
             Assert.Equal( new[] { "First", "Second" }, first["Jobs"].Select( j => (string)j["Name"] ).OrderBy( n => n ) );
             Assert.NotNull( first["NetworkSettings"] as JObject );
+            Assert.Equal( "licence", (string)first["LimitGroups"].Single()["Name"] );
+            Assert.Empty( next["LimitGroups"] );
             Assert.Equal( third, (string)next["Jobs"].Single()["ID"] );
             Assert.Null( next["NetworkSettings"] as JObject );
             Assert.Equal( HttpStatusCode.BadRequest, Send( HttpMethod.Post, "/rcs/v1/update" ).Status );

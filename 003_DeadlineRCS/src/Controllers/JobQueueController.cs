@@ -67,6 +67,7 @@ namespace DeadlineRCS.Controllers
             }
         }
 
+        [NonAction]
         public AssignTaskResponse AssignTask(AssignTaskRequest request)
         {
             string nodeId = request.NodeId;
