@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 using Deadline.Applications;
 using Deadline.Configuration;
@@ -34,7 +35,8 @@ namespace Program.Tests
         protected string RepositoryFolder => Path.Combine( Root, "repository" );
 
         /// <summary>
-        /// Makes a repository with the shipped plugins (repository/plugins) and points the client settings at it.
+        /// Makes a repository with the shipped render and cloud plugins (repository/plugins, repository/cloud) and
+        /// points the client settings at it.
         /// </summary>
         protected void UseRepository()
         {
@@ -43,10 +45,10 @@ namespace Program.Tests
             {
                 source = Path.GetDirectoryName( source.TrimEnd( Path.DirectorySeparatorChar ) );
             }
-            source = Path.Combine( source, "repository", "plugins" );
-            foreach( string file in Directory.GetFiles( source, "*", SearchOption.AllDirectories ) )
+            source = Path.Combine( source, "repository" );
+            foreach( string file in new[] { "plugins", "cloud" }.SelectMany( f => Directory.GetFiles( Path.Combine( source, f ), "*", SearchOption.AllDirectories ) ) )
             {
-                string copy = Path.Combine( RepositoryFolder, "plugins", Path.GetRelativePath( source, file ) );
+                string copy = Path.Combine( RepositoryFolder, Path.GetRelativePath( source, file ) );
                 Directory.CreateDirectory( Path.GetDirectoryName( copy ) );
                 File.Copy( file, copy );
             }
@@ -61,6 +63,17 @@ namespace Program.Tests
             DataController dataController = new DataController( new RepositoryConnectionSettings( ConnectionType.MappedDrive, RepositoryFolder ) );
             m_connections.Add( dataController );
             return dataController;
+        }
+
+        /// <summary>
+        /// Submits a job with deadlinecommand (the job info lines and the plugin info file); returns its id.
+        /// </summary>
+        protected string SubmitJob( string pluginInfo, params string[] jobInfo )
+        {
+            WorkFile( "job.info", jobInfo );
+            var result = Capture( () => DeadlineCommand.DeadlineCommandApp.Run( new[] { "job.info", pluginInfo } ) );
+            Assert.Equal( 0, result.Code );
+            return result.Output.Split( '\n' ).Single( l => l.StartsWith( "JobID=" ) ).Substring( 6 ).Trim();
         }
 
         protected string WorkPath( string name )

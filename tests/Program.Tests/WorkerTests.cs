@@ -37,14 +37,6 @@ namespace Program.Tests
             base.Dispose();
         }
 
-        private string SubmitJob( string pluginInfo, params string[] jobInfo )
-        {
-            WorkFile( "job.info", jobInfo );
-            var result = Capture( () => DeadlineCommandApp.Run( new[] { "job.info", pluginInfo } ) );
-            Assert.Equal( 0, result.Code );
-            return result.Output.Split( '\n' ).Single( l => l.StartsWith( "JobID=" ) ).Substring( 6 ).Trim();
-        }
-
         private Slave StartSlave( params string[] pools )
         {
             m_manager.Connect();
