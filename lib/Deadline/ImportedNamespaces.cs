@@ -5,3 +5,7 @@ namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class 
 namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
 namespace Deadline.RemoteConnectionServer.Processes { internal static class NamespaceMarker { } }
 namespace Deadline.Threading { internal static class NamespaceMarker { } }
+namespace Deadline.Utilities { internal static class NamespaceMarker { } }
+namespace Deadline.DbSerializationModels { internal static class NamespaceMarker { } }
+namespace Deadline.DataControl.ModelObjectExtensions { internal static class NamespaceMarker { } }
+namespace Deadline.LegacySerializationModels.Configuration { internal static class NamespaceMarker { } }
