@@ -3,8 +3,9 @@
 namespace Deadline.LegacySerializationModels.Api { internal static class NamespaceMarker { } }
 namespace Deadline.ProxyServer.API.ServiceModels.Common { internal static class NamespaceMarker { } }
 namespace Deadline.StorageDB.Interfaces { internal static class NamespaceMarker { } }
+namespace Deadline.RemoteConnectionServer.Processes { internal static class NamespaceMarker { } }
+namespace Deadline.Threading { internal static class NamespaceMarker { } }
 namespace Deadline.Utilities { internal static class NamespaceMarker { } }
 namespace Deadline.DbSerializationModels { internal static class NamespaceMarker { } }
 namespace Deadline.DataControl.ModelObjectExtensions { internal static class NamespaceMarker { } }
 namespace Deadline.LegacySerializationModels.Configuration { internal static class NamespaceMarker { } }
-namespace Deadline.Threading { internal static class NamespaceMarker { } }

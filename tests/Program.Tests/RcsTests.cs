@@ -23,7 +23,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class RcsTests : TestEnvironment
+    public partial class RcsTests : TestEnvironment
     {
         private readonly HttpClient m_client = new HttpClient();
         private Process m_rcs;
@@ -84,6 +84,16 @@ namespace Program.Tests
             Process.Start( "kill", "-TERM " + m_rcs.Id ).WaitForExit();
             Assert.True( m_rcs.WaitForExit( 30000 ) );
             return m_rcs.StandardOutput.ReadToEnd();
+        }
+
+        public override void Dispose()
+        {
+            if( m_rcs != null && !m_rcs.HasExited )
+            {
+                m_rcs.Kill();
+                m_rcs.WaitForExit();
+            }
+            base.Dispose();
         }
 
         private string SubmitJob( string name, string frames )
