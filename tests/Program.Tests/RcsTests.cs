@@ -86,6 +86,16 @@ namespace Program.Tests
             return m_rcs.StandardOutput.ReadToEnd();
         }
 
+        public override void Dispose()
+        {
+            if( m_rcs != null && !m_rcs.HasExited )
+            {
+                m_rcs.Kill();
+                m_rcs.WaitForExit();
+            }
+            base.Dispose();
+        }
+
         private string SubmitJob( string name, string frames )
         {
             WorkFile( "job.txt", "Plugin=CommandLine", "Frames=" + frames, "Name=" + name );
