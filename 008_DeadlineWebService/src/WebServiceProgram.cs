@@ -155,9 +155,8 @@ class WebServiceProgram
             Trace2.WriteLine("Reason: " + ExceptionUtils.ToString(z));
         }
 
-        // Termination signals only break the repository retry loop; the service loop watches
-        // _s_shutdown instead.
-        ComputerSystem.SetupTerminationHandlers(new EventHandler((o, e) => { LooseDatabaseConnectionExceptionHandler(); }));
+        // Termination signals break the repository retry loop and end the service loop.
+        ComputerSystem.SetupTerminationHandlers(new EventHandler((o, e) => { LooseDatabaseConnectionExceptionHandler(); _s_shutdown = true; }));
     }
 
     // This is windows specific implementation. This method is also used
@@ -315,7 +314,7 @@ class WebServiceProgram
 
         if (enableAPILogging) {
             HttpServerContext.EnableRequestDataLogging = true;
-            DeadlineLoggerMiddleware.InitializeLogStream(DeadlineClientPath.DeadlineClientLogs, "rcs-api-calls");
+            DeadlineLoggerMiddleware.InitializeLogStream(DeadlineClientPath.DeadlineClientLogs, "webservice-api-calls");
         }
 
         if (enableAPICacheLogging) {
@@ -347,7 +346,7 @@ class WebServiceProgram
         }
         catch (Exception err)
         {
-            Trace2.WriteLine("Could not connect to Deadline Repository: " + err.Message);
+            Trace2.WriteLine("Could not start the web service: " + err.Message);
             ExitApplication(Application2.ErrorCode, false);
             // ExitApplication calls Environment.Exit, so this rethrow and the finally block are
             // normally not reached.

@@ -5,7 +5,7 @@ namespace FranticX
     /// <summary>
     /// String helpers.
     /// </summary>
-    public static class String2
+    public static partial class String2
     {
         /// <summary>
         /// Joins the given parts into one string.

@@ -1,5 +1,6 @@
 using System.Net;
 
+using Deadline.Applications;
 using FranticX.Applications.Consoles;
 
 namespace Deadline.ASPNet
@@ -59,7 +60,11 @@ namespace Deadline.ASPNet
             };
         }
 
-        private static int DefaultHttpPort( HttpServerOwner owner ) => owner == HttpServerOwner.RCS ? 8080 : 8081;
+        /// <summary>
+        /// The web service's is the network settings' once connected.
+        /// </summary>
+        private static int DefaultHttpPort( HttpServerOwner owner ) => owner == HttpServerOwner.RCS ? 8080
+            : DeadlineApplicationManager.GetDataController()?.SettingsStorage.GetRecentNetworkSettings().WebServiceListeningPort ?? 8081;
 
         private static int DefaultTlsPort( HttpServerOwner owner ) => owner == HttpServerOwner.RCS ? 4433 : 4434;
     }

@@ -13,7 +13,7 @@ namespace Deadline.Scripting
     /// Runs the repository's and the client's Python files in the process's Python runtime (DeadlinePythonRuntime),
     /// taking the GIL for each call.
     /// </summary>
-    public class DeadlineScriptManager
+    public partial class DeadlineScriptManager
     {
         private static DeadlineScriptManager m_instance;
 
@@ -80,9 +80,9 @@ namespace Deadline.Scripting
         }
 
         /// <summary>
-        /// Runs a Python file as a module of that name; returns when the file has run.
+        /// Runs a Python file as a module of that name; returns the module when the file has run.
         /// </summary>
-        public void CreateModuleFromFile( string fileName, string moduleName = "__main__" )
+        public PyModule CreateModuleFromFile( string fileName, string moduleName = "__main__" )
         {
             using( Py.GIL() )
             {
@@ -90,6 +90,7 @@ namespace Deadline.Scripting
                 module.Set( "__file__", fileName );
                 module.Exec( File.ReadAllText( fileName ) );
                 m_modules[moduleName] = module;
+                return module;
             }
         }
 

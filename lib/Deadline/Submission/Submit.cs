@@ -89,7 +89,7 @@ namespace Deadline.Submission
             return Application2.SuccessCode;
         }
 
-        private static Job CreateJob( Dictionary<string, string> jobInfo, Dictionary<string, string> pluginInfo, string[] auxiliaryFiles )
+        internal static Job CreateJob( Dictionary<string, string> jobInfo, Dictionary<string, string> pluginInfo, string[] auxiliaryFiles )
         {
             Job job = new Job
             {

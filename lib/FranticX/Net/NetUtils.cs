@@ -5,7 +5,7 @@ using System.Net.Sockets;
 
 namespace FranticX.Net
 {
-    public static class NetUtils
+    public static partial class NetUtils
     {
         /// <summary>
         /// This machine's first IPv4 address that is not the loopback one (the loopback one when it has none).

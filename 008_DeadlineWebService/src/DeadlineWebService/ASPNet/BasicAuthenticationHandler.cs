@@ -101,7 +101,7 @@ namespace DeadlineWebService.ASPNet
                 }
             }
 
-            if (!_userNames.Contains(username))
+            if (_userNames != null && !_userNames.Contains(username))
             {
                 return "The user does not exist.";
             }

@@ -120,7 +120,7 @@ namespace DeadlineWebService.Controllers
                                 foreach (var pair in GetHttpContext(HttpContext))
                                 {
                                     httpContextDictionary.SetItem(new PyString(pair.Key.ToString()),
-                                        PyObject.FromManagedObject(pair.Value));
+                                        pair.Value.ToPython());
                                 }
 
                                 arguments.Add(httpContextDictionary);
@@ -138,7 +138,7 @@ namespace DeadlineWebService.Controllers
                                 {
                                     queryStringDictionary.SetItem(
                                         new PyString(key),
-                                        PyObject.FromManagedObject(parsedQueryString[key]));
+                                        parsedQueryString[key].ToPython());
                                 }
 
                                 arguments.Add(queryStringDictionary);
