@@ -157,6 +157,8 @@ namespace Deadline.Launcher
                 case RemoteCommandType.ShutdownLicenseForwarder:
                     // It takes no commands: a termination signal ends it, as it ends one started in a terminal.
                     return StopProgram( "License Forwarder", DeadlineConfig.GetLicenseForwarderListeningPort(), DeadlineConfig.GetLicenseForwarderProcessID(), RemoteCommandType.Unknown );
+                case RemoteCommandType.ShutdownWebService:
+                    return StopProgram( "Web Service", DeadlineConfig.GetWebServiceListeningPort(), DeadlineConfig.GetWebServiceProcessID(), RemoteCommandType.Unknown );
                 case RemoteCommandType.ShutdownLauncher:
                     Trace2.WriteLine( "The Launcher was asked to shut down" );
                     ExitLauncher();
