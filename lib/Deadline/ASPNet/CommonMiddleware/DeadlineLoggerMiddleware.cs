@@ -119,7 +119,7 @@ namespace Deadline.ASPNet.CommonMiddleware
 
         private static void Log()
         {
-            Trace2.WriteLine( "API caches: " + ( RCS.RCSManager.GetInstance().SessionServer?.Count ?? 0 ) + " update sessions." );
+            Trace2.WriteLine( "API caches: " + ( ( Applications.DeadlineApplicationManager.GetBaseInstance() as RCS.RCSManager )?.SessionServer?.Count ?? 0 ) + " update sessions." );
         }
     }
 }
