@@ -9,3 +9,10 @@ namespace Deadline.Utilities { internal static class NamespaceMarker { } }
 namespace Deadline.DbSerializationModels { internal static class NamespaceMarker { } }
 namespace Deadline.DataControl.ModelObjectExtensions { internal static class NamespaceMarker { } }
 namespace Deadline.LegacySerializationModels.Configuration { internal static class NamespaceMarker { } }
+namespace Deadline.Exceptions { internal static class NamespaceMarker { } }
+namespace Deadline.Enumerators { internal static class NamespaceMarker { } }
+namespace Deadline.Net.RCS.Exceptions { internal static class NamespaceMarker { } }
+namespace Deadline.Net.Server { internal static class NamespaceMarker { } }
+namespace Deadline.RCS.Http.Attributes { internal static class NamespaceMarker { } }
+namespace Deadline.RemoteConnectionServer.RequestValidation { internal static class NamespaceMarker { } }
+namespace Deadline.RemoteConnectionServer.Sanitization { internal static class NamespaceMarker { } }

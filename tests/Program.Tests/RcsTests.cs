@@ -23,9 +23,10 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class RcsTests : TestEnvironment
+    public partial class RcsTests : TestEnvironment
     {
-        private readonly HttpClient m_client = new HttpClient();
+        private readonly HttpClient m_client = new HttpClient( new HttpClientHandler { ServerCertificateCustomValidationCallback = ( m, c, ch, e ) => true } );
+        private string m_scheme = "http";
         private Process m_rcs;
         private int m_port;
 
@@ -39,7 +40,7 @@ namespace Program.Tests
             m_port = ( (IPEndPoint)free.LocalEndpoint ).Port;
             free.Stop();
             ProcessStartInfo info = new ProcessStartInfo( System.IO.Path.Combine( AppContext.BaseDirectory, "deadlinercs" ) ) { RedirectStandardOutput = true, RedirectStandardInput = true };
-            info.ArgumentList.Add( "-httpport" );
+            info.ArgumentList.Add( m_scheme == "https" ? "-tlsport" : "-httpport" );
             info.ArgumentList.Add( m_port.ToString() );
             args.ToList().ForEach( info.ArgumentList.Add );
             m_rcs = Process.Start( info );
@@ -51,7 +52,7 @@ namespace Program.Tests
 
         private (HttpStatusCode Status, string Body) Send( HttpMethod method, string path, string json = null, string header = null, string value = null )
         {
-            HttpRequestMessage request = new HttpRequestMessage( method, "http://127.0.0.1:" + m_port + path );
+            HttpRequestMessage request = new HttpRequestMessage( method, m_scheme + "://127.0.0.1:" + m_port + path );
             request.Headers.ConnectionClose = true;
             if( json != null )
             {
@@ -59,7 +60,7 @@ namespace Program.Tests
             }
             if( header != null )
             {
-                request.Headers.Add( header, value );
+                request.Headers.TryAddWithoutValidation( header, value );
             }
             try
             {

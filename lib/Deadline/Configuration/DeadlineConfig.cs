@@ -214,7 +214,7 @@ namespace Deadline.Configuration
             return int.TryParse( GetConfigValue( key ), out int value ) ? value : 0;
         }
 
-        private static bool GetBoolValue( string key )
+        internal static bool GetBoolValue( string key )
         {
             return bool.TryParse( GetConfigValue( key ), out bool value ) && value;
         }

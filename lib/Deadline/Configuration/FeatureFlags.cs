@@ -3,8 +3,8 @@ namespace Deadline.Configuration
     public static class FeatureFlags
     {
         /// <summary>
-        /// Whether workers take part in an autoscaling fleet; there is none here.
+        /// Whether workers take part in autoscaling fleets: AutoscalingWorkerFleet=true in the client's deadline.ini.
         /// </summary>
-        public static bool AutoscalingWorkerFleet { get; } = false;
+        public static bool AutoscalingWorkerFleet => DeadlineConfig.GetBoolValue( "AutoscalingWorkerFleet" );
     }
 }

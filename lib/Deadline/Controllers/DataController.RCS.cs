@@ -5,6 +5,7 @@ using System.Linq;
 
 using Deadline.Controllers.Interfaces;
 using Deadline.Jobs;
+using Deadline.Net.Secret;
 using Deadline.StorageDB.MongoDB;
 using Deadline.Submission;
 using Newtonsoft.Json;
@@ -16,14 +17,22 @@ namespace Deadline.Controllers
         public ProxyServerStorage ProxyServerStorage { get; }
 
         /// <summary>
-        /// Secrets management (identities, secrets and their keys) is off unless it is set up; nothing here
-        /// sets it up yet, so the identity controllers stay null.
+        /// Secrets management (identities, secrets and their keys) is on when the repository's secrets management
+        /// settings say so (the settings import writes them).
         /// </summary>
-        public bool SecretsManagementEnabled { get; set; }
+        public bool SecretsManagementEnabled => SecretsManagementServerController.GetSettings().Enabled;
 
-        public object SecretsManagementServerController { get; set; }
+        private SecretsManager m_secretsManager;
 
-        public IIdentityController IdentityController { get; set; }
+        public SecretsManager SecretsManagementServerController => m_secretsManager ??= new SecretsManager( DeadlineMongoDB );
+
+        public IIdentityController IdentityController => SecretsManagementServerController;
+
+        public ISecretsAuditLogController SecretAuditController => SecretsManagementServerController;
+
+        public ISecretsManagementAdminController SecretsManagementAdminController => SecretsManagementServerController;
+
+        public ISecretsManagementController SecretsManagementController => SecretsManagementServerController;
 
         private MongoGenericStorage<Storage.ServerData> m_serverData;
 

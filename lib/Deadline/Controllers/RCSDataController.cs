@@ -9,6 +9,9 @@ namespace Deadline.Controllers
     {
         public RCSDataController( RepositoryConnectionSettings settings ) : base( settings )
         {
+            AutoscalingController = new AutoscalingController( this );
         }
+
+        public AutoscalingController AutoscalingController { get; }
     }
 }

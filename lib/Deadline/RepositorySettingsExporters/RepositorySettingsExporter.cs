@@ -5,6 +5,7 @@ using System.Linq;
 using Deadline.Configuration;
 using Deadline.Controllers;
 using Deadline.LimitGroups;
+using Deadline.Net.Secret;
 using Deadline.Pools;
 using Deadline.ProxyServer.API.Commands.DB;
 using Deadline.Slaves;
@@ -31,7 +32,8 @@ namespace Deadline.RepositorySettingsExporters
 
     /// <summary>
     /// The repository's settings as JSON, by kind: NetworkSettings (an object), Pools and Groups (lists of names),
-    /// LimitGroups and WorkerSettings (objects of the limit groups' and workers' settings by name). Errors and warnings
+    /// LimitGroups and WorkerSettings (objects of the limit groups' and workers' settings by name), SecretsManagement
+    /// (Enabled, AdminName, and AdminPassword on import). Errors and warnings
     /// are by kind.
     /// </summary>
     public class RepositorySettingsExporter
@@ -59,6 +61,8 @@ namespace Deadline.RepositorySettingsExporters
                         limits.SaveLimitGroup( group );
                     }
                 }, null),
+                ["SecretsManagement"] = (() => JToken.FromObject( dataController.SecretsManagementServerController.GetSettings() ),
+                    t => dataController.SecretsManagementServerController.SaveSettings( t.ToObject<SecretsManagementSettings>() ), null),
                 [WorkerSettings] = (() => JToken.FromObject( slaves.GetSlaveNames().ToDictionary( n => n, n => slaves.GetSlaveSettings( n ) ) ),
                     t => t.ToObject<Dictionary<string, SlaveSettings>>().Values.ToList().ForEach( slaves.SaveSlaveSettings ), null),
             };

@@ -35,7 +35,7 @@ namespace Deadline.Slaves
         {
             m_manager = manager;
             m_configName = configName;
-            m_info = new SlaveInfo { Name = slaveName, MachineName = Environment.MachineName, CPUs = Environment.ProcessorCount };
+            m_info = new SlaveInfo { Name = slaveName, MachineName = Environment.MachineName, CPUs = Environment.ProcessorCount, OS = System.Runtime.InteropServices.RuntimeInformation.OSDescription, Version = DeadlineConfig.ShortVersionText };
         }
 
         public string SlaveName => m_info.Name;

@@ -24,11 +24,23 @@ namespace Deadline.Users
         {
             if( WebServicePassword != null )
             {
-                byte[] salt = RandomNumberGenerator.GetBytes( 16 );
-                WebServicePasswordSalt = Convert.ToBase64String( salt );
-                WebServicePasswordHash = Convert.ToBase64String( Hash( WebServicePassword, salt ) );
+                (WebServicePasswordHash, WebServicePasswordSalt) = HashSecret( WebServicePassword );
                 WebServicePassword = null;
             }
+        }
+
+        /// <summary>
+        /// A salted hash of a password or secret, and its salt (base64).
+        /// </summary>
+        public static (string Hash, string Salt) HashSecret( string secret )
+        {
+            byte[] salt = RandomNumberGenerator.GetBytes( 16 );
+            return (Convert.ToBase64String( Hash( secret, salt ) ), Convert.ToBase64String( salt ));
+        }
+
+        public static bool VerifySecret( string secret, string hash, string salt )
+        {
+            return CryptographicOperations.FixedTimeEquals( Hash( secret ?? "", Convert.FromBase64String( salt ) ), Convert.FromBase64String( hash ) );
         }
 
         /// <summary>
@@ -40,8 +52,7 @@ namespace Deadline.Users
             {
                 return string.IsNullOrEmpty( password );
             }
-            byte[] hash = Hash( password ?? "", Convert.FromBase64String( WebServicePasswordSalt ) );
-            return CryptographicOperations.FixedTimeEquals( hash, Convert.FromBase64String( WebServicePasswordHash ) );
+            return VerifySecret( password, WebServicePasswordHash, WebServicePasswordSalt );
         }
 
         private static byte[] Hash( string password, byte[] salt )

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 
 using Deadline.Jobs;
 using Deadline.RemoteConnectionServer.SerializationModel.Common;
+using Deadline.RemoteConnectionServer.SerializationModel.Utils;
 using Deadline.StorageDB.Models;
 using Deadline.StorageDB.MongoDB;
 using Deadline.Submission;
@@ -113,11 +114,9 @@ namespace Deadline.Controllers.Submission
 
         public Task<SubmissionsPage> GetSubmissionsPageAsync( GetSubmissionFilters filters )
         {
-            List<JobSubmission> matching = Submissions.GetAll()
-                .Where( s => string.CompareOrdinal( s.SubmissionID, filters.LastId ?? "" ) > 0 && Listed( filters, GetSubmissionFilters.SubmissionIdKey, s.SubmissionID )
-                    && Listed( filters, GetSubmissionFilters.StateKey, s.State.ToString() ) )
-                .OrderBy( s => s.SubmissionID, StringComparer.Ordinal ).ToList();
-            return Task.FromResult( new SubmissionsPage { Results = matching.Take( filters.MaxRecords ).ToList(), HasMoreItems = matching.Count > filters.MaxRecords } );
+            List<JobSubmission> page = PaginationToken.GetPage( Submissions.GetAll().Where( s => Listed( filters, GetSubmissionFilters.SubmissionIdKey, s.SubmissionID )
+                && Listed( filters, GetSubmissionFilters.StateKey, s.State.ToString() ) ), s => s.SubmissionID, filters.LastId, filters.MaxRecords, out bool hasMore );
+            return Task.FromResult( new SubmissionsPage { Results = page, HasMoreItems = hasMore } );
         }
 
         /// <summary>

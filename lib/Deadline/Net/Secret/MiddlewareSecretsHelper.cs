@@ -38,12 +38,14 @@ namespace Deadline.Net.Secret
         }
 
         /// <summary>
-        /// The identity that the request's Authorization header names; the controller throws when it is not valid.
+        /// The identity that the request's Authorization header ("name:secret") names, null without one; the
+        /// controller throws when the secret is not the identity's.
         /// </summary>
         public static Task<IIdentity> AuthenticateRequestAsync( HttpRequest request, IIdentityController identityController )
         {
-            ParseAuthHeader( request.Headers["Authorization"].FirstOrDefault(), out string name, out string secret );
-            return Task.FromResult( identityController.ValidateIdentity( name, secret, null ) );
+            string header = request.Headers["Authorization"].FirstOrDefault();
+            ParseAuthHeader( header, out string name, out string secret );
+            return Task.FromResult( header == null ? null : identityController.ValidateIdentity( name, secret, null ) );
         }
     }
 }

@@ -17,6 +17,13 @@ namespace Deadline.RCS.Http.Logging
 
         public static Task HandleAuthorizationExceptionResponseAsync( AuthorizationException e, HttpContext context ) => HandleErrorResponseExceptionResponseAsync( e, context );
 
+        public static Task HandleResourceNotFoundExceptionResponseAsync( ResourceNotFoundException e, HttpContext context ) => HandleErrorResponseExceptionResponseAsync( e, context );
+
+        /// <summary>
+        /// A request that the user's data refuses: the status the caller set (409 for a conflict), else 400.
+        /// </summary>
+        public static Task HandleUserExceptionResponseAsync( Exception e, HttpContext context ) => WriteAsync( context, context.Response.StatusCode == 200 ? 400 : context.Response.StatusCode, new ErrorResponse( e.Message, "user" ) );
+
         public static Task HandleErrorResponseExceptionResponseAsync( ErrorResponseException e, HttpContext context ) => WriteAsync( context, e.StatusCode, e.Response );
 
         /// <summary>

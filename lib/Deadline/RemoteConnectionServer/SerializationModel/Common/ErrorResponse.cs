@@ -49,6 +49,21 @@ namespace Deadline.RemoteConnectionServer.SerializationModel.Common
         }
     }
 
+    public class ResourceNotFoundException : ErrorResponseException
+    {
+        public ResourceNotFoundException( string message ) : base( new ErrorResponse( message, "notfound" ), 404 )
+        {
+        }
+    }
+
+    /// <summary>
+    /// A reply without content: {}.
+    /// </summary>
+    public class EmptyContentResponse
+    {
+        public static EmptyContentResponse Instance { get; } = new EmptyContentResponse();
+    }
+
     /// <summary>
     /// A request that can tell what is wrong with it.
     /// </summary>
