@@ -127,14 +127,17 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void LauncherStartsAWorkerAndShutsAllDown()
+        public void LauncherStartsAWorkerAndThePulseAndShutsAllDown()
         {
             UseRepository();
             Process launcher = Start( "deadlinelauncher" );
             Send( "deadlinelauncher", ".worker invoke" );
+            Send( "deadlinelauncher", ".pulse invoke" );
             Send( "deadlineworker", ".status cget -text", "Idle" );
+            Send( "deadlinepulse", ".status cget -text", "Running" );
             Send( "deadlinelauncher", "after idle {.shutdownall invoke}" );
-            AssertExits( launcher, 0 );
+            // The programs end at once: the Launcher waits 30 seconds for one that stays.
+            Assert.True( launcher.WaitForExit( 25000 ) );
             Assert.Equal( SlaveStatus.Stopped, OpenRepository().SlaveStorage.GetSlaveInfo( FranticX.Environment2.CleanMachineName ).Status );
         }
     }
