@@ -44,6 +44,7 @@ namespace Program.Tests
                 Assert.Contains( "Stopping Balancer", RunProgram( "deadlinebalancer", "-shutdown" ).Output );
                 Assert.True( balancer.HasExited );
             }
+            Assert.Contains( "Could not shutdown Balancer", RunProgram( "deadlinebalancer", "-shutdown" ).Output );
         }
     }
 }

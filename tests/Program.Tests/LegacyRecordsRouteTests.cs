@@ -25,10 +25,7 @@ namespace Program.Tests
             Directory.CreateDirectory( Path.Combine( m_root, "repository" ) );
             Directory.CreateDirectory( Path.Combine( m_root, "home" ) );
             File.WriteAllText( Path.Combine( m_root, "home", "deadline.ini" ), "NetworkRoot=" + Path.Combine( m_root, "repository" ) + "\n" );
-            TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
-            listener.Start();
-            int port = ( (IPEndPoint)listener.LocalEndpoint ).Port;
-            listener.Stop();
+            int port = TestEnvironment.FreePort();
             m_client.BaseAddress = new Uri( "http://127.0.0.1:" + port );
 
             ProcessStartInfo info = new ProcessStartInfo( Path.Combine( AppContext.BaseDirectory, "deadlinercs" ), "-httpport " + port ) { RedirectStandardOutput = true };

@@ -36,15 +36,6 @@ namespace Program.Tests
             }
         }
 
-        internal static int FreePort()
-        {
-            TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
-            listener.Start();
-            int port = ( (IPEndPoint)listener.LocalEndpoint ).Port;
-            listener.Stop();
-            return port;
-        }
-
         private Process Start( string name, params string[] args )
         {
             ProcessStartInfo info = new ProcessStartInfo( Path.Combine( AppContext.BaseDirectory, name ) )

@@ -35,10 +35,7 @@ namespace Program.Tests
         /// </summary>
         private void StartRcs( params string[] args )
         {
-            TcpListener free = new TcpListener( IPAddress.Loopback, 0 );
-            free.Start();
-            m_port = ( (IPEndPoint)free.LocalEndpoint ).Port;
-            free.Stop();
+            m_port = FreePort();
             ProcessStartInfo info = new ProcessStartInfo( System.IO.Path.Combine( AppContext.BaseDirectory, "deadlinercs" ) ) { RedirectStandardOutput = true, RedirectStandardInput = true };
             info.ArgumentList.Add( m_scheme == "https" ? "-tlsport" : "-httpport" );
             info.ArgumentList.Add( m_port.ToString() );

@@ -28,7 +28,7 @@ namespace Program.Tests
             Assert.Contains( "Invalid socket 'abc'", invalid.Output );
             Assert.NotEqual( 0, invalid.Code );
             Assert.Equal( 0, RunProgram( "deadlinesandbox" ).Code );
-            var noServer = RunProgram( "deadlinesandbox", "-socket", "1", "-proxy", "127.0.0.1:" + LicenseForwarderTests.FreePort() );
+            var noServer = RunProgram( "deadlinesandbox", "-socket", "1", "-proxy", "127.0.0.1:" + FreePort() );
             Assert.Contains( "Could not connect to the Remote Connection Server", noServer.Output );
             Assert.NotEqual( 0, noServer.Code );
 
@@ -38,7 +38,7 @@ namespace Program.Tests
             string output = Capture( () => DeadlineCommandApp.Run( new[] { "job.info", "plugin.info" } ) ).Output;
             string id = output.Split( '\n' ).Single( l => l.StartsWith( "JobID=" ) ).Substring( 6 ).Trim();
 
-            int port = LicenseForwarderTests.FreePort();
+            int port = FreePort();
             Process sandbox = Process.Start( Path.Combine( AppContext.BaseDirectory, "deadlinesandbox" ), new[] { "-socket", port.ToString(), "-repository", RepositoryFolder } );
             try
             {

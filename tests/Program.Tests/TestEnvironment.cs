@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 
 using Deadline.Applications;
 using Deadline.Configuration;
@@ -31,6 +33,27 @@ namespace Program.Tests
         }
 
         protected string Root { get; }
+
+        /// <summary>
+        /// A free port below the system's ephemeral range, so that neither a program binding port 0 nor an outgoing
+        /// connection takes it before the program under test listens on it.
+        /// </summary>
+        internal static int FreePort()
+        {
+            for( int port = Random.Shared.Next( 20000, 30000 ); ; port++ )
+            {
+                try
+                {
+                    TcpListener listener = new TcpListener( IPAddress.Loopback, port );
+                    listener.Start();
+                    listener.Stop();
+                    return port;
+                }
+                catch( SocketException )
+                {
+                }
+            }
+        }
 
         protected string RepositoryFolder => Path.Combine( Root, "repository" );
 

@@ -59,10 +59,7 @@ namespace Program.Tests
         /// </summary>
         private void StartWebService()
         {
-            TcpListener free = new TcpListener( IPAddress.Loopback, 0 );
-            free.Start();
-            m_port = ( (IPEndPoint)free.LocalEndpoint ).Port;
-            free.Stop();
+            m_port = FreePort();
             m_service = Process.Start( new ProcessStartInfo( Path.Combine( AppContext.BaseDirectory, "deadlinewebservice" ), "-httpport " + m_port ) { RedirectStandardOutput = true } );
             for( int i = 0; i < 100 && !SocketUtils.IsSocketInUse( m_port ); i++ )
             {

@@ -27,11 +27,12 @@ namespace Deadline.RemoteCommands
         {
             messages = new MessageCollection();
             exceptions = new ExceptionCollection();
-            try
+            using( TcpClient client = new TcpClient() { ReceiveTimeout = timeout } )
             {
-                using( TcpClient client = new TcpClient() { ReceiveTimeout = timeout } )
+                // Nothing listening on the port is thrown to the caller; a failure after connecting is collected.
+                client.Connect( IPAddress.Loopback, port );
+                try
                 {
-                    client.Connect( IPAddress.Loopback, port );
                     using( NetworkStream stream = client.GetStream() )
                     using( StreamReader reader = new StreamReader( stream ) )
                     using( StreamWriter writer = new StreamWriter( stream ) { AutoFlush = true } )
@@ -42,13 +43,13 @@ namespace Deadline.RemoteCommands
                             messages.Add( line );
                         }
                     }
+                    return true;
                 }
-                return true;
-            }
-            catch( Exception e ) when( e is IOException || e is SocketException )
-            {
-                exceptions.Add( e );
-                return false;
+                catch( Exception e ) when( e is IOException || e is SocketException )
+                {
+                    exceptions.Add( e );
+                    return false;
+                }
             }
         }
 
