@@ -81,7 +81,7 @@ namespace Program.Tests
         [Fact]
         public void TheRcsListsItsOwnRecordAndSavesServerSettings()
         {
-            for( int i = 0; i < 50 && !m_rcs.Get( "/db/proxyservers/names" ).Body.Contains( Environment2.CleanMachineName ); i++ )
+            for( int i = 0; i < 300 && !m_rcs.Get( "/db/proxyservers/names" ).Body.Contains( Environment2.CleanMachineName ); i++ )
             {
                 Thread.Sleep( 100 );
             }

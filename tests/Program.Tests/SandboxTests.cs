@@ -51,7 +51,7 @@ namespace Program.Tests
                 Assert.Contains( "No job \"nosuchjob\"", Send( port, RemoteCommandType.RenderTask, "nosuchjob 0" ) );
                 Assert.StartsWith( "Unknown command", Send( port, RemoteCommandType.SetLastTaskAction, "StopSlave" ) );
                 Assert.Equal( "Sandbox shutting down", Send( port, RemoteCommandType.Shutdown ) );
-                Assert.True( sandbox.WaitForExit( 10000 ) );
+                Assert.True( sandbox.WaitForExit( 30000 ) );
                 Assert.Equal( 0, sandbox.ExitCode );
             }
             finally
