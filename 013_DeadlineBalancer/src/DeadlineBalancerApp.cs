@@ -340,9 +340,9 @@ namespace DeadlineBalancer
 
             PluginManager.GetInstance()?.UnloadPlugin();
 
-            DeadlineApplicationManager.GetBaseInstance()?.Disconnect();
-
             ReportBalancerInfo();
+
+            DeadlineApplicationManager.GetBaseInstance()?.Disconnect();
             NetworkCallLogger.TrackCallMetrics = false;
             // Ends the process here; the return below is never reached.
             Environment.Exit(exitCode);

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
+using Deadline.Balancer;
 using Deadline.Configuration;
 using Deadline.Slaves;
 
@@ -114,16 +115,25 @@ namespace Program.Tests
             Assert.Equal( SlaveStatus.Stopped, OpenRepository().SlaveStorage.GetSlaveInfo( FranticX.Environment2.CleanMachineName ).Status );
         }
 
-        [Theory]
-        [InlineData( "deadlinepulse" )]
-        [InlineData( "deadlinebalancer" )]
-        public void PulseAndBalancerShowTheirStatusAndStopWhenTheirWindowCloses( string program )
+        [Fact]
+        public void PulseShowsItsStatusAndStopsWhenItsWindowCloses()
         {
             UseRepository();
-            Process daemon = Start( program );
-            Send( program, ".status cget -text", "Status:  Running\nPrimary: True" );
-            Close( program );
-            AssertExits( daemon, 0 );
+            Process pulse = Start( "deadlinepulse" );
+            Send( "deadlinepulse", ".status cget -text", "Status:  Running\nPrimary: True" );
+            Close( "deadlinepulse" );
+            AssertExits( pulse, 0 );
+        }
+
+        [Fact]
+        public void BalancerShowsItsStatusAndIsRecordedStoppingAfterShutdown()
+        {
+            UseRepository();
+            Process balancer = Start( "deadlinebalancer" );
+            Send( "deadlinebalancer", ".status cget -text", "Status:  Running\nPrimary: True" );
+            Assert.Equal( 0, RunProgram( "deadlinebalancer", "-shutdown" ).Code );
+            AssertExits( balancer, 0 );
+            Assert.Equal( BalancerStatus.Stopping, OpenRepository().BalancerStorage.Infos.Get( FranticX.Environment2.CleanMachineName ).Status );
         }
 
         [Fact]

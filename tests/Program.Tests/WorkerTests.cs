@@ -66,6 +66,25 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void JobWithAMachineLimitGivesNoTaskToASecondWorkerWhileTheFirstRendersOne()
+        {
+            string limited = SubmitJob( "plugin.info", "Plugin=CommandLine", "Frames=1-2", "Priority=80", "MachineLimit=1" );
+            string other = SubmitJob( "plugin.info", "Plugin=CommandLine", "Frames=1", "Priority=10" );
+            Slave slave = StartSlave();
+            var controller = m_manager.DataController;
+            Assert.Equal( limited, controller.TakeNextTask( new SlaveSettings { Name = "first" }, out _ ).JobID );
+
+            Assert.True( slave.RenderNextTask() );
+            Assert.Equal( TaskStatus.Completed, controller.JobStorage.GetJobTasks( other ).Single().Status );
+            Assert.False( slave.RenderNextTask() );
+
+            controller.LimitGroupStorage.ReturnStub( limited, "first" );
+            Assert.True( slave.RenderNextTask() );
+            Assert.Equal( new[] { "first", "test-worker" }, controller.JobStorage.GetJobTasks( limited ).Select( t => t.SlaveName ) );
+            Assert.Empty( controller.LimitGroupStorage.FindStubs( limited ) );
+        }
+
+        [Fact]
         public void CompletedTasksKeepTheirOutputAndCompleteTheJob()
         {
             string id = SubmitJob( "plugin.info", "Plugin=CommandLine", "Frames=1-3", "ChunkSize=2" );

@@ -16,19 +16,17 @@ namespace Deadline.Controllers
         public RepositorySettingsExporter RepositorySettingsExporter => new RepositorySettingsExporter( this );
 
         /// <summary>
-        /// Takes the worker's next tasks as it takes them itself (JobStorage.TakeNextTask), of the jobs that the
-        /// parameters allow, the preferred job first: one task, then more of its job while the worker has room and the
-        /// job's concurrent tasks allow. A job with a machine limit needs a stub of its job-specific limit group (named
-        /// after the job); once that limit is reached, the job gives no task.
+        /// Takes the worker's next tasks as it takes them itself (TakeNextTask), of the jobs that the parameters allow,
+        /// the preferred job first: one task, then more of its job while the worker has room and the job's concurrent
+        /// tasks allow.
         /// </summary>
         public TaskAssignmentOutput AssignTasks( TaskAssignmentParameters parameters, DeadlineNetworkSettings settings, SlaveSettings slaveSettings, Action<LogLevel, string> logger )
         {
             string name = slaveSettings.Name;
             TaskAssignmentOutput output = new TaskAssignmentOutput { UpdatedLimitStubs = new Dictionary<string, LimitGroupStub>( parameters.LimitStubs ) };
-            Func<Job, bool> allowed = j => !parameters.ExcludeJobs.Contains( j.ID ) && ( !parameters.PreferredJobOnly || j.ID == parameters.PreferredJob )
-                && HasLimitLeft( j, name, parameters.ExcludeLimits );
-            Task task = JobStorage.TakeNextTask( slaveSettings, out Job job, j => j.ID == parameters.PreferredJob && allowed( j ) )
-                ?? JobStorage.TakeNextTask( slaveSettings, out job, allowed );
+            Func<Job, bool> allowed = j => !parameters.ExcludeJobs.Contains( j.ID ) && ( !parameters.PreferredJobOnly || j.ID == parameters.PreferredJob );
+            Task task = TakeNextTask( slaveSettings, out Job job, j => j.ID == parameters.PreferredJob && allowed( j ), parameters.ExcludeLimits )
+                ?? TakeNextTask( slaveSettings, out job, allowed, parameters.ExcludeLimits );
             if( task == null )
             {
                 logger( LogLevel.Info, "No task for worker " + name + "." );
@@ -36,14 +34,7 @@ namespace Deadline.Controllers
             }
             if( job.MachineLimit > 0 )
             {
-                LimitGroupStub stub = LimitGroupStorage.CheckoutStub( job.ID, name, 1 );
-                if( stub == null )
-                {
-                    JobStorage.ChangeTaskStatus( job.ID, task.TaskID, TaskStatus.Queued, "" );
-                    logger( LogLevel.Info, "Job " + job.ID + " reached its machine limit." );
-                    return output;
-                }
-                output.UpdatedLimitStubs[job.ID] = stub;
+                output.UpdatedLimitStubs[job.ID] = LimitGroupStorage.CheckoutStub( job.ID, name, 1 );
             }
 
             output.AssignedJob = job;
@@ -55,6 +46,25 @@ namespace Deadline.Controllers
             }
             logger( LogLevel.Info, "Worker " + name + " renders task(s) " + string.Join( ",", output.AssignedTasks.Select( t => t.TaskID ) ) + " of job " + job.ID + "." );
             return output;
+        }
+
+        /// <summary>
+        /// Takes the worker's next task (JobStorage.TakeNextTask) of the jobs that allowed accepts, the one rule by which
+        /// every worker takes its tasks. A job with a machine limit gives a task only with a stub of its job-specific
+        /// limit group (named after the job) for the worker, which holds it until it returns it; once that limit is
+        /// reached, the job gives no task. Null (and no job) when no task waits.
+        /// </summary>
+        public Task TakeNextTask( SlaveSettings slaveSettings, out Job job, Func<Job, bool> allowed = null, HashSet<string> excludeLimits = null )
+        {
+            string name = slaveSettings.Name;
+            Task task = JobStorage.TakeNextTask( slaveSettings, out job, j => ( allowed == null || allowed( j ) ) && HasLimitLeft( j, name, excludeLimits ) );
+            if( task != null && job.MachineLimit > 0 && LimitGroupStorage.CheckoutStub( job.ID, name, 1 ) == null )
+            {
+                JobStorage.ChangeTaskStatus( job.ID, task.TaskID, TaskStatus.Queued, "" );
+                task = null;
+                job = null;
+            }
+            return task;
         }
 
         /// <summary>
@@ -72,7 +82,7 @@ namespace Deadline.Controllers
             {
                 LimitGroupStorage.SaveLimitGroup( group = new LimitGroup { Name = job.ID, Type = LimitGroupType.JobSpecific, Limit = job.MachineLimit } );
             }
-            return !excludeLimits.Contains( job.ID ) && ( group.InUse < group.Limit || group.Stubs.Any( s => s.HolderName == slaveName ) );
+            return excludeLimits?.Contains( job.ID ) != true && ( group.InUse < group.Limit || group.Stubs.Any( s => s.HolderName == slaveName ) );
         }
     }
 }

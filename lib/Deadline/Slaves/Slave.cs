@@ -194,15 +194,16 @@ namespace Deadline.Slaves
         }
 
         /// <summary>
-        /// Takes the next task that this Worker may render (JobStorage.TakeNextTask) and renders it. False when no task
-        /// waits.
+        /// Takes the next task that this Worker may render (DataController.TakeNextTask) and renders it, then gives back
+        /// the job's machine-limit stub, if it took one. False when no task waits.
         /// </summary>
         public bool RenderNextTask()
         {
-            Task task = DataController.JobStorage.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( SlaveName ), out Job job );
+            Task task = DataController.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( SlaveName ), out Job job );
             if( task != null )
             {
                 RenderTask( job, task );
+                DataController.LimitGroupStorage.ReturnStub( job.ID, SlaveName );
                 return true;
             }
 

@@ -210,12 +210,12 @@ namespace Deadline.ProxyServer.API.Commands.DB
         }
 
         /// <summary>
-        /// Takes the worker's next task, as the worker itself does (JobStorage.TakeNextTask).
+        /// Takes the worker's next task, as the worker itself does (DataController.TakeNextTask).
         /// </summary>
         public TaskDequeueModel DequeueNextTask( TaskDequeueModel data )
         {
             string slaveName = data?.SlaveName ?? "";
-            Task task = Jobs.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( slaveName ), out Job job );
+            Task task = DataController.TakeNextTask( DataController.SlaveStorage.GetSlaveSettings( slaveName ), out Job job );
             return new TaskDequeueModel { SlaveName = slaveName, Job = job, Task = task };
         }
 
