@@ -203,7 +203,10 @@ namespace Deadline.Slaves
             if( task != null )
             {
                 RenderTask( job, task );
-                DataController.LimitGroupStorage.ReturnStub( job.ID, SlaveName );
+                if( job.MachineLimit > 0 )
+                {
+                    DataController.LimitGroupStorage.ReturnStub( job.ID, SlaveName );
+                }
                 return true;
             }
 
