@@ -75,9 +75,9 @@ namespace Program.Tests
         [Fact]
         public void PrimaryMarksAStalledWorkerAndRequeuesItsTask()
         {
-            string id = SubmitJob( "plugin.info", "Plugin=CommandLine", "Frames=1" );
+            string id = SubmitJob( "plugin.info", "Plugin=CommandLine", "Frames=1", "MachineLimit=1" );
             DataController data = StartPulse( false );
-            Task task = data.JobStorage.TakeNextTask( new SlaveSettings { Name = "lost" }, out _ );
+            Task task = data.TakeNextTask( new SlaveSettings { Name = "lost" }, out _ );
             data.SlaveStorage.SaveSlaveInfo( new SlaveInfo { Name = "lost", Status = SlaveStatus.Rendering, LastUpdate = DateTime.Now.AddMinutes( -11 ) } );
             data.SlaveStorage.SaveSlaveInfo( new SlaveInfo { Name = "busy", Status = SlaveStatus.Rendering, LastUpdate = DateTime.Now } );
 
@@ -90,6 +90,7 @@ namespace Program.Tests
             Assert.Equal( SlaveStatus.Rendering, data.SlaveStorage.GetSlaveInfo( "busy" ).Status );
             Assert.Equal( TaskStatus.Queued, data.JobStorage.GetTask( id, task.TaskID ).Status );
             Assert.Equal( ReportType.RequeueReport, data.JobStorage.GetJobReports( id ).Single().Type );
+            Assert.Empty( data.LimitGroupStorage.GetLimitGroup( id ).Stubs );
         }
 
         [Fact]

@@ -120,7 +120,8 @@ namespace Deadline.Pulses
 
         /// <summary>
         /// Marks Stalled each running worker whose info is older than the network settings' StalledSlaveTimeout, and
-        /// requeues the tasks it was rendering, with a requeue report on their job.
+        /// requeues the tasks it was rendering, with a requeue report on their job, giving back its stub of their job's
+        /// machine limit.
         /// </summary>
         private void RepairStalledSlaves()
         {
@@ -136,6 +137,7 @@ namespace Deadline.Pulses
                 {
                     jobs.ChangeTaskStatus( task.JobID, task.TaskID, TaskStatus.Queued, null );
                     jobs.AddReport( new Report { Type = ReportType.RequeueReport, JobID = task.JobID, TaskID = task.TaskID, SlaveName = info.Name, Text = "Task requeued because Worker '" + info.Name + "' stalled" } );
+                    DataController.LimitGroupStorage.ReturnStub( task.JobID, info.Name );
                 }
             }
         }
