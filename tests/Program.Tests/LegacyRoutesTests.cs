@@ -134,6 +134,7 @@ namespace Program.Tests
             string md5 = Convert.ToHexString( MD5.HashData( data ) );
 
             Assert.Equal( 200, Send( HttpMethod.Post, "/fs/folder/upload/file?subDirectory=jobs/files", data, ("FileName", "data.bin"), ("Content-MD5", md5) ).Status );
+            Assert.Equal( 200, Send( HttpMethod.Post, "/fs/folder/upload/file?subDirectory=jobs/chunked", data, ("FileName", "data.bin"), ("Transfer-Encoding", "chunked") ).Status );
             Assert.Equal( md5.ToLowerInvariant(), (string)JObject.Parse( Get( "/fs/folder/list/files?subDirectory=jobs/files&fileMetadataType=md5" ) )["data.bin"] );
             Assert.Equal( data, m_rcs.Client.GetByteArrayAsync( "/fs/folder/load/file?file=jobs/files/data.bin" ).Result );
             using( ZipArchive zip = new ZipArchive( m_rcs.Client.GetStreamAsync( "/fs/folder/load/folder?subDirectory=jobs/files" ).Result ) )

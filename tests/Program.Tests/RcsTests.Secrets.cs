@@ -59,6 +59,8 @@ namespace Program.Tests
 
             Send( HttpMethod.Post, "/rcs/v1/setIdentityRegistrationSettings", "{\"Settings\":[{\"RequestType\":\"Create\",\"ClientIpAddress\":\"127.0.0.0/8\",\"Roles\":[\"Client\"]}]}", Admin, "admin:pw" );
             Assert.Equal( "Registered", (string)Post( "/rcs/v1/registerIdentity", "{\"Id\":\"c2\",\"Secret\":\"y\"}" )["Status"] );
+            // A client that connects directly names no address of its own in a forwarded header.
+            Assert.Equal( "Registered", (string)JObject.Parse( Send( HttpMethod.Post, "/rcs/v1/registerIdentity", "{\"Id\":\"c3\",\"Secret\":\"z\"}", "X-Forwarded-For", "192.0.2.7" ).Body )["Status"] );
             StopRcs();
             var audit = new MongoGenericStorage<AuditInfo>( OpenRepository().DeadlineMongoDB, "SecretsAuditLog" ).GetAll();
             Assert.Equal( 2, audit.Count( a => a.Action == SecretsAuditAction.SecretRetrieved && a.IdentityId == "c1" ) );

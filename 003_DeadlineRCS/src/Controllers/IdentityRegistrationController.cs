@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using DeadlineRCS.Controllers.Base;
 using Microsoft.AspNetCore.Mvc;
+using Deadline.Configuration;
 using Deadline.Controllers.Interfaces;
 using Deadline.Exceptions;
 using Deadline.Models.Mappers;
@@ -37,9 +38,12 @@ namespace DeadlineRCS.Controllers
             if (registerIdentityRequest == null) throw new ArgumentNullException(nameof(registerIdentityRequest));
             
             // Check for forwarded header for situations where we are behind a load-balancer and therefore
-            // the remote ip address will be the load balancer ip address rather than the client ip address
+            // the remote ip address will be the load balancer ip address rather than the client ip address;
+            // the header is trusted only from a load balancer that a registration setting names
             if (HttpContext.Request.Headers.TryGetValue("X-Forwarded-For", out var forwardedFor) &&
-                forwardedFor.Count == 1)
+                forwardedFor.Count == 1 &&
+                _identityController.GetLoadBalancerRegistrationSettings().Any(s => !string.IsNullOrEmpty(s.LoadBalancerIpAddress) &&
+                    new DeadlineNetworkFilters(true) { Whitelist = { CIDRs = { s.LoadBalancerIpAddress } } }.Test(HttpContext.Connection.RemoteIpAddress.ToString())))
             {
                 // X-Forwarded-For header is always a comma-separated string so break it into parts,
                 // per: https://en.wikipedia.org/wiki/X-Forwarded-For

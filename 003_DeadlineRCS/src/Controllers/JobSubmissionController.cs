@@ -161,8 +161,16 @@ namespace DeadlineRCS.Controllers
 			}
 			
 			// The md5 query arrives base64-encoded and is forwarded as its UTF-8 decoded text.
-			// Malformed base64 throws FormatException here, after validation has passed.
-			hash = Encoding.UTF8.GetString(Convert.FromBase64String(hash));
+			// Malformed base64 gets the validation response.
+			try
+			{
+				hash = Encoding.UTF8.GetString(Convert.FromBase64String(hash));
+			}
+			catch (FormatException)
+			{
+				await HttpExceptionHandler.HandleRequestValidationExceptionResponseAsync(new RequestValidationException("The MD5 hash query must be base64.\n"), HttpContext);
+				return;
+			}
 			
 			var fileNameHash = Hash.ComputeHashString(fileName, HashAlgorithm.Md5);
 			// The key is built from the submission, the job and a hash of the file name. Every

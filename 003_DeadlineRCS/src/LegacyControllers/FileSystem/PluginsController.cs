@@ -37,11 +37,17 @@ namespace DeadlineRCS.LegacyControllers.FileSystem
             // shared temp directory.
             string tempZipUniqueName = Guid.NewGuid().ToString();
             string outputArchivePath = Path2.Combine(tempZipDir, Path.ChangeExtension(tempZipUniqueName, ".zip"));
-            DataController.PluginStorage.GetPreLoadScripts(pluginFolder, tempDir, false);
-            // Only the top-level files of the temp folder go into the archive, and the folder is
-            // deleted right after since the zip holds everything needed.
-            Zip.CompressFiles(Directory2.GetFiles(tempDir), outputArchivePath, CompressionLevel.Max, true);
-            Directory.Delete(tempDir, true);
+            try
+            {
+                DataController.PluginStorage.GetPreLoadScripts(pluginFolder, tempDir, false);
+                // Only the top-level files of the temp folder go into the archive, and the folder is
+                // deleted right after, whether or not that worked, since the zip holds everything needed.
+                Zip.CompressFiles(Directory2.GetFiles(tempDir), outputArchivePath, CompressionLevel.Max, true);
+            }
+            finally
+            {
+                Directory.Delete(tempDir, true);
+            }
 
             // Prepare response with .zip
             FileInfo tempZipFile = new(outputArchivePath);
