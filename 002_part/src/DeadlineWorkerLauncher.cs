@@ -15,9 +15,13 @@ class DeadlineWorkerLauncher
                 FileName = WorkerFileName,
                 UseShellExecute = false,
                 WorkingDirectory = DeadlineClientPath.DeadlineClientBin,
-                Arguments = String.Join(' ', args),
             }
         };
+        // Each argument is handed on as it is, spaces and all.
+        foreach (string arg in args)
+        {
+            worker_process.StartInfo.ArgumentList.Add(arg);
+        }
 
         worker_process.Start();
         worker_process.WaitForExit();

@@ -151,7 +151,7 @@ namespace Program.Tests
         public void LaunchedWorkerRendersUntilShutDownAndIsRecordedStopped()
         {
             Assert.Contains( "No Worker to shutdown", RunProgram( "deadlineworker", "-shutdown" ).Output );
-            Assert.Contains( "valid actions are Continue", RunProgram( "deadlineworker", "-nogui", "-aftertask", "Nonsense" ).Output );
+            Assert.Contains( "\"No such\" is not a valid action for -aftertask, valid actions are Continue", RunProgram( "deadlineworkerlauncher", "-nogui", "-aftertask", "No such" ).Output );
             WorkFile( "files.info", "Executable=/bin/sh", "Arguments=-c \"touch frame_<STARTFRAME>.txt\"", "StartupDirectory=" + Path.Combine( Root, "work" ) );
             string id = SubmitJob( "files.info", "Plugin=CommandLine", "Frames=1-3" );
 
