@@ -148,6 +148,8 @@ namespace Program.Tests
 
             model.FilterExpression = new AndTableFilter( new List<ITableFilter> { new ColumnTableFilter( model.Columns[5].Accessor, new StringFilterType(), 2, "suspended" ) } );
             Assert.Equal( 1, model.GetNumRows() );
+            model.FilterExpression = null;
+            Assert.Equal( 2, model.GetNumRows() );
         }
 
         [Fact]
@@ -208,7 +210,8 @@ namespace Program.Tests
             Assert.Equal( " Help  Jobs", screen[0] );
             Assert.Contains( "help text", screen );
 
-            screen = Press( "N", "F" );
+            // Escape clears the selection; it comes back within the rows that the filter leaves.
+            screen = Press( "N", "Escape", "F" );
             Assert.Contains( "User: [ ] alice [ ] bob", screen );
             Assert.Contains( "Filter: Name contains", screen );
             screen = Press( "Tab", "Tab", "Enter", "Tab", "Tab", "Tab", "Tab", "Tab", "Enter" );
@@ -217,12 +220,17 @@ namespace Program.Tests
             screen = Press( "Tab", "Enter" );
             Assert.Equal( 7, model.GetNumRows() );
             Assert.Contains( "User: [ ] alice [ ] bob", screen );
-            Press( new[] { "+Tab", "+Tab" }, "job7" );
+            Press( new[] { "+Tab", "+Tab" }, "job7\u001b" );
             Press( "Enter" );
             Assert.Equal( new[] { "job7" }, Rows( model, 0 ) );
 
             screen = Press( "+Tab", "F" );
             Assert.DoesNotContain( "Filter: Name contains", screen );
+            Press( "Tab" );
+            // Down and Enter before the next redraw, as a user types them.
+            m_context.RootWidget.DispatchKeypress( new ConsoleKeyInfo( '\0', ConsoleKey.DownArrow, false, false, false ) );
+            m_context.RootWidget.DispatchKeypress( new ConsoleKeyInfo( '\r', ConsoleKey.Enter, false, false, false ) );
+            Assert.Contains( "Showing tasks for Job: job7 (id id7)", Screen() );
             Press( "Q" );
             Assert.True( m_manager.Quit );
         }

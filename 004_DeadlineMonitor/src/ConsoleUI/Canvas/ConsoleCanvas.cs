@@ -124,17 +124,17 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 
 			if( textPosition.X < colBounds )
 			{
-				if( -textPosition.X < text.Length )
+				if( colBounds - textPosition.X < text.Length )
 				{
 					//Cut off the part of the string that is before the left X bound
-					if( -textPosition.X > text.Length )
+					if( colBounds - textPosition.X > text.Length )
 					{
 						return;
 					}
 					else
 					{
-						text = text.Substring( -textPosition.X );
-						textPosition.X = 0;
+						text = text.Substring( colBounds - textPosition.X );
+						textPosition.X = colBounds;
 					}
 				}
 			}
@@ -201,7 +201,7 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 				Dimensions = newSize;
 
 				//Clear the whole screen since the dimensions changed, so we don't paint over an expanded area
-				Console.Clear();
+				Clear();
 			}
 		}
 	}

@@ -129,6 +129,8 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             // thread. The new tab becomes the active tab.
             this.m_context.EQueue.EnqueueEvent(new Event(() =>
             {
+                // An earlier temp tab gives way to the new one.
+                this._RemoveTempTab();
                 this._hasTempTab = true;
 
                 this._tabNames.Add(name);

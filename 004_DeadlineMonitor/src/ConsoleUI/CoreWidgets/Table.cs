@@ -313,7 +313,10 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
 
             if (this._hasCurSelection == false)
             {
-                this._hasCurSelection = true;
+                // The stored row may have left the model or the view meanwhile, so it comes back
+                // clamped into the view, and only where there is a row.
+                this._hasCurSelection = this.m_model.GetNumRows() > 0;
+                this._UpdateView();
                 return true;
             }
 

@@ -107,8 +107,12 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
                     }
                     break;
                 default:
-                    // Every other printable key is appended, including space.
-                    Text += key.KeyChar;
+                    // Every other printable key is appended, including space; control characters
+                    // such as Escape's are not.
+                    if (!char.IsControl(key.KeyChar))
+                    {
+                        Text += key.KeyChar;
+                    }
                     break;
             }
         }

@@ -297,7 +297,8 @@ namespace DeadlineMonitor.ConsoleUI.Models
 
         private bool FilterRow(object row)
         {
-            return FilterExpression.Match(row);
+            // No filter shows every row.
+            return FilterExpression?.Match(row) ?? true;
         }
         #endregion
     }
