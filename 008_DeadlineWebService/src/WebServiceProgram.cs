@@ -141,6 +141,7 @@ class WebServiceProgram
             {
                 // ignore
             }
+            return ExitApplication(Application2.ErrorCode);
         }
         return ExitApplication(Application2.SuccessCode);
     }
@@ -490,6 +491,7 @@ class WebServiceProgram
             case Kernel32.CtrlType.CTRL_LOGOFF_EVENT:
             case Kernel32.CtrlType.CTRL_SHUTDOWN_EVENT:
                 _s_dbFailBreak = true;
+                _s_shutdown = true;
                 // We signal that we want to shutdown and then sleep for 10s
                 // to give the method time to exit.
                 Thread.Sleep(10000);

@@ -83,6 +83,10 @@ namespace Program.Tests
             Assert.Equal( "Not a valid api method", Expect( HttpStatusCode.NotFound, "/api/nosuch" ) );
             Expect( HttpStatusCode.MethodNotAllowed, "/api/Slaves", null, "PUT" );
             Assert.Equal( "[]", Expect( HttpStatusCode.OK, "/api/jobs" ) );
+            // A JSON body posted as a form, as curl -d sends it, keeps its values whole.
+            string job = "{'JobInfo':{'Plugin':'CommandLine','Frames':'1','Name':'a&b=c+d'},'PluginInfo':{'Executable':'/bin/true'}}";
+            Assert.Equal( HttpStatusCode.OK, m_client.PostAsync( "http://127.0.0.1:" + m_port + "/api/jobs", new StringContent( job, Encoding.UTF8, "application/x-www-form-urlencoded" ) ).Result.StatusCode );
+            Assert.Equal( "a&b=c+d", (string)JArray.Parse( Expect( HttpStatusCode.OK, "/api/jobs" ) ).Single()["Name"] );
 
             Process.Start( "kill", "-TERM " + m_service.Id ).WaitForExit();
             Assert.True( m_service.WaitForExit( 30000 ) );

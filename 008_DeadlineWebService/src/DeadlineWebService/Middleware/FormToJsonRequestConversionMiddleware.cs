@@ -20,10 +20,9 @@ namespace DeadlineWebService.Middleware
             if (httpContext.Request.HasFormContentType)
             {
                 // Take the ClientData form and treat it as a JSON object for ClientDataInterfaceRequest object deserialization.
-                var form = httpContext.Request.Form;
-                // The form's keys are joined, since a JSON body posted as a form arrives as a key
-                // with no value. For example, a key of {"a":1} becomes that body.
-                var jsonRequestObject = string.Join("", form.Keys.Select(q => q));
+                // The body is taken as it is, since a JSON body posted as a form is no form: parsed as
+                // one, its values would be split at '&' and '=' and decoded.
+                var jsonRequestObject = await new StreamReader(httpContext.Request.Body).ReadToEndAsync();
 
                 var outputStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonRequestObject.ToString()));
                 // Replaces the body so later handlers read JSON; the original form stream is not
