@@ -196,6 +196,7 @@ namespace DeadlineBalancer
                             manager.Connect();
                             manager.GetEventManager();
                             manager.AutoConfigureLocalSettings(false, true);
+                            PluginManager.GetInstance();
                             break;
                         }
                         catch (DeadlineConfigException ex)
@@ -203,9 +204,6 @@ namespace DeadlineBalancer
                             Trace2.WriteLine(String2.BuildString("Could not connect to Deadline Repository: ", ex.Message, Environment.NewLine, "Deadline Balancer will try to connect again in 10 seconds..."));
                             Thread2.SleepAndPump(10000);
                         }
-
-                        // Reached only after a failed attempt, since success breaks out first.
-                        PluginManager.GetInstance();
                     }
 
                     Trace2.WriteLine(String2.BuildString("Connected to repository at:  ", manager.DataController.RepositoryStorage.Root));
