@@ -55,7 +55,10 @@ namespace DeadlineLauncherService
       using (m_launcherProcess = new System.Diagnostics.Process())
       {
         var startInfo = new System.Diagnostics.ProcessStartInfo("deadlinelauncher");
-        startInfo.Arguments = string.Join(" ", args);
+        foreach (string arg in args)
+        {
+          startInfo.ArgumentList.Add(arg);
+        }
         startInfo.UseShellExecute = false;
         startInfo.RedirectStandardInput = false;
         startInfo.RedirectStandardOutput = false;
@@ -126,7 +129,14 @@ namespace DeadlineLauncherService
         if (!proc.WaitForExit(LAUNCHER_SHUTDOWN_TIMEOUT_MS))
         {
           proc.Kill();
-          m_launcherProcess?.Kill();
+          try
+          {
+            m_launcherProcess?.Kill();
+          }
+          catch (System.InvalidOperationException)
+          {
+            // The launcher has exited and its process object is disposed, or it has not started.
+          }
           proc.WaitForExit(LAUNCHER_SHUTDOWN_TIMEOUT_MS);
         }
       }
