@@ -25,8 +25,7 @@ namespace DeadlineCommand {
 	internal static int Run(string[] arguments) {
         // Setting the default thread culture to invariant makes number and date formatting
         // independent of the machine's locale.
-        CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-        CultureInfo.DefaultThreadCurrentCulture = invariantCulture;
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
         Trace2.DefaultRouting = TraceRouting.Always;
         RepositoryStorageBase.DefaultLeanConnection = true;
@@ -43,8 +42,7 @@ namespace DeadlineCommand {
         }
 
         try {
-            // SEM_FAILCRITICALERRORS | SEM_NOGPFAULTERRORBOX
-            FranticX.Interop.Kernel32.SetErrorMode(3u);
+            FranticX.Interop.Kernel32.SetErrorMode(FranticX.Interop.Kernel32.SEM_FAILCRITICALERRORS | FranticX.Interop.Kernel32.SEM_NOGPFAULTERRORBOX);
         }
         catch (Exception e) {
             Trace2.WriteLine("could not set error mode to \"SEM_FAILCRITICALERRORS | Kernel32.SEM_NOGPFAULTERRORBOX\"");
@@ -67,7 +65,7 @@ namespace DeadlineCommand {
             if (Path2.IsPathRooted(fileName) && File.Exists(fileName)) {
                 args = new List<string>();
 
-                // Encoding.Default on .NET 8 is UTF-8, so the file is read as UTF-8.
+                // Encoding.Default on .NET is UTF-8, so the file is read as UTF-8.
                 using (StreamReader sr = new StreamReader(fileName, Encoding.Default)) {
                     string line;
                     while ((line = sr.ReadLine()) != null) {
