@@ -3,33 +3,33 @@ internal class Program {
     /// Shared stop flag: set by the console control handler, the termination handlers, "quit"/"q"
     /// input and the status thread, and polled by the main loop.
     /// </summary>
-    private static bool j;
+    private static bool s_shutdown;
     /// <summary>
     /// Console input mode saved before Quick-Edit is disabled; EndProgram restores it only when it
     /// holds a value.
     /// </summary>
-    private static System.Nullable<uint> k;
-    private static FranticX.Interop.Kernel32.ConsoleCtrlEventHandler l;
+    private static System.Nullable<uint> s_savedInputMode;
+    private static FranticX.Interop.Kernel32.ConsoleCtrlEventHandler s_consoleCtrlHandler;
     [System.STAThread]
     private static int Main(string[] args) {
         System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
         try {
-            FranticX.Applications.Consoles.CommandLineParser f = new FranticX.Applications.Consoles.CommandLineParser(FranticX.Applications.Consoles.CommandLineParserErrorMode.IncludeUsage, false, null);
-            f.AddFlag("-about", "Specify this flag to show the about message");
-            f.AddFlag("-help", "Specify this flag to show the command line usage");
-            f.AddFlag("-version", "Specify this flag to show the current version information");
-            f.AddFlag("-verbose", "Specify this flag to enable verbose logging.");
-            f.AddSetting("-sslpath", "Specify this flag to set the SSL Path for the License Forwarder");
-            f.AddFlag("-allowquickedit", "If this flag is specified, Quick-Edit mode will not be disabled on the current console.");
-            f.AddFlag("-console", "Specify this flag to attach a console window to the main process");
-            f.ParseArguments(args);
-            Deadline.Applications.Consoles.ConsoleUtils.AttachConsoleWindowIfNeeded(f);
-            if (Deadline.Applications.Consoles.ConsoleUtils.ParserInformationRequested(f)) {
+            FranticX.Applications.Consoles.CommandLineParser parser = new FranticX.Applications.Consoles.CommandLineParser(FranticX.Applications.Consoles.CommandLineParserErrorMode.IncludeUsage, false, null);
+            parser.AddFlag("-about", "Specify this flag to show the about message");
+            parser.AddFlag("-help", "Specify this flag to show the command line usage");
+            parser.AddFlag("-version", "Specify this flag to show the current version information");
+            parser.AddFlag("-verbose", "Specify this flag to enable verbose logging.");
+            parser.AddSetting("-sslpath", "Specify this flag to set the SSL Path for the License Forwarder");
+            parser.AddFlag("-allowquickedit", "If this flag is specified, Quick-Edit mode will not be disabled on the current console.");
+            parser.AddFlag("-console", "Specify this flag to attach a console window to the main process");
+            parser.ParseArguments(args);
+            Deadline.Applications.Consoles.ConsoleUtils.AttachConsoleWindowIfNeeded(parser);
+            if (Deadline.Applications.Consoles.ConsoleUtils.ParserInformationRequested(parser)) {
                 return EndProgram(FranticX.Applications.Application2.SuccessCode, true);
             }
-            bool verboseLogging = f.GetFlag("-verbose");
-            if (!f.GetFlag("-allowquickedit")) {
-                k = Deadline.Applications.Consoles.ConsoleUtils.GetInputConsoleModeWindowsOnly();
+            bool verboseLogging = parser.GetFlag("-verbose");
+            if (!parser.GetFlag("-allowquickedit")) {
+                s_savedInputMode = Deadline.Applications.Consoles.ConsoleUtils.GetInputConsoleModeWindowsOnly();
                 Deadline.Applications.Consoles.ConsoleUtils.DisableQuickEditModeWindowsOnly();
             }
             try {
@@ -47,7 +47,7 @@ internal class Program {
             try {
                 // Stored in a static field so the delegate passed to native code stays reachable
                 // and is not garbage collected while the handler is registered.
-                l = (e) => {
+                s_consoleCtrlHandler = (e) => {
                     switch (e) {
                         case FranticX.Interop.Kernel32.CtrlType.CTRL_C_EVENT:
                         case FranticX.Interop.Kernel32.CtrlType.CTRL_BREAK_EVENT:
@@ -55,7 +55,7 @@ internal class Program {
                         case FranticX.Interop.Kernel32.CtrlType.CTRL_LOGOFF_EVENT:
                         case FranticX.Interop.Kernel32.CtrlType.CTRL_SHUTDOWN_EVENT:
                             // The console handles cleaning itself up within 5 seconds. Let's pause to allow that to finish.
-                            j = true;
+                            s_shutdown = true;
                             // Keeps the handler thread blocked so the console's own cleanup (about
                             // 5 seconds) can finish first; returning true marks the event as
                             // handled.
@@ -64,7 +64,7 @@ internal class Program {
                     }
                     return false;
                 };
-                if (!FranticX.Interop.Kernel32.SetConsoleCtrlHandler(l, true)) {
+                if (!FranticX.Interop.Kernel32.SetConsoleCtrlHandler(s_consoleCtrlHandler, true)) {
                     FranticX.Diagnostics.Trace2.WriteLine("could not set ConsoleCtrlHandler");
                     FranticX.Diagnostics.Trace2.WriteLine(FranticX.String2.BuildString("reason: ", FranticX.Interop.Kernel32.GetLastErrorMessage()));
                 }
@@ -74,7 +74,7 @@ internal class Program {
             }
             FranticX.Management.ComputerSystem.SetupTerminationHandlers(
                 (sender, e) => {
-                    j = true;
+                    s_shutdown = true;
                 }
             );
             Deadline.Configuration.DeadlineConfig.InitApplication(true, false);
@@ -95,8 +95,8 @@ internal class Program {
 
             // A path given on the command line is saved to the configuration before being read
             // back and validated.
-            if (f.GetSetting("-sslpath") != null) {
-                Deadline.Configuration.DeadlineConfig.SetSSLPathForLicenseForwarder(f.GetSetting("-sslpath"));
+            if (parser.GetSetting("-sslpath") != null) {
+                Deadline.Configuration.DeadlineConfig.SetSSLPathForLicenseForwarder(parser.GetSetting("-sslpath"));
             }
             string sslPath = Deadline.Configuration.DeadlineConfig.GetSSLPathForLicenseForwarder();
             if (!Deadline.LicenseForwarder.LicenseForwarder.ValidateSSLPath(sslPath)) {
@@ -141,7 +141,7 @@ internal class Program {
             Deadline.LicenseForwarder.LicenseForwarderManager appManager = Deadline.LicenseForwarder.LicenseForwarderManager.GetInstance();
             appManager.Connect(Deadline.Configuration.DeadlineConfig.GetDefaultConnectionSettings(), true);
             appManager.AboutText = Deadline.Configuration.DeadlineConfig.GetAboutText(null);
-            appManager.Initialize(f);
+            appManager.Initialize(parser);
             FranticX.Diagnostics.Tracing.TraceLogWriter logWriter = new FranticX.Diagnostics.Tracing.TraceLogWriter(Deadline.IO.DeadlineClientPath.DeadlineClientLogs, "deadlinelicenseforwarder", true, false, true, true, true, Deadline.Configuration.DeadlineConfig.ApplicationName);
             appManager.SetTraceLogWriter(logWriter);
 
@@ -151,7 +151,7 @@ internal class Program {
             if (verboseLogging) {
                 instance.VerboseLogging = verboseLogging;
             }
-            instance.StartLicenseForwarder(f);
+            instance.StartLicenseForwarder(parser);
 
             // Don't actually need this port any longer, so open it up for other License Forwarder instances.
             Deadline.Configuration.DeadlineConfig.UnlockApplicationStartupPort();
@@ -162,7 +162,7 @@ internal class Program {
             }
 
             Deadline.Applications.DeadlineLog logMonitor = new Deadline.Applications.DeadlineLog();
-            instance.LicenseForwaderLogHistoryProvider += logMonitor.GetLogText;
+            instance.LicenseForwarderLogHistoryProvider += logMonitor.GetLogText;
             
             // Setup the thread to report the current mode of the license forwarder
             FranticX.Threading.Thread2.CreateThread(delegate() {
@@ -172,24 +172,24 @@ internal class Program {
                     // sleeps 10000 ms between updates, and later setting changes are not picked
                     // up.
                     int updateInterval = licenseForwarder.DataController.SettingsStorage.GetRecentNetworkSettings().LicenseForwarderInfoUpdateInterval;
-                    while (!licenseForwarder.ShutdownRequested && !j) {
+                    while (!licenseForwarder.ShutdownRequested && !s_shutdown) {
                         licenseForwarder.UpdateMode();
                         System.Threading.Thread.Sleep(updateInterval * 1000);
                     }
                 }
                 // Whether the loop ended or no forwarder was registered, the main loop is told to
                 // stop too.
-                j = true;
+                s_shutdown = true;
             }).Start();
             
             // Starting at the minimum date makes the first pass through the loop purge logs at
             // once.
             System.DateTime nextPurge = FranticX.DateTime2.MinValue;
-            while (!j) {
+            while (!s_shutdown) {
                 // Waits up to 1000 ms for "quit" or "q", so the stop flag and the purge timer are
                 // checked about once a second.
                 if (FranticX.IO.InputReader.WaitOnInput(new System.Collections.Generic.List<string> { "quit", "q" }, true, 1000)) {
-                    j = true;
+                    s_shutdown = true;
                 }
 
                 // Purge all the old logs periodically
@@ -230,8 +230,8 @@ internal class Program {
         // startup.
         Deadline.Configuration.DeadlineConfig.UnlockApplicationStartupPort();
 
-        if (k != null) {
-            Deadline.Applications.Consoles.ConsoleUtils.SetConsoleInputModeWindowsOnly(k.Value);
+        if (s_savedInputMode != null) {
+            Deadline.Applications.Consoles.ConsoleUtils.SetConsoleInputModeWindowsOnly(s_savedInputMode.Value);
         }
         Shutdown();
 

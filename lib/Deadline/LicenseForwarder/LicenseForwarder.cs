@@ -54,7 +54,7 @@ namespace Deadline.LicenseForwarder
         /// <summary>
         /// Gives the forwarder's recent log text.
         /// </summary>
-        public event Func<string> LicenseForwaderLogHistoryProvider;
+        public event Func<string> LicenseForwarderLogHistoryProvider;
 
         public static void RegisterLicenseForwarder( LicenseForwarder licenseForwarder )
         {
