@@ -27,14 +27,12 @@ namespace DeadlineCommandBG
         internal static int Run( string[] args )
         {
             //Set the default culture to InvariantCulture, where possible.
-            CultureInfo originalCulture = CultureInfo.InvariantCulture;
-            CultureInfo.DefaultThreadCurrentCulture = originalCulture;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
             //Force the trace to a reasonable mode for the child process.
             Trace2.DefaultRouting = TraceRouting.WriteLog;
 
-            bool leanConnection = true;
-            RepositoryStorageBase.DefaultLeanConnection = leanConnection;
+            RepositoryStorageBase.DefaultLeanConnection = true;
 
             // Only one repository connection is allowed for this short-lived child process.
             RepositoryStorageBase.DefaultConnectionLimit = 1;
@@ -179,13 +177,13 @@ namespace DeadlineCommandBG
                     // always holds a value even when Submit.Perform never ran.
                     errorCode = Application2.ErrorCode;
                 }
-                catch( FileNotFoundException rtle )
+                catch( FileNotFoundException fileNotFound )
                 {
                     Console.WriteLine(
                         String2.BuildString(
                             "A Missing Library exception occurred when trying to initialize the database connection. This is often caused by a missing mono component.",
                             "\n\n",
-                            ExceptionUtils.ToString( rtle ) ) );
+                            ExceptionUtils.ToString( fileNotFound ) ) );
                     errorCode = Application2.ErrorCode;
                 }
                 catch( Exception ex )
