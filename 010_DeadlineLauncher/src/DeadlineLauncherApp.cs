@@ -216,10 +216,10 @@ namespace DeadlineLauncher
                     {
                         string pythonPath = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
                         string newFilePath = Path.Combine(Path.Combine(Path.Combine(pythonPath, "DeadlineLauncher"), "Forms"), "MainWindowLauncher.dpy");
-                        DeadlineScriptManager module = DeadlineScriptManager.GetInstance(null, true, false);
+                        DeadlineScriptManager scriptManager = DeadlineScriptManager.GetInstance(null, true, false);
 
-                        module.AddSearchPath(pythonPath);
-                        module.CreateModuleFromFile(newFilePath, "__main__");
+                        scriptManager.AddSearchPath(pythonPath);
+                        scriptManager.CreateModuleFromFile(newFilePath, "__main__");
                     }
                     else
                     {
