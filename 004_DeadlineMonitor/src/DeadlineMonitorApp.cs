@@ -287,7 +287,7 @@ namespace DeadlineMonitor
                 }
 
                 // "throw ex" resets the stack trace. The caller still gets this exception type,
-                // and program.cs reports it as a configuration error.
+                // and MonitorLauncher reports it as a configuration error.
                 throw ex;
             }
             catch (Exception ex)
