@@ -36,7 +36,7 @@ namespace DeadlineMonitor
     /// </summary>
     public class DeadlineMonitorApp
     {
-        private static ProfilingSection EnterRootProfileSection = new ProfilingSection("Monitor Startup", "Initialization");
+        private static ProfilingSection StartupProfileSection = new ProfilingSection("Monitor Startup", "Initialization");
         private static DeadlineScriptManager ScriptManager = null;
         private static bool ExitHeadless = false;
 
@@ -49,8 +49,7 @@ namespace DeadlineMonitor
         {
             // Every thread created later uses the invariant culture, so numbers and dates parse
             // the same way whatever the machine locale is.
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            CultureInfo.DefaultThreadCurrentCulture = ci;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
             bool uiInitialized = false;
             try
@@ -66,10 +65,10 @@ namespace DeadlineMonitor
                 bool testNogui = commandLine.GetFlag("-test-nogui");
                 bool nogui = commandLine.GetFlag("-nogui");
                 // The headless modes and the shutdown switch all skip loading the Python UI.
-                // Later, stopApp also selects the headless path instead of the main window.
-                bool stopApp = testNogui || commandLine.GetFlag("-shutdown") || commandLine.GetFlag("-s") || nogui;
+                // Later, skipUi also selects the headless path instead of the main window.
+                bool skipUi = testNogui || commandLine.GetFlag("-shutdown") || commandLine.GetFlag("-s") || nogui;
                 string panelsPath = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
-                if (!stopApp)
+                if (!skipUi)
                 {
                     // This is a best-effort load. When it fails, uiInitialized stays false, so the
                     // error handlers below won't try to show a dialog through a UI that never
@@ -96,7 +95,7 @@ namespace DeadlineMonitor
                 }
                 // The profiling section ends just before the "Time to initialize" trace, so the
                 // measured time covers setup from here through StartThreads.
-                EnterRootProfileSection.Begin();
+                StartupProfileSection.Begin();
                 //Disable multithreaded xml
                 XmlUtils.Multithreading = false;
                 MonitorManager mm = MonitorManager.GetInstance();
@@ -193,12 +192,12 @@ namespace DeadlineMonitor
 
                 mm.StartThreads();
 
-                EnterRootProfileSection.End();
-                Trace2.WriteLine("Time to initialize: " + UnitFormatters.TimeFormatter.ToString(EnterRootProfileSection.TimeSpan.TotalSeconds));
+                StartupProfileSection.End();
+                Trace2.WriteLine("Time to initialize: " + UnitFormatters.TimeFormatter.ToString(StartupProfileSection.TimeSpan.TotalSeconds));
 
                 // From here on, the run is headless (-nogui, -test-nogui) or shutdown-only.
                 // Shutdown mode has already returned above.
-                if (stopApp)
+                if (skipUi)
                 {
                     mm.ShutdownRequested += OnShutdown;
 
