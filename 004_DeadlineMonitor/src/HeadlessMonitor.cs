@@ -37,21 +37,21 @@ namespace DeadlineMonitor {
 			{
 				using (JobTableModel jobTableModel = new JobTableModel(context, monitorManager.DataController.JobStorage))
 				{
-					Widget jobScreen = JobsScreen(context);
+					Widget helpScreen = HelpScreen(context);
 					Widget workerScreen = WorkersScreen(context, slaveTableModel);
 					Widget jobs = JobsView(context, jobTableModel);
 
-					// widgets and tablock are matched by position: tab 0 "Help" shows jobScreen,
+					// widgets and tabNames are matched by position: tab 0 "Help" shows helpScreen,
 					// tab 1 shows jobs, tab 2 shows workerScreen. Keep both lists in the same
 					// order.
 					List<Widget> widgets = new List<Widget>
 					{
-						jobScreen,
+						helpScreen,
 						jobs,
 						workerScreen
 					};
 
-					List<string> tablock = new List<string>
+					List<string> tabNames = new List<string>
 					{
 						"Help",
 						"Jobs",
@@ -60,7 +60,7 @@ namespace DeadlineMonitor {
 
 					TabGroup tabgroup = new TabGroup(
 						widgets,
-						tablock,
+						tabNames,
 						context,
 						new Size(10, 10),
 						new Point(0, 0)
@@ -74,64 +74,64 @@ namespace DeadlineMonitor {
 		/// <summary>
 		/// Auto-updating has to start before the table models are built on these storages.
 		/// </summary>
-		private static void StartAutoUpdating(MonitorManager f)
+		private static void StartAutoUpdating(MonitorManager monitorManager)
 		{
-			f.DataController.JobController.StartAutoUpdating();
-			f.DataController.SlaveStorage.StartAutoUpdating();
+			monitorManager.DataController.JobController.StartAutoUpdating();
+			monitorManager.DataController.SlaveStorage.StartAutoUpdating();
 		}
 
-		private static Widget JobsScreen(ToolkitContext context)
+		private static Widget HelpScreen(ToolkitContext context)
 		{
-			BlockLayout mainJobScreen = new BlockLayout(
+			BlockLayout helpScreen = new BlockLayout(
 				context,
 				new Size(60, 10),
 				new Point(0, 0),
 				1
 			);
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Welcome to the (-nogui) Deadline Monitor Mode",
 				context,
 				new Point(5, 0)
 			));
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Use [Q] to quit the application",
 				context,
 				new Point(0, 2)
 			));
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Use [R] for a screen redraw",
 				context,
 				new Point(0, 4)
 			));
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Use [N] or [P] to cycle through the tabs",
 				context,
 				new Point(0, 5)
 			));
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Use [Tab] or [Shift]+[Tab] to cycle widgets within a screen",
 				context,
 				new Point(0, 6)
 			));
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Use [Arrows] and [Enter] to navigate lists",
 				context,
 				new Point(0, 8)
 			));
 
-			mainJobScreen.AddChild(new Label(
+			helpScreen.AddChild(new Label(
 				"Use [F] to toggle the filter view in a list",
 				context,
 				new Point(0, 9)
 			));
 
-			return mainJobScreen;
+			return helpScreen;
 		}
 
 		private static Widget WorkersScreen(
@@ -157,7 +157,7 @@ namespace DeadlineMonitor {
 				false
 			);
 
-			TableFilterPanel slaveInfoPanel = new TableFilterPanel(
+			TableFilterPanel slaveFilterPanel = new TableFilterPanel(
 				context,
 				size,
 				point,
@@ -166,7 +166,7 @@ namespace DeadlineMonitor {
 
 			CollapsibleWidget slavePanel = new CollapsibleWidget(
 				slaveListPanel,
-				slaveInfoPanel,
+				slaveFilterPanel,
 				context,
 				size,
 				point
@@ -196,7 +196,7 @@ namespace DeadlineMonitor {
 				jobTableModel
 			);
 
-			var jobInfoPanel = new TableFilterPanel(
+			var jobFilterPanel = new TableFilterPanel(
 				context,
 				size,
 				point,
@@ -205,7 +205,7 @@ namespace DeadlineMonitor {
 
 			var jobPanel = new CollapsibleWidget(
 				jobList,
-				jobInfoPanel,
+				jobFilterPanel,
 				context,
 				size,
 				point
