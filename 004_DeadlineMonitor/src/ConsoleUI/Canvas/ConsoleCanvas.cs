@@ -98,60 +98,59 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 
 			// The first value is the column (X) and the second the row (Y). The Point below is
 			// built as (X, Y).
-			int textWritingRow = CursorPosition.X + offset.X,
-				textWritingColumn = CursorPosition.Y + offset.Y;
+			int textWritingColumn = CursorPosition.X + offset.X,
+				textWritingRow = CursorPosition.Y + offset.Y;
 
 			//Write out text from left to right. Each 'char' is a 'pixel' on the screen.
 
 			//Our row Y coordinate bounds, in console coords
 			int rowBounds_low = Math.Max( 0, offset.Y );
-			// This is the right-hand X bound in console columns, capped by the window width, even
-			// though it is named as a row bound.
-			int rowBounds_high = Math.Min( offset.X + Dimensions.Width, Console.WindowWidth ) - 1;
+			// This is the right-hand X bound in console columns, capped by the window width.
+			int colBounds_high = Math.Min( offset.X + Dimensions.Width, Console.WindowWidth ) - 1;
 			// This is the bottom Y bound, capped by the window height.
-			int rowBounds_high_orWindowHeight = Math.Min( offset.Y + Dimensions.Height, Console.WindowHeight ) - 1;
+			int rowBounds_high = Math.Min( offset.Y + Dimensions.Height, Console.WindowHeight ) - 1;
 
 			//Our column X coordinate bounds, in console coords
-			int colBounds = Math.Max( 0, offset.X );
+			int colBounds_low = Math.Max( 0, offset.X );
 
 			//From our offset position, write the string over to the Console
-			Point textPosition = new Point( textWritingRow, textWritingColumn );
+			Point textPosition = new Point( textWritingColumn, textWritingRow );
 
-			if( textPosition.Y < rowBounds_low || textPosition.Y > rowBounds_high_orWindowHeight )
+			if( textPosition.Y < rowBounds_low || textPosition.Y > rowBounds_high )
 			{
 				return;
 			}
 
-			if( textPosition.X < colBounds )
+			if( textPosition.X < colBounds_low )
 			{
-				if( colBounds - textPosition.X < text.Length )
+				if( colBounds_low - textPosition.X < text.Length )
 				{
 					//Cut off the part of the string that is before the left X bound
-					if( colBounds - textPosition.X > text.Length )
+					if( colBounds_low - textPosition.X > text.Length )
 					{
 						return;
 					}
 					else
 					{
-						text = text.Substring( colBounds - textPosition.X );
-						textPosition.X = colBounds;
+						text = text.Substring( colBounds_low - textPosition.X );
+						textPosition.X = colBounds_low;
 					}
 				}
 			}
 
-			if( textPosition.X + text.Length - 1 > rowBounds_high )
+			if( textPosition.X + text.Length - 1 > colBounds_high )
 			{
 				//Cut off the part of the string that is after the right X bound
-				text = text.Substring( 0, Math.Max( rowBounds_high - textPosition.X + 1, 0 ) );
+				text = text.Substring( 0, Math.Max( colBounds_high - textPosition.X + 1, 0 ) );
 			}
 
-			if( textPosition.X < colBounds || textPosition.X > rowBounds_high )
+			if( textPosition.X < colBounds_low || textPosition.X > colBounds_high )
 			{
 				//Don't write out this text, as it's beyond our horizontal bounds
 				return;
 			}
 
-			if( textPosition.Y < rowBounds_low || textPosition.Y > rowBounds_high_orWindowHeight )
+			if( textPosition.Y < rowBounds_low || textPosition.Y > rowBounds_high )
 			{
 				//Don't write to the console at this character's position, as it's beyond our vertical dimensions
 				return;
