@@ -11,32 +11,32 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 	/// </summary>
 	public class ConsoleBufferCanvas : ICanvas
 	{
-		public Point CursorPosition { get => Buffer_currTextPosition; set => Buffer_currTextPosition = value; }
+		public Point CursorPosition { get => m_cursorPosition; set => m_cursorPosition = value; }
 
 		/// <summary>
 		/// This canvas' virtual offset for its top-left position
 		/// </summary>
-		private Point Buffer_offset = new Point( 0, 0 );
+		private Point m_offset = new Point( 0, 0 );
 
-		private Point Buffer_currTextPosition = new Point( 0, 0 );
+		private Point m_cursorPosition = new Point( 0, 0 );
 
 		/// <summary>
 		/// The 2D array of characters representing this console canvas
 		/// </summary>
-		private BufferPixel[] Buffer_chars;
+		private BufferPixel[] m_chars;
 
 		public Size Dimensions { get; set; }
-		public BufferPixel[] Buffer { get => Buffer_chars; }
+		public BufferPixel[] Buffer { get => m_chars; }
 
 		public ConsoleColor ForegroundColor { get; set; } = ConsoleColor.Gray;
 		public ConsoleColor BackgroundColor { get; set; } = ConsoleColor.Black;
 
 		public ConsoleBufferCanvas( Size size )
 		{
-			Buffer_offset = new Point( 0, 0 );
+			m_offset = new Point( 0, 0 );
 			Dimensions = size;
 
-			Buffer_chars = NewBufferArray( size.Width, size.Height );
+			m_chars = NewBufferArray( size.Width, size.Height );
 		}
 
 		private ConsoleBufferCanvas( Size size
@@ -44,25 +44,25 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 				, BufferPixel[] buffer )
 		{
 			Dimensions = size;
-			Buffer_offset = offset;
-			Buffer_chars = buffer;
+			m_offset = offset;
+			m_chars = buffer;
 		}
 
 		public ICanvas MakeSubCanvas( Point origin )
 		{
-			Point subOrigin = new Point( Buffer_offset.X + origin.X, Buffer_offset.Y + origin.Y );
+			Point subOrigin = new Point( m_offset.X + origin.X, m_offset.Y + origin.Y );
 
 			// The sub-canvas shares this array, so its writes land in the same buffer until either
 			// side swaps in a new array through Clear, Resize or PaintBuffer. It keeps the full
 			// Dimensions, so clipping is against the whole buffer, not a sub-area.
-			return new ConsoleBufferCanvas( Dimensions, subOrigin, Buffer_chars );
+			return new ConsoleBufferCanvas( Dimensions, subOrigin, m_chars );
 		}
 
 		public void Clear()
 		{
 			// The fresh spaces take the current Foreground/BackgroundColor, so cleared cells carry
 			// whatever colors are set at the time of the call.
-			Buffer_chars = NewBufferArray( Dimensions.Width, Dimensions.Height );
+			m_chars = NewBufferArray( Dimensions.Width, Dimensions.Height );
 		}
 
 		public void WriteWrapped( string text, int width )
@@ -101,7 +101,7 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 
 			// Bounds are checked in buffer coordinates after adding the offset, so a sub-canvas
 			// can write anywhere in the shared buffer.
-			Point position = new Point( Buffer_offset.X + CursorPosition.X, Buffer_offset.Y + CursorPosition.Y );
+			Point position = new Point( m_offset.X + CursorPosition.X, m_offset.Y + CursorPosition.Y );
 
 			if( position.Y < rowLow || position.Y > rowHigh )
 			{
@@ -149,7 +149,7 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 				//Write our pixel data to the local buffer at the desired index.
 				for( int charIndex = 0; charIndex < text.Length; charIndex++ )
 				{
-					Buffer_chars[ index ] = new BufferPixel
+					m_chars[ index ] = new BufferPixel
 					{
 						Value = text[ charIndex ],
 						ForegroundColor = ForegroundColor,
@@ -214,7 +214,7 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 				{
 					int index = colInd + (rowInd * Dimensions.Width);
 
-					BufferPixel oldChar = Buffer_chars[ index ],
+					BufferPixel oldChar = m_chars[ index ],
 								newChar = newBuffer[ index ];
 
 					//Should we continue current character buffer string, or clear it and start a new one with the new char?
@@ -269,7 +269,7 @@ namespace DeadlineMonitor.ConsoleUI.Canvas
 			outputCanvas.BackgroundColor = oldBackgroundColor;
 
 			//Our local buffer now holds what was just painted
-			Buffer_chars = newBuffer;
+			m_chars = newBuffer;
 		}
 
 		public void Resize( Size newSize )
