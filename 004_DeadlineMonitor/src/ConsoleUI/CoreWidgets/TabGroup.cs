@@ -224,9 +224,9 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             {
                 var headerText = $" {_tabNames[i]} ";
                 // Only the active tab's name is written with the highlight flag off.
-                var widthOverflow = (_currentTabIndex == i) == false;
+                var inactive = (_currentTabIndex == i) == false;
                 canvas.CursorPosition = new Point(Origin.X + headerOffset, Origin.Y);
-                canvas.Write(headerText, widthOverflow);
+                canvas.Write(headerText, inactive);
                 headerOffset += headerText.Length;
             }
 

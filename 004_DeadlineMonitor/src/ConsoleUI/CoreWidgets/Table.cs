@@ -51,7 +51,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
         private int _scrollColumn;
         private int _curSelection;
         private bool _hasCurSelection;
-        private IDisposable _stream_close_handle;
+        private IDisposable _modelSubscription;
         private bool _isInteractable;
 
         protected ITableModel m_model;
@@ -67,7 +67,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             this.m_model = model;
             this._isInteractable = selectable;
             // The table keeps this handle so that Dispose can unsubscribe from the model.
-            _stream_close_handle = this.m_model.Subscribe(this);
+            _modelSubscription = this.m_model.Subscribe(this);
         }
 
         void IObserver<TableUpdateData>.OnCompleted()
@@ -212,10 +212,10 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             for (int i = 0; i < numColsVis; ++i)
             {
                 var colName = this.m_model.GetColumnName(i + this._scrollColumn);
-                var widthOverflow = Math.Min(widthPerCol - 1, colName.Length);
+                var colNameNumChars = Math.Min(widthPerCol - 1, colName.Length);
                 var xOffset = Origin.X + widthPerCol * i;
                 canvas.CursorPosition = new(xOffset, Origin.Y);
-                canvas.Write(colName.Substring(0, widthOverflow), false);
+                canvas.Write(colName.Substring(0, colNameNumChars), false);
             }
             canvas.CursorPosition = new Point(Origin.X, Origin.Y + 1);
             canvas.Write(new String('-', WidgetSize.Width), false);
@@ -277,7 +277,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
                 {
                     // Ends the model subscription so the model stops calling OnNext on a disposed
                     // widget.
-                    _stream_close_handle?.Dispose();
+                    _modelSubscription?.Dispose();
                 }
                 this.m_disposed = true;
             }
