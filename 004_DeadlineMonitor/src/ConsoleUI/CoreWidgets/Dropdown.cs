@@ -18,7 +18,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
         private int m_selected;
         private Action m_onSelect;
         private Action m_onDropdownClose;
-        private DropdownPopup m_window;
+        private DropdownPopup m_popup;
 
         public Dropdown(List<string> options, Action onSelect, ToolkitContext ctx, Point origin)
             : base(ctx, new Size(0, m_minimumHeight), origin, true)
@@ -27,7 +27,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             if (onSelect == null) { throw new ArgumentNullException("onSelect", "onSelect must not be null"); }
             m_onSelect = onSelect;
             m_onDropdownClose = OnDropdownClose;
-            m_window = null;
+            m_popup = null;
             m_options = options;
             if (options.Count > 0)
             {
@@ -59,7 +59,7 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
 
         protected override void OnDraw(ICanvas canvas)
         {
-            if (m_window == null)
+            if (m_popup == null)
             {
                 if (m_options.Count > 0)
                 {
@@ -77,15 +77,15 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
                 return false;
             }
 
-            if (m_window != null)
+            if (m_popup != null)
             {
                 // Keys go to the popup while it is open so arrows and Enter reach it rather than
                 // moving focus.
-                return m_window.DispatchKeypress(key);
+                return m_popup.DispatchKeypress(key);
             }
             if (key.Key == ConsoleKey.Enter)
             {
-                m_window = ShowWindow();
+                m_popup = ShowPopup();
                 m_context.Manager.QueueRedraw();
                 return true;
             }
@@ -95,28 +95,28 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
         protected override void OnFocusExit()
         {
             // Leaving focus closes an open popup and applies its confirmed index.
-            if(m_window != null) { m_onDropdownClose?.Invoke(); }
+            if(m_popup != null) { m_onDropdownClose?.Invoke(); }
         }
 
-        private DropdownPopup ShowWindow()
+        private DropdownPopup ShowPopup()
         {
             // Opened at Offset, presumably the absolute position, so it covers this widget's spot
             // on the root.
-            DropdownPopup w = new DropdownPopup(m_options, m_selected, m_onDropdownClose, m_context, Offset);
-            m_context.RootWidget.AddChild(w);
-            return w;
+            DropdownPopup popup = new DropdownPopup(m_options, m_selected, m_onDropdownClose, m_context, Offset);
+            m_context.RootWidget.AddChild(popup);
+            return popup;
         }
 
         private void OnDropdownClose()
         {
             // Read before disposing; on Escape this is the last confirmed index, starting at the
             // current choice.
-            int new_selection = m_window.ChosenIndex;
-            m_context.RootWidget.RemoveChild(m_window);
-            m_window.Dispose();
-            m_window = null;
+            int newSelection = m_popup.ChosenIndex;
+            m_context.RootWidget.RemoveChild(m_popup);
+            m_popup.Dispose();
+            m_popup = null;
             // Set after the popup is gone so the onSelect callback sees the dropdown closed.
-            Selected = new_selection;
+            Selected = newSelection;
             m_context.Manager.QueueRedraw();
         }
 
@@ -155,17 +155,15 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
 
             protected override void OnDraw(ICanvas canvas)
             {
-                Point orig = Origin;
-                for (int r = orig.Y, i = 0; i < m_options.Count; ++r, ++i)
+                for (int r = Origin.Y, i = 0; i < m_options.Count; ++r, ++i)
                 {
-                    string o = m_options[i];
+                    string option = m_options[i];
                     bool isOn = m_selected == i;
-                    string nice = o;
                     canvas.CursorPosition = new Point(Origin.X, r);
                     // Each row is padded to the full width so highlighted rows line up and leave
                     // no trailing text.
-                    string erase = nice + new String(' ', WidgetSize.Width - nice.Length);
-                    canvas.Write(erase, isOn);
+                    string paddedOption = option + new String(' ', WidgetSize.Width - option.Length);
+                    canvas.Write(paddedOption, isOn);
                 }
             }
 
