@@ -9,17 +9,17 @@ using DeadlineMonitor.ConsoleUI.Layout;
 /// </summary>
 class CollapsibleWidget : Widget
 {
-    private Widget m_window;
+    private Widget m_collapsible;
     private Widget m_root;
 
-    public CollapsibleWidget(Widget table, Widget window, ToolkitContext ctx, Size size, Point origin)
+    public CollapsibleWidget(Widget table, Widget collapsible, ToolkitContext ctx, Size size, Point origin)
         : base(ctx, size, origin, false)
     {
         m_root = new ColumnLayout(ctx, size, origin);
-        m_window = window;
-        m_window.Visible = false;
+        m_collapsible = collapsible;
+        m_collapsible.Visible = false;
         m_root.AddChild(table);
-        m_root.AddChild(window);
+        m_root.AddChild(collapsible);
         AddChild(m_root);
     }
 
@@ -34,7 +34,7 @@ class CollapsibleWidget : Widget
         {
             // Visibility changes the column's height, so layout must be reset before the redraw or
             // the old layout is painted.
-            m_window.Visible = !m_window.Visible;
+            m_collapsible.Visible = !m_collapsible.Visible;
             m_context.Manager.QueueResetLayout();
             m_context.Manager.QueueRedraw();
             return true;

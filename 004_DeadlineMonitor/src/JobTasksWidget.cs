@@ -9,27 +9,27 @@ using DeadlineMonitor.ConsoleUI.Layout;
 /// </summary>
 class JobTasksWidget : Widget
 {
-    private TaskTableModel m_dataTable;
+    private TaskTableModel m_taskModel;
     private string m_id;
     private string m_name;
     private Widget m_root;
 
-    public JobTasksWidget(Deadline.Jobs.Job job, TaskTableModel dt, ToolkitContext ctx, Size size, Point origin) : base(ctx, size, origin, false)
+    public JobTasksWidget(Deadline.Jobs.Job job, TaskTableModel taskModel, ToolkitContext ctx, Size size, Point origin) : base(ctx, size, origin, false)
     {
         // Placeholder size for children; the real sizes come when the layout is resized.
         Size root_size = new Size(10, 10);
         Point root_origin = new Point(0, 0);
-        m_dataTable = dt;
+        m_taskModel = taskModel;
         this.m_id = job.ID;
         this.m_name = job.Name;
         // Create layout and sub widgets
         m_root = new BlockLayout(ctx, root_size, new Point(0, 0), 0);
 
         Label label = new Label($"Showing tasks for Job: {m_name} (id {m_id})", m_context, root_origin);
-        Table table = new Table(m_context, root_size, root_origin, dt, false);
+        Table table = new Table(m_context, root_size, root_origin, taskModel, false);
         // The table and the filter panel share one model, so filtering in the panel changes what
         // the table shows.
-        TableFilterPanel filterWidget = new TableFilterPanel(m_context, root_size, root_origin, dt);
+        TableFilterPanel filterWidget = new TableFilterPanel(m_context, root_size, root_origin, taskModel);
         CollapsibleWidget filterView = new CollapsibleWidget(table, filterWidget, ctx, root_size, root_origin);
         // Add children to layout
         m_root.AddChild(label);
@@ -50,7 +50,7 @@ class JobTasksWidget : Widget
             {
                 // This widget disposes the task model it was handed, so callers must not use or
                 // dispose it afterwards.
-                m_dataTable.Dispose();
+                m_taskModel.Dispose();
             }
 
             m_disposed = true;

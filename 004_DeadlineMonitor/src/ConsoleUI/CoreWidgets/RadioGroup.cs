@@ -68,8 +68,8 @@ namespace DeadlineMonitor.ConsoleUI.CoreWidgets
             {
                 // Copy the loop variable so that each lambda captures its own index, not the final
                 // value of i.
-                int j = i;
-                ToggleButton button = new (options[i], () => MakeGroupChoice(j), ctx, new(0, 0));
+                int optionIndex = i;
+                ToggleButton button = new (options[i], () => MakeGroupChoice(optionIndex), ctx, new(0, 0));
                 _buttons.Add(button);
                 _layout.AddChild(button);
             }
