@@ -100,7 +100,7 @@ namespace DeadlineRCS
 
             RCSManager rcsManager = null;
 
-            RCSListener mainLoop = null;
+            RCSListener listener = null;
             RCSUpdater updater = null;
 
             if (DeadlineConfig.GetRemoteConnectionServerLogCounters())
@@ -173,7 +173,7 @@ namespace DeadlineRCS
                 {
                     if ( !serveLoopbackOnly )
                     {
-                        mainLoop = InitializeTcpListener( httpServerHost );
+                        listener = InitializeTcpListener( httpServerHost );
                         updater = InitializeRCSUpdater( httpServerHost, rcsManager, httpsSettings );
                     }
                     MainLoop( httpServerHost, rcsManager );
@@ -182,9 +182,9 @@ namespace DeadlineRCS
                         updater.Shutdown();
                     }
 
-                    if ( mainLoop != null )
+                    if ( listener != null )
                     {
-                        mainLoop.Shutdown();
+                        listener.Shutdown();
                     }
 
                     DeadlineLoggerMiddleware.DisposeLogStream();
@@ -335,11 +335,11 @@ namespace DeadlineRCS
 
         private static RCSListener InitializeTcpListener( IHttpServer httpServerHost )
         {
-            RCSListener m_MainLoop = new RCSListener( httpServerHost );
-            m_MainLoop.Initialize();
+            RCSListener listener = new RCSListener( httpServerHost );
+            listener.Initialize();
             DeadlineConfig.SetRemoteConnectionServerProcessID( System.Diagnostics.Process.GetCurrentProcess().Id );
-            DeadlineConfig.SetRemoteConnectionServerListeningPort( m_MainLoop.Port );
-            return m_MainLoop;
+            DeadlineConfig.SetRemoteConnectionServerListeningPort( listener.Port );
+            return listener;
         }
         private static RCSUpdater InitializeRCSUpdater( IHttpServer httpServerHost, RCSManager rcsManager, HttpsServerSettings settings )
         {
