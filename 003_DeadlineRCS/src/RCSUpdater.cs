@@ -132,64 +132,64 @@ namespace DeadlineRCS
             var controller = Manager.DataController;
             try
             {
-                var new_info = controller.ProxyServerStorage.GetProxyServerInfo(Environment2.CleanMachineName, false);
-                new_info.ProxyServerName = Environment2.CleanMachineName;
-                new_info.HostName = controller.SettingsStorage.GetRecentNetworkSettings().UseFullyQualifiedDomainNames
+                var newInfo = controller.ProxyServerStorage.GetProxyServerInfo(Environment2.CleanMachineName, false);
+                newInfo.ProxyServerName = Environment2.CleanMachineName;
+                newInfo.HostName = controller.SettingsStorage.GetRecentNetworkSettings().UseFullyQualifiedDomainNames
                     ? Environment2.FullyQualifiedDomainName : Environment2.MachineName;
-                new_info.UserName = Environment2.UserName;
-                new_info.Version = DeadlineConfig.VersionText;
-                new_info.ProxyServerStatus = GetProxyStatusFromWorkerState(Mode);
-                new_info.Type = "Remote";
+                newInfo.UserName = Environment2.UserName;
+                newInfo.Version = DeadlineConfig.VersionText;
+                newInfo.ProxyServerStatus = GetProxyStatusFromWorkerState(Mode);
+                newInfo.Type = "Remote";
 
-                new_info.HTTPPort = Server.Port;
-                new_info.TLSPort = ServerSettings?.TlsPort ?? -1;
-                new_info.IsAWSPortalInstance = DeadlineConfig.GetIsAWSPortalInstance();
-                new_info.IPAddress = NetUtils.GetIPAddress().ToString();
-                new_info.ProcessorSpeed = Manager.ProcessorClockSpeed;
-                new_info.ProcessorArchitecture = Manager.ProcessorArchitecture;
-                new_info.CPUs = Manager.ProcessorCount;
-                new_info.MACAddress = Manager.MacAddress;
-                new_info.Memory = Manager.TotalPhysicalMemory;
-                new_info.OSShortName = Manager.OperatingSystem;
-                new_info.VideoCard = Manager.VideoCard;
+                newInfo.HTTPPort = Server.Port;
+                newInfo.TLSPort = ServerSettings?.TlsPort ?? -1;
+                newInfo.IsAWSPortalInstance = DeadlineConfig.GetIsAWSPortalInstance();
+                newInfo.IPAddress = NetUtils.GetIPAddress().ToString();
+                newInfo.ProcessorSpeed = Manager.ProcessorClockSpeed;
+                newInfo.ProcessorArchitecture = Manager.ProcessorArchitecture;
+                newInfo.CPUs = Manager.ProcessorCount;
+                newInfo.MACAddress = Manager.MacAddress;
+                newInfo.Memory = Manager.TotalPhysicalMemory;
+                newInfo.OSShortName = Manager.OperatingSystem;
+                newInfo.VideoCard = Manager.VideoCard;
                 // Uses local time on both sides; the cast truncates, so an uptime of 90.9 seconds
                 // is stored as 90.
-                new_info.UpTimeSeconds = (int)(DateTime.Now - Manager.StartDateTime).TotalSeconds;
-                new_info.CPUUsage = ComputerSystem.CpuUsage;
-                new_info.FreeMemory = ComputerSystem.AvailablePhysicalMemory;
-                new_info.NetworkSent = ComputerSystem.NetworkBytesSent;
-                new_info.NetworkReceived = ComputerSystem.NetworkBytesReceived;
-                new_info.SwapUsage = ComputerSystem.SwapUsage;
-                new_info.DiskReads = ComputerSystem.DiskByteReads;
-                new_info.DiskWrites = ComputerSystem.DiskByteWrites;
+                newInfo.UpTimeSeconds = (int)(DateTime.Now - Manager.StartDateTime).TotalSeconds;
+                newInfo.CPUUsage = ComputerSystem.CpuUsage;
+                newInfo.FreeMemory = ComputerSystem.AvailablePhysicalMemory;
+                newInfo.NetworkSent = ComputerSystem.NetworkBytesSent;
+                newInfo.NetworkReceived = ComputerSystem.NetworkBytesReceived;
+                newInfo.SwapUsage = ComputerSystem.SwapUsage;
+                newInfo.DiskReads = ComputerSystem.DiskByteReads;
+                newInfo.DiskWrites = ComputerSystem.DiskByteWrites;
 
                 Tuple<long, string> diskSpace = RCSUpdater.GetDiskInformation();
-                new_info.DiskSpace = diskSpace.Item1;
-                new_info.DiskSpaceString = diskSpace.Item2;
+                newInfo.DiskSpace = diskSpace.Item1;
+                newInfo.DiskSpaceString = diskSpace.Item2;
 
                 // StateDateTime only moves when the status changes. The very first record gets
                 // MinValue, and the next save replaces it with the repository time because of the
                 // MinValue check.
                 if (old != null)
                 {
-                    if (old.ProxyServerStatus != new_info.ProxyServerStatus || old.StateDateTime == DateTime.MinValue)
+                    if (old.ProxyServerStatus != newInfo.ProxyServerStatus || old.StateDateTime == DateTime.MinValue)
                     {
-                        new_info.StateDateTime = Manager.DataController.SettingsStorage.GetRepositoryDateTime();
+                        newInfo.StateDateTime = Manager.DataController.SettingsStorage.GetRepositoryDateTime();
                     }
                     else
                     {
-                        new_info.StateDateTime = old.StateDateTime;
+                        newInfo.StateDateTime = old.StateDateTime;
                     }
                 }
                 else
                 {
-                    new_info.StateDateTime = DateTime.MinValue;
+                    newInfo.StateDateTime = DateTime.MinValue;
                 }
 
                 // Assigned before the save, so if SaveProxyServerInfo throws, the caller still
                 // sees the new info even though false is returned.
-                old = new_info;
-                controller.ProxyServerStorage.SaveProxyServerInfo(new_info);
+                old = newInfo;
+                controller.ProxyServerStorage.SaveProxyServerInfo(newInfo);
                 return true;
             }
             catch (Exception)
@@ -275,8 +275,8 @@ namespace DeadlineRCS
         {
             try
             {
-                long channnels = 0;
-                long bytesPerSecond = 0;
+                long driveCount = 0;
+                long totalFreeSpace = 0;
                 StringBuilder buffer = new StringBuilder("(");
                 foreach (string drive in Environment.GetLogicalDrives())
                 {
@@ -289,10 +289,10 @@ namespace DeadlineRCS
                             continue;
                         }
                         System.IO.DriveInfo info = new System.IO.DriveInfo(drive);
-                        channnels += 1;
-                        var diskfree = info.AvailableFreeSpace;
-                        bytesPerSecond += diskfree;
-                        buffer.Append(UnitFormatters.BytesFormatter.ToString(diskfree));
+                        driveCount += 1;
+                        var freeSpace = info.AvailableFreeSpace;
+                        totalFreeSpace += freeSpace;
+                        buffer.Append(UnitFormatters.BytesFormatter.ToString(freeSpace));
                         buffer.Append(" on ");
                         buffer.Append(info.Name);
                         buffer.Append(", ");
@@ -300,7 +300,7 @@ namespace DeadlineRCS
                     catch (Exception) { }
                 }
                 //Remove the last ", " appended above.
-                if (channnels <= 1 || buffer[buffer.Length - 2] != ',')
+                if (driveCount <= 1 || buffer[buffer.Length - 2] != ',')
                 {
                     buffer = new StringBuilder();
                 }
@@ -310,7 +310,7 @@ namespace DeadlineRCS
                     buffer.Append(")");
                 }
 
-                return new Tuple<long, string>(bytesPerSecond, String2.BuildString([UnitFormatters.BytesFormatter.ToString(bytesPerSecond), " ", buffer.ToString()]));
+                return new Tuple<long, string>(totalFreeSpace, String2.BuildString([UnitFormatters.BytesFormatter.ToString(totalFreeSpace), " ", buffer.ToString()]));
             }
             catch (Exception)
             {
