@@ -38,7 +38,7 @@ namespace DeadlineRCS.ASPNet
         {
             if (isNetworkCompressionEnabledServer)
             {
-                IServiceCollection serviceCollection = services.AddResponseCompression(options =>
+                services.AddResponseCompression(options =>
                 {
                     options.EnableForHttps = true; // Enable compression for HTTPS
                     // Only an exact, case-sensitive "gzip" selects gzip; every other value,
@@ -61,26 +61,26 @@ namespace DeadlineRCS.ASPNet
                 });
                 Trace2.LogMessage($"The RCS is capable of sending responses compressed with :{networkCompressionProvider}", TraceLogLevel.Info);
             }
-            IMvcBuilder ctrlBuilder = services.AddControllers(_ => {
+            IMvcBuilder mvcBuilder = services.AddControllers(options => {
                 // This flag is to indicate that the input body can be empty.
                 // Without this everytime a body is missed in a request,
                 // the model validation would fail and we can't differentiate that from a validation error
                 // This introduces a scenario where invalid input can be sent to the server and it will process it
-                _.AllowEmptyInputInBodyModelBinding = true;
+                options.AllowEmptyInputInBodyModelBinding = true;
 
                 // The default formatters are removed so that only the Deadline formatters handle
                 // request and response bodies.
-                _.OutputFormatters.Clear();
-                _.OutputFormatters.Add(new DeadlineOutputFormatter());
+                options.OutputFormatters.Clear();
+                options.OutputFormatters.Add(new DeadlineOutputFormatter());
 
-                _.InputFormatters.Clear();
-                _.InputFormatters.Add(new DeadlineInputFormatter());
+                options.InputFormatters.Clear();
+                options.InputFormatters.Add(new DeadlineInputFormatter());
             });
             // IsInTest must be set before ConfigureServices runs; setting it later does not add
             // the test controllers.
             if (IsInTest)
             {
-                ctrlBuilder.AddApplicationPart(Assembly.Load(new AssemblyName("DeadlineIntegrationTests")));
+                mvcBuilder.AddApplicationPart(Assembly.Load(new AssemblyName("DeadlineIntegrationTests")));
             }
         }
 
