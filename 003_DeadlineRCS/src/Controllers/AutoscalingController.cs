@@ -29,13 +29,13 @@ namespace DeadlineRCS.Controllers
 		/// Every endpoint delegates its work to this controller, which is either taken from the
 		/// shared data controller or injected through the protected constructor.
 		/// </summary>
-		private readonly Deadline.Controllers.AutoscalingController dx;
+		private readonly Deadline.Controllers.AutoscalingController autoscalingController;
 		public AutoscalingController() : base()
 		{
 			// The cast throws InvalidCastException if DataController is not an RCSDataController,
 			// so this constructor only works where that type is in use.
 			var dataController = (RCSDataController)this.DataController;
-			this.dx = dataController.AutoscalingController;
+			this.autoscalingController = dataController.AutoscalingController;
 		}
 		/// <summary>
 		/// Lets a derived class supply its own autoscaling controller and skip the cast on
@@ -43,7 +43,7 @@ namespace DeadlineRCS.Controllers
 		/// </summary>
 		protected AutoscalingController(Deadline.Controllers.AutoscalingController autoscalingController) : base()
 		{
-			this.dx = autoscalingController;
+			this.autoscalingController = autoscalingController;
 		}
 		#region Workers
 		/// <summary>
@@ -81,7 +81,7 @@ namespace DeadlineRCS.Controllers
 				// The backend reports a bad request with InvalidOperationException and an unknown
 				// fleet with UserResourceNotFoundException. Each is turned into its own HTTP error
 				// below, and any other exception passes through unhandled.
-				this.dx.RegisterWorker(registerWorkerRequest.WorkerName, registerWorkerRequest.WorkerFleetId);
+				this.autoscalingController.RegisterWorker(registerWorkerRequest.WorkerName, registerWorkerRequest.WorkerFleetId);
 			}
 			catch (InvalidOperationException invOpEx)
 			{
@@ -118,8 +118,7 @@ namespace DeadlineRCS.Controllers
 			// echoes the route value.
 			if (deregisterWorkerRequest is not null)
 				deregisterWorkerRequest.WorkerName = workerName;
-			Task<bool> isValidRequestTask = this.IsValidRequestAsync(deregisterWorkerRequest);
-			bool isValidRequest = await isValidRequestTask;
+			bool isValidRequest = await this.IsValidRequestAsync(deregisterWorkerRequest);
 			if (!isValidRequest)
 				return null!;
 
@@ -127,7 +126,7 @@ namespace DeadlineRCS.Controllers
 			{
 				// Only InvalidOperationException is mapped here, so a worker that does not exist
 				// fails in whatever way the backend chooses.
-				this.dx.DeregisterWorker(deregisterWorkerRequest.WorkerName, deregisterWorkerRequest.WorkerStopType);
+				this.autoscalingController.DeregisterWorker(deregisterWorkerRequest.WorkerName, deregisterWorkerRequest.WorkerStopType);
 			}
 			catch (InvalidOperationException invOpEx)
 			{
@@ -162,7 +161,7 @@ namespace DeadlineRCS.Controllers
 			// A batch never fails as a whole. Each worker ends up in either the successful list or
 			// the faulted list, and both lists are returned with the same response shape as a
 			// single deregistration.
-			this.dx.BatchDeregisterWorkers(batchDeregisterWorkersRequest.WorkerNames, batchDeregisterWorkersRequest.WorkerStopType, out List<DeregisterWorkerResult> successfulResults, out List<DeregisterWorkerResult> faultedResults);
+			this.autoscalingController.BatchDeregisterWorkers(batchDeregisterWorkersRequest.WorkerNames, batchDeregisterWorkersRequest.WorkerStopType, out List<DeregisterWorkerResult> successfulResults, out List<DeregisterWorkerResult> faultedResults);
 			return new BatchDeregisterWorkersResponse()
 			{
 				Message = "Received and processed batch deregistration of workers",
@@ -199,7 +198,7 @@ namespace DeadlineRCS.Controllers
 				return null!;
 			try
 			{
-				string fleetId = this.dx.CreateFleet(this.ConvertToIWorkerFleet(createFleetRequest));
+				string fleetId = this.autoscalingController.CreateFleet(this.ConvertToIWorkerFleet(createFleetRequest));
 				return new CreateFleetResponse()
 				{
 					FleetId = fleetId,
@@ -243,7 +242,7 @@ namespace DeadlineRCS.Controllers
 
 			try
 			{
-				this.dx.DeleteFleet(deleteFleetRequest.FleetId);
+				this.autoscalingController.DeleteFleet(deleteFleetRequest.FleetId);
 				return new DeleteFleetResponse()
 				{
 					Message = $"Successfully deleted fleet with FleetID : {deleteFleetRequest.FleetId}"
@@ -264,7 +263,7 @@ namespace DeadlineRCS.Controllers
 		{
 			// Only a SHA-256 hex hash of the client token is stored, never the raw token. Both the
 			// hash and FleetId are copied as given, and this method generates no ID.
-			IDeadlineWorkerFleet fleet = new DeadlineWorkerFleet()
+			return new DeadlineWorkerFleet()
 			{
 				ClientTokenSHA256 = SerializationUtils.HashStringToBase16Sha256(createFleetRequest.ClientToken),
 				Name = createFleetRequest.FleetName,
@@ -273,7 +272,6 @@ namespace DeadlineRCS.Controllers
 				Metadata = createFleetRequest.Metadata,
 				WorkerFleetId = createFleetRequest.FleetId,
 			};
-			return fleet;
 		}
 		/// <summary>
 		/// Converts an HTTP Layer CommonWorkerSettings object to an ICommonWorkerSettings object
@@ -282,7 +280,7 @@ namespace DeadlineRCS.Controllers
 		{
 			// Copies the settings field by field. A null request throws NullReferenceException, so
 			// validation must reject missing settings first.
-			ICommonWorkerSettings settings = new CommonWorkerSettings()
+			return new CommonWorkerSettings()
 			{
 				Groups = request.Groups,
 				Pools = request.Pools,
@@ -294,7 +292,6 @@ namespace DeadlineRCS.Controllers
 				NormalizedRenderTimeout = request.NormalizedRenderTimeout,
 				ListeningPort = request.ListeningPort
 			};
-			return settings;
 		}
 		/// <summary>
 		/// Converts an HTTP Layer ScaleSettings object to an IScaleSettings object
@@ -303,14 +300,13 @@ namespace DeadlineRCS.Controllers
 		{
 			// Null input throws here too. Any range check between MinWorkers and MaxWorkers is
 			// left to validation or the backend.
-			IScaleSettings settings = new ScaleSettings()
+			return new ScaleSettings()
 			{
 				ScalingPolicy = request.ScalingPolicy,
 				Priority = request.Priority,
 				MinWorkers = request.MinWorkers,
 				MaxWorkers = request.MaxWorkers
 			};
-			return settings;
 		}
 		/// <summary>
 		/// Updates the scale settings for a Fleet.
@@ -338,7 +334,7 @@ namespace DeadlineRCS.Controllers
 
 			try
 			{
-				this.dx.UpdateFleetScaleSettings(request.FleetId, this.ConvertToIScaleSettings(request.ScaleSettings));
+				this.autoscalingController.UpdateFleetScaleSettings(request.FleetId, this.ConvertToIScaleSettings(request.ScaleSettings));
 			}
 			catch (UserResourceNotFoundException userRsrcEx)
 			{
@@ -374,7 +370,7 @@ namespace DeadlineRCS.Controllers
 
 			try
 			{
-				this.dx.UpdateFleetMetadata(request.FleetId, request.Metadata);
+				this.autoscalingController.UpdateFleetMetadata(request.FleetId, request.Metadata);
 			}
 			catch (UserResourceNotFoundException userRsrcEx)
 			{
@@ -410,7 +406,7 @@ namespace DeadlineRCS.Controllers
 
 			try
 			{
-				this.dx.UpdateFleetCommonWorkerSettings(request.FleetId, this.ConvertToICommonWorkerSettings(request.CommonWorkerSettings));
+				this.autoscalingController.UpdateFleetCommonWorkerSettings(request.FleetId, this.ConvertToICommonWorkerSettings(request.CommonWorkerSettings));
 			}
 			catch (UserResourceNotFoundException userRsrcEx)
 			{
@@ -473,7 +469,7 @@ namespace DeadlineRCS.Controllers
 			}
 			// When MaxRecords is omitted, GetFleetsRequest.MaxResults is used as the page size. An
 			// empty lastId starts from the first page.
-			this.dx.GetFleets(getFleetsRequest.FleetIdFilters, lastId, out bool hasMoreResults, getFleetsRequest.MaxRecords ?? GetFleetsRequest.MaxResults, out List<IDeadlineWorkerFleet> fleets);
+			this.autoscalingController.GetFleets(getFleetsRequest.FleetIdFilters, lastId, out bool hasMoreResults, getFleetsRequest.MaxRecords ?? GetFleetsRequest.MaxResults, out List<IDeadlineWorkerFleet> fleets);
 
 			var convertedFleets = fleets.Select(x => new HttpLayerWorkerFleet(x)).ToList();
 			// A token is issued only when more results remain, and it is built from the returned
@@ -554,7 +550,7 @@ namespace DeadlineRCS.Controllers
 			}
 			// The argument order here differs from GetFleets: page size comes before the outputs,
 			// and lastId and filters come last.
-			this.dx.GetFleetWorkersPage(request.FleetId, request.MaxRecords ?? GetFleetWorkersRequest.MaxResults, out List<TruncWorkerInfo> workers, out bool hasMoreResults, lastId, filters);
+			this.autoscalingController.GetFleetWorkersPage(request.FleetId, request.MaxRecords ?? GetFleetWorkersRequest.MaxResults, out List<TruncWorkerInfo> workers, out bool hasMoreResults, lastId, filters);
 			var convertedWorkers = workers.Select(x => new HttpLayerTruncWorkerInfo(x)).ToList();
 			nextToken = hasMoreResults ? PaginationToken.CreateToken(workers, filtersToken) : null;
 			return new GetFleetWorkersResponse()
