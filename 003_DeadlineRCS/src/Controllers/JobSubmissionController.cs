@@ -266,12 +266,11 @@ namespace DeadlineRCS.Controllers
             // ID.
             var endingLastEvaluatedId = jobSubmissionStateInfos.Any() ? jobSubmissionStateInfos[^1].SubmissionID : "";
 
-            var response = new GetJobSubmissionsResponse
+            return new GetJobSubmissionsResponse
 			{
                 Results = jobSubmissionStateInfos,
                 NextToken = (jobSubmissionPage.HasMoreItems) ? PaginationToken.CreateToken(endingLastEvaluatedId, paginationFilterHash) : null,
 			};
-            return response;
         }
 
 		/// <summary>

@@ -25,7 +25,7 @@ namespace DeadlineRCS.Controllers
                 resubmitJobRequest.jobName = job.Name;
             }
             
-            var response = new RcsJsonResponse
+            return new RcsJsonResponse
             {
                 ["result"] =
                     DataController.ResubmitJob(job,
@@ -38,8 +38,6 @@ namespace DeadlineRCS.Controllers
                         resubmitJobRequest.maintenanceJobEndFrame
                         )
             };
-
-            return response;
         }
     }
 }

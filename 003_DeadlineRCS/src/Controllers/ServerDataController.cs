@@ -24,13 +24,12 @@ namespace DeadlineRCS.Controllers
             {
                 // A null result from GetServerData becomes an empty array, so clients always get
                 // an array rather than a missing field.
-                DescribeServerDataResponse describeServerDataResponse = new DescribeServerDataResponse()
+                return new DescribeServerDataResponse()
                 {
                     ServerData = DataController.GetServerData(describeServerDataRequest?.ServerDataIds)
                                     ?.Select(x => x.ToDTO())
                                     .ToArray() ?? new ServerDataDto[]{}
                 };
-                return describeServerDataResponse;
             }
 
             return null;
@@ -41,12 +40,10 @@ namespace DeadlineRCS.Controllers
         {
             if (await IsValidRequestAsync(putServerDataRequest))
             {
-                PutServerDataResponse putServerDataResponse = new PutServerDataResponse()
+                return new PutServerDataResponse()
                 {
                     PutResults = DataController.SaveServerData(putServerDataRequest?.ServerData?.Select(x => new ServerData(x)).ToArray() ?? new ServerData[]{})
                 };
-                
-                return putServerDataResponse;
             }
 
             return null;
@@ -59,8 +56,7 @@ namespace DeadlineRCS.Controllers
             {
                 // A missing id list deletes nothing and reports a count of zero.
                 int deletionResult = DataController.DeleteServerData(deleteServerDataRequest?.ServerDataIds ?? new string[]{});
-                DeleteServerDataResponse deleteServerDataResponse = new DeleteServerDataResponse() { DeletedCount = deletionResult };
-                return deleteServerDataResponse;
+                return new DeleteServerDataResponse() { DeletedCount = deletionResult };
             }
             return null;
         }
