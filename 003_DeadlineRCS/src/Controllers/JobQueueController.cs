@@ -60,9 +60,9 @@ namespace DeadlineRCS.Controllers
                 await HttpExceptionHandler.HandleServerTimeoutExceptionResponseAsync(ex, HttpContext).ConfigureAwait(false);
                 return null;
             }
-            catch (DeadlineTaskSelectionTimeoutException ex2)
+            catch (DeadlineTaskSelectionTimeoutException ex)
             {
-                await HttpExceptionHandler.HandleServerTimeoutExceptionResponseAsync(ex2, HttpContext).ConfigureAwait(false);
+                await HttpExceptionHandler.HandleServerTimeoutExceptionResponseAsync(ex, HttpContext).ConfigureAwait(false);
                 return null;
             }
         }
@@ -120,7 +120,7 @@ namespace DeadlineRCS.Controllers
             int currentTaskCount = request.CurrentTaskCount;
             int activeCpusCount = slaveSettings.OverrideCpuAffinity ? slaveSettings.CpuAffinity.Length : slaveInfo.CPUs;
 
-            var taskParams = new TaskAssignmentParameters(
+            return new TaskAssignmentParameters(
                 request.NodeId,
                 slaveInfo.MachineRealName,
                 activeCpusCount,
@@ -133,8 +133,6 @@ namespace DeadlineRCS.Controllers
                 request.ExcludeJobs,
                 request.ExcludeLimits,
                 slaveInfo.AWSInfo.Count > 0);
-
-            return taskParams;
         }
 
         private AssignTaskResponse GetSerializableTaskAssignmentOutput(TaskAssignmentOutput taskAssignmentOutput)
@@ -157,15 +155,13 @@ namespace DeadlineRCS.Controllers
                 requiredResources.Add(new JobResource(JobResourceType.Application, meteredApplication, 1));
             }
 
-            var response = new AssignTaskResponse
+            return new AssignTaskResponse
             {
                 JobID = taskAssignmentOutput.AssignedJob?.JobId,
                 Tasks = assignedTasks,
                 AllocatedResources = allocatedResourceLimits,
                 RequiredResources = requiredResources
             };
-
-            return response;
         }
     }
 }
