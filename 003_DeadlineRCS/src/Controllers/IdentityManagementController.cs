@@ -177,13 +177,11 @@ namespace DeadlineRCS.Controllers
                 nextToken = GenerateIdentityPaginationToken(describeIdentities, previousFilterHash);
             }
 
-            var identityDescribeResponse = new IdentityDescribeResponse()
+            return new IdentityDescribeResponse()
             {
                 NextToken = nextToken,
                 Results = describeIdentities.Select(identity => new DescribeIdentity(identity)).ToList()
             };
-
-            return identityDescribeResponse;
         }
 
         [NonAction]
@@ -312,11 +310,11 @@ namespace DeadlineRCS.Controllers
             return EmptyContentResponse.Instance;
         }
 
-        private string GenerateIdentityPaginationToken(List<IIdentity> context, string filterHash)
+        private string GenerateIdentityPaginationToken(List<IIdentity> identities, string filterHash)
         {
             // An empty page yields an empty LastId, which the next request treats the same as
             // having no token.
-            var lastId = context.Count > 0 ? context.Last().Id : "";
+            var lastId = identities.Count > 0 ? identities.Last().Id : "";
 
             var token = new IdentityPaginationToken()
             {
