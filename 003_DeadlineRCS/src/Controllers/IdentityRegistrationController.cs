@@ -47,7 +47,7 @@ namespace DeadlineRCS.Controllers
             {
                 // X-Forwarded-For header is always a comma-separated string so break it into parts,
                 // per: https://en.wikipedia.org/wiki/X-Forwarded-For
-                var parts = forwardedFor.ToArray().GetValue(0).ToString().Split(',');
+                var parts = forwardedFor[0].Split(',');
 
                 // Per https://en.wikipedia.org/wiki/X-Forwarded-For:
                 // When used as a request header, the client
@@ -56,7 +56,7 @@ namespace DeadlineRCS.Controllers
                 // from which the proxy received the request, while the first parameter is the least trusted, as the
                 // requesting client may have been configured with a fake X-Forwarded-For value
                 // With this in mind, we arbitrarily select the most trusted IP address from this header
-                var clientIp = parts.GetValue(parts.Length - 1).ToString().Trim();
+                var clientIp = parts[parts.Length - 1].Trim();
                 registerIdentityRequest.IpAddress = clientIp;
             }
             else
