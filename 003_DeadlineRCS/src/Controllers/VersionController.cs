@@ -1,5 +1,6 @@
 using Deadline.Configuration;
 using Deadline.RemoteConnectionServer.SerializationModel.Version;
+using DeadlineRCS.Controllers.Base;
 using Microsoft.AspNetCore.Mvc;
 
 namespace DeadlineRCS.Controllers
@@ -8,7 +9,7 @@ namespace DeadlineRCS.Controllers
     /// Version is a GET with no body, so it skips request validation.
     /// </summary>
     [Route("/rcs/v1")]
-    public class VersionController : DeadlineRCS.Controllers.Base.BaseController
+    public class VersionController : BaseController
     {
         [Route("version"), HttpGet]
         public VersionResponse GetVersion()
