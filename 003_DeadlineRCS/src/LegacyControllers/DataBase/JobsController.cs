@@ -28,7 +28,7 @@ public class JobsController:BaseLegacyController
     /// </summary>
     [Route("{jobID}/task/{taskID}")]
     [HttpGet()]
-    public Task GetBalancerNames(string jobId, string taskId, bool invalidateCache)
+    public Task GetTask(string jobId, string taskId, bool invalidateCache)
     {
         return LegacyService.GetTask(jobId, taskId, invalidateCache);
     }
@@ -275,7 +275,7 @@ public class JobsController:BaseLegacyController
     
     [Route("events/queueentries/save")]
     [HttpPost()]
-    public bool AddJobEventQueueEntrie([FromBody]JobEventQueueEntry[] entries)
+    public bool AddJobEventQueueEntries([FromBody]JobEventQueueEntry[] entries)
     {
         return LegacyService.AddJobEventQueueEntries(entries);
     }

@@ -24,7 +24,7 @@ namespace DeadlineRCS.LegacyControllers.DataBase
 		/// <returns>Requested LicenseForwarderInfo.</returns>
 		[Route( "info/{licenseForwarderName}" )]
 		[HttpGet]
-		public LicenseForwarderInfo GetBalancerNames([FromRoute] string licenseForwarderName, [FromQuery] bool invalidateCache) =>
+		public LicenseForwarderInfo GetLicenseForwarderInfo([FromRoute] string licenseForwarderName, [FromQuery] bool invalidateCache) =>
 			LegacyService.GetLicenseForwarderInfo( licenseForwarderName, invalidateCache );
 
 		/// <summary>

@@ -24,7 +24,7 @@ namespace DeadlineRCS.LegacyControllers.DataBase
 		/// <returns>Requested LimitGroup.</returns>
 		[Route( "group/{groupName}" )]
 		[HttpGet]
-		public LimitGroup LicenseForwarderExists( [FromRoute] string groupName, [FromQuery] bool invalidateCache ) =>
+		public LimitGroup GetLimitGroup( [FromRoute] string groupName, [FromQuery] bool invalidateCache ) =>
 			LegacyService.GetLimitGroup( groupName, invalidateCache );
 
 		/// <summary>

@@ -21,12 +21,12 @@ namespace DeadlineRCS.LegacyControllers.DataBase
     public class SettingsController : BaseLegacyController
     {
         /// <summary>
-        /// The method name does not match the action. This updates the primary balancer from "old"
-        /// to "new" through a GET, so the request carries a side effect.
+        /// This updates the primary balancer from "old" to "new" through a GET, so the request
+        /// carries a side effect.
         /// </summary>
         [Route("balancer/primary")]
         [HttpGet]
-        public bool GetPluginConfigurationSettings()
+        public bool UpdatePrimaryBalancer()
         {
             // The values are read from the raw query rather than bound as parameters, because
             // "new" is a C# keyword and needs the @ escape. A missing key converts to a null

@@ -28,7 +28,7 @@ namespace DeadlineRCS.LegacyControllers.DataBase
         /// </summary>
         [Route("throttle/cleanup")]
         [HttpGet]
-        public Boolean GetModifiedBalancersAsync()
+        public Boolean PurgeTimedOutThrottleQueueSlaves()
         {
             return (LegacyService.PurgeTimedOutThrottleQueueSlaves());
         }
@@ -57,13 +57,9 @@ namespace DeadlineRCS.LegacyControllers.DataBase
         }
 
 
-        /// <summary>
-        /// This overload shares its C# name with the status action. The two are kept apart only by
-        /// their routes, "status" and "names".
-        /// </summary>
         [Route("names")]
         [HttpGet]
-        public DataBatch<String> GetSlavesInState(Boolean invalidateCache, String transactionID )
+        public DataBatch<String> GetSlaveNames(Boolean invalidateCache, String transactionID )
         {
             return (LegacyService.GetSlaveNames(invalidateCache, transactionID) );
         }

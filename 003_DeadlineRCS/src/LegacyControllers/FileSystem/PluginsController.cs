@@ -23,7 +23,7 @@ namespace DeadlineRCS.LegacyControllers.FileSystem
     {
         [Route("preload/scripts")]
         [HttpGet]
-        public FileStreamResult LicenseForwarderExists(string pluginFolder)
+        public FileStreamResult GetPreLoadScripts(string pluginFolder)
         {
             // Check for directory escaping
             Path2.ValidateSubPath(pluginFolder);
