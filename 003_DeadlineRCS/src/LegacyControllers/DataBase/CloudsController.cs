@@ -21,12 +21,11 @@ namespace DeadlineRCS.LegacyControllers.DataBase
         }
 
         /// <summary>
-        /// Overloads the batch action name but binds a single ID from the route; only
-        /// invalidateCache comes from the query.
+        /// Binds a single ID from the route; only invalidateCache comes from the query.
         /// </summary>
         [Route("{cloudID}")]
         [HttpGet]
-        public CloudRegion GetCloudRegions(string cloudID, bool invalidateCache)
+        public CloudRegion GetCloudRegion(string cloudID, bool invalidateCache)
         {
             return LegacyService.GetCloudRegion(cloudID, invalidateCache);
         }

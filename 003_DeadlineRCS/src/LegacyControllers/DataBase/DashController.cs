@@ -116,23 +116,16 @@ namespace DeadlineRCS.LegacyControllers.DataBase
             return LegacyService.SaveDashFleetRequest(dashFleetRequest);
         }
 
-        /// <summary>
-        /// Despite its name, this action deletes fleet requests.
-        /// </summary>
         [Route("dashRequests/delete")]
         [HttpPost]
-        public bool SaveDashFleetRequestsDelete([FromBody] string[] requestIds)
+        public bool DeleteDashFleetRequests([FromBody] string[] requestIds)
         {
             return LegacyService.DeleteDashFleetRequests(requestIds);
         }
 
-        /// <summary>
-        /// Reads instances by ID; the method name is reused from the delete action, and the
-        /// overloads are told apart by parameter list.
-        /// </summary>
         [Route("dashInstances")]
         [HttpPost]
-        public DataBatch<DashFleetInstance> SaveDashFleetRequestsDelete(bool invalidateCache, string transactionID, [FromBody] string[] instanceIDs)
+        public DataBatch<DashFleetInstance> GetDashInstances(bool invalidateCache, string transactionID, [FromBody] string[] instanceIDs)
         {
             return LegacyService.GetDashInstances(instanceIDs, invalidateCache, transactionID);
         }
@@ -142,7 +135,7 @@ namespace DeadlineRCS.LegacyControllers.DataBase
         /// </summary>
         [Route("dashInstance{instanceID}")]
         [HttpGet]
-        public DashFleetInstance? SaveDashFleetRequestsDelete(string instanceID, bool invalidateCache)
+        public DashFleetInstance? GetDashInstance(string instanceID, bool invalidateCache)
         {
             return LegacyService.GetDashInstance(instanceID, invalidateCache);
         }

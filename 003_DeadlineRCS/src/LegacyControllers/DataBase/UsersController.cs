@@ -124,13 +124,9 @@ namespace DeadlineRCS.LegacyControllers.DataBase
 
         #region GET
 
-        /// <summary>
-        /// This overload shares its C# name with the POST "permissiongroups" action, but it calls
-        /// UserExists. The route "exists/{userName}" is what identifies it.
-        /// </summary>
         [Route("exists/{userName}")]
         [HttpGet]
-        public Boolean GetPermissionGroups(String userName)
+        public Boolean UserExists(String userName)
         {
             return (LegacyService.UserExists(userName));
         }
