@@ -150,8 +150,8 @@ public class JobsController:BaseLegacyController
         int status = HttpContext.Request.Query.ContainsKey("status") ? int.Parse(HttpContext.Request.Query["status"]!) : -1;
         
         // Any number that is not a defined TaskStatus, including the -1 default, is sent on as
-        // status 1. A missing slaveName passes a null despite the null-forgiving operator.
-        return LegacyService.ChangeTaskStatus(task, jobID, (TaskStatus)(Enum.IsDefined(typeof(TaskStatus), status) ? status : 1), HttpContext.Request.Query["slaveName"]!);
+        // Queued. A missing slaveName passes a null despite the null-forgiving operator.
+        return LegacyService.ChangeTaskStatus(task, jobID, Enum.IsDefined(typeof(TaskStatus), status) ? (TaskStatus)status : TaskStatus.Queued, HttpContext.Request.Query["slaveName"]!);
     }
 
     [Route("queue/entries")]
@@ -445,8 +445,8 @@ public class JobsController:BaseLegacyController
     {
         int status = HttpContext.Request.Query.ContainsKey("status") ? int.Parse(HttpContext.Request.Query["status"]!) : -1;
 
-        // An unknown or missing status falls back to status 1, the same as in ChangeTaskStatus.
-        TaskStatus taskStatus = (TaskStatus)(Enum.IsDefined(typeof(TaskStatus), status) ? status : 1);
+        // An unknown or missing status falls back to Queued, the same as in ChangeTaskStatus.
+        TaskStatus taskStatus = Enum.IsDefined(typeof(TaskStatus), status) ? (TaskStatus)status : TaskStatus.Queued;
         
         // invalidateCache is required here. If it is missing, bool.Parse gets null and throws. If
         // it is not "true" or "false" (case ignored), it throws a FormatException.
@@ -461,11 +461,11 @@ public class JobsController:BaseLegacyController
     [HttpGet()]
     public int GetTaskStatusCount(string jobID)
     {
-        // Parsing matches GetTasksByStatus: a missing status becomes -1 and then status 1, and a
+        // Parsing matches GetTasksByStatus: a missing status becomes -1 and then Queued, and a
         // value that is not a number throws.
         int status = HttpContext.Request.Query.ContainsKey("status") ? int.Parse(HttpContext.Request.Query["status"]!) : -1;
         
-        TaskStatus taskStatus = (TaskStatus)(Enum.IsDefined(typeof(TaskStatus), status) ? status : 1);
+        TaskStatus taskStatus = Enum.IsDefined(typeof(TaskStatus), status) ? (TaskStatus)status : TaskStatus.Queued;
 
         // This action throws as well when invalidateCache is missing or not a boolean.
         bool invalidateCache = bool.Parse(HttpContext.Request.Query["invalidateCache"]!);
