@@ -18,7 +18,7 @@ namespace DeadlineRCS.Controllers
     /// </summary>
     [Route("handshake")]
     [HttpGet]
-    public RcsJsonResponse HandshakeAsync()
+    public RcsJsonResponse Handshake()
     {
       // Clients treat the endpoint as healthy only when the JSON "result" field is true.
       RcsJsonResponse result = new RcsJsonResponse();

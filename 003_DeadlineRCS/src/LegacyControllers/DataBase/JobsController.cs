@@ -240,14 +240,14 @@ public class JobsController:BaseLegacyController
 
     [Route("unsubmitted/ids")]
     [HttpGet]
-    public DataBatch<string> GetUnsubmittedJobIdsAsync(string transactionID)
+    public DataBatch<string> GetUnsubmittedJobIds(string transactionID)
     {
         return LegacyService.GetUnsubmittedJobIds(transactionID);
     }
 
     [Route("unsubmitted/list")]
     [HttpGet()]
-    public DataBatch<Job> GetUnsubmittedJobsAsync(string transactionID)
+    public DataBatch<Job> GetUnsubmittedJobs(string transactionID)
     {
         return LegacyService.GetUnsubmittedJobs(transactionID);
     }
@@ -373,7 +373,7 @@ public class JobsController:BaseLegacyController
 
     [Route("deleted/ids")]
     [HttpGet()]
-    public DataBatch<string> GetDeletedJobIDsAsync(string transactionID)
+    public DataBatch<string> GetDeletedJobIDs(string transactionID)
     {
         return LegacyService.GetDeletedJobIDs(transactionID);
     }
