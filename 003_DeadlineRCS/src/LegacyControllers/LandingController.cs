@@ -14,7 +14,7 @@ namespace DeadlineRCS.LegacyControllers
         [HttpGet]
         public object GetProxyServiceInfo()
         {
-            return CheckVersionController()
+            return CheckVersion()
                 ?? LegacyService.GetProxyServiceInfo();
         }
 
@@ -22,22 +22,22 @@ namespace DeadlineRCS.LegacyControllers
         /// Check acceptable versions
         /// </summary>
         /// <returns></returns>
-        private ErrorResponse CheckVersionController()
+        private ErrorResponse CheckVersion()
         {
-            var result = GetVersionHeader();
-            if (result == null)
+            var versionError = GetVersionCompatibilityError();
+            if (versionError == null)
                 return null;
-            return new ErrorResponse(result, "version"); ;
+            return new ErrorResponse(versionError, "version");
         }
 
         /// <summary>
         /// Check with the new version API
         /// </summary>
         /// <returns>Compatibility error regarding clientVersion sent</returns>
-        private string GetVersionHeader()
+        private string GetVersionCompatibilityError()
         {
-            string v = Request.Headers[VersionApi.ClientRcsHttpHeader].FirstOrDefault();
-            int clientVersion = int.TryParse(v, out clientVersion) ? clientVersion : 0;
+            string versionHeader = Request.Headers[VersionApi.ClientRcsHttpHeader].FirstOrDefault();
+            int clientVersion = int.TryParse(versionHeader, out clientVersion) ? clientVersion : 0;
             return VersionApi.GetVersionCompatibleError(clientVersion, VersionApi.ServerRcsApiMin, VersionApi.ServerRcsApiMax);
         }
     }
