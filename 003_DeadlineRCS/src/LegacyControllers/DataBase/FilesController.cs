@@ -96,17 +96,17 @@ namespace DeadlineRCS.LegacyControllers.DataBase
                     new RequestValidationException("Cannot access requested file"), HttpContext);
                 return new EmptyResult();
             }
-            var transferChunks = GetHeaderValueAs("TransferChunks");
+            var transferChunks = GetHeaderValue("TransferChunks");
             if (!string.IsNullOrEmpty(transferChunks) && transferChunks.Equals("true"))
             {
-                return await LegacyService.GetFileChunkedAsync(file, GetHeaderValueAs("Position"), GetHeaderValueAs("Chunk"),
+                return await LegacyService.GetFileChunkedAsync(file, GetHeaderValue("Position"), GetHeaderValue("Chunk"),
                   Response.Headers);
             }
             else
             {
                 var storedFilePath = LegacyService.GetFilePath(file);
-                var filePath = new FileInfo(storedFilePath);
-                Response.ContentLength = filePath.Length;
+                var fileInfo = new FileInfo(storedFilePath);
+                Response.ContentLength = fileInfo.Length;
                 return new FileStreamResult(System.IO.File.OpenRead(storedFilePath), "application/octet-stream");
             }
         }
@@ -117,10 +117,10 @@ namespace DeadlineRCS.LegacyControllers.DataBase
         {
             try
             {
-                var fileName = GetHeaderValueAs("FileName");
-                var md5Hash = GetHeaderValueAs("Content-MD5");
-                var contentLength = GetHeaderValueAs("Content-Length");
-                var rangeHeader = GetHeaderValueAs("Content-Range");
+                var fileName = GetHeaderValue("FileName");
+                var md5Hash = GetHeaderValue("Content-MD5");
+                var contentLength = GetHeaderValue("Content-Length");
+                var rangeHeader = GetHeaderValue("Content-Range");
                 var data = await GetFileAsByteArrayAsync();
                 if (string.IsNullOrEmpty(subDirectory))
                     throw new RequestValidationException("subDirectory is empty or missing in the request");
@@ -148,7 +148,7 @@ namespace DeadlineRCS.LegacyControllers.DataBase
             }
         }
 
-        private string GetHeaderValueAs(string headerName)
+        private string GetHeaderValue(string headerName)
         {
             StringValues value = Request.Headers[headerName];
             if (StringValues.IsNullOrEmpty(value))
