@@ -33,9 +33,9 @@ namespace DeadlineRCS.LegacyControllers.FileSystem
         /// </summary>
         [Route("scriptfromimportfile")]
         [HttpPost]
-        public ScriptMenuItem[] GetScriptMenuItemsFromImportFile([FromBody] ImportScriptMenuModel mode)
+        public ScriptMenuItem[] GetScriptMenuItemsFromImportFile([FromBody] ImportScriptMenuModel model)
         {
-            return LegacyService.GetScriptMenuItemsFromImportFile(mode);
+            return LegacyService.GetScriptMenuItemsFromImportFile(model);
         }
     }
 }
