@@ -124,17 +124,17 @@ namespace DeadlineRCS.Middleware
 
         private async Task<bool> AdminSessionProcessRequest(HttpContext httpContext)
         {
-            string admSessionToken = GetAdminSessionToken(httpContext);
+            string adminSessionToken = GetAdminSessionToken(httpContext);
 
             // Admin token in x-deadline-authorization
-            if (admSessionToken == null)
+            if (adminSessionToken == null)
                 return true;
 
             try
             {
                 string adminName = "";
                 string adminPassword = "";
-                MiddlewareSecretsHelper.ParseAuthHeader(admSessionToken, out adminName, out adminPassword);
+                MiddlewareSecretsHelper.ParseAuthHeader(adminSessionToken, out adminName, out adminPassword);
                 var requesterIdentity = CachedDataController.IdentityController.ValidateIdentity(adminName, adminPassword, "Admin");
                 // If already present remove it and add again
                 if (httpContext.Items.ContainsKey("requesterIdentity"))
