@@ -104,9 +104,7 @@ namespace DeadlineRCS.Formatters
                 // finds nothing.
                 var requestString = await ReadBodyAsStringAsync(context, UTF8EncodingWithoutBOM, false);
 
-                var serializedBody = JsonConvert.DeserializeObject(requestString, context.ModelType);
-
-                return serializedBody;
+                return JsonConvert.DeserializeObject(requestString, context.ModelType);
             }
             catch (JsonSerializationException e)
             {
@@ -150,9 +148,7 @@ namespace DeadlineRCS.Formatters
         {
             var requestString = await ReadBodyAsStringAsync(context, Encoding.UTF8, true);
 
-            var serializedBody = Deadline.RCS.Http.Legacy.LegacySerializer.DeserializeAsType(requestString, context.ModelType);
-
-            return serializedBody;
+            return Deadline.RCS.Http.Legacy.LegacySerializer.DeserializeAsType(requestString, context.ModelType);
         }
 
         private async Task<string> ReadBodyAsStringAsync(InputFormatterContext context, Encoding encoding, bool leaveStreamOpen)
@@ -164,9 +160,7 @@ namespace DeadlineRCS.Formatters
             }
 
             StreamReader reader = new StreamReader(request.Body, encoding);
-            string bodyContent;
-
-            bodyContent = await reader.ReadToEndAsync();
+            string bodyContent = await reader.ReadToEndAsync();
 
             // Disposing the reader also closes the request body stream.
             if (!leaveStreamOpen)
