@@ -131,9 +131,9 @@ namespace DeadlineRCS.LegacyControllers.DataBase
         [HttpPost]
         public Boolean SaveSlaveJobState(String slaveID, [FromBody] String[] taskIDs)
         {
-            // Casting the query value gives null when jobID is absent. If jobID is repeated, the
+            // The query value converts to null when jobID is absent. If jobID is repeated, the
             // values are joined with commas, so "?jobID=a&jobID=b" yields "a,b".
-            String jobID = (String)Request.Query[nameof(jobID)];
+            String jobID = Request.Query[nameof(jobID)];
 
             // The argument order differs from the action signature: task IDs first, then slave ID,
             // then job ID.
