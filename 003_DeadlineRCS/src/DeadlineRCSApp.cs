@@ -264,8 +264,7 @@ namespace DeadlineRCS
         {
             var tempTraceLogWriter = new TraceLogWriter(DeadlineClientPath.DeadlineClientLogs, RcsLogName, true);
             rcsManager.SetTraceLogWriter(tempTraceLogWriter);
-            string serverDesc = DeadlineConfig.ApplicationName;
-            Trace2.WriteLine( serverDesc );
+            Trace2.WriteLine( DeadlineConfig.ApplicationName );
             Trace2.WriteLine( string.Format( "Connected to \"{0}\"", rcsManager.DataController.RepositoryStorage.Root ) );
 
             // Verbose logging writes each API call to this log (see DeadlineLoggerMiddleware).
