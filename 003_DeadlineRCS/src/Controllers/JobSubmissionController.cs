@@ -81,11 +81,11 @@ namespace DeadlineRCS.Controllers
 
 			// Only Info, Plugin and AuxiliaryFileNames are carried over into each submission job.
 			var submissionJobs = request.Jobs
-				.Select(responseJob => new SubmissionJob()
+				.Select(requestJob => new SubmissionJob()
 				{
-					Info = responseJob.Info,
-					Plugin = responseJob.Plugin,
-					AuxiliaryFileNames = responseJob.AuxiliaryFileNames
+					Info = requestJob.Info,
+					Plugin = requestJob.Plugin,
+					AuxiliaryFileNames = requestJob.AuxiliaryFileNames
 				})
 				.ToList();
 
