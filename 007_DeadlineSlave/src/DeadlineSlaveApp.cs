@@ -40,8 +40,8 @@ namespace DeadlineSlave
         /// </summary>
         internal static int Startup(CommandLineParser cl)
         {
-            DeadlineScriptManager manager = null;
-            bool flag = true;
+            DeadlineScriptManager scriptManager = null;
+            bool useGui = true;
             // All threads default to the invariant culture, so number and date formatting does not
             // depend on the machine locale.
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
@@ -56,35 +56,35 @@ namespace DeadlineSlave
                 NetworkCallLogger.TrackCallMetrics = cl.GetFlag("-log-api-calls");
                 // The GUI is used only when none of -nogui, -shutdown or -s is given. A later
                 // check also drops it if the config forces no-GUI mode.
-                flag = (!cl.GetFlag("-nogui") && !cl.GetFlag("-shutdown")) && !cl.GetFlag("-s");
-                string fromDirectory = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
-                if (flag)
+                useGui = (!cl.GetFlag("-nogui") && !cl.GetFlag("-shutdown")) && !cl.GetFlag("-s");
+                string uiPath = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
+                if (useGui)
                 {
                     try
                     {
                         DeadlineConfig.InitCurrentDirectory();
-                        manager = DeadlineScriptManager.GetInstance(null, true, false);
-                        manager.AddSearchPath(fromDirectory);
-                        manager.ImportModule("DeadlineUI.Forms.GeneralForms", false);
+                        scriptManager = DeadlineScriptManager.GetInstance(null, true, false);
+                        scriptManager.AddSearchPath(uiPath);
+                        scriptManager.ImportModule("DeadlineUI.Forms.GeneralForms", false);
                     }
                     catch (Exception exception)
                     {
                         Trace2.WriteLine("An error occurred while trying to initialize Deadline's Python Engine:\n" + exception.ToString());
-                        manager = null;
+                        scriptManager = null;
                     }
                 }
                 // The Python engine may already have been loaded above, but if the config forces
                 // no-GUI mode, the rest of startup treats this run as headless.
-                flag = flag && !DeadlineConfig.GetNoGuiMode();
+                useGui = useGui && !DeadlineConfig.GetNoGuiMode();
                 string cleanMachineName = FranticX.Environment2.CleanMachineName;
                 try
                 {
                     AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(DeadlineSlaveApp.OnUnhandledException);
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
                     Trace2.WriteLine("could not set AppDomain.CurrentDomain.UnhandledException");
-                    Trace2.WriteLine("reason: " + ExceptionUtils.ToString(exception2));
+                    Trace2.WriteLine("reason: " + ExceptionUtils.ToString(exception));
                 }
                 try
                 {
@@ -93,48 +93,48 @@ namespace DeadlineSlave
                     // Worker.
                     Kernel32.SetErrorMode(3);
                 }
-                catch (Exception exception3)
+                catch (Exception exception)
                 {
                     Trace2.WriteLine("could not set error mode to \"SEM_FAILCRITICALERRORS | Kernel32.SEM_NOGPFAULTERRORBOX\"");
-                    Trace2.WriteLine("reason: " + ExceptionUtils.ToString(exception3));
+                    Trace2.WriteLine("reason: " + ExceptionUtils.ToString(exception));
                 }
-                SlaveManager instance = SlaveManager.GetInstance();
-                instance.AboutText = DeadlineConfig.GetAboutText(null);
-                bool flag2 = false;
+                SlaveManager slaveManager = SlaveManager.GetInstance();
+                slaveManager.AboutText = DeadlineConfig.GetAboutText(null);
+                bool nameGiven = false;
                 if (DeadlineConfig.GetMultipleSlaveInstancesEnabled())
                 {
-                    string setting = cl.GetSetting("-name");
-                    if (!string.IsNullOrEmpty(setting))
+                    string nameSetting = cl.GetSetting("-name");
+                    if (!string.IsNullOrEmpty(nameSetting))
                     {
-                        flag2 = true;
+                        nameGiven = true;
                         // The -name value is applied only when it differs from the machine name,
-                        // compared case-insensitively. Passing the machine name still sets flag2,
+                        // compared case-insensitively. Passing the machine name still sets nameGiven,
                         // but it leaves slaveConfigName empty.
-                        if (string.Compare(setting, FranticX.Environment2.CleanMachineName, true) != 0)
+                        if (string.Compare(nameSetting, FranticX.Environment2.CleanMachineName, true) != 0)
                         {
-                            if (!DeadlineConfig.IsSlaveConfigNameValid(setting))
+                            if (!DeadlineConfig.IsSlaveConfigNameValid(nameSetting))
                             {
-                                Trace2.WriteLine($"The Worker name specified for the '-name' command line argument contains invalid characters: {setting}{Environment.NewLine}Only alphanumeric characters, underscores, and hyphens should be used.{Environment.NewLine}Deadline Worker will now exit.");
-                                if (((flag && (manager != null)) && manager.IsModuleImported("DeadlineUI.Forms.GeneralForms")))
+                                Trace2.WriteLine($"The Worker name specified for the '-name' command line argument contains invalid characters: {nameSetting}{Environment.NewLine}Only alphanumeric characters, underscores, and hyphens should be used.{Environment.NewLine}Deadline Worker will now exit.");
+                                if (((useGui && (scriptManager != null)) && scriptManager.IsModuleImported("DeadlineUI.Forms.GeneralForms")))
                                 {
-                                    manager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Worker Configuration Error", "The Worker name '" + setting + "' specified for the '-name' command line argument contains invalid characters. Only alphanumeric characters, underscores, and hyphens should be used.\n\nDeadline Worker will now exit.", 20 });
+                                    scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Worker Configuration Error", "The Worker name '" + nameSetting + "' specified for the '-name' command line argument contains invalid characters. Only alphanumeric characters, underscores, and hyphens should be used.\n\nDeadline Worker will now exit.", 20 });
                                 }
                                 return Exit(Application2.ErrorCode, null, false);
                             }
-                            slaveConfigName = DeadlineConfig.CleanSlaveConfigName(setting);
+                            slaveConfigName = DeadlineConfig.CleanSlaveConfigName(nameSetting);
                             cleanMachineName = DeadlineConfig.GetSlaveNameFromConfigName(slaveConfigName);
                         }
                     }
                 }
-                string fileName = "deadlineslave";
+                string logFileName = "deadlineslave";
                 if (!string.IsNullOrEmpty(slaveConfigName))
                 {
                     // Each named instance gets its own log file, for example
                     // "deadlineslave_render2", so concurrent instances do not share a log.
-                    fileName = fileName + "_" + slaveConfigName;
+                    logFileName = logFileName + "_" + slaveConfigName;
                 }
-                TraceLogWriter writer = new TraceLogWriter(DeadlineClientPath.DeadlineClientLogs, fileName, true, false, true, true, true, new string[] { DeadlineConfig.ApplicationName });
-                instance.SetTraceLogWriter(writer);
+                TraceLogWriter writer = new TraceLogWriter(DeadlineClientPath.DeadlineClientLogs, logFileName, true, false, true, true, true, new string[] { DeadlineConfig.ApplicationName });
+                slaveManager.SetTraceLogWriter(writer);
                 DeadlineConfig.InitApplication(false, false);
                 DeadlineClientPath.GetDeadlineClientSlaveJobsDataBase(cleanMachineName, true);
                 DeadlineClientPath.GetDeadlineClientSlavePluginsBase(cleanMachineName, true);
@@ -145,42 +145,42 @@ namespace DeadlineSlave
                     // slaveConfigName, which unlocks the port again.
                     DeadlineConfig.LockSlaveStartupPort();
                 }
-                catch (DeadlineStartupException exception4)
+                catch (DeadlineStartupException exception)
                 {
-                    Console.WriteLine("" + exception4?.ToString() + " Worker will now shutdown.");
+                    Console.WriteLine("" + exception?.ToString() + " Worker will now shutdown.");
                     // slaveConfigName is passed here, not null, so that Exit calls
                     // UnlockApplicationStartupPort.
                     return Exit(Application2.ErrorCode, slaveConfigName, false);
                 }
                 int slaveListeningPort = DeadlineConfig.GetSlaveListeningPort(slaveConfigName);
-                string setting2 = cl.GetSetting("-aftertask");
-                if (setting2 != null)
+                string afterTaskSetting = cl.GetSetting("-aftertask");
+                if (afterTaskSetting != null)
                 {
                     try
                     {
                         // Parsing is case-insensitive. The immediate Restart and Shutdown actions
                         // are mapped to their after-task variants, so a running Worker finishes
                         // its current task first.
-                        if (Enum.TryParse<SlaveOnLastTaskComplete>(setting2, true, out SlaveOnLastTaskComplete complete))
+                        if (Enum.TryParse<SlaveOnLastTaskComplete>(afterTaskSetting, true, out SlaveOnLastTaskComplete action))
                         {
-                            if (complete == SlaveOnLastTaskComplete.RestartSlave)
+                            if (action == SlaveOnLastTaskComplete.RestartSlave)
                             {
-                                complete = SlaveOnLastTaskComplete.RestartSlaveAfterTask;
+                                action = SlaveOnLastTaskComplete.RestartSlaveAfterTask;
                             }
-                            else if (complete == SlaveOnLastTaskComplete.RestartMachine)
+                            else if (action == SlaveOnLastTaskComplete.RestartMachine)
                             {
-                                complete = SlaveOnLastTaskComplete.RestartMachineAfterTask;
+                                action = SlaveOnLastTaskComplete.RestartMachineAfterTask;
                             }
-                            else if (complete == SlaveOnLastTaskComplete.ShutdownMachine)
+                            else if (action == SlaveOnLastTaskComplete.ShutdownMachine)
                             {
-                                complete = SlaveOnLastTaskComplete.ShutdownMachineAfterTask;
+                                action = SlaveOnLastTaskComplete.ShutdownMachineAfterTask;
                             }
                             // Without an explicit -name, the action is broadcast to every
                             // configured Worker that is listening. With -name, it goes only to
                             // that Worker's port.
-                            if (!flag2)
+                            if (!nameGiven)
                             {
-                                SendLastTaskActionToImplicitWorker(complete);
+                                SendLastTaskActionToImplicitWorker(action);
                             }
                             else if (slaveListeningPort > 0)
                             {
@@ -189,7 +189,7 @@ namespace DeadlineSlave
                                     Console.WriteLine("Sending Last Task action to Worker '" + cleanMachineName + "'");
                                     MessageCollection messages;
                                     ExceptionCollection exceptions;
-                                    RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.SetLastTaskAction, complete.ToString(), out messages, out exceptions);
+                                    RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.SetLastTaskAction, action.ToString(), out messages, out exceptions);
                                 }
                                 else
                                 {
@@ -203,16 +203,16 @@ namespace DeadlineSlave
                         }
                         else
                         {
-                            Console.WriteLine("\"" + setting2 + "\" is not a valid action for -aftertask, valid actions are Continue, StopSlave, RestartSlave, ShutdownMachine, and RestartMachine");
+                            Console.WriteLine("\"" + afterTaskSetting + "\" is not a valid action for -aftertask, valid actions are Continue, StopSlave, RestartSlave, ShutdownMachine, and RestartMachine");
                         }
                     }
                     catch (SocketException)
                     {
                         Console.WriteLine("A SocketException occurred while checking if the port number " + slaveListeningPort.ToString() + " is in use. Check to make sure that this machine is getting its host name from your DNS server correctly.");
                     }
-                    catch (Exception exception5)
+                    catch (Exception exception)
                     {
-                        Console.WriteLine("Could not send Last Task action to Worker because: " + ExceptionUtils.ToString(exception5));
+                        Console.WriteLine("Could not send Last Task action to Worker because: " + ExceptionUtils.ToString(exception));
                     }
                     // -aftertask is a one-shot control command. The process always exits here and
                     // never starts a Worker, whether sending succeeded, failed or found nothing.
@@ -222,7 +222,7 @@ namespace DeadlineSlave
                 {
                     try
                     {
-                        if (!flag2)
+                        if (!nameGiven)
                         {
                             SendShutdownToImplicitWorker();
                         }
@@ -231,9 +231,9 @@ namespace DeadlineSlave
                             if (SocketUtils.IsSocketInUse(slaveListeningPort))
                             {
                                 Console.WriteLine("Shutting down existing Worker '" + cleanMachineName + "'");
-                                MessageCollection messages2;
-                                ExceptionCollection exceptions2;
-                                RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.Shutdown, out messages2, out exceptions2);
+                                MessageCollection messages;
+                                ExceptionCollection exceptions;
+                                RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.Shutdown, out messages, out exceptions);
                                 try
                                 {
                                     // The 0x7530 timeout below is 30000 ms, that is 30 seconds.
@@ -268,9 +268,9 @@ namespace DeadlineSlave
                     {
                         Console.WriteLine("A SocketException occurred while checking if the port number " + slaveListeningPort.ToString() + " is in use. Check to make sure that this machine is getting its host name from your DNS server correctly.");
                     }
-                    catch (Exception exception6)
+                    catch (Exception exception)
                     {
-                        Console.WriteLine("Could not shutdown Worker because: " + ExceptionUtils.ToString(exception6));
+                        Console.WriteLine("Could not shutdown Worker because: " + ExceptionUtils.ToString(exception));
                     }
                     // Like -aftertask, -shutdown and -s only act on existing Workers, and the
                     // process then exits.
@@ -283,18 +283,18 @@ namespace DeadlineSlave
                     Trace2.WriteLine(string.Format("Another Worker named '{0}' is already running. Use the '-name' setting to launch a Worker with an alternative name. Worker will now shutdown.", cleanMachineName));
                     return Exit(Application2.ErrorCode, slaveConfigName, false);
                 }
-                instance.Initialize(cl, cleanMachineName, slaveConfigName, flag);
-                if (manager != null)
+                slaveManager.Initialize(cl, cleanMachineName, slaveConfigName, useGui);
+                if (scriptManager != null)
                 {
-                    manager.DataController = instance.DataController;
+                    scriptManager.DataController = slaveManager.DataController;
                 }
                 // The startup port is released once initialization has finished, so other launches
                 // are no longer blocked by this one.
                 DeadlineConfig.UnlockApplicationStartupPort();
-                if (flag)
+                if (useGui)
                 {
                     // GUI path: run shutdown loop on a background thread
-                    Thread slaveThread = Thread2.CreateThread(new ThreadStart(DeadlineSlaveApp.ConsumerShutdown));
+                    Thread slaveThread = Thread2.CreateThread(new ThreadStart(DeadlineSlaveApp.SlaveMainLoop));
                     slaveThread.Name = "SlaveMainThread";
                     // On the GUI path, the loop thread is a background thread, so closing the
                     // window cannot be held up by it. The finally block still joins it.
@@ -302,20 +302,20 @@ namespace DeadlineSlave
                     slaveThread.Start();
                     try
                     {
-                        string str3 = Path.Combine(Path.Combine(Path.Combine(fromDirectory, "DeadlineSlave"), "Forms"), "MainWindowSlave.dpy");
-                        DeadlineScriptManager manager2 = DeadlineScriptManager.GetInstance(null, true, false);
-                        manager2.AddSearchPath(fromDirectory);
+                        string mainWindowScript = Path.Combine(Path.Combine(Path.Combine(uiPath, "DeadlineSlave"), "Forms"), "MainWindowSlave.dpy");
+                        DeadlineScriptManager windowScriptManager = DeadlineScriptManager.GetInstance(null, true, false);
+                        windowScriptManager.AddSearchPath(uiPath);
                         // Running the window script as __main__ blocks until the GUI closes.
-                        manager2.CreateModuleFromFile(str3, "__main__");
+                        windowScriptManager.CreateModuleFromFile(mainWindowScript, "__main__");
                     }
                     finally
                     {
                         // If the Worker was left in the shutdown mode when the window closed, the
                         // shutdown is completed here, before joining the loop thread, so that the
                         // join can return.
-                        if (instance.Slave.Mode == WorkerThreadMode.WorkerShutdown)
+                        if (slaveManager.Slave.Mode == WorkerThreadMode.WorkerShutdown)
                         {
-                            instance.Slave.Shutdown();
+                            slaveManager.Slave.Shutdown();
                         }
                         slaveThread.Join();
                     }
@@ -328,71 +328,71 @@ namespace DeadlineSlave
                     {
                         RequestSlaveToShutdown();
                     });
-                    Thread thread2 = Thread2.CreateThread(new ThreadStart(DeadlineSlaveApp.ConsumerShutdown));
-                    thread2.Name = "SlaveMainThread";
-                    thread2.Start();
+                    Thread slaveThread = Thread2.CreateThread(new ThreadStart(DeadlineSlaveApp.SlaveMainLoop));
+                    slaveThread.Name = "SlaveMainThread";
+                    slaveThread.Start();
                     Trace2.WriteLine("Scanning for auto configuration");
                     AutoConfiguration.AutoConfigRepository();
                     Trace2.WriteLine("Connecting to repository");
                     // Connecting is retried every 10 seconds (0x2710 ms) for as long as no
                     // shutdown is requested. Only database and config errors are retried; any
                     // other exception falls through to the outer handlers.
-                    while (!instance.ShutdownRequested)
+                    while (!slaveManager.ShutdownRequested)
                     {
                         try
                         {
-                            instance.Connect();
-                            instance.AutoConfigureLocalSettings(false, true);
+                            slaveManager.Connect();
+                            slaveManager.AutoConfigureLocalSettings(false, true);
                             PluginManager.GetInstance();
                             break;
                         }
-                        catch (DatabaseConnectionException exception7)
+                        catch (DatabaseConnectionException exception)
                         {
-                            Trace2.WriteLine(string.Concat(new object[] { "Could not connect to Deadline Repository: ", exception7.Message, Environment.NewLine, "Deadline Worker will try to connect again in 10 seconds..." }));
+                            Trace2.WriteLine(string.Concat(new object[] { "Could not connect to Deadline Repository: ", exception.Message, Environment.NewLine, "Deadline Worker will try to connect again in 10 seconds..." }));
                             Thread2.SleepAndPump(0x2710);
                         }
-                        catch (DeadlineConfigException exception8)
+                        catch (DeadlineConfigException exception)
                         {
-                            Trace2.WriteLine(string.Concat(new object[] { "Could not connect to Deadline Repository: ", exception8.Message, Environment.NewLine, "Deadline Worker will try to connect again in 10 seconds..." }));
+                            Trace2.WriteLine(string.Concat(new object[] { "Could not connect to Deadline Repository: ", exception.Message, Environment.NewLine, "Deadline Worker will try to connect again in 10 seconds..." }));
                             Thread2.SleepAndPump(0x2710);
                         }
                     }
                     // If a shutdown was requested while still connecting, log purging and Worker
                     // initialization are skipped, and only the loop thread is joined.
-                    if (!instance.ShutdownRequested)
+                    if (!slaveManager.ShutdownRequested)
                     {
                         DeadlineLog log = new DeadlineLog();
-                        instance.RegisterSlaveLog(log);
+                        slaveManager.RegisterSlaveLog(log);
                         Trace2.WriteLine("Purging old logs and temp files");
-                        DeadlineNetworkSettings recentNetworkSettings = instance.DataController.SettingsStorage.GetRecentNetworkSettings();
+                        DeadlineNetworkSettings recentNetworkSettings = slaveManager.DataController.SettingsStorage.GetRecentNetworkSettings();
                         // The history lengths are taken as days. For example, a setting of 7
                         // purges logs older than 7 days.
-                        instance.PurgeLogs(TimeSpan.FromDays((double)recentNetworkSettings.SlaveLogHistoryLength));
-                        instance.PurgeTempFolder(TimeSpan.FromDays((double)recentNetworkSettings.TempFolderHistoryLength));
-                        instance.Slave.UpdateMode();
-                        if (instance.Slave.Mode == WorkerThreadMode.NeedsInitializing)
+                        slaveManager.PurgeLogs(TimeSpan.FromDays((double)recentNetworkSettings.SlaveLogHistoryLength));
+                        slaveManager.PurgeTempFolder(TimeSpan.FromDays((double)recentNetworkSettings.TempFolderHistoryLength));
+                        slaveManager.Slave.UpdateMode();
+                        if (slaveManager.Slave.Mode == WorkerThreadMode.NeedsInitializing)
                         {
-                            instance.Slave.Initialize();
+                            slaveManager.Slave.Initialize();
                         }
                         // The main thread waits while the mode is NeedToExit, re-evaluating it
                         // every 100 ms.
-                        while (instance.Slave.Mode == WorkerThreadMode.NeedToExit)
+                        while (slaveManager.Slave.Mode == WorkerThreadMode.NeedToExit)
                         {
-                            instance.Slave.UpdateMode();
+                            slaveManager.Slave.UpdateMode();
                             Thread2.SleepAndPump(100);
                         }
                     }
-                    thread2.Join();
+                    slaveThread.Join();
                 }
             }
-            catch (DeadlineConfigException exception9)
+            catch (DeadlineConfigException exception)
             {
-                Trace2.WriteLine("Deadline Worker Configuration Error: " + exception9.Message + Environment.NewLine + "Deadline Worker will now exit.");
-                if ((flag && (manager != null)))
+                Trace2.WriteLine("Deadline Worker Configuration Error: " + exception.Message + Environment.NewLine + "Deadline Worker will now exit.");
+                if ((useGui && (scriptManager != null)))
                 {
                     try
                     {
-                        manager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Worker Configuration Error", exception9.Message + "\n\nDeadline Worker will now exit.", 20 });
+                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Worker Configuration Error", exception.Message + "\n\nDeadline Worker will now exit.", 20 });
                     }
                     catch
                     {
@@ -400,15 +400,15 @@ namespace DeadlineSlave
                 }
                 return Exit(Application2.ErrorCode, slaveConfigName, false);
             }
-            catch (DllNotFoundException exception10)
+            catch (DllNotFoundException exception)
             {
                 string message = "The plugin library files could not be loaded. Please run the Deadline Client installer again " +
                                  "so that it can install the Microsoft Visual C++ Redistributable packages that are required.";
-                if ((flag && (manager != null)))
+                if ((useGui && (scriptManager != null)))
                 {
                     try
                     {
-                        manager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] {
+                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] {
                             "Deadline Configuration Error",
                             message + "\n\nDeadline Worker will now exit.",
                             20
@@ -418,44 +418,44 @@ namespace DeadlineSlave
                 }
                 // The exceptions in this and the following handlers are rethrown after the GUI
                 // message, so they propagate out of Start instead of going through Exit.
-                throw exception10;
+                throw exception;
             }
-            catch (EntryPointNotFoundException exception11)
+            catch (EntryPointNotFoundException exception)
             {
                 string message = "The plugin library files could not be loaded. Please contact Deadline Support for further assistance.";
-                if ((flag && (manager != null)))
+                if ((useGui && (scriptManager != null)))
                 {
                     try
                     {
-                        manager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Startup Error", message + "\n\nDeadline Worker will now exit.", 20 });
+                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Startup Error", message + "\n\nDeadline Worker will now exit.", 20 });
                     }
                     catch { }
                 }
-                throw exception11;
+                throw exception;
             }
-            catch (Exception exception12)
+            catch (Exception exception)
             {
-                exception12.ToString();
-                if ((flag && (manager != null)))
+                exception.ToString();
+                if ((useGui && (scriptManager != null)))
                 {
                     try
                     {
-                        manager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Startup Error", exception12.Message + "\n\nDeadline Worker will now exit.", 20 });
+                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Startup Error", exception.Message + "\n\nDeadline Worker will now exit.", 20 });
                     }
                     catch { }
                 }
-                throw exception12;
+                throw exception;
             }
             return Exit(Application2.SuccessCode, slaveConfigName, false);
         }
 
-        private static void ConsumerShutdown()
+        private static void SlaveMainLoop()
         {
             try
             {
-                DateTime now = DateTime.UtcNow;
-                bool flag = false;
-                int num = 120;
+                DateTime lastHealthCheck = DateTime.UtcNow;
+                bool lastHealthCheckFailed = false;
+                int healthCheckIntervalSeconds = 120;
 
                 var slaveManager = SlaveManager.GetInstance();
                 // The loop keeps running until a shutdown has been both requested and completed. A
@@ -472,11 +472,11 @@ namespace DeadlineSlave
                             slaveManager.ShutdownSlave();
                         }
 
-                        var timeElapsed = DateTime.UtcNow - now;
+                        var timeElapsed = DateTime.UtcNow - lastHealthCheck;
                         // Health checks and autoscaling scale-in run at most once per 120 seconds.
                         // For example, with a 50 ms sleep that is about once every 2400
                         // iterations.
-                        if (timeElapsed.TotalSeconds > num)
+                        if (timeElapsed.TotalSeconds > healthCheckIntervalSeconds)
                         {
                             if (FeatureFlags.AutoscalingWorkerFleet)
                             {
@@ -489,25 +489,25 @@ namespace DeadlineSlave
                             if (!slave.IsSlaveHealthy(out string reason))
                             {
                                 // Prevent flaky shutdown if this is intermittent
-                                if (flag)
+                                if (lastHealthCheckFailed)
                                 {
                                     Trace2.WriteLine("Shutting down Worker because health-check failed: " + reason + ".");
                                     slaveManager.ShutdownSlave();
                                 }
                                 else
                                 {
-                                    flag = true;
+                                    lastHealthCheckFailed = true;
                                 }
                             }
                             else
                             {
-                                flag = false;
+                                lastHealthCheckFailed = false;
                             }
 
                             // The timer resets only after a check has run. While Slave is null,
                             // time keeps accumulating, so the first check after Slave appears can
                             // run immediately.
-                            now = DateTime.UtcNow;
+                            lastHealthCheck = DateTime.UtcNow;
                         }
                     }
                     Thread.Sleep(50);
@@ -596,72 +596,72 @@ namespace DeadlineSlave
 
         private static void RequestSlaveToShutdown()
         {
-            SlaveManager instance = SlaveManager.GetInstance();
-            if (instance.Slave != null)
+            SlaveManager slaveManager = SlaveManager.GetInstance();
+            if (slaveManager.Slave != null)
             {
-                instance.Slave.RequestShutdown();
+                slaveManager.Slave.RequestShutdown();
             }
             NetworkCallLogger.TrackCallMetrics = false;
         }
 
         private static void SetSlaveToOffline()
         {
-            SlaveManager instance = SlaveManager.GetInstance();
-            if (instance != null)
+            SlaveManager slaveManager = SlaveManager.GetInstance();
+            if (slaveManager != null)
             {
-                Slave slave = instance.Slave;
+                Slave slave = slaveManager.Slave;
                 if (slave != null)
                 {
                     if (slave.DataController != null)
                     {
                         // The timestamp comes from the repository clock, not the local machine
                         // clock, so that status messages are consistent across machines.
-                        string str = instance.DataController.SettingsStorage.GetRepositoryDateTime().ToString("yyyy/MM/dd HH:mm:ss");
+                        string timestamp = slaveManager.DataController.SettingsStorage.GetRepositoryDateTime().ToString("yyyy/MM/dd HH:mm:ss");
                         switch (slave.SlaveOnLastTaskComplete)
                         {
                             case SlaveOnLastTaskComplete.RestartSlave:
                             case SlaveOnLastTaskComplete.RestartSlaveAfterTask:
-                                slave.SlaveLastMessage = str + " Worker restarting";
+                                slave.SlaveLastMessage = timestamp + " Worker restarting";
                                 break;
 
                             case SlaveOnLastTaskComplete.ShutdownMachine:
                             case SlaveOnLastTaskComplete.ShutdownMachineAfterTask:
-                                slave.SlaveLastMessage = str + " Worker machine shutting down";
+                                slave.SlaveLastMessage = timestamp + " Worker machine shutting down";
                                 break;
 
                             case SlaveOnLastTaskComplete.IdleShutdown:
-                                slave.SlaveLastMessage = str + " Worker machine shutting down due to Power Management: Idle Shutdown";
+                                slave.SlaveLastMessage = timestamp + " Worker machine shutting down due to Power Management: Idle Shutdown";
                                 break;
 
                             case SlaveOnLastTaskComplete.ShutdownMachineAutoscalingWorkerScalingIn:
-                                slave.SlaveLastMessage = str + " Worker machine shutting down due to Autoscaling worker scaling-in.";
+                                slave.SlaveLastMessage = timestamp + " Worker machine shutting down due to Autoscaling worker scaling-in.";
                                 break;
 
                             case SlaveOnLastTaskComplete.RestartMachine:
                             case SlaveOnLastTaskComplete.RestartMachineAfterTask:
-                                slave.SlaveLastMessage = str + " Worker machine restarting";
+                                slave.SlaveLastMessage = timestamp + " Worker machine restarting";
                                 break;
 
                             case SlaveOnLastTaskComplete.MachineRestart:
-                                slave.SlaveLastMessage = str + " Worker machine restarting due to Power Management: Machine Restart";
+                                slave.SlaveLastMessage = timestamp + " Worker machine restarting due to Power Management: Machine Restart";
                                 break;
 
                             case SlaveOnLastTaskComplete.MachineSuspend:
-                                slave.SlaveLastMessage = str + " Worker machine suspending";
+                                slave.SlaveLastMessage = timestamp + " Worker machine suspending";
                                 break;
 
                             case SlaveOnLastTaskComplete.IdleSuspend:
-                                slave.SlaveLastMessage = str + " Worker machine suspending due to Power Management: Idle Shutdown";
+                                slave.SlaveLastMessage = timestamp + " Worker machine suspending due to Power Management: Idle Shutdown";
                                 break;
 
                             default:
                                 if (slave.ShutdownDueToTemperature)
                                 {
-                                    slave.SlaveLastMessage = str + " Worker machine shutting down due to Power Management: Thermal Shutdown";
+                                    slave.SlaveLastMessage = timestamp + " Worker machine shutting down due to Power Management: Thermal Shutdown";
                                 }
                                 else
                                 {
-                                    slave.SlaveLastMessage = str + " Worker shutting down";
+                                    slave.SlaveLastMessage = timestamp + " Worker shutting down";
                                 }
                                 break;
                         }
@@ -685,14 +685,14 @@ namespace DeadlineSlave
             string[] slaveConfigNames = DeadlineConfig.GetSlaveConfigNames();
             for (int i = 0; i < slaveConfigNames.Length; i++)
             {
-                string str = slaveConfigNames[i];
-                int slaveListeningPort = DeadlineConfig.GetSlaveListeningPort(str);
+                string configName = slaveConfigNames[i];
+                int slaveListeningPort = DeadlineConfig.GetSlaveListeningPort(configName);
                 if (slaveListeningPort > 0)
                 {
-                    Console.WriteLine("Checking port " + slaveListeningPort.ToString() + " for Worker " + str);
+                    Console.WriteLine("Checking port " + slaveListeningPort.ToString() + " for Worker " + configName);
                     if (SocketUtils.IsSocketInUse(slaveListeningPort))
                     {
-                        Console.WriteLine("Sending Last Task action to Worker '" + str + "'");
+                        Console.WriteLine("Sending Last Task action to Worker '" + configName + "'");
                         MessageCollection messages;
                         ExceptionCollection exceptions;
                         RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.SetLastTaskAction, action.ToString(), out messages, out exceptions);
@@ -707,15 +707,15 @@ namespace DeadlineSlave
             bool found = false;
             for (int i = 0; i < slaveConfigNames.Length; i++)
             {
-                string str = slaveConfigNames[i];
-                int slaveListeningPort = DeadlineConfig.GetSlaveListeningPort(str);
+                string configName = slaveConfigNames[i];
+                int slaveListeningPort = DeadlineConfig.GetSlaveListeningPort(configName);
                 if (slaveListeningPort > 0)
                 {
-                    Console.WriteLine("Checking port " + slaveListeningPort.ToString() + " for Worker " + str);
+                    Console.WriteLine("Checking port " + slaveListeningPort.ToString() + " for Worker " + configName);
                     if (SocketUtils.IsSocketInUse(slaveListeningPort))
                     {
                         found = true;
-                        Console.WriteLine("Shutting down existing Worker '" + str + "'");
+                        Console.WriteLine("Shutting down existing Worker '" + configName + "'");
                         MessageCollection messages;
                         ExceptionCollection exceptions;
                         RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.Shutdown, out messages, out exceptions);
@@ -723,10 +723,10 @@ namespace DeadlineSlave
                         {
                             // A missing or invalid process ID throws an exception here, which the
                             // empty catch swallows, so the loop moves on to the next Worker.
-                            Process processById = Process.GetProcessById(DeadlineConfig.GetSlaveProcessID(str));
+                            Process processById = Process.GetProcessById(DeadlineConfig.GetSlaveProcessID(configName));
                             if (!processById.WaitForExit(0x7530))
                             {
-                                Trace2.WriteLine("Worker '" + str + "' failed to exit after 30 seconds, killing it...");
+                                Trace2.WriteLine("Worker '" + configName + "' failed to exit after 30 seconds, killing it...");
                                 processById.Kill();
                             }
                         }
