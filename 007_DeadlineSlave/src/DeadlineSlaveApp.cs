@@ -56,7 +56,7 @@ namespace DeadlineSlave
                 NetworkCallLogger.TrackCallMetrics = cl.GetFlag("-log-api-calls");
                 // The GUI is used only when none of -nogui, -shutdown or -s is given. A later
                 // check also drops it if the config forces no-GUI mode.
-                useGui = (!cl.GetFlag("-nogui") && !cl.GetFlag("-shutdown")) && !cl.GetFlag("-s");
+                useGui = !cl.GetFlag("-nogui") && !cl.GetFlag("-shutdown") && !cl.GetFlag("-s");
                 string uiPath = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
                 if (useGui)
                 {
@@ -88,10 +88,8 @@ namespace DeadlineSlave
                 }
                 try
                 {
-                    // 3 combines SEM_FAILCRITICALERRORS and SEM_NOGPFAULTERRORBOX, as the message
-                    // below states. This keeps system error dialogs from blocking an unattended
-                    // Worker.
-                    Kernel32.SetErrorMode(3);
+                    // This keeps system error dialogs from blocking an unattended Worker.
+                    Kernel32.SetErrorMode(Kernel32.SEM_FAILCRITICALERRORS | Kernel32.SEM_NOGPFAULTERRORBOX);
                 }
                 catch (Exception exception)
                 {
@@ -115,7 +113,7 @@ namespace DeadlineSlave
                             if (!DeadlineConfig.IsSlaveConfigNameValid(nameSetting))
                             {
                                 Trace2.WriteLine($"The Worker name specified for the '-name' command line argument contains invalid characters: {nameSetting}{Environment.NewLine}Only alphanumeric characters, underscores, and hyphens should be used.{Environment.NewLine}Deadline Worker will now exit.");
-                                if (((useGui && (scriptManager != null)) && scriptManager.IsModuleImported("DeadlineUI.Forms.GeneralForms")))
+                                if (useGui && scriptManager != null && scriptManager.IsModuleImported("DeadlineUI.Forms.GeneralForms"))
                                 {
                                     scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Worker Configuration Error", "The Worker name '" + nameSetting + "' specified for the '-name' command line argument contains invalid characters. Only alphanumeric characters, underscores, and hyphens should be used.\n\nDeadline Worker will now exit.", 20 });
                                 }
@@ -147,7 +145,7 @@ namespace DeadlineSlave
                 }
                 catch (DeadlineStartupException exception)
                 {
-                    Console.WriteLine("" + exception?.ToString() + " Worker will now shutdown.");
+                    Console.WriteLine(exception?.ToString() + " Worker will now shutdown.");
                     // slaveConfigName is passed here, not null, so that Exit calls
                     // UnlockApplicationStartupPort.
                     return Exit(Application2.ErrorCode, slaveConfigName, false);
@@ -236,14 +234,13 @@ namespace DeadlineSlave
                                 RemoteCommandUtils.SendLocalCommandToApplication(slaveListeningPort, RemoteCommandType.Shutdown, out messages, out exceptions);
                                 try
                                 {
-                                    // The 0x7530 timeout below is 30000 ms, that is 30 seconds.
                                     // Errors in this block are swallowed, so an already-exited or
                                     // unknown process is not treated as a failure.
                                     int slaveProcessID = DeadlineConfig.GetSlaveProcessID(slaveConfigName);
                                     if (slaveProcessID > 0)
                                     {
                                         Process processById = Process.GetProcessById(slaveProcessID);
-                                        if (!processById.WaitForExit(0x7530))
+                                        if (!processById.WaitForExit(30000))
                                         {
                                             Trace2.WriteLine("Worker '" + cleanMachineName + "' failed to exit after 30 seconds, killing it...");
                                             processById.Kill();
@@ -334,7 +331,7 @@ namespace DeadlineSlave
                     Trace2.WriteLine("Scanning for auto configuration");
                     AutoConfiguration.AutoConfigRepository();
                     Trace2.WriteLine("Connecting to repository");
-                    // Connecting is retried every 10 seconds (0x2710 ms) for as long as no
+                    // Connecting is retried every 10 seconds (10000 ms) for as long as no
                     // shutdown is requested. Only database and config errors are retried; any
                     // other exception falls through to the outer handlers.
                     while (!slaveManager.ShutdownRequested)
@@ -348,13 +345,13 @@ namespace DeadlineSlave
                         }
                         catch (DatabaseConnectionException exception)
                         {
-                            Trace2.WriteLine(string.Concat(new object[] { "Could not connect to Deadline Repository: ", exception.Message, Environment.NewLine, "Deadline Worker will try to connect again in 10 seconds..." }));
-                            Thread2.SleepAndPump(0x2710);
+                            Trace2.WriteLine("Could not connect to Deadline Repository: " + exception.Message + Environment.NewLine + "Deadline Worker will try to connect again in 10 seconds...");
+                            Thread2.SleepAndPump(10000);
                         }
                         catch (DeadlineConfigException exception)
                         {
-                            Trace2.WriteLine(string.Concat(new object[] { "Could not connect to Deadline Repository: ", exception.Message, Environment.NewLine, "Deadline Worker will try to connect again in 10 seconds..." }));
-                            Thread2.SleepAndPump(0x2710);
+                            Trace2.WriteLine("Could not connect to Deadline Repository: " + exception.Message + Environment.NewLine + "Deadline Worker will try to connect again in 10 seconds...");
+                            Thread2.SleepAndPump(10000);
                         }
                     }
                     // If a shutdown was requested while still connecting, log purging and Worker
@@ -367,8 +364,8 @@ namespace DeadlineSlave
                         DeadlineNetworkSettings recentNetworkSettings = slaveManager.DataController.SettingsStorage.GetRecentNetworkSettings();
                         // The history lengths are taken as days. For example, a setting of 7
                         // purges logs older than 7 days.
-                        slaveManager.PurgeLogs(TimeSpan.FromDays((double)recentNetworkSettings.SlaveLogHistoryLength));
-                        slaveManager.PurgeTempFolder(TimeSpan.FromDays((double)recentNetworkSettings.TempFolderHistoryLength));
+                        slaveManager.PurgeLogs(TimeSpan.FromDays(recentNetworkSettings.SlaveLogHistoryLength));
+                        slaveManager.PurgeTempFolder(TimeSpan.FromDays(recentNetworkSettings.TempFolderHistoryLength));
                         slaveManager.Slave.UpdateMode();
                         if (slaveManager.Slave.Mode == WorkerThreadMode.NeedsInitializing)
                         {
@@ -388,7 +385,7 @@ namespace DeadlineSlave
             catch (DeadlineConfigException exception)
             {
                 Trace2.WriteLine("Deadline Worker Configuration Error: " + exception.Message + Environment.NewLine + "Deadline Worker will now exit.");
-                if ((useGui && (scriptManager != null)))
+                if (useGui && scriptManager != null)
                 {
                     try
                     {
@@ -404,7 +401,7 @@ namespace DeadlineSlave
             {
                 string message = "The plugin library files could not be loaded. Please run the Deadline Client installer again " +
                                  "so that it can install the Microsoft Visual C++ Redistributable packages that are required.";
-                if ((useGui && (scriptManager != null)))
+                if (useGui && scriptManager != null)
                 {
                     try
                     {
@@ -423,7 +420,7 @@ namespace DeadlineSlave
             catch (EntryPointNotFoundException exception)
             {
                 string message = "The plugin library files could not be loaded. Please contact Deadline Support for further assistance.";
-                if ((useGui && (scriptManager != null)))
+                if (useGui && scriptManager != null)
                 {
                     try
                     {
@@ -435,8 +432,7 @@ namespace DeadlineSlave
             }
             catch (Exception exception)
             {
-                exception.ToString();
-                if ((useGui && (scriptManager != null)))
+                if (useGui && scriptManager != null)
                 {
                     try
                     {
@@ -529,7 +525,7 @@ namespace DeadlineSlave
                     var dataController = slaveManager?.DataController;
                     if (dataController != null)
                     {
-                        var slave = slaveManager!.Slave;
+                        var slave = slaveManager.Slave;
                         dataController.ReportError(exception, slave, slave?.CurrentPlugin, slave?.CurrentJob, null, TimeSpan.Zero);
                     }
                 }
@@ -724,7 +720,7 @@ namespace DeadlineSlave
                             // A missing or invalid process ID throws an exception here, which the
                             // empty catch swallows, so the loop moves on to the next Worker.
                             Process processById = Process.GetProcessById(DeadlineConfig.GetSlaveProcessID(configName));
-                            if (!processById.WaitForExit(0x7530))
+                            if (!processById.WaitForExit(30000))
                             {
                                 Trace2.WriteLine("Worker '" + configName + "' failed to exit after 30 seconds, killing it...");
                                 processById.Kill();
