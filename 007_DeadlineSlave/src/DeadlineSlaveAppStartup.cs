@@ -58,20 +58,19 @@ namespace DeadlineSlave
             }
             catch( System.DllNotFoundException )
             {
-                string nativeException = "The plugin library files could not be loaded. Please run the Deadline Client installer again so that it can install the Microsoft Visual C++ Redistributable packages that are required.";
-                Trace2.WriteLine( "Deadline Configuration Error: " + nativeException + Environment.NewLine + "Deadline Worker will now exit." );
+                string message = "The plugin library files could not be loaded. Please run the Deadline Client installer again so that it can install the Microsoft Visual C++ Redistributable packages that are required.";
+                Trace2.WriteLine( "Deadline Configuration Error: " + message + Environment.NewLine + "Deadline Worker will now exit." );
                 return Exit( Application2.ErrorCode, slaveConfigName, false );
             }
             catch( System.EntryPointNotFoundException )
             {
-                string nativeException = "The plugin library files could not be loaded. Please contact Deadline Support for further assistance.";
-                Trace2.WriteLine( "Exception on Startup: " + nativeException + "\n\nDeadline Worker will now exit." );
+                string message = "The plugin library files could not be loaded. Please contact Deadline Support for further assistance.";
+                Trace2.WriteLine( "Exception on Startup: " + message + "\n\nDeadline Worker will now exit." );
                 return Exit( Application2.ErrorCode, slaveConfigName, false );
             }
             catch( Exception ex )
             {
-                string exceptionMessage = ex.ToString();
-                Trace2.WriteLine( $"Exception on Startup: {exceptionMessage}{Environment.NewLine}{Environment.NewLine}Deadline Worker will now exit." );
+                Trace2.WriteLine( $"Exception on Startup: {ex}{Environment.NewLine}{Environment.NewLine}Deadline Worker will now exit." );
                 return Exit( Application2.ErrorCode, slaveConfigName, false );
             }
         }
