@@ -239,11 +239,11 @@ namespace DeadlineSlave
                                     int slaveProcessID = DeadlineConfig.GetSlaveProcessID(slaveConfigName);
                                     if (slaveProcessID > 0)
                                     {
-                                        Process processById = Process.GetProcessById(slaveProcessID);
-                                        if (!processById.WaitForExit(30000))
+                                        Process slaveProcess = Process.GetProcessById(slaveProcessID);
+                                        if (!slaveProcess.WaitForExit(30000))
                                         {
                                             Trace2.WriteLine("Worker '" + cleanMachineName + "' failed to exit after 30 seconds, killing it...");
-                                            processById.Kill();
+                                            slaveProcess.Kill();
                                         }
                                     }
                                 }
@@ -719,11 +719,11 @@ namespace DeadlineSlave
                         {
                             // A missing or invalid process ID throws an exception here, which the
                             // empty catch swallows, so the loop moves on to the next Worker.
-                            Process processById = Process.GetProcessById(DeadlineConfig.GetSlaveProcessID(configName));
-                            if (!processById.WaitForExit(30000))
+                            Process slaveProcess = Process.GetProcessById(DeadlineConfig.GetSlaveProcessID(configName));
+                            if (!slaveProcess.WaitForExit(30000))
                             {
                                 Trace2.WriteLine("Worker '" + configName + "' failed to exit after 30 seconds, killing it...");
-                                processById.Kill();
+                                slaveProcess.Kill();
                             }
                         }
                         catch (Exception)
