@@ -151,9 +151,9 @@ class WebServiceProgram
         try {
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
         }
-        catch (Exception z) {
+        catch (Exception ex) {
             Trace2.WriteLine("Could not attach a handler for unhandled exceptions. Program may not terminate cleanly if an exception is thrown.");
-            Trace2.WriteLine("Reason: " + ExceptionUtils.ToString(z));
+            Trace2.WriteLine("Reason: " + ExceptionUtils.ToString(ex));
         }
 
         // Termination signals break the repository retry loop and end the service loop.
@@ -163,17 +163,17 @@ class WebServiceProgram
     // This is windows specific implementation. This method is also used
     // to possibly reset the QuickEdit mode, so each instance of the web
     // service disables it.
-    private static bool SetupCommandParserBehavior(CommandLineParser principalParser)
+    private static bool SetupCommandParserBehavior(CommandLineParser parser)
     {
-        ConsoleUtils.AttachConsoleWindowIfNeeded(principalParser);
+        ConsoleUtils.AttachConsoleWindowIfNeeded(parser);
 
-        if (ConsoleUtils.ParserInformationRequested(principalParser)) {
+        if (ConsoleUtils.ParserInformationRequested(parser)) {
             return true;
         }
 
         // QuickEdit is disabled unless "-allowquickedit" is given, because a text selection in the
         // console can pause console output and stall the process.
-        if (!principalParser.GetFlag("-allowquickedit")) {
+        if (!parser.GetFlag("-allowquickedit")) {
             // Disable QuickEdit mode
             OriginalInputConsoleMode = ConsoleUtils.GetInputConsoleModeWindowsOnly();    // Store the original console input mode to restore later
             ConsoleUtils.DisableQuickEditModeWindowsOnly();
@@ -204,9 +204,9 @@ class WebServiceProgram
                 Trace2.WriteLine("Reason: " + Kernel32.GetLastErrorMessage());
             }
         }
-        catch (Exception z) {
+        catch (Exception ex) {
             Trace2.WriteLine("Could not set ConsoleCtrlHandler");
-            Trace2.WriteLine("Reason: " + ExceptionUtils.ToString(z));
+            Trace2.WriteLine("Reason: " + ExceptionUtils.ToString(ex));
         }
 
         // False means carry on with startup.
@@ -236,13 +236,12 @@ class WebServiceProgram
         // -------------------------------------------------------------
         // Make sure that Service is not running.  Additionally, get the DataController before grabbing the EventManager
         // -------------------------------------------------------------
-        var appMgr = DeadlineApplicationManager.CreateBaseInstance(DeadlineApplication.WebService);
+        DeadlineApplicationManager.CreateBaseInstance(DeadlineApplication.WebService);
 
         // Grab any settings that were parsed on the command line...
         var applicationMgr = DeadlineApplicationManager.GetBaseInstance();
         // A null argument produces the default about text.
-        string additionalAboutInfo = DeadlineConfig.GetAboutText(null);
-        applicationMgr.AboutText = additionalAboutInfo;
+        applicationMgr.AboutText = DeadlineConfig.GetAboutText(null);
 
         // Only allow one instance of the web service to run on each machine
         if (ActiveApplicationChecks.CheckIfWebServiceIsActive()) {
@@ -280,25 +279,25 @@ class WebServiceProgram
         return false;
     }    
 
-    private static void SetupLogging(CommandLineParser principalParser)
+    private static void SetupLogging(CommandLineParser parser)
     {
         // By default API Call logging will be disabled.
         bool enableAPILogging = DeadlineConfig.GetWebServiceLogApiCalls();
         // Command-line flags override the configured setting; "-no-log-api-calls" wins if both
         // flags are given.
-        if (enableAPILogging || principalParser.GetFlag("-log-api-calls")) {
+        if (enableAPILogging || parser.GetFlag("-log-api-calls")) {
             enableAPILogging = true;
         }
 
-        if (principalParser.GetFlag("-no-log-api-calls")) {
+        if (parser.GetFlag("-no-log-api-calls")) {
             enableAPILogging = false;
         }
 
         // Enable API Cache logging if it is specified by an environment variable or a parser option.
-        bool enableAPICacheLogging = DeadlineConfig.GetWebServiceLogApiCaches() || principalParser.GetFlag("-log-api-caches");
+        bool enableAPICacheLogging = DeadlineConfig.GetWebServiceLogApiCaches() || parser.GetFlag("-log-api-caches");
         // The "-no-" flag is checked last, so it overrides both configuration and
         // "-log-api-caches".
-        if (principalParser.GetFlag("-no-log-api-caches")) {
+        if (parser.GetFlag("-no-log-api-caches")) {
             enableAPICacheLogging = false;
         }
 
@@ -377,12 +376,12 @@ class WebServiceProgram
             if (nextDailyPurgeTime < DateTime.Now)
             {
                 // Use a DataController to purge logs
-                DeadlineApplicationManager srv = DeadlineApplicationManager.GetBaseInstance();
-                if (srv.DataController != null)
+                DeadlineApplicationManager applicationManager = DeadlineApplicationManager.GetBaseInstance();
+                if (applicationManager.DataController != null)
                 {
                     // Log history length is read on each pass, so a changed repository setting
                     // takes effect without a restart.
-                    srv.PurgeLogs(TimeSpan.FromDays(srv.DataController.SettingsStorage.GetRecentNetworkSettings().WebServiceLogHistoryLength));
+                    applicationManager.PurgeLogs(TimeSpan.FromDays(applicationManager.DataController.SettingsStorage.GetRecentNetworkSettings().WebServiceLogHistoryLength));
                 }
 
                 // Despite the name, the purge repeats every 5 minutes.
