@@ -267,13 +267,13 @@ namespace DeadlineWebService.Controllers
             var msg = "Not a valid api method";
 
             // Get query strings
-            var q = new NameValueCollection();
+            var query = new NameValueCollection();
             foreach (var queryKeyValue in Request.Query)
             {
                 var key = queryKeyValue.Key;
                 var value = queryKeyValue.Value;
 
-                q.Add(key, value);
+                query.Add(key, value);
             }
 
             // A method without a case keeps this 404 status and the "Not a valid api method" body.
@@ -285,11 +285,11 @@ namespace DeadlineWebService.Controllers
             switch (method)
             {
                 case "GET":
-                    msg = command.Get(q, out statusCode);
+                    msg = command.Get(query, out statusCode);
                     break;
 
                 case "DELETE":
-                    msg = command.Delete(q, out statusCode);
+                    msg = command.Delete(query, out statusCode);
                     break;
 
                 case "PUT":
@@ -328,26 +328,26 @@ namespace DeadlineWebService.Controllers
         /// Only the user name and an authenticated flag are exposed to scripts; when no credentials
         /// are required, the name is the placeholder set by the authentication handler.
         /// </summary>
-        private static Dictionary<object, object> GetHttpContext(HttpContext Context)
+        private static Dictionary<object, object> GetHttpContext(HttpContext context)
         {
-            var Result = new Dictionary<object, object>();
+            var result = new Dictionary<object, object>();
 
-            var user = Context.User;
+            var user = context.User;
 
             // Handle user
             if (user != null)
             {
-                var identity = Context.User.Identity;
-                Result.Add("UserName", identity.Name);
+                var identity = context.User.Identity;
+                result.Add("UserName", identity.Name);
 
-                Result.Add("Authenticated", true);
+                result.Add("Authenticated", true);
             }
             else
             {
-                Result.Add("Authenticated", false);
+                result.Add("Authenticated", false);
             }
 
-            return Result;
+            return result;
         }
 
         private static void WriteLine(string s)

@@ -21,9 +21,9 @@ namespace DeadlineWebService.Middleware
                 // Take the ClientData form and treat it as a JSON object for ClientDataInterfaceRequest object deserialization.
                 // The body is taken as it is, since a JSON body posted as a form is no form: parsed as
                 // one, its values would be split at '&' and '=' and decoded.
-                var jsonRequestObject = await new StreamReader(httpContext.Request.Body).ReadToEndAsync();
+                var jsonRequest = await new StreamReader(httpContext.Request.Body).ReadToEndAsync();
 
-                var outputStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonRequestObject.ToString()));
+                var outputStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonRequest));
                 // Replaces the body so later handlers read JSON; the original form stream is not
                 // restored.
                 httpContext.Request.Body = outputStream;                
