@@ -61,8 +61,8 @@ class WebServiceProgram
     /// Handler delegates are kept in static fields so the garbage collector cannot collect them
     /// while native code still holds them.
     /// </summary>
-    private static Kernel32.ConsoleCtrlEventHandler? _s_consoleCtrlHandler;
-    private static Kernel32.ConsoleCtrlEventHandler? _s_quickEditModeHandler;
+    private static Kernel32.ConsoleCtrlEventHandler _s_consoleCtrlHandler;
+    private static Kernel32.ConsoleCtrlEventHandler _s_quickEditModeHandler;
 
     private static uint? OriginalInputConsoleMode
     {
@@ -324,7 +324,7 @@ class WebServiceProgram
 
     private static void RunWebService(CommandLineParser parser)
     { 
-        IHttpServer? server = null;
+        IHttpServer server = null;
         try
         {
             // A port value of 0 here means the port comes from the settings.
@@ -360,7 +360,7 @@ class WebServiceProgram
 
     private static void RunServiceLoop(IHttpServer server)
     {
-        AlarmReporter? reporter = new AlarmReporter();
+        AlarmReporter reporter = new AlarmReporter();
         bool logCounters = DeadlineConfig.GetRemoteConnectionServerLogCounters();
         if (logCounters)
         {
@@ -398,7 +398,7 @@ class WebServiceProgram
         }
     }
 
-    private static void StopServer(IHttpServer? server)
+    private static void StopServer(IHttpServer server)
     {
         // Stop is called only on a server that exists and is still running.
         if (server is not null && !server.Shutdown)
