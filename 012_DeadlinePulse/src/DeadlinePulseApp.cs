@@ -12,7 +12,6 @@ using Deadline.Applications;
 using Deadline.Applications.Consoles;
 using Deadline.Configuration;
 using Deadline.Scripting;
-using Deadline.Controllers;
 using Deadline.RemoteCommands;
 using Deadline.Pulses;
 using Deadline.IO;
@@ -77,7 +76,7 @@ namespace DeadlinePulse
                     try
                     {
                         DeadlineConfig.InitCurrentDirectory();
-                        pythonEngine = DeadlineScriptManager.GetInstance((DataController)null, true, false);
+                        pythonEngine = DeadlineScriptManager.GetInstance(null, true, false);
                         pythonEngine.AddSearchPath(uiPath);
                         pythonEngine.ImportModule("DeadlineUI.Forms.GeneralForms", false);
                     }
@@ -104,7 +103,7 @@ namespace DeadlinePulse
                     }));
                 }
                 PulseManager pulseManager = PulseManager.GetInstance();
-                pulseManager.AboutText = DeadlineConfig.GetAboutText((DataController)null);
+                pulseManager.AboutText = DeadlineConfig.GetAboutText(null);
                 TraceLogWriter traceLogWriter = new TraceLogWriter(DeadlineClientPath.DeadlineClientLogs, "deadlinepulse", true, false, true, true, true, new string[]
                 {
                     DeadlineConfig.ApplicationName
@@ -190,7 +189,7 @@ namespace DeadlinePulse
                 DeadlineConfig.UnlockApplicationStartupPort();
                 if (guiOn1)
                 {
-                    DeadlineScriptManager instance = DeadlineScriptManager.GetInstance((DataController)null, true, false);
+                    DeadlineScriptManager instance = DeadlineScriptManager.GetInstance(null, true, false);
                     instance.AddSearchPath(uiPath);
                     // Builds the path UI/DeadlinePulse/Forms/MainWindowPulse.dpy under the Python
                     // bin folder. Running it as __main__ hands control to the Python window.
@@ -232,8 +231,8 @@ namespace DeadlinePulse
                     Trace2.WriteLine("Purging old logs and temp files");
                     // History lengths are in days. For example, a setting of 7 purges entries
                     // older than TimeSpan.FromDays(7).
-                    pulseManager.PurgeLogs(TimeSpan.FromDays((double)recentNetworkSettings.PulseLogHistoryLength));
-                    pulseManager.PurgeTempFolder(TimeSpan.FromDays((double)recentNetworkSettings.TempFolderHistoryLength));
+                    pulseManager.PurgeLogs(TimeSpan.FromDays(recentNetworkSettings.PulseLogHistoryLength));
+                    pulseManager.PurgeTempFolder(TimeSpan.FromDays(recentNetworkSettings.TempFolderHistoryLength));
                     // Claims primary only when none exists. On an AWS Portal instance this also
                     // requires AllowAWSPortalPrimaryPulse. If this Pulse has no saved settings,
                     // nothing is claimed.
@@ -363,8 +362,7 @@ namespace DeadlinePulse
         /// </summary>
         private static void YieldPulse()
         {
-            PulseManager instance = PulseManager.GetInstance();
-            PulseManager pulseManager = instance;
+            PulseManager pulseManager = PulseManager.GetInstance();
             if (pulseManager != null)
             {
                 Pulse pulse = pulseManager.Pulse;
@@ -390,11 +388,10 @@ namespace DeadlinePulse
         }
         private static void HandleShutdown()
         {
-            PulseManager instance = PulseManager.GetInstance();
-            PulseManager pulseManager = instance;
+            PulseManager pulseManager = PulseManager.GetInstance();
             if (pulseManager != null && pulseManager.Pulse != null)
             {
-                instance.Pulse.RequestShutdown();
+                pulseManager.Pulse.RequestShutdown();
             }
         }
         /// <summary>
