@@ -56,7 +56,7 @@ namespace DeadlinePulse
                 CultureInfo.DefaultThreadCurrentCulture = currentCulture;
             }
             DeadlineScriptManager pythonEngine = null;
-            bool guiOn1 = true;
+            bool useGui = true;
             try
             {
                 ConsoleUtils.AttachConsoleWindowIfNeeded(parser);
@@ -66,9 +66,9 @@ namespace DeadlinePulse
                 }
                 // The shutdown flags imply no GUI, so a -shutdown run never loads the Python UI
                 // engine.
-                guiOn1 = !parser.GetFlag("-nogui") && !parser.GetFlag("-shutdown") && !parser.GetFlag("-s");
+                useGui = !parser.GetFlag("-nogui") && !parser.GetFlag("-shutdown") && !parser.GetFlag("-s");
                 string uiPath = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
-                if (guiOn1)
+                if (useGui)
                 {
                     // The engine is loaded before the config check so startup errors can still be
                     // shown in a dialog. If loading fails, the engine stays null and errors are
@@ -88,18 +88,18 @@ namespace DeadlinePulse
                 }
                 // The config no-GUI setting can turn off the GUI even when no flag asked for that,
                 // but it cannot turn it on.
-                guiOn1 = guiOn1 && !DeadlineConfig.GetNoGuiMode();
+                useGui = useGui && !DeadlineConfig.GetNoGuiMode();
                 try
                 {
-                    AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(pulseExceptionHandler);
+                    AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
                 }
-                catch (Exception arg)
+                catch (Exception exception)
                 {
                     Trace2.WriteLine("could not set AppDomain.CurrentDomain.UnhandledException");
                     Trace2.WriteLine(String2.BuildString(new string[]
                     {
                         "reason: ",
-                        ExceptionUtils.ToString(arg)
+                        ExceptionUtils.ToString(exception)
                     }));
                 }
                 PulseManager pulseManager = PulseManager.GetInstance();
@@ -158,12 +158,12 @@ namespace DeadlinePulse
                             " is in use. Check to make sure that this machine is getting its host name from your DNS server correctly."
                         }));
                     }
-                    catch (Exception arg2)
+                    catch (Exception exception)
                     {
                         Console.WriteLine(String2.BuildString(new string[]
                         {
                             "Could not shutdown pulse because: ",
-                            ExceptionUtils.ToString(arg2)
+                            ExceptionUtils.ToString(exception)
                         }));
                     }
                     return Exit(Application2.SuccessCode);
@@ -187,14 +187,14 @@ namespace DeadlinePulse
                 }
                 pulseManager.Initialize(parser);
                 DeadlineConfig.UnlockApplicationStartupPort();
-                if (guiOn1)
+                if (useGui)
                 {
-                    DeadlineScriptManager instance = DeadlineScriptManager.GetInstance(null, true, false);
-                    instance.AddSearchPath(uiPath);
+                    DeadlineScriptManager scriptManager = DeadlineScriptManager.GetInstance(null, true, false);
+                    scriptManager.AddSearchPath(uiPath);
                     // Builds the path UI/DeadlinePulse/Forms/MainWindowPulse.dpy under the Python
                     // bin folder. Running it as __main__ hands control to the Python window.
-                    string file = Path.Combine(Path.Combine(Path.Combine(uiPath, "DeadlinePulse"), "Forms"), "MainWindowPulse.dpy");
-                    instance.CreateModuleFromFile(file, "__main__");
+                    string mainWindowScript = Path.Combine(Path.Combine(Path.Combine(uiPath, "DeadlinePulse"), "Forms"), "MainWindowPulse.dpy");
+                    scriptManager.CreateModuleFromFile(mainWindowScript, "__main__");
                 }
                 else
                 {
@@ -213,12 +213,12 @@ namespace DeadlinePulse
                             pulseManager.AutoConfigureLocalSettings(false, true);
                             break;
                         }
-                        catch (DeadlineConfigException ex2)
+                        catch (DeadlineConfigException ex)
                         {
                             Trace2.WriteLine(String2.BuildString(new string[]
                             {
                                 "Could not connect to Deadline Repository: ",
-                                ex2.Message,
+                                ex.Message,
                                 Environment.NewLine,
                                 "Deadline Pulse will try to connect again in 10 seconds..."
                             }));
@@ -238,16 +238,16 @@ namespace DeadlinePulse
                     // nothing is claimed.
                     if (pulseManager.DataController.PulseStorage.GetPrimaryPulseSettings(true) == null)
                     {
-                        bool valid = true;
+                        bool mayBePrimary = true;
                         if (DeadlineConfig.GetIsAWSPortalInstance())
                         {
-                            var dawssettings = pulseManager.DataController.DashStorage.GetDAWSSettings(true);
-                            if (!dawssettings.AllowAWSPortalPrimaryPulse)
+                            var dawsSettings = pulseManager.DataController.DashStorage.GetDAWSSettings(true);
+                            if (!dawsSettings.AllowAWSPortalPrimaryPulse)
                             {
-                                valid = false;
+                                mayBePrimary = false;
                             }
                         }
-                        if (valid)
+                        if (mayBePrimary)
                         {
                             PulseSettings pulseSettings = pulseManager.DataController.PulseStorage.GetPulseSettings(pulseManager.Pulse.PulseName, true);
                             if (pulseSettings != null)
@@ -279,7 +279,7 @@ namespace DeadlinePulse
             }
             catch (DeadlineConfigException ex)
             {
-                if (guiOn1 && pythonEngine != null)
+                if (useGui && pythonEngine != null)
                 {
                     try
                     {
@@ -317,7 +317,7 @@ namespace DeadlinePulse
                         ExceptionUtils.ToString(ex)
                     });
                 }
-                if (guiOn1 && pythonEngine != null)
+                if (useGui && pythonEngine != null)
                 {
                     try
                     {
@@ -398,11 +398,11 @@ namespace DeadlinePulse
         /// Only logs the exception. Any error while logging is swallowed so the handler never
         /// throws.
         /// </summary>
-        private static void pulseExceptionHandler(object src, UnhandledExceptionEventArgs ea)
+        private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             try
             {
-                var exception = (Exception)ea.ExceptionObject;
+                var exception = (Exception)e.ExceptionObject;
                 Trace2.WriteLine("An unhandled exception occurred: " + ExceptionUtils.ToString(exception, true, true));
             }
             catch
