@@ -46,7 +46,7 @@ namespace DeadlineBalancer
             CultureInfo.DefaultThreadCurrentCulture = cultureInfo;
 
             DeadlineScriptManager scriptManager = null;
-            bool isPythonManagedNow = true;
+            bool useGui = true;
 
             try
             {
@@ -59,10 +59,10 @@ namespace DeadlineBalancer
 
                 // The Python engine is set up only when a window may be shown; -nogui, -shutdown
                 // and -s all skip it.
-                isPythonManagedNow = parser.GetFlag("-nogui") == false && parser.GetFlag("-shutdown") == false && parser.GetFlag("-s") == false;
+                useGui = parser.GetFlag("-nogui") == false && parser.GetFlag("-shutdown") == false && parser.GetFlag("-s") == false;
                 string uiPath = Path.Combine(DeadlineClientPath.DeadlinePythonBin, "UI");
 
-                if (isPythonManagedNow)
+                if (useGui)
                 {
                     try
                     {
@@ -82,7 +82,7 @@ namespace DeadlineBalancer
 
                 // The config's no-GUI setting can still force headless mode after the engine was
                 // loaded, so the error popups below are then skipped.
-                isPythonManagedNow = isPythonManagedNow && DeadlineConfig.GetNoGuiMode() == false;
+                useGui = useGui && DeadlineConfig.GetNoGuiMode() == false;
 
                 try
                 {
@@ -167,14 +167,14 @@ namespace DeadlineBalancer
                 // Set before plugins load, so the plugin manager loads them for the Balancer.
                 PluginManager.s_versionType = VersionType.BALANCER;
 
-                if (isPythonManagedNow)
+                if (useGui)
                 {
                     // GUI mode hands control to the Python main window; this branch has no connect
                     // loop, and Run returns once the module call returns.
                     string pythonScriptPath = Path.Combine(Path.Combine(Path.Combine(uiPath, "DeadlineBalancer"), "Forms"), "MainWindowBalancer.dpy");
-                    DeadlineScriptManager scriptManager2 = DeadlineScriptManager.GetInstance(null, true, false);
-                    scriptManager2.AddSearchPath(uiPath);
-                    scriptManager2.CreateModuleFromFile(pythonScriptPath, "__main__");
+                    DeadlineScriptManager windowScriptManager = DeadlineScriptManager.GetInstance(null, true, false);
+                    windowScriptManager.AddSearchPath(uiPath);
+                    windowScriptManager.CreateModuleFromFile(pythonScriptPath, "__main__");
                 }
                 else
                 {
@@ -249,40 +249,40 @@ namespace DeadlineBalancer
                         Thread2.SleepAndPump(100);
                     }
 
-                    Thread mainThread = Thread2.CreateThread(Thread2_ThreadStart);
+                    Thread mainThread = Thread2.CreateThread(BalancerMainLoop);
                     mainThread.Start();
                     // Blocks the startup thread until the main loop ends, so Run does not return
                     // while the balancer is working.
                     mainThread.Join();
                 }
             }
-            catch (DeadlineConfigException exception2)
+            catch (DeadlineConfigException ex)
             {
-                if (isPythonManagedNow && scriptManager != null)
+                if (useGui && scriptManager != null)
                 {
                     try
                     {
-                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Configuration Error", String2.BuildString(exception2.Message, "\n\nDeadline Balancer will now exit."), 20 });
+                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Configuration Error", String2.BuildString(ex.Message, "\n\nDeadline Balancer will now exit."), 20 });
                     }
                     catch { }
                 }
 
                 // Rethrows after the popup so the exit code is set in Main; the popup closes on
                 // its own after 20 seconds.
-                throw exception2;
+                throw ex;
             }
-            catch (Exception exception3)
+            catch (Exception ex)
             {
-                if (isPythonManagedNow && scriptManager != null)
+                if (useGui && scriptManager != null)
                 {
                     try
                     {
-                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Startup Error", String2.BuildString(exception3.ToString(), "\n\nDeadline Balancer will now exit."), 20 });
+                        scriptManager.CallFunction("DeadlineUI.Forms.GeneralForms", "showMessageTimer", new object[] { "Deadline Startup Error", String2.BuildString(ex.ToString(), "\n\nDeadline Balancer will now exit."), 20 });
                     }
                     catch { }
                 }
 
-                throw exception3;
+                throw ex;
             }
 
             return Exit(FranticX.Applications.Application2.SuccessCode);
@@ -291,7 +291,7 @@ namespace DeadlineBalancer
         /// <summary>
         /// Main thread function started when the Balancer is ready; runs until shutdown is requested and complete.
         /// </summary>
-        static void Thread2_ThreadStart()
+        static void BalancerMainLoop()
         {
             BalancerManager manager = BalancerManager.GetInstance();
 
