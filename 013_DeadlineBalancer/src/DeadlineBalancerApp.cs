@@ -42,8 +42,7 @@ namespace DeadlineBalancer
         {
             // Invariant culture for every new thread keeps number and date parsing the same on any
             // machine locale.
-            CultureInfo cultureInfo = CultureInfo.InvariantCulture;
-            CultureInfo.DefaultThreadCurrentCulture = cultureInfo;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
             DeadlineScriptManager scriptManager = null;
             bool useGui = true;
@@ -54,7 +53,7 @@ namespace DeadlineBalancer
 
                 if (ConsoleUtils.ParserInformationRequested(parser))
                 {
-                    return Exit(FranticX.Applications.Application2.SuccessCode);
+                    return Exit(Application2.SuccessCode);
                 }
 
                 // The Python engine is set up only when a window may be shown; -nogui, -shutdown
@@ -135,7 +134,7 @@ namespace DeadlineBalancer
                         Console.WriteLine(String2.BuildString("Could not shutdown Balancer because: ", ExceptionUtils.ToString(shutdownBalancerException)));
                     }
 
-                    return Exit(FranticX.Applications.Application2.SuccessCode);
+                    return Exit(Application2.SuccessCode);
                 }
 
                 // The startup port lock is held across the active-instance check and Initialize,
@@ -147,13 +146,13 @@ namespace DeadlineBalancer
                 catch (DeadlineStartupException e)
                 {
                     Console.WriteLine(e?.ToString() + " Balancer will now shutdown.");
-                    return Exit(FranticX.Applications.Application2.ErrorCode);
+                    return Exit(Application2.ErrorCode);
                 }
 
                 if (ActiveApplicationChecks.CheckIfBalancerIsActive())
                 {
                     Console.WriteLine("Another Balancer instance is already running. Balancer will now shutdown.");
-                    return Exit(FranticX.Applications.Application2.ErrorCode);
+                    return Exit(Application2.ErrorCode);
                 }
 
                 // Must run before the unlock below; a lock left held is also released inside Exit
@@ -285,7 +284,7 @@ namespace DeadlineBalancer
                 throw ex;
             }
 
-            return Exit(FranticX.Applications.Application2.SuccessCode);
+            return Exit(Application2.SuccessCode);
         }
 
         /// <summary>
