@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DeadlineRCS.Controllers.Base;
 using Microsoft.AspNetCore.Mvc;
-using Deadline.Configuration;
 using Deadline.Controllers.Interfaces;
 using Deadline.Exceptions;
 using Deadline.Models.Mappers;
@@ -43,7 +42,7 @@ namespace DeadlineRCS.Controllers
             if (HttpContext.Request.Headers.TryGetValue("X-Forwarded-For", out var forwardedFor) &&
                 forwardedFor.Count == 1 &&
                 _identityController.GetLoadBalancerRegistrationSettings().Any(s => !string.IsNullOrEmpty(s.LoadBalancerIpAddress) &&
-                    new DeadlineNetworkFilters(true) { Whitelist = { CIDRs = { s.LoadBalancerIpAddress } } }.Test(HttpContext.Connection.RemoteIpAddress.ToString())))
+                    SecretsManager.Matches(s.LoadBalancerIpAddress, HttpContext.Connection.RemoteIpAddress.ToString())))
             {
                 // X-Forwarded-For header is always a comma-separated string so break it into parts,
                 // per: https://en.wikipedia.org/wiki/X-Forwarded-For

@@ -115,7 +115,10 @@ namespace Deadline.Net.Secret
             return identity;
         }
 
-        private static bool Matches( string addresses, string address )
+        /// <summary>
+        /// Whether the address lies in the addresses and CIDR ranges given; any address does when none are given.
+        /// </summary>
+        public static bool Matches( string addresses, string address )
         {
             return string.IsNullOrEmpty( addresses ) || new DeadlineNetworkFilters( true ) { Whitelist = { CIDRs = { addresses } } }.Test( address );
         }
